@@ -1,0 +1,299 @@
+using Diagnostic_Tool.Controls;
+using PRIVIVANVehicle.ECU;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows;
+using PRIVIVAN.DNL2.Core;
+namespace Diagnostic_Tool
+{
+    public partial class Read_Data_Screen : Screens.Base_Screen
+    {
+        /// <summary>
+        /// Set on the worker thread and read on the UI thread by StartScreen, so a second
+        /// StartScreen while a build is running returns without clearing the list or opening
+        /// another cancel window.
+        /// </summary>
+        private bool busyBuildingList;
+        /// <summary>
+        /// Checked by the worker between ECU lookups; cancelling only stops further work, and UI
+        /// additions already queued on the dispatcher still run.
+        /// </summary>
+        private bool userCancelled;
+        private CancelMessageWindow cw;
+        public Read_Data_Screen()
+        {
+            this.InitializeComponent();
+        }
+        /// <summary>
+        /// Clears the busy flag first so the next StartScreen can rebuild the list, then re-enables
+        /// Back and navigates back as if the user had pressed it.
+        /// </summary>
+        public override void UserCancelled()
+        {
+            this.busyBuildingList = false;
+            this.userCancelled = true;
+            base.UserCancelled();
+            this.Back.IsEnabled = true;
+            App.Instance.ScreenManager.BackAllowed = true;
+            this.Back.btnBack_Click(this, null);
+        }
+        public override void StartScreen()
+        {
+            App.Log.Debug("Enter ReadData Screen Start");
+            App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Menu_Screen;
+            this.VehicleSelected.Description = App.Instance.Vehicle.Description;
+            // A build already in progress keeps its list and cancel window; only the back target
+            // and vehicle description are refreshed.
+            if (this.busyBuildingList)
+            {
+                return;
+            }
+            this.listData.ItemsSource = null;
+            this.listData.Items.Clear();
+            // Back stays disabled until Start_the_screen or the error handler re-enables it, so
+            // the user leaves only through the cancel window while IDs are read.
+            this.Back.IsEnabled = false;
+            App.Instance.ScreenManager.BackAllowed = false;
+            this.userCancelled = false;
+            this.cw = new CancelMessageWindow(Diagnostic_Tool.Properties.Resources.GettingECUIDInfo, this);
+            this.cw.Show();
+            // Build ECUID List
+            bool queued = ThreadPool.QueueUserWorkItem(delegate (object param0)
+            {
+                // Set inside the work item, so there is a short gap after queuing where a repeated
+                // StartScreen would still start a second build.
+                this.busyBuildingList = true;
+                List<object[]> list = null;
+                try
+                {
+                    int num = 0;
+                    bool flag = true;
+                    // Up to three attempts; a pass ends early as soon as any matched ID has a
+                    // value that is not empty once dots are removed.
+                    while (flag && num < 3)
+                    {
+                        App.Log.Debug("Try to get Ids ");
+                        list = App.Instance.Vehicle.GetAllECUID_Ids();
+                        // A null list aborts all attempts and goes to the error handler, which
+                        // shows the message and re-enables Back.
+                        if (list == null)
+                        {
+                            this.busyBuildingList = false;
+                            throw new Exception("Unable to get data");
+                        }
+                        // Thor_3014 ECUs get their ID list refreshed at the current access level
+                        // on every attempt before values are read.
+                        foreach (IECU current in App.Instance.Vehicle.ECUs)
+                        {
+                            if (current.EngineType == EngineType.Thor_3014)
+                            {
+                                current.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+                            }
+                        }
+                        foreach (object[] array in list)
+                        {
+                            foreach (IECU current2 in App.Instance.Vehicle.ECUs)
+                            {
+                                if ((int)array[0] == current2.ECUDBIdentifier)
+                                {
+                                    object[] iDNameAndValueById = current2.EcuId.GetECUIDNameAndValueById((int)array[1]);
+                                    App.Log.Debug("Got Id:" + ((iDNameAndValueById[0] == null) ? "" : iDNameAndValueById[0].ToString()) + " VerHex:" + ((iDNameAndValueById[2] == null) ? "" : iDNameAndValueById[2].ToString()) + " ver:" + ((iDNameAndValueById[1] == null) ? "" : iDNameAndValueById[1].ToString()));
+                                    // Dots are stripped before the length test, so a value of only
+                                    // dots, such as "...", counts as empty and the retry goes on.
+                                    if (iDNameAndValueById[1].ToString().Replace(".", string.Empty).Length > 0)
+                                    {
+                                        flag = false;
+                                        break;
+                                    }
+                                }
+                                if (this.userCancelled)
+                                {
+                                    this.busyBuildingList = false;
+                                    return;
+                                }
+                            }
+                            if (!flag)
+                            {
+                                break;
+                            }
+                        }
+                        // After the third attempt the list is used even if every value was still
+                        // empty.
+                        num++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    string errs = "Unable to build ECUID list \n" + ex.Message;
+                    App.Log.ErrorException("Unable to build ECUID list", ex);
+                    var dispatcherOperation = base.Dispatcher.BeginInvoke(new Action(delegate
+                    {
+                        this.cw.Close();
+                        MessageBox.Show(errs, Diagnostic_Tool.Properties.Resources.AppTitle);
+                        this.Back.IsEnabled = true;
+                        App.Instance.ScreenManager.BackAllowed = true;
+                    }), new object[0]);
+                    this.busyBuildingList = false;
+                    return;
+                }
+                // Cancelling during the retries skips building the list entirely; Start_the_screen
+                // is not queued, since UserCancelled already re-enabled Back.
+                if (this.userCancelled)
+                {
+                    this.busyBuildingList = false;
+                    return;
+                }
+                // Each matched ID is fetched on the worker thread, but its list item is added on
+                // the UI thread because ListView items belong to the dispatcher.
+                foreach (object[] array in list)
+                {
+                    // A failure on one ID is logged and the loop moves on to the next, so one bad
+                    // entry does not drop the rest of the list.
+                    try
+                    {
+                        foreach (IECU current3 in App.Instance.Vehicle.ECUs)
+                        {
+                            if ((int)array[0] == current3.ECUDBIdentifier)
+                            {
+                                object[] IDInfo = current3.EcuId.GetECUIDNameAndValueById((int)array[1]);
+                                var dispatcherOperation2 = base.Dispatcher.BeginInvoke(new Action(delegate
+                                {
+                                    try
+                                    {
+                                        App.Log.Debug("Add Id:" + ((IDInfo[0] == null) ? "" : IDInfo[0].ToString()) + " VerHex:" + ((IDInfo[2] == null) ? "" : IDInfo[2].ToString()) + " ver:" + ((IDInfo[1] == null) ? "" : IDInfo[1].ToString()));
+                                        bool writable = false;
+                                        // An item is editable only when its tag is one of these
+                                        // four, the access level is above 1 and the ECU is
+                                        // Thor_3014; all other items are read-only.
+                                        if (IDInfo[2].Equals("WRITABLE_TAG_1") || IDInfo[2].Equals("WRITABLE_TAG_2") || IDInfo[2].Equals("WRITABLE_TAG_3") || IDInfo[2].Equals("WRITABLE_TAG_4"))
+                                        {
+                                            if (App.Instance.AccessLevel > 1)
+                                            {
+                                                if (current3.EngineType == EngineType.Thor_3014)
+                                                {
+                                                    writable = true;
+                                                }
+                                            }
+                                        }
+                                        if (writable)
+                                        {
+                                            // Dots are removed from the shown value here just as
+                                            // in the retry check.
+                                            this.listData.Items.Add(new ECUIDWritableItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1]).Replace(".", ""), TagName = (string)IDInfo[2] });
+                                        }
+                                        else
+                                        {
+                                            this.listData.Items.Add(new ECUIDItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1]).Replace(".", ""), TagName = (string)IDInfo[2] });
+                                        }
+                                        if (this.userCancelled)
+                                        {
+                                            this.busyBuildingList = false;
+                                        }
+                                    }
+                                    catch (Exception exItem)
+                                    {
+                                        App.Log.DebugException("Unable to add ECUID item", exItem);
+                                    }
+                                }), new object[0]);
+                            }
+                        }
+                    }
+                    catch (Exception ex2)
+                    {
+                        App.Log.ErrorException("Unable to build ECUID list from " + array[1].ToString(), ex2);
+                    }
+                }
+                // Second pass over the same list to find the first ECU whose ID with this tag has
+                // a value containing "6172"; only that ECU's extra data is added.
+                IECU ecu = null;
+                foreach (object[] array in list)
+                {
+                    try
+                    {
+                        foreach (IECU current4 in App.Instance.Vehicle.ECUs)
+                        {
+                            if ((int)array[0] == current4.ECUDBIdentifier)
+                            {
+                                object[] iDNameAndValueById = current4.EcuId.GetECUIDNameAndValueById((int)array[1]);
+                                // Guarded for null and short arrays here, unlike the earlier
+                                // passes, because the tag at index 2 is compared directly.
+                                if (iDNameAndValueById != null && iDNameAndValueById.Length > 2 && iDNameAndValueById[2].Equals("00B00000000000000001"))
+                                {
+                                    if (iDNameAndValueById[1].ToString().Contains("6172"))
+                                    {
+                                        ecu = current4;
+                                        break;
+                                    }
+                                }
+                            }
+                            if (this.userCancelled)
+                            {
+                                this.busyBuildingList = false;
+                                return;
+                            }
+                        }
+                        // Stops at the first matching ECU, so only one set of firmware rows is
+                        // ever added.
+                        if (ecu != null)
+                        {
+                            break;
+                        }
+                    }
+                    catch (Exception ex3)
+                    {
+                        App.Log.ErrorException("Unable to build ECUID list from " + array[1].ToString(), ex3);
+                    }
+                }
+                try
+                {
+                    if (ecu != null)
+                    {
+                        // Values are read on the worker thread; only the resulting strings are
+                        // passed to the UI delegate.
+                        string version = ecu.GetDataItemValueByDescription("Software Version", App.Instance.AccessLevel);
+                        string hardware = ecu.GetDataItemValueByDescription("Hardware Version", App.Instance.AccessLevel);
+                        string serial = ecu.GetDataItemValueByDescription("customer Serial Number", App.Instance.AccessLevel);
+                        string fingerprint = ecu.GetDataItemValueByDescription("Factory Part Number", App.Instance.AccessLevel);
+                        App.Log.Debug("Got version " + version);
+                        App.Log.Debug("Got harware " + hardware);
+                        App.Log.Debug("Got serial " + serial);
+                        App.Log.Debug("Got fingerprint " + fingerprint);
+                        var dispatcherOperation3 = base.Dispatcher.BeginInvoke(new Action(delegate
+                        {
+                            try
+                            {
+                                // The tag name is also passed as the default description, so the
+                                // row still has a label when no description is found.
+                                this.listData.Items.Add(new ECUIDItem { ItemName = App.Instance.DataLayerObj.GetDescriptionByTagName("Software Version", "Software Version"), ItemValue = version, TagName = "Software Version" });
+                                this.listData.Items.Add(new ECUIDItem { ItemName = App.Instance.DataLayerObj.GetDescriptionByTagName("Hardware Version", "Hardware Version"), ItemValue = hardware, TagName = "Hardware Version" });
+                                this.listData.Items.Add(new ECUIDItem { ItemName = App.Instance.DataLayerObj.GetDescriptionByTagName("customer Serial Number", "customer Serial Number"), ItemValue = serial, TagName = "customer Serial Number" });
+                                this.listData.Items.Add(new ECUIDItem { ItemName = App.Instance.DataLayerObj.GetDescriptionByTagName("Factory Part Number", "Factory Part Number"), ItemValue = fingerprint, TagName = "Factory Part Number" });
+                            }
+                            catch (Exception exFingerprint)
+                            {
+                                App.Log.DebugException("Unable to add fingerprint items", exFingerprint);
+                            }
+                        }), new object[0]);
+                    }
+                }
+                catch (Exception ex5)
+                {
+                    App.Log.ErrorException("Unable to build fingerprint list", ex5);
+                }
+                // Cleared before queuing Start_the_screen so that a StartScreen arriving
+                // afterwards rebuilds the list instead of returning early.
+                this.busyBuildingList = false;
+                // Queued after every item delegate, and the dispatcher runs same-priority work in
+                // order, so the cancel window closes only after the list is filled.
+                var dispatcherOperation4 = base.Dispatcher.BeginInvoke(new Action(this.Start_the_screen), new object[0]);
+            });
+        }
+        private void Start_the_screen()
+        {
+            this.cw.Close();
+            this.Back.IsEnabled = true;
+            App.Instance.ScreenManager.BackAllowed = true;
+        }
+    }
+}

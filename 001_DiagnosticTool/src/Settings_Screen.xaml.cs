@@ -1,0 +1,481 @@
+#pragma checksum "..\..\Settings_Screen.xaml.cs" "{406ea660-64cf-4c82-b6f0-42d48172a799}" "EADD7019F8DC085DC67D41103EE1024F3A938CB34C1D147191AA1AB7990E9A45"
+
+using Diagnostic_Tool;
+using Diagnostic_Tool.Controls;
+using InTheHand.Net.Sockets;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Management;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security;
+using System.Security.AccessControl;
+using System.Security.Permissions;
+using System.Threading;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Ink;
+using System.Windows.Input;
+using System.Windows.Markup;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Media3D;
+using System.Xml.Serialization;
+
+
+namespace Diagnostic_Tool {
+    /// <summary>
+    /// Settings_Screen
+    /// </summary>
+    public class Settings_Screen : Diagnostic_Tool.Screens.Base_Screen, System.Windows.Markup.IComponentConnector {
+        
+        
+        #pragma warning disable 1591
+    
+        
+        #line 69 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.Grid LayoutRoot;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 78 "..\..\Settings_Screen.xaml"
+        internal Diagnostic_Tool.Controls.Back btnBack;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 83 "..\..\Settings_Screen.xaml"
+        internal Diagnostic_Tool.Controls.ScreenTitle labTitle;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 94 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.ComboBox cmbLanguage;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 108 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.ComboBox cmbUnits;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 124 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.StackPanel pnlDeviceType;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 127 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.ComboBox cmbDeviceType;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 142 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.StackPanel pnlGDLocation;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 143 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.ComboBox cmbGDLocation;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 151 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.Button btnRegistration;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 161 "..\..\Settings_Screen.xaml"
+        internal System.Windows.Controls.Button btnAbout;
+        
+        #line default
+        #line hidden
+        
+        #pragma warning restore 1591
+
+        private bool _contentLoaded;
+        
+        private string curDeviceType = "";
+        
+        public Settings_Screen()
+        {
+            this.InitializeComponent();
+        }
+
+        public override void StartScreen()
+        {
+            App.Log.Debug("Settings_Screen: StartScreen");
+
+            // Set back screen
+            if (App.Instance.AppRunMode.Equals("MODULE"))
+                App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Module_Screen;
+            else
+                App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Menu_Screen;
+
+            // Set current language
+            string current = System.Threading.Thread.CurrentThread.CurrentUICulture.ToString();
+            foreach (ListBoxItem li in cmbLanguage.Items)
+            {
+                if (li.Tag.Equals(current.ToLower()))
+                    cmbLanguage.SelectedItem = li;
+            }
+
+            // Set current units
+            string curUnits = "";
+            try
+            {
+                curUnits = Properties.Settings.Default["Unit_System"].ToString().ToLower();
+            }
+            catch
+            {
+            }
+
+            foreach (ListBoxItem li2 in cmbUnits.Items)
+            {
+                if (li2.Tag.ToString().ToLower().Equals(curUnits))
+                    cmbUnits.SelectedItem = li2;
+            }
+
+            // Build device list
+            if (App.Instance.AccessLevel > 1)
+            {
+                this.pnlDeviceType.Visibility = Visibility.Visible;
+
+                string curType = "";
+
+                cmbDeviceType.Items.Clear();
+
+                try
+                {
+                    curType = Properties.Settings.Default["Request_Interface"].ToString();
+                    if (curType.Equals("BLUETOOTH"))
+                    {
+                        string curAddr = Properties.Settings.Default["Bluetooth_Device_Address"].ToString().ToUpper();
+                        ListBoxItem li3 = new ListBoxItem();
+                        li3.Content = "Bluetooth (" + curAddr + ")";
+                        li3.Tag = curAddr;
+                        int j = cmbDeviceType.Items.Add(li3);
+                        cmbDeviceType.SelectedItem = li3;
+                    }
+                    else
+                    {
+                        ListBoxItem li4 = new ListBoxItem();
+                        li4.Content = "Net";
+                        li4.Tag = "NET";
+                        cmbDeviceType.Items.Add(li4);
+
+                        foreach (ListBoxItem li5 in cmbDeviceType.Items)
+                        {
+                            if (li5.Tag.ToString().ToLower().Equals(curType.ToLower()))
+                                cmbDeviceType.SelectedItem = li5;
+                        }
+                    }
+                } catch
+                {
+                }
+
+                if (Directory.Exists(App.HARNESS_LOCATION_NDS))
+                {
+                    this.pnlGDLocation.Visibility = System.Windows.Visibility.Visible;
+                    try
+                    {
+                        if (SystemInfoStore.Read()["ServerMode"].Contains("NET"))
+                        {
+                            cmbGDLocation.SelectedIndex = 1;
+                        }
+                        else
+                        {
+                            cmbGDLocation.SelectedIndex = 0;
+                        }
+                    }
+                    catch { }
+                }
+            }
+
+        }
+
+        private void cmbLanguage_Click(object sender, SelectionChangedEventArgs e)
+        {
+            ListBoxItem li = (ListBoxItem)cmbLanguage.SelectedItem;
+            Properties.Settings.Default["Language"] = li.Tag;
+            e.Handled = true;
+        }
+
+        private void cmbUnits_Click(object sender, RoutedEventArgs e)
+        {
+            int i = cmbUnits.SelectedIndex;
+            ListBoxItem li = (ListBoxItem)cmbUnits.Items.GetItemAt(i);
+
+            Properties.Settings.Default["Unit_System"] = li.Tag;
+            Properties.Settings.Default.Save();
+
+            App.Instance.DataLayerObj.Units = li.Tag.ToString();
+            e.Handled = true;
+        }
+
+        private void cmbGDLocation_Click(object sender, RoutedEventArgs e)
+        {
+            int i = cmbGDLocation.SelectedIndex;
+            ListBoxItem li = (ListBoxItem)cmbGDLocation.Items.GetItemAt(i);
+            Dictionary<string, string> info = SystemInfoStore.Read();
+
+
+            if (li.Tag.ToString().Contains("NET"))
+            {
+                info["BtdeviceID"] = "NET";
+                info["_btDeviceOptions"] = "NET";
+
+                info["ServerMode"] = "NET";
+                info["_serverModeOptions"] = "NET";
+
+                App.Instance.StartGDWebServer();
+            }
+            else
+            {
+                App.Instance.StopGDWebServer();
+
+                info["BtdeviceID"] = "Legacy";
+                info["_btDeviceOptions"] = "Legacy|NET";
+
+                info["ServerMode"] = "LEGACY";
+                info["_serverModeOptions"] = "LEGACY|NET";
+            }
+            bool j = SystemInfoStore.Write(info);
+            e.Handled = true;
+        }
+
+        #region RVILocation Methods
+        private void cmbDeviceType_DropDownOpened(object sender, EventArgs e)
+        {
+            string curType = "";
+
+            cmbDeviceType.Items.Clear();
+            try
+            {
+                curType = Properties.Settings.Default["Request_Interface"].ToString().ToLower();
+                ListBoxItem li = new ListBoxItem();
+                li.Content = "Net";
+                li.Tag = "NET";
+                int j = cmbDeviceType.Items.Add(li);
+
+                // Get bluetooth options.
+                BluetoothClient bc = new BluetoothClient();
+                bc.InquiryLength = new TimeSpan(0, 0, 5);
+
+                this.Cursor = System.Windows.Input.Cursors.Wait;
+                BluetoothDeviceInfo[] devs = bc.DiscoverDevices();
+                this.Cursor = System.Windows.Input.Cursors.Arrow;
+
+                foreach (BluetoothDeviceInfo dev in devs)
+                {
+                    li = new ListBoxItem();
+                    li.Content = dev.DeviceName;
+                    li.Tag = dev.DeviceAddress;
+                    cmbDeviceType.Items.Add(li);
+                }
+
+                foreach (ListBoxItem li2 in cmbDeviceType.Items)
+                {
+                    if (li2.Tag.ToString().ToLower().Equals(curType))
+                    {
+                        cmbDeviceType.SelectedItem = li2;
+                        break;
+                    }
+                }
+            } catch
+            {
+                this.Cursor = System.Windows.Input.Cursors.Arrow;
+            }
+        }
+
+        private void cmbDeviceType_Click(object sender, RoutedEventArgs e)
+        {
+            int i = cmbDeviceType.SelectedIndex;
+            if (i > -1)
+            {
+                ListBoxItem li = (ListBoxItem)cmbDeviceType.Items.GetItemAt(i);
+                if (li.Tag.ToString().Length == 12)
+                {
+                    Properties.Settings.Default["Request_Interface"] = "BLUETOOTH";
+                    Properties.Settings.Default["Bluetooth_Device_Address"] = li.Tag.ToString();
+                }
+                else
+                {
+                    Properties.Settings.Default["Request_Interface"] = li.Tag;
+                    Properties.Settings.Default["Bluetooth_Device_Address"] = "";
+                }
+                Properties.Settings.Default.Save();
+
+                Properties.Settings.Default.Reload();
+                if (!curDeviceType.Equals(""))
+                {
+                    if (!curDeviceType.Equals(li.Tag.ToString()))
+                    {
+                        MainWindow parentWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
+                        parentWindow.StartTool();
+                    } 
+                }
+                curDeviceType = li.Tag.ToString();
+            }
+
+            e.Handled = true;
+        }
+
+        #endregion
+
+        #region Registration Code
+
+        private void btnRegistration_Click(object sender, RoutedEventArgs e)
+        {
+            App.Instance.MainWindow.Visibility = System.Windows.Visibility.Hidden;
+            RegistrationWindow rw = new RegistrationWindow(false);
+            rw.Show();
+
+
+        }
+        #endregion
+        
+        #region Menu Events
+        
+        private void btnAbout_Click(object sender, RoutedEventArgs e)
+        {
+            // Go to the About_Screen
+            MainWindow parentWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
+            parentWindow.ScreenContainer.Content = App.Instance.ScreenManager.About_Screen;
+            App.Instance.ScreenManager.About_Screen.StartScreen();
+        }
+        
+        #endregion
+        
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/Diagnostic_Tool;component/settings_screen.xaml", System.UriKind.Relative);
+            
+            #line 1 "..\..\Settings_Screen.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+            
+            #line default
+            #line hidden
+        }
+        
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification="Generated code.")]
+        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily", Justification="Generated code.")]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
+            switch (connectionId)
+            {
+            case 1:
+            this.LayoutRoot = ((System.Windows.Controls.Grid)(target));
+            return;
+            case 2:
+            this.btnBack = ((Diagnostic_Tool.Controls.Back)(target));
+            return;
+            case 3:
+            this.labTitle = ((Diagnostic_Tool.Controls.ScreenTitle)(target));
+            return;
+            case 4:
+            this.cmbLanguage = ((System.Windows.Controls.ComboBox)(target));
+            
+            #line 101 "..\..\Settings_Screen.xaml"
+            this.cmbLanguage.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbLanguage_Click);
+            
+            #line default
+            #line hidden
+            return;
+            case 5:
+            this.cmbUnits = ((System.Windows.Controls.ComboBox)(target));
+            
+            #line 119 "..\..\Settings_Screen.xaml"
+            this.cmbUnits.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbUnits_Click);
+            
+            #line default
+            #line hidden
+            return;
+            case 6:
+            this.pnlDeviceType = ((System.Windows.Controls.StackPanel)(target));
+            return;
+            case 7:
+            this.cmbDeviceType = ((System.Windows.Controls.ComboBox)(target));
+            
+            #line 128 "..\..\Settings_Screen.xaml"
+            this.cmbDeviceType.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbDeviceType_Click);
+            
+            #line default
+            #line hidden
+            
+            #line 129 "..\..\Settings_Screen.xaml"
+            this.cmbDeviceType.DropDownOpened += new System.EventHandler(this.cmbDeviceType_DropDownOpened);
+            
+            #line default
+            #line hidden
+            return;
+            case 8:
+            this.pnlGDLocation = ((System.Windows.Controls.StackPanel)(target));
+            return;
+            case 9:
+            this.cmbGDLocation = ((System.Windows.Controls.ComboBox)(target));
+            
+            #line 144 "..\..\Settings_Screen.xaml"
+            this.cmbGDLocation.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbGDLocation_Click);
+            
+            #line default
+            #line hidden
+            return;
+            case 10:
+            this.btnRegistration = ((System.Windows.Controls.Button)(target));
+            
+            #line 152 "..\..\Settings_Screen.xaml"
+            this.btnRegistration.Click += new System.Windows.RoutedEventHandler(this.btnRegistration_Click);
+            
+            #line default
+            #line hidden
+            return;
+            case 11:
+            this.btnAbout = ((System.Windows.Controls.Button)(target));
+            
+            #line 161 "..\..\Settings_Screen.xaml"
+            this.btnAbout.Click += new System.Windows.RoutedEventHandler(this.btnAbout_Click);
+            
+            #line default
+            #line hidden
+            return;
+            }
+            this._contentLoaded = true;
+        }
+    }
+}
+
+#pragma warning restore 1591
