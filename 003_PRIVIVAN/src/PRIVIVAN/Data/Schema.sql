@@ -104,7 +104,7 @@ CREATE TABLE CodeSetLocationOverride (
 -- Must NOT have a column named TagName (GetDataItems(int) reads unqualified TagName from Lang).
 CREATE TABLE EFI_DataItem (
     EFI_DataItem_ID                  INTEGER PRIMARY KEY,
-    DataItem_ID                      INTEGER,  -- only read by GetDataItems(int address); probably meant EFI_DataItem_ID
+    DataItem_ID                      INTEGER,  -- returned as the item id by GetDataItems(int address)
     ECU_ID                           INTEGER,  -- -> EFI_ECU.EFI_ECU_ID
     EFI_ECU_ID                       INTEGER,  -- -> EFI_ECU.EFI_ECU_ID (used by *ForECUs and GetCanId)
     EFI_Vehicle_ID                   INTEGER,  -- -> EFI_Vehicle (GetAllECUID_Ids)
@@ -202,9 +202,6 @@ CREATE TABLE OutputStateTestCmd (
     StepDelaysHoldTimeMS      INTEGER
 );
 
--- GetDataItemTableLookupValue(table_name, raw) reads any caller-named table of this shape.
--- Rows must be stored in ascending RawData order (the ">=" query has no ORDER BY).
-CREATE TABLE Example_LookupTable (
-    RawData       REAL,
-    PhysicalData  REAL
-);
+-- GetDataItemTableLookupValue(table_name, raw) reads a table the caller names, of the shape
+--     CREATE TABLE <name> (RawData REAL, PhysicalData REAL);
+-- with rows stored in ascending RawData order (its ">=" query has no ORDER BY).
