@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Security.Permissions;
 using System.Diagnostics;
 
-using PRIVIVAN.Win32.NativeAPI.User32;
-using PRIVIVAN.Win32.NativeAPI.Kernel32;
+using static PRIVIVAN.Win32.NativeAPI.User32;
+using static PRIVIVAN.Win32.NativeAPI.Kernel32;
 
 using NLog;
 

@@ -142,8 +142,18 @@ namespace PRIVIVAN.DNL2.Core.Protocols
                 PacketSent(this, new PacketSentEventArgs(packet));
         }
 
+        /// <summary>
+        /// Sends the frame with its own ID: extended when ExtendedId is set, standard otherwise.
+        /// Anything that is not a CANPacket (null here) is not sent.
+        /// </summary>
         public void Send(CANPacket p)
         {
+            if (p == null)
+                return;
+            if (p.ExtendedId > 0)
+                Send(p.ExtendedId, p.Payload);
+            else
+                Send(p.StandardId, p.Payload);
         }
 
         /// <summary>

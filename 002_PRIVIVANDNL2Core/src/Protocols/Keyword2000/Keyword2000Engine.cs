@@ -200,20 +200,25 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                     // for the next match.
                                     _advanceEvent.WaitOne();
                                     _advanceEvent.Reset();
+                                    _serviceWait = null;
                                 }
                                 else if (p.Service == Service.NegativeAcknowlege &&
                                     p.Payload.Length > 1 &&
-                                    p.Payload[1] == (byte)_serviceToWaitFor - 0x40)
+                                    p.Payload[0] == (byte)_serviceToWaitFor - 0x40)
                                 {
-                                    // A negative reply matches when Payload[1] is the request
-                                    // service. For example, a request of 0x22 waits for 0x62, and
-                                    // 0x62 - 0x40 = 0x22.
+                                    // A negative reply 7F SID NRC matches when Payload[0] is the
+                                    // request service (the parser strips the 7F). For example, a
+                                    // request of 0x22 waits for 0x62, and 0x62 - 0x40 = 0x22.
                                     _waitPacketReceived = p;
                                     _serviceWait.Set();
                                     _advanceEvent.WaitOne();
                                     _advanceEvent.Reset();
+                                    // A response pending (NRC 0x78) keeps the request open for
+                                    // the reply that follows it.
+                                    if (p.Payload[1] != 0x78)
+                                        _serviceWait = null;
                                 }
-                                _serviceWait = null;
+                                // Frames that match neither leave the request waiting.
                             }
                         }
                     }
@@ -309,6 +314,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         public Keyword2000Packet SendAndWait(int timeout, int numRetries, Service service, params byte[] data)
         {
             Keyword2000Packet packetSent = null;
+            AutoResetEvent serviceWait;
 
             // Attempts are retried only after a timeout. A negative reply throws at once.
             for (int i = 0; i < numRetries + 1; i++)
@@ -321,6 +327,9 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                     // The new event and expected service are set under the same lock as the send,
                     // so a reply cannot be matched against the previous request's state.
                     _serviceWait = new AutoResetEvent(false);
+                    // The waiter keeps its own reference: the receive handler clears the field
+                    // once the final reply has matched.
+                    serviceWait = _serviceWait;
                     // Byte arithmetic example: 0x22 becomes 0x62.
                     _serviceToWaitFor = (Service)((byte)service + 0x40);
                     // Reset before sending so the handler parks after signalling, until this
@@ -332,15 +341,15 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
 
                 try
                 {
-                    if (_serviceWait.WaitOne(timeout))
+                    if (serviceWait.WaitOne(timeout))
                     {
 
                         // Negative Response
                         if (_waitPacketReceived.Service == Service.NegativeAcknowlege)
                         {
                             // Response pending
-                            if (_waitPacketReceived.Payload.Length > 2 &&
-                                _waitPacketReceived.Payload[2] == 0x78)
+                            if (_waitPacketReceived.Payload.Length > 1 &&
+                                _waitPacketReceived.Payload[1] == 0x78)
                             {
                                 // Keep re-sending once we've received a 0x7F 0x__ 0x78
                                 for (; ; )
@@ -350,11 +359,11 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                     _advanceEvent.Set();
                                     // Every pending reply restarts the full timeout. There is no
                                     // overall limit while 0x78 replies keep arriving.
-                                    if (_serviceWait.WaitOne(timeout))
+                                    if (serviceWait.WaitOne(timeout))
                                     {
                                         if (_waitPacketReceived.Service == Service.NegativeAcknowlege &&
-                                             _waitPacketReceived.Payload.Length > 2 &&
-                                             _waitPacketReceived.Payload[2] == 0x78)
+                                             _waitPacketReceived.Payload.Length > 1 &&
+                                             _waitPacketReceived.Payload[1] == 0x78)
                                         {
                                             // Keep waiting. Continue through for loop again, re-waiting for response
                                             continue;

@@ -1,0 +1,42 @@
+// Stand-in for PRIVIVAN.Win32.NativeAPI (the User32/Kernel32 P/Invoke declarations of the Windows
+// device access assembly). Only the members 002 calls; nothing here touches the operating system.
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace PRIVIVAN.Win32.NativeAPI
+{
+	public static class User32
+	{
+		public const int WM_DEVICECHANGE = 0x0219;
+		public const int DBT_DEVICEARRIVAL = 0x8000;
+		public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+		public const int DBT_DEVTYP_DEVICEINTERFACE = 5;
+
+		/// <summary>Payload of a device-interface arrival/removal notice.</summary>
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+		public struct DEV_BROADCAST_DEVICEINTERFACE
+		{
+			public int dbcc_size;
+			public int dbcc_devicetype;
+			public int dbcc_reserved;
+			public Guid dbcc_classguid;
+			public string dbcc_name;
+		}
+	}
+
+	public static class Kernel32
+	{
+		/// <summary>No overlapped I/O exists here: nothing is pending, so nothing completes.</summary>
+		public static bool GetOverlappedResult(IntPtr hFile, ref NativeOverlapped lpOverlapped, out uint lpNumberOfBytesTransferred, bool bWait)
+		{
+			lpNumberOfBytesTransferred = 0;
+			return false;
+		}
+
+		public static bool CancelIo(IntPtr hFile)
+		{
+			return false;
+		}
+	}
+}
