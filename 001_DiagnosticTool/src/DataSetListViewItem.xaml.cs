@@ -90,7 +90,7 @@ namespace Diagnostic_Tool
                 {
                     ecus.Add(ecu.ECUDBIdentifier);
                 }
-                int[] dataItems = App.Instance.DataLayerObj.GetAllDataItemsForECUs(ecus, App.Instance.AccessLevel);
+                List<int> dataItems = App.Instance.DataLayerObj.GetAllDataItemsForECUs(ecus, App.Instance.AccessLevel);
 
                 foreach (int dataItem in dataItems)
                 {

@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Shapes;
 using System.Windows.Media.Effects;
 using PRIVIVAN;
-using Diagnostic_Tool.Display;
 using Diagnostic_Tool.Screens;
 using Diagnostic_Tool.Controls;
 using PRIVIVANData;
@@ -86,7 +85,7 @@ namespace Diagnostic_Tool
             // off until the chart is built or loading fails.
             App.Instance.ScreenManager.BackAllowed = false;
 
-            stTitle.Description = Resources.GetResource(name);
+            stTitle.Description = Properties.Resources.ResourceManager.GetString(name);
 
             // Clearing the old lines here keeps the Series indexes used by the label bindings
             // starting from zero.

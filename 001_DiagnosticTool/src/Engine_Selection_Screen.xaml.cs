@@ -57,9 +57,9 @@ namespace Diagnostic_Tool {
             this.userCancelled = false;
             this.AutoDetect.IsEnabled = this.allowAutoDetect;
             if (this.AutoDetect.IsEnabled) {
-                this.AutoDetect_Text.Text = Resources.AutoIdentify;
+                this.AutoDetect_Text.Text = Properties.Resources.AutoIdentify;
             } else {
-                this.AutoDetect_Text.Text = Resources.AutoIdentifyDisabled;
+                this.AutoDetect_Text.Text = Properties.Resources.AutoIdentifyDisabled;
             }
             if (App.Instance.Vehicle != null) {
                 // clear last Vehicle so it will be cleaned up and not stepping on USB port
@@ -116,7 +116,7 @@ namespace Diagnostic_Tool {
             }
 
             this.Model.Items.Clear();
-            this.Model.Items.Add(Resources.SelectModel);
+            this.Model.Items.Add(Properties.Resources.SelectModel);
             this.Model.SelectedIndex = 0;
 
             foreach (object[] o in modelList) {
@@ -145,7 +145,7 @@ namespace Diagnostic_Tool {
                 }
 
             } catch (Exception e) {
-                MessageBox.Show(e.Message, Resources.AppTitle);
+                MessageBox.Show(e.Message, Properties.Resources.AppTitle);
             }
 
             /* end Last Selected Code */
@@ -203,7 +203,7 @@ namespace Diagnostic_Tool {
                     bool success = GotoMenuScreen(model);
                 } catch (Exception ex) {
                     App.Log.DebugException("Entering Engine_Selection_Screen.Continue_Click()", ex);
-                    MessageBox.Show("Error: in GotoMenuScreen\n" + ex.Message, Resources.AppTitle);
+                    MessageBox.Show("Error: in GotoMenuScreen\n" + ex.Message, Properties.Resources.AppTitle);
                 }
             }
         }
@@ -227,20 +227,20 @@ namespace Diagnostic_Tool {
             if (App.Instance.Tool.DeviceConnectionState != PRIVIVANTool.ConnectionStateChange.CONNECTED) {
 
                 MessageBoxResult result = MessageBox.Show(
-                        Resources.CannotAutoDetectDeviceDisconnected,
-                        Resources.DeviceDisconnected);
+                        Properties.Resources.CannotAutoDetectDeviceDisconnected,
+                        Properties.Resources.DeviceDisconnected);
                 return;
             }
 
             App.Log.Debug("Entering Engine_Selection_Screen - Auto Select");
 
-            waitWindow = new CancelMessageWindow(Resources.DetectingEngine, this);
+            waitWindow = new CancelMessageWindow(Properties.Resources.DetectingEngine, this);
             waitWindow.Show();
 
             int currentSearch = -1;
             this.gotArduinoResponse = false;
             Model.SelectedIndex = 0;
-            ((MainWindow)App.Instance.MainWindow).ShowStatusMessage(Resources.DetectingEngine);
+            ((MainWindow)App.Instance.MainWindow).ShowStatusMessage(Properties.Resources.DetectingEngine);
 
             this.AutoDetect.IsEnabled = false;
             this.Model.IsEnabled = false;
@@ -279,12 +279,12 @@ namespace Diagnostic_Tool {
                 // close the wait window and restore the controls, so this path returns without
                 // dispatching anything itself.
                 if (currentSearch == -3 || currentSearch == -4) {
-                    String err = Resources.CannotDetermineEngineModel;
+                    String err = Properties.Resources.CannotDetermineEngineModel;
                     if (currentSearch == -3) {
-                        err = Resources.CannotDetermineEngineModel;
+                        err = Properties.Resources.CannotDetermineEngineModel;
                     }
                     if (currentSearch == -4) {
-                        err = Resources.CannotDetermineEngineModelNoIdle;
+                        err = Properties.Resources.CannotDetermineEngineModelNoIdle;
                     }
                     this.IdentifyEngineScreen(err);
                     return;
@@ -310,12 +310,12 @@ namespace Diagnostic_Tool {
                         App.Log.Debug("Engine_Selection_Screen Selected Index Not Determined");
                         if (currentSearch == (-1)) {
                             MessageBoxResult result = MessageBox.Show(
-                                  Resources.CannotDetermineEngineModel,
-                                  Resources.EngineUnknown);
+                                  Properties.Resources.CannotDetermineEngineModel,
+                                  Properties.Resources.EngineUnknown);
                         } else if (currentSearch == (-6)) {
                             MessageBoxResult result = MessageBox.Show(
-                                  Resources.ServiceECUIdentifiedMsg,
-                                  Resources.ServiceECUIdentified);
+                                  Properties.Resources.ServiceECUIdentifiedMsg,
+                                  Properties.Resources.ServiceECUIdentified);
                         }
                     }
                     App.Log.Debug("");
@@ -668,7 +668,7 @@ namespace Diagnostic_Tool {
         public void CheckForUpdate() {
             App.Log.Debug("Entering Engine_Selection_Screen CheckForUpdate()");
 
-            ((MainWindow)App.Instance.MainWindow).ShowStatusMessage(Resources.CheckingForECUUpdate);
+            ((MainWindow)App.Instance.MainWindow).ShowStatusMessage(Properties.Resources.CheckingForECUUpdate);
 
             // The controls stay disabled until one of the update-check handlers re-enables them on
             // the UI thread.
@@ -721,7 +721,7 @@ namespace Diagnostic_Tool {
                 // Answering No keeps the user on this screen with the controls enabled; the
                 // vehicle built in GotoMenuScreen stays assigned.
                 if (response.result.Equals("FAILED")) {
-                    if (MessageBox.Show(Resources.WrongEngineSelectedAreYouSure, Resources.WrongEngineSelected,
+                    if (MessageBox.Show(Properties.Resources.WrongEngineSelectedAreYouSure, Properties.Resources.WrongEngineSelected,
                                         MessageBoxButton.YesNo) == MessageBoxResult.No) {
                         return;
                     }
@@ -890,7 +890,7 @@ namespace Diagnostic_Tool {
                     }
                 }
                 if (noMatch) {
-                    MessageBox.Show(Resources.CannotDetermineEngineModel, Resources.EngineUnknown);
+                    MessageBox.Show(Properties.Resources.CannotDetermineEngineModel, Properties.Resources.EngineUnknown);
                     return;
                 }
             }));
@@ -915,7 +915,7 @@ namespace Diagnostic_Tool {
                 // next detection starts fresh.
                 this.waitWindow.Close();
                 this.userCancelled = false;
-                MessageBox.Show(Resources.InternetErrorCannotDetermineEngineModel, Resources.EngineUnknown);
+                MessageBox.Show(Properties.Resources.InternetErrorCannotDetermineEngineModel, Properties.Resources.EngineUnknown);
             }));
         }
     }

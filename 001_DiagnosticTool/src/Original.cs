@@ -5,7 +5,6 @@ using PRIVIVANVehicle.Data;
 using Diagnostic_Tool.Controls;
 using Diagnostic_Tool.Screens;
 using InTheHand.Net.Sockets;
-using Microsoft.Reporting.WinForms;
 using System;
 using System.CodeDom.Compiler;
 using System.Reflection;
@@ -36,15 +35,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Markup;
 using Visiblox.Charts;
-using WPFToolkit.Extended;
-using WPFToolkit.Extended.Command;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
 
 namespace Diagnostic_Tool
 {
-	public class Reset_ECU_Screen : Base_Screen, IComponentConnector
+	public partial class Reset_ECU_Screen : Base_Screen
 	{
 		public Reset_ECU_Screen()
 		{
@@ -152,91 +149,6 @@ namespace Diagnostic_Tool
 				MessageBoxResult messageBoxResult2 = MessageBox.Show(text, Properties.Resources.Error);
 			}
 		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (this._contentLoaded)
-			{
-				return;
-			}
-			this._contentLoaded = true;
-			Uri resourceLocator = new Uri("/Diagnostic_Tool;component/view/kvm/reset_ecu_screen.xaml", UriKind.Relative);
-			Application.LoadComponent(this, resourceLocator);
-        }
-
-        [DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		internal Delegate _CreateDelegate(Type delegateType, string handler)
-		{
-			return Delegate.CreateDelegate(delegateType, this, handler);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				this.screen_container = (Grid)target;
-				return;
-			case 2:
-				vs_selected = (VehicleSelected)target;
-				break;
-			case 3:
-				this.back = (Back)target;
-				return;
-			case 4:
-				this.title = (ScreenTitle)target;
-				return;
-			case 5:
-				this.btnCANSecurity = (Button)target;
-				this.btnCANSecurity.Click += this.btnCANSecurity_Click;
-				return;
-			case 6:
-				this.btnOilLife = (Button)target;
-				this.btnOilLife.Click += this.btnOilLife_Click;
-				return;
-			case 7:
-				this.btnFuelUse = (Button)target;
-				this.btnFuelUse.Click += this.btnFuelUse_Click;
-				return;
-			case 8:
-				this.btnEngineHours = (Button)target;
-				this.btnEngineHours.Click += this.btnEngineHours_Click;
-				return;
-			case 9:
-				this.btnMemoryLearn = (Button)target;
-				this.btnMemoryLearn.Click += this.btnMemoryLearn_Click;
-				return;
-			default:
-				this._contentLoaded = true;
-				break;
-			}
-		}
-
-		internal Grid screen_container;
-
-		internal VehicleSelected vs_selected;
-
-		internal Back back;
-
-		internal ScreenTitle title;
-
-		internal Button btnCANSecurity;
-
-		internal Button btnOilLife;
-
-		internal Button btnFuelUse;
-
-		internal Button btnEngineHours;
-
-		internal Button btnMemoryLearn;
-
-		private bool _contentLoaded;
 	}
 
 	public class Charttype

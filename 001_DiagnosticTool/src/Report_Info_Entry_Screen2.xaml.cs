@@ -24,8 +24,8 @@ namespace Diagnostic_Tool
             foreach (ReportInfoListViewItem item in lvEntry.Items)
             {
                 // Content must be non-null or ToString throws before the screen changes.
-                string idName = item.lblDescription.Content.ToString();
-                string value = item.tbValue.Text.ToString();
+                string idName = item.labelName.Content.ToString();
+                string value = item.valueName.Text.ToString();
                 // Descriptions are the keys, so two rows with the same description text throw
                 // ArgumentException here.
                 dict.Add(idName, value);

@@ -96,7 +96,7 @@ namespace Diagnostic_Tool
                 {
                     var button_tmp = new TestButton();
                     TestCommand tcmd;
-                    tcmd.ecu_id = (int)tstC[0];
+                    tcmd.ecu_id = App.Instance.Vehicle.PrimaryECU.ECUDBIdentifier; // commands belong to the vehicle's primary ECU
                     tcmd.ecu_row_id = (int)tstC[2];
                     tcmd.cmd_pointer = (int)tstC[3];
                     tcmd.state_1 = (int)tstC[4];
@@ -284,8 +284,8 @@ namespace Diagnostic_Tool
         /// <param name="d">The DataItem that changed</param>
         private void TestTWS_OnDataItemChanged(Object sender, DataItemDescriptor d)
         {
-            // Are we showing the TestTWS?
-            if (TestTWS.Visibility != Visibility.Visible)
+            // Are we showing the TestTWS? (read on the UI thread: the vehicle calls from its own)
+            if (Dispatcher.Invoke(() => TestTWS.Visibility) != Visibility.Visible)
                 return;
 
             if (d.Id == 685) // Temperature

@@ -83,6 +83,14 @@ namespace Diagnostic_Tool
         private bool m_BackAllowed = true; // general flag to block the back button
 
         /// <summary>
+        /// Full type names of screens, as CurrentScreenType returns them.
+        /// </summary>
+        public static class ScreenType
+        {
+            public const string GUIDED_DIAGNOSTICS = "Diagnostic_Tool.Guided_Diagnostics_Screen";
+        }
+
+        /// <summary>
         /// The type name for the current screen.
         /// </summary>
         public string CurrentScreenType

@@ -24,8 +24,8 @@ namespace Diagnostic_Tool
         }
         public string ItemValue
         {
-            get { return passBox.Password; }
-            set { passBox.Password = value; }
+            get { return ctlSerialEntry.Password; }
+            set { ctlSerialEntry.Password = value; }
         }
 
         public string TagName

@@ -1,4 +1,3 @@
-#pragma checksum "..\..\Settings_Screen.xaml.cs" "{406ea660-64cf-4c82-b6f0-42d48172a799}" "EADD7019F8DC085DC67D41103EE1024F3A938CB34C1D147191AA1AB7990E9A45"
 
 using Diagnostic_Tool;
 using Diagnostic_Tool.Controls;
@@ -34,91 +33,9 @@ namespace Diagnostic_Tool {
     /// <summary>
     /// Settings_Screen
     /// </summary>
-    public class Settings_Screen : Diagnostic_Tool.Screens.Base_Screen, System.Windows.Markup.IComponentConnector {
+    public partial class Settings_Screen : Diagnostic_Tool.Screens.Base_Screen {
         
         
-        #pragma warning disable 1591
-    
-        
-        #line 69 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.Grid LayoutRoot;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 78 "..\..\Settings_Screen.xaml"
-        internal Diagnostic_Tool.Controls.Back btnBack;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 83 "..\..\Settings_Screen.xaml"
-        internal Diagnostic_Tool.Controls.ScreenTitle labTitle;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 94 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.ComboBox cmbLanguage;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 108 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.ComboBox cmbUnits;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 124 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.StackPanel pnlDeviceType;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 127 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.ComboBox cmbDeviceType;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 142 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.StackPanel pnlGDLocation;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 143 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.ComboBox cmbGDLocation;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 151 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.Button btnRegistration;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 161 "..\..\Settings_Screen.xaml"
-        internal System.Windows.Controls.Button btnAbout;
-        
-        #line default
-        #line hidden
-        
-        #pragma warning restore 1591
-
-        private bool _contentLoaded;
         
         private string curDeviceType = "";
         
@@ -371,111 +288,6 @@ namespace Diagnostic_Tool {
         }
         
         #endregion
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Diagnostic_Tool;component/settings_screen.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\Settings_Screen.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Design", "CA1033:InterfaceMethodsShouldBeCallableByChildTypes")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity", Justification="Generated code.")]
-        [System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1800:DoNotCastUnnecessarily", Justification="Generated code.")]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            this.LayoutRoot = ((System.Windows.Controls.Grid)(target));
-            return;
-            case 2:
-            this.btnBack = ((Diagnostic_Tool.Controls.Back)(target));
-            return;
-            case 3:
-            this.labTitle = ((Diagnostic_Tool.Controls.ScreenTitle)(target));
-            return;
-            case 4:
-            this.cmbLanguage = ((System.Windows.Controls.ComboBox)(target));
-            
-            #line 101 "..\..\Settings_Screen.xaml"
-            this.cmbLanguage.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbLanguage_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 5:
-            this.cmbUnits = ((System.Windows.Controls.ComboBox)(target));
-            
-            #line 119 "..\..\Settings_Screen.xaml"
-            this.cmbUnits.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbUnits_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 6:
-            this.pnlDeviceType = ((System.Windows.Controls.StackPanel)(target));
-            return;
-            case 7:
-            this.cmbDeviceType = ((System.Windows.Controls.ComboBox)(target));
-            
-            #line 128 "..\..\Settings_Screen.xaml"
-            this.cmbDeviceType.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbDeviceType_Click);
-            
-            #line default
-            #line hidden
-            
-            #line 129 "..\..\Settings_Screen.xaml"
-            this.cmbDeviceType.DropDownOpened += new System.EventHandler(this.cmbDeviceType_DropDownOpened);
-            
-            #line default
-            #line hidden
-            return;
-            case 8:
-            this.pnlGDLocation = ((System.Windows.Controls.StackPanel)(target));
-            return;
-            case 9:
-            this.cmbGDLocation = ((System.Windows.Controls.ComboBox)(target));
-            
-            #line 144 "..\..\Settings_Screen.xaml"
-            this.cmbGDLocation.SelectionChanged += new System.Windows.Controls.SelectionChangedEventHandler(this.cmbGDLocation_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 10:
-            this.btnRegistration = ((System.Windows.Controls.Button)(target));
-            
-            #line 152 "..\..\Settings_Screen.xaml"
-            this.btnRegistration.Click += new System.Windows.RoutedEventHandler(this.btnRegistration_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 11:
-            this.btnAbout = ((System.Windows.Controls.Button)(target));
-            
-            #line 161 "..\..\Settings_Screen.xaml"
-            this.btnAbout.Click += new System.Windows.RoutedEventHandler(this.btnAbout_Click);
-            
-            #line default
-            #line hidden
-            return;
-            }
-            this._contentLoaded = true;
-        }
     }
 }
 
-#pragma warning restore 1591

@@ -185,7 +185,7 @@ namespace Diagnostic_Tool
             {
                 // Removes the "NGT\" segment from the evaluated file path before taking its
                 // folder, so the result is the folder above that segment.
-                return System.IO.Path.GetDirectoryName(NLog.Layouts.SimpleLayout.Evaluate(target.FileName.ToString()).Replace("NGT\\", ""));
+                return System.IO.Path.GetDirectoryName(target.FileName.Render(NLog.LogEventInfo.CreateNullEvent()).Replace("NGT\\", ""));
             }
             // With no matching file target, an empty string is returned and callers build paths
             // relative to it.

@@ -21,7 +21,7 @@ namespace Diagnostic_Tool
 			// The name is passed as both the tag and the fallback, so an unknown tag shows the
 			// name itself.
 			string s = App.Instance.DataLayerObj.GetDescriptionByTagName(name, name);
-			labelName.Content = s;
+			lblReport.Content = s;
 			btnDelete.Visibility = Visibility.Visible;
 		}
 

@@ -2856,5 +2856,59 @@ namespace Diagnostic_Tool.Properties {
                 return ResourceManager.GetString(StringTable.Get(71121), resourceCulture);
             }
         }
+        
+        public static string Bad_Serial_Number_Diesel_Check_URL {
+            get {
+                return ResourceManager.GetString("Bad_Serial_Number_Diesel_Check_URL", resourceCulture);
+            }
+        }
+        
+        public static string Bad_Serial_Number_Fix_Id {
+            get {
+                return ResourceManager.GetString("Bad_Serial_Number_Fix_Id", resourceCulture);
+            }
+        }
+        
+        public static string Bad_Serial_Number_Service_Check_URL {
+            get {
+                return ResourceManager.GetString("Bad_Serial_Number_Service_Check_URL", resourceCulture);
+            }
+        }
+        
+        public static string CannotDetermineEngineModelNoIdle {
+            get {
+                return ResourceManager.GetString("CannotDetermineEngineModelNoIdle", resourceCulture);
+            }
+        }
+        
+        public static string DataHeaderLabel {
+            get {
+                return ResourceManager.GetString("DataHeaderLabel", resourceCulture);
+            }
+        }
+        
+        public static string DateHeaderLabel {
+            get {
+                return ResourceManager.GetString("DateHeaderLabel", resourceCulture);
+            }
+        }
+        
+        public static string ErrorHeaderLabel {
+            get {
+                return ResourceManager.GetString("ErrorHeaderLabel", resourceCulture);
+            }
+        }
+        
+        public static string ExcelSpreadsheetFiles {
+            get {
+                return ResourceManager.GetString("ExcelSpreadsheetFiles", resourceCulture);
+            }
+        }
+        
+        public static string FixSerialNumberError {
+            get {
+                return ResourceManager.GetString("FixSerialNumberError", resourceCulture);
+            }
+        }
     }
 }

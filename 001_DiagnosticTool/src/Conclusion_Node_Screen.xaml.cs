@@ -1,0 +1,15 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for Conclusion_Node_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class Conclusion_Node_Screen : Base_Screen
+    {
+        public Conclusion_Node_Screen()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for Force_Closed_Open_Loop_Test_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class Force_Closed_Open_Loop_Test_Screen : Base_Screen
+    {
+        public Force_Closed_Open_Loop_Test_Screen()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Called by ScreenManager.ScreenChanged. This screen starts no work, so there is nothing to stop.
+        /// </summary>
+        public void StopScreen()
+        {
+            App.Log.Debug("Force_Closed_Open_Loop_Test_Screen.StopScreen");
+        }
+    }
+}

@@ -1,0 +1,62 @@
+//
+// The main menu shown once an engine has been selected. Every screen whose back target is the
+// menu and that nothing else opens is reached from here.
+//
+
+using System;
+using System.Windows;
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for Menu_Screen.xaml
+    /// </summary>
+    public partial class Menu_Screen : Base_Screen
+    {
+        public Menu_Screen()
+        {
+            InitializeComponent();
+
+            // The screens are read through the ScreenManager only when their button is pressed,
+            // so building the menu does not create them.
+            AddMenuButton(Properties.Resources.TroubleCodes, Properties.Resources.TroubleCodesToolTip, () => App.Instance.ScreenManager.Trouble_Codes_Screen);
+            AddMenuButton(Properties.Resources.LiveData, Properties.Resources.LiveDataToolTip, () => App.Instance.ScreenManager.Data_Sets_Screen);
+            AddMenuButton(Properties.Resources.DataArchives, Properties.Resources.DataArchivesToolTip, () => App.Instance.ScreenManager.Data_Archives_Screen);
+            AddMenuButton(Properties.Resources.ReadData, Properties.Resources.ReadDataToolTip, () => App.Instance.ScreenManager.Read_Data_Screen);
+            AddMenuButton(Properties.Resources.Procedures, Properties.Resources.ProceduresToolTip, () => App.Instance.ScreenManager.GD_Charts_List_Screen);
+            AddMenuButton(Properties.Resources.Reports, Properties.Resources.ReportsToolTip, () => App.Instance.ScreenManager.Reports_Screen);
+            AddMenuButton(Properties.Resources.Manual, Properties.Resources.ManualToolTip, () => App.Instance.ScreenManager.Manual_Screen);
+            AddMenuButton(Properties.Resources.ResetECU, Properties.Resources.ResetECUToolTip, () => App.Instance.ScreenManager.Reset_ECU_Screen);
+            AddMenuButton(Properties.Resources.Settings, Properties.Resources.SettingsToolTip, () => App.Instance.ScreenManager.Settings_Screen);
+        }
+
+        /// <summary>
+        /// Shows the selected vehicle above the menu.
+        /// </summary>
+        public override void StartScreen()
+        {
+            App.Log.Debug("Menu_Screen.StartScreen");
+            vehicleSelected.Description = App.Instance.Vehicle == null ? "" : App.Instance.Vehicle.Description;
+        }
+
+        private void AddMenuButton(string text, string toolTip, Func<Base_Screen> screen)
+        {
+            MainMenuButton mb = new MainMenuButton();
+            mb.textBlock.Text = text;
+            mb.button.ToolTip = toolTip;
+            mb.button.Click += (sender, e) => OpenScreen(screen());
+            pnlMenu.Children.Add(mb);
+        }
+
+        /// <summary>
+        /// Stops what the other screens run, shows the chosen screen and starts it.
+        /// </summary>
+        private void OpenScreen(Base_Screen screen)
+        {
+            App.Instance.ScreenManager.ScreenChanged();
+            ((MainWindow)Application.Current.MainWindow).MainContentPresenter.Content = screen;
+            screen.StartScreen();
+        }
+    }
+}

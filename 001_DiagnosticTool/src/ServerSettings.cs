@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Web;
+using Newtonsoft.Json;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Server configuration: the server address dictionary (the same one InternetState reads) and
+    /// the application type sent with requests.
+    /// </summary>
+    public static class ServerSettings
+    {
+        /// <summary>Key of the ECU-update service address.</summary>
+        public static string DSAURLKEY = "DSAUrl";
+
+        public static object Dict()
+        {
+            return A.c9300b04520ded2afde89983ab0fdbdfb.cff1d353de96d0363d867163b752e624c();
+        }
+
+        public static string DefaultAppType()
+        {
+            return ConfigurationManager.AppSettings["AppType"] ?? "";
+        }
+    }
+
+    /// <summary>
+    /// Web addresses of the upload services.
+    /// </summary>
+    public static class Global
+    {
+        public static IDictionary<string, string> My_Web_Addresses
+        {
+            get { return (IDictionary<string, string>)ServerSettings.Dict(); }
+        }
+    }
+
+    /// <summary>
+    /// Names shared by several screens.
+    /// </summary>
+    public static class Globals
+    {
+        /// <summary>Settings key of the temperature unit preference.</summary>
+        public const string TEMPERATURE_PREF = "Temperature_Units";
+
+        public const string FAHRENHEIT = "fahrenheit";
+    }
+
+    /// <summary>
+    /// Licence data. The access level is what the licence server confirms for the stored
+    /// registration; without a confirmed registration it is the unlicensed level 1.
+    /// </summary>
+    public class LicenseSettings
+    {
+        public const int UnlicensedAccessLevel = 1;
+
+        /// <summary>Licence-server settings (key "WDApiBase": base address of the web API).</summary>
+        public static IDictionary<string, string> dSettings = new Dictionary<string, string>();
+
+        public string OEM { get; private set; }
+
+        public string RegistrationId { get; private set; }
+
+        public int AccessLevel { get; private set; }
+
+        public string AuthToken { get; private set; }
+
+        public class RegistrationResponseType
+        {
+            public string result { get; set; }
+            public string message { get; set; }
+            public string registration_id { get; set; }
+            public string token { get; set; }
+            public int accesslevel { get; set; }
+        }
+
+        /// <summary>
+        /// Reads the licence settings and asks the licence server to confirm the stored registration.
+        /// </summary>
+        public static LicenseSettings Load()
+        {
+            dSettings = new Dictionary<string, string>((IDictionary<string, string>)ServerSettings.Dict());
+            LicenseSettings ls = new LicenseSettings();
+            ls.OEM = ConfigurationManager.AppSettings["OEM"] ?? "";
+            ls.RegistrationId = Diagnostic_Tool.Properties.Settings.Default.RegistrationId;
+            ls.AccessLevel = UnlicensedAccessLevel;
+            ls.AuthToken = "";
+
+            if (!string.IsNullOrEmpty(ls.RegistrationId))
+            {
+                try
+                {
+                    RegistrationResponseType r = Post("/checkregistration",
+                        "registration_id=" + HttpUtility.UrlEncode(ls.RegistrationId) + "&OEM=" + HttpUtility.UrlEncode(ls.OEM) +
+                        "&mobo=" + HttpUtility.UrlEncode(App.GetMotherboardID()));
+                    if (r != null && "OK".Equals(r.result) && r.accesslevel > 0)
+                    {
+                        ls.AccessLevel = r.accesslevel;
+                        ls.AuthToken = r.token ?? "";
+                    }
+                    else
+                    {
+                        App.Log.Debug("Registration not confirmed: " + (r != null ? r.message : ""));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    App.Log.DebugException("Cannot check the registration", ex);
+                }
+            }
+            return ls;
+        }
+
+        /// <summary>
+        /// Registers the product; on success the registration id is stored (its access level is
+        /// confirmed by the licence server on the next start).
+        /// </summary>
+        public RegistrationResponseType Register(string productKey, string warrantyId, string dealer, string email)
+        {
+            RegistrationResponseType r = Post("/register",
+                "productkey=" + HttpUtility.UrlEncode(productKey) + "&warrantyid=" + HttpUtility.UrlEncode(warrantyId) +
+                "&dealer=" + HttpUtility.UrlEncode(dealer) + "&email=" + HttpUtility.UrlEncode(email) +
+                "&OEM=" + HttpUtility.UrlEncode(OEM) + "&mobo=" + HttpUtility.UrlEncode(App.GetMotherboardID()));
+            if (r != null && "OK".Equals(r.result) && !string.IsNullOrEmpty(r.registration_id))
+            {
+                RegistrationId = r.registration_id;
+                Diagnostic_Tool.Properties.Settings.Default.RegistrationId = r.registration_id;
+                Diagnostic_Tool.Properties.Settings.Default.Save();
+            }
+            return r;
+        }
+
+        private static RegistrationResponseType Post(string path, string postData)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(dSettings["WDApiBase"] + path);
+            request.Timeout = 10000;
+            request.ContentType = "application/x-www-form-urlencoded";
+            request.Method = "POST";
+            byte[] byteArray = Encoding.ASCII.GetBytes(postData);
+            request.ContentLength = byteArray.Length;
+            using (Stream s = request.GetRequestStream())
+            {
+                s.Write(byteArray, 0, byteArray.Length);
+            }
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return JsonConvert.DeserializeObject<RegistrationResponseType>(reader.ReadToEnd());
+            }
+        }
+    }
+
+    /// <summary>
+    /// The web-API session of this installation (App.Instance.server).
+    /// </summary>
+    public class ServerInfo
+    {
+        public ServerInfo(LicenseSettings licenseSettings)
+        {
+            WDWebApiAuthToken = licenseSettings.AuthToken;
+        }
+
+        /// <summary>Auth token of the web API; empty without a confirmed registration.</summary>
+        public string WDWebApiAuthToken { get; private set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Large display of one live value (name, value, unit).
+    /// </summary>
+    public partial class SingleDataItem : UserControl
+    {
+        public SingleDataItem(int id, string name, string defaultUnit)
+        {
+            InitializeComponent();
+            Id = id;
+            txtName.Text = name;
+            txtUnit.Text = defaultUnit;
+        }
+
+        public int Id { get; private set; }
+    }
+}

@@ -1,0 +1,23 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for TPS_AutoLearn_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class TPS_AutoLearn_Screen : Base_Screen
+    {
+        public TPS_AutoLearn_Screen()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Called by ScreenManager.ScreenChanged. This screen starts no work, so there is nothing to stop.
+        /// </summary>
+        public void StopScreen()
+        {
+            App.Log.Debug("TPS_AutoLearn_Screen.StopScreen");
+        }
+    }
+}

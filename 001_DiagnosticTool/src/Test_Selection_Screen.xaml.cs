@@ -1,0 +1,15 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for Test_Selection_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class Test_Selection_Screen : Base_Screen
+    {
+        public Test_Selection_Screen()
+        {
+            InitializeComponent();
+        }
+    }
+}

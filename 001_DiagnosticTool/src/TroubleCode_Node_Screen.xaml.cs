@@ -1,0 +1,15 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for TroubleCode_Node_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class TroubleCode_Node_Screen : Base_Screen
+    {
+        public TroubleCode_Node_Screen()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Diagnostic_Tool.Screens;
+
+namespace Diagnostic_Tool
+{
+    /// <summary>
+    /// Interaction logic for WarmUp_Node_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// </summary>
+    public partial class WarmUp_Node_Screen : Base_Screen
+    {
+        public WarmUp_Node_Screen()
+        {
+            InitializeComponent();
+        }
+    }
+}
