@@ -13,29 +13,15 @@ namespace Diagnostic_Tool
     /// <summary>
     /// Interaction logic for Data_Item_Display_Screen.xaml
     /// </summary>
-    public partial class Data_Item_Display_Screen : Base_Screen
+    public partial class Data_Item_Display_Screen : Data_Item_Live_Screen
     {
         private Dictionary<int, DataItem> rows = new Dictionary<int, DataItem>();
         private List<SingleDataItemWindow> openSingleDataItemWindows = new List<SingleDataItemWindow>();
-        /// <summary>
-        /// The vehicle the readings were started on; null while nothing is being read.
-        /// </summary>
-        private Vehicle readingVehicle;
 
         public Data_Item_Display_Screen()
         {
             InitializeComponent();
         }
-
-        /// <summary>
-        /// Name of the data set on display.
-        /// </summary>
-        public string DataSetName { get; set; }
-
-        /// <summary>
-        /// File of the data set on display; empty for the built-in sets.
-        /// </summary>
-        public string FullPath { get; set; }
 
         /// <summary>
         /// Starts reading the given data items from the vehicle. A row is added for each item
@@ -52,48 +38,25 @@ namespace Diagnostic_Tool
 
             rows.Clear();
             pnlDataItems.Children.Clear();
-            readingVehicle = App.Instance.Vehicle;
-            readingVehicle.startGettingDataItems(dataItemIds, DataItemsChanged);
+            StartReading(dataItemIds);
         }
 
-        /// <summary>
-        /// Stops reading the data items; called by ScreenManager.ScreenChanged.
-        /// </summary>
-        public void StopScreen()
+        protected override void ShowReading(DataItemDescriptor did)
         {
-            if (readingVehicle != null)
+            DataItem row;
+            if (!rows.TryGetValue(did.Id, out row))
             {
-                readingVehicle.stopGettingDataItems();
-                readingVehicle = null;
+                row = new DataItem(did.Id, did.Name, did.DefaultUnit, did, w => openSingleDataItemWindows.Add(w));
+                row.nameTagText.Text = App.Instance.DataLayerObj.GetDescriptionByTagName(did.Name, did.Name);
+                rows[did.Id] = row;
+                pnlDataItems.Children.Add(row);
             }
-        }
-
-        /// <summary>
-        /// Called by the vehicle, off the UI thread, for each new reading.
-        /// </summary>
-        private void DataItemsChanged(Object sender, DataItemDescriptor did)
-        {
-            Dispatcher.BeginInvoke(new Action(delegate
+            row.defaultUnitText.Text = did.ConvertedUnitString(App.Instance.DataLayerObj);
+            row.SetDataItemText(did.UnitsConvertedValueString(App.Instance.DataLayerObj));
+            foreach (SingleDataItemWindow w in openSingleDataItemWindows.ToArray())
             {
-                if (readingVehicle == null)
-                {
-                    return;
-                }
-                DataItem row;
-                if (!rows.TryGetValue(did.Id, out row))
-                {
-                    row = new DataItem(did.Id, did.Name, did.DefaultUnit, did, w => openSingleDataItemWindows.Add(w));
-                    row.nameTagText.Text = App.Instance.DataLayerObj.GetDescriptionByTagName(did.Name, did.Name);
-                    rows[did.Id] = row;
-                    pnlDataItems.Children.Add(row);
-                }
-                row.defaultUnitText.Text = did.ConvertedUnitString(App.Instance.DataLayerObj);
-                row.SetDataItemText(did.UnitsConvertedValueString(App.Instance.DataLayerObj));
-                foreach (SingleDataItemWindow w in openSingleDataItemWindows.ToArray())
-                {
-                    w.UpdateDataItemValue(did);
-                }
-            }));
+                w.UpdateDataItemValue(did);
+            }
         }
     }
 }

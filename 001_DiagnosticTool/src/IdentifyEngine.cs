@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Text;
 using System.Threading;
 using System.Web;
 using Newtonsoft.Json;
@@ -49,26 +46,9 @@ namespace Diagnostic_Tool
                     postData += "request_timestamp=" + HttpUtility.UrlEncode(DateTime.Now.ToUniversalTime().ToString("yyyyMMdd-HHmmss"));
 
                     string url = ((IDictionary<string, string>)ServerSettings.Dict())[ServerSettings.DSAURLKEY];
-                    WebRequest request = WebRequest.Create(url);
-                    if (App.Instance.ConnectedToInternet == App.InternetCheckerState.ProxyCredentialsOk)
-                    {
-                        request.Proxy = WebRequest.DefaultWebProxy;
-                    }
-                    request.ContentType = "application/x-www-form-urlencoded";
-                    request.Method = "POST";
-                    byte[] byteArray = Encoding.ASCII.GetBytes(postData);
-                    request.ContentLength = byteArray.Length;
-                    using (Stream dataStream = request.GetRequestStream())
-                    {
-                        dataStream.Write(byteArray, 0, byteArray.Length);
-                    }
-                    using (WebResponse response = request.GetResponse())
-                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-                    {
-                        string json = reader.ReadToEnd().Trim();
-                        App.Log.Debug("IdentifyEngine response " + json);
-                        resulthandler(JsonConvert.DeserializeObject<IdentifyEngineResponseType>(json));
-                    }
+                    string json = WebMethods.PostForm(url, postData);
+                    App.Log.Debug("IdentifyEngine response " + json);
+                    resulthandler(JsonConvert.DeserializeObject<IdentifyEngineResponseType>(json));
                 }
                 catch (Exception e)
                 {

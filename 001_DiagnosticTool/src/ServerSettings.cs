@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
-using System.Net;
-using System.Text;
 using System.Web;
 using Newtonsoft.Json;
 
@@ -137,21 +134,7 @@ namespace Diagnostic_Tool
 
         private static RegistrationResponseType Post(string path, string postData)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(dSettings["WDApiBase"] + path);
-            request.Timeout = 10000;
-            request.ContentType = "application/x-www-form-urlencoded";
-            request.Method = "POST";
-            byte[] byteArray = Encoding.ASCII.GetBytes(postData);
-            request.ContentLength = byteArray.Length;
-            using (Stream s = request.GetRequestStream())
-            {
-                s.Write(byteArray, 0, byteArray.Length);
-            }
-            using (WebResponse response = request.GetResponse())
-            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
-            {
-                return JsonConvert.DeserializeObject<RegistrationResponseType>(reader.ReadToEnd());
-            }
+            return JsonConvert.DeserializeObject<RegistrationResponseType>(WebMethods.PostForm(dSettings["WDApiBase"] + path, postData));
         }
     }
 

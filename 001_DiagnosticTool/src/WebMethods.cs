@@ -1,10 +1,13 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Text;
 
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// Proxy and reachability probes used by InternetState; all go through WebRequest.DefaultWebProxy.
+    /// Proxy and reachability probes used by InternetState (all through WebRequest.DefaultWebProxy),
+    /// and the form post that IdentifyEngine and LicenseSettings send.
     /// </summary>
     public static class WebMethods
     {
@@ -46,6 +49,33 @@ namespace Diagnostic_Tool
             {
                 HttpWebResponse response = ex.Response as HttpWebResponse;
                 return response != null && response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired;
+            }
+        }
+
+        /// <summary>
+        /// Posts the form-encoded <paramref name="postData"/> to <paramref name="url"/> (through the
+        /// default proxy once its credentials were confirmed) and returns the answer text.
+        /// </summary>
+        public static string PostForm(string url, string postData)
+        {
+            WebRequest request = WebRequest.Create(url);
+            if (App.Instance.ConnectedToInternet == App.InternetCheckerState.ProxyCredentialsOk)
+            {
+                request.Proxy = WebRequest.DefaultWebProxy;
+            }
+            request.Timeout = TimeoutMs;
+            request.ContentType = "application/x-www-form-urlencoded";
+            request.Method = "POST";
+            byte[] byteArray = Encoding.ASCII.GetBytes(postData);
+            request.ContentLength = byteArray.Length;
+            using (Stream dataStream = request.GetRequestStream())
+            {
+                dataStream.Write(byteArray, 0, byteArray.Length);
+            }
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd().Trim();
             }
         }
 
