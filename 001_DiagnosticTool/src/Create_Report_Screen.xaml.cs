@@ -14,9 +14,6 @@ namespace Diagnostic_Tool
     /// </summary>
     public partial class Create_Report_Screen : Base_Screen
     {
-        private Dictionary<string, string> reportInfo;
-        private string reportFilePath = "";
-
         public Create_Report_Screen()
         {
             InitializeComponent();
@@ -31,8 +28,6 @@ namespace Diagnostic_Tool
 
             // Set the return screen
             App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Reports_Screen;
-            this.reportInfo = reportInfo;
-            reportFilePath = "";
             lvReport.Items.Clear();
             foreach (KeyValuePair<string, string> kv in reportInfo)
             {
@@ -49,8 +44,6 @@ namespace Diagnostic_Tool
 
             // Set the return screen
             App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Reports_Screen;
-            this.reportFilePath = reportFilePath;
-            reportInfo = null;
             lvReport.Items.Clear();
             lvReport.Items.Add(Path.GetFileNameWithoutExtension(reportFilePath));
         }

@@ -10,21 +10,17 @@ namespace Diagnostic_Tool
 {
     /// <summary>
     /// Uploads a debug package (zip) to the support service in the background; the upload starts
-    /// in the constructor. Built like ReportUploadWorker.
+    /// in the constructor. Built like ReportUploadWorker, with its callback types.
     /// </summary>
     public class DebugUploadWorker
     {
-        public delegate void OnErrorDel(string errmsg, Exception e);
-        public delegate void OnResultDel(bool complete, string errorstring);
-
-        private readonly OnErrorDel onError;
-        private readonly OnResultDel onResult;
+        private readonly ReportUploadWorker.OnErrorDel onError;
+        private readonly ReportUploadWorker.OnResultDel onResult;
         private readonly string zipPath;
         private readonly string condition;
         private readonly string mailSubject;
-        private readonly BackgroundWorker backgroundWorker;
 
-        public DebugUploadWorker(OnErrorDel onerror, OnResultDel onresult, string zipPath, string condition, string mailSubject)
+        public DebugUploadWorker(ReportUploadWorker.OnErrorDel onerror, ReportUploadWorker.OnResultDel onresult, string zipPath, string condition, string mailSubject)
         {
             onError = onerror;
             onResult = onresult;
@@ -32,7 +28,7 @@ namespace Diagnostic_Tool
             this.condition = condition;
             this.mailSubject = mailSubject;
 
-            backgroundWorker = new BackgroundWorker();
+            BackgroundWorker backgroundWorker = new BackgroundWorker();
             backgroundWorker.DoWork += DoWork;
             backgroundWorker.RunWorkerAsync();
         }

@@ -1,55 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
-using System.Linq;
 using Newtonsoft.Json;
-using PRIVIVANVehicle;
 
 namespace Diagnostic_Tool
 {
-    /// <summary>
-    /// Tokens of the reply strings the guided-diagnostics pages read (HtmlInteropClass).
-    /// </summary>
-    public static class ErrorCodes
-    {
-        public const string SUCCESS = "SUCCESS";
-        public const string NOT_AVAILABLE = "NOT_AVAILABLE";
-        public const string TAG = "|TAG|";
-        public const string UNITS = "|UNITS|";
-        public const string VALUE = "|VALUE|";
-        public const string TILDE = "~";
-        public const string DESCRIPTION = "|DESCRIPTION|";
-        public const string SEMICOLON = ";";
-    }
-
-    /// <summary>
-    /// Unit names of data items in the user's unit system.
-    /// </summary>
-    public static class UnitsConversion
-    {
-        /// <summary>
-        /// The display unit of data item <paramref name="dataItemId"/> of the current vehicle, or
-        /// <paramref name="defaultUnit"/> when the vehicle has no such item.
-        /// </summary>
-        public static string ConvertedUnitString(int dataItemId, string defaultUnit)
-        {
-            Vehicle vehicle = App.Instance.Vehicle;
-            if (vehicle != null && vehicle.ECUs != null)
-            {
-                foreach (PRIVIVANVehicle.ECU.IECU ecu in vehicle.ECUs)
-                {
-                    DataItemDescriptor did = ecu.DataItems == null ? null : ecu.DataItems.Find(d => d.Id == dataItemId);
-                    if (did != null)
-                    {
-                        return did.ConvertedUnitString(App.Instance.DataLayerObj);
-                    }
-                }
-            }
-            return defaultUnit;
-        }
-    }
-
     /// <summary>
     /// Machine-wide settings shared by all users (JSON in the common application data folder):
     /// ServerMode, BtdeviceID and their option lists.
@@ -65,10 +20,7 @@ namespace Diagnostic_Tool
         {
             Dictionary<string, string> d = new Dictionary<string, string>
             {
-                { "ServerMode", "LEGACY" },
-                { "_serverModeOptions", "LEGACY" },
-                { "BtdeviceID", "" },
-                { "_btDeviceOptions", "" }
+                { "ServerMode", "LEGACY" }
             };
             try
             {
@@ -104,13 +56,13 @@ namespace Diagnostic_Tool
     }
 
     /// <summary>
-    /// Master settings of the installation (the program's appSettings).
+    /// Master settings of the installation: the server settings dictionary (ServerSettings.Dict).
     /// </summary>
     public static class SettingsStore
     {
         public static Dictionary<string, string> GetMasterSettings()
         {
-            return ConfigurationManager.AppSettings.AllKeys.ToDictionary(k => k, k => ConfigurationManager.AppSettings[k]);
+            return new Dictionary<string, string>((IDictionary<string, string>)ServerSettings.Dict());
         }
     }
 

@@ -11,9 +11,6 @@ namespace Diagnostic_Tool
     /// </summary>
     public partial class Guided_Diagnostics_Screen : Base_Screen
     {
-        private string chartId = "";
-        private string pCode = "";
-
         public Guided_Diagnostics_Screen()
         {
             InitializeComponent();
@@ -28,13 +25,11 @@ namespace Diagnostic_Tool
         }
 
         /// <summary>
-        /// Keeps the chart chosen in the chart list and the trouble code it is for.
+        /// Logs the chart chosen in the chart list and the trouble code it is for; this screen shows no chart yet.
         /// </summary>
         public void StartDiagnostics(string chartId, string pCode)
         {
             App.Log.Debug("Guided_Diagnostics_Screen.StartDiagnostics " + chartId + " " + pCode);
-            this.chartId = chartId;
-            this.pCode = pCode;
         }
 
         /// <summary>

@@ -30,8 +30,6 @@ namespace Diagnostic_Tool
 
         public HotKey(ModifierKeys modifierKeys, Key key, Window window)
         {
-            Key = key;
-            KeyModifier = modifierKeys;
             id = nextId++;
 
             WindowInteropHelper helper = new WindowInteropHelper(window);
@@ -45,10 +43,6 @@ namespace Diagnostic_Tool
                 throw new InvalidOperationException("RegisterHotKey failed, error " + Marshal.GetLastWin32Error());
             }
         }
-
-        public Key Key { get; private set; }
-
-        public ModifierKeys KeyModifier { get; private set; }
 
         private IntPtr HwndHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {

@@ -1,6 +1,5 @@
 //
-// The main menu shown once an engine has been selected. Every screen whose back target is the
-// menu and that nothing else opens is reached from here.
+// The main menu shown once an engine has been selected; its buttons open the main screens.
 //
 
 using System;

@@ -1,5 +1,4 @@
 using DocumentFormat.OpenXml.Spreadsheet;
-using PRIVIVAN.DNL2.Core.Configuration;
 using PRIVIVANData;
 using PRIVIVANVehicle.Data;
 using Diagnostic_Tool.Controls;

@@ -6,18 +6,14 @@ namespace Diagnostic_Tool
 {
     /// <summary>
     /// Product registration with the licence server. The main window is hidden while it is open
-    /// and shown again when it closes. <c>mandatory</c>: registration is required to continue, so
-    /// closing without registering ends the program.
+    /// and shown again when it closes. The only caller (Settings_Screen) opens it with
+    /// <c>mandatory</c> false: closing it without registering goes back to the program.
     /// </summary>
     public partial class RegistrationWindow : Window
     {
-        private readonly bool mandatory;
-        private bool registered;
-
         public RegistrationWindow(bool mandatory)
         {
             InitializeComponent();
-            this.mandatory = mandatory;
             Title = Diagnostic_Tool.Properties.Resources.AppRegistration;
             lblProductKey.Text = Diagnostic_Tool.Properties.Resources.ProductKey;
             lblWarrantyId.Text = Diagnostic_Tool.Properties.Resources.WarrantyIDNumber;
@@ -56,7 +52,6 @@ namespace Diagnostic_Tool
                     txtMessage.Text = message;
                     if (ok)
                     {
-                        registered = true;
                         Close();
                     }
                 }));
@@ -70,11 +65,6 @@ namespace Diagnostic_Tool
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            if (mandatory && !registered)
-            {
-                Application.Current.Shutdown();
-                return;
-            }
             if (Application.Current.MainWindow != null)
             {
                 Application.Current.MainWindow.Visibility = Visibility.Visible;

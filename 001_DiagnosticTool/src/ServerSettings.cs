@@ -57,7 +57,7 @@ namespace Diagnostic_Tool
         public const int UnlicensedAccessLevel = 1;
 
         /// <summary>Licence-server settings (key "WDApiBase": base address of the web API).</summary>
-        public static IDictionary<string, string> dSettings = new Dictionary<string, string>();
+        public static IDictionary<string, string> dSettings = (IDictionary<string, string>)ServerSettings.Dict();
 
         public string OEM { get; private set; }
 
@@ -81,7 +81,6 @@ namespace Diagnostic_Tool
         /// </summary>
         public static LicenseSettings Load()
         {
-            dSettings = new Dictionary<string, string>((IDictionary<string, string>)ServerSettings.Dict());
             LicenseSettings ls = new LicenseSettings();
             ls.OEM = ConfigurationManager.AppSettings["OEM"] ?? "";
             ls.RegistrationId = Diagnostic_Tool.Properties.Settings.Default.RegistrationId;

@@ -10,11 +10,8 @@ namespace Diagnostic_Tool
         public SingleDataItem(int id, string name, string defaultUnit)
         {
             InitializeComponent();
-            Id = id;
             txtName.Text = name;
             txtUnit.Text = defaultUnit;
         }
-
-        public int Id { get; private set; }
     }
 }

@@ -11,8 +11,6 @@ namespace Diagnostic_Tool
     /// </summary>
     public partial class Update_ECU_Screen : Base_Screen
     {
-        private CheckForECUUpdate.CheckForECUUpdateResponseType response;
-
         public Update_ECU_Screen()
         {
             InitializeComponent();
@@ -27,7 +25,6 @@ namespace Diagnostic_Tool
 
             // Set the return screen
             App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Menu_Screen;
-            this.response = response;
             tbMessage.Text = response.message;
         }
     }

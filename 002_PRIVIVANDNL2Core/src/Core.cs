@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using PRIVIVAN.DNL2.Core.EndPoints;
-using PRIVIVAN.DNL2.Core.Devices;
 
 namespace PRIVIVAN.DNL2.Core
 {
@@ -22,33 +20,14 @@ namespace PRIVIVAN.DNL2.Core
     public interface IComLink
     {
         event EventHandler<PacketReceivedEventArgs> DataReceived;
-        event EventHandler<PacketSentEventArgs> DataSent;
         void Send(byte flag, byte[] data);
-        void Send(IPacket packet);
     }
 
     /// <summary>
-    /// An adapter on one endpoint, with its commands and protocol engines.
+    /// An adapter on one endpoint (SLDevice); nothing is called through it.
     /// </summary>
     public interface ISLDevice : IComLink
     {
-        bool Connected { get; }
-        EndPointInfo ConnectedDeviceInfo { get; }
-        Type EndPointType { get; }
-        IProtocolEngine ActiveEngine { get; }
-        event EventHandler<DeviceStateChangedArgs> DeviceStateChanged;
-        void Connect(EndPointInfo endPointInfo);
-        void Disconnect();
-        T GetProtocolEngine<T>(IEngineStartup startup) where T : class, IProtocolEngine, new();
-        void FlushReceiveBuffers();
-        SLDeviceData SendAndWait(SLDeviceCommand command, byte[] data, int timeout);
-        void SendAndWaitWithRetry(int numRetries, Action action);
-        void Send(SLDeviceCommand command, byte flag, byte[] data);
-        void UpdateFirmware(byte[] image, EventHandler<UpdateFirmwareProgressArgs> progress);
-        SLDeviceData SetHardwareMask(SLDeviceMask mask, UInt32 value, int timeout);
-        SLDeviceData SetHardwareFilter(SLDeviceFilter filter, UInt32 value, int timeout);
-        SLDeviceData SetDataLoggingMode(bool enablelogging);
-        SLDeviceData ReadLoggedDataPage(int page);
     }
 
     /// <summary>
@@ -61,11 +40,7 @@ namespace PRIVIVAN.DNL2.Core
     public interface IProtocolEngine : IDisposable
     {
         EngineType EngineType { get; }
-        IComLink COMLink { get; }
         void Initialize(IComLink link, IEngineStartup startup);
-        void Send(IPacket packet);
-        event EventHandler<PacketReceivedEventArgs> PacketReceived;
-        event EventHandler<PacketSentEventArgs> PacketSent;
     }
 
     public class PacketReceivedEventArgs : EventArgs
@@ -193,11 +168,8 @@ namespace PRIVIVAN.DNL2.Core
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class PRIVIVANNameAttribute : Attribute
     {
-        public string Name { get; private set; }
-
         public PRIVIVANNameAttribute(string name)
         {
-            Name = name;
         }
     }
 
@@ -210,27 +182,5 @@ namespace PRIVIVAN.DNL2.Core
         {
             return type.GetCustomAttributes(typeof(T), true).Cast<T>().ToList();
         }
-    }
-}
-
-namespace PRIVIVAN.DNL2.Core.Configuration
-{
-    /// <summary>
-    /// Names of the app.config parts the library reads: the endpoint sections sit under this group.
-    /// </summary>
-    public static class ConfigurationNames
-    {
-        public const string EndPointSectionGroup = "endPoints";
-    }
-}
-
-namespace CommTool
-{
-    /// <summary>
-    /// Adapter command reply codes are the command plus this offset.
-    /// </summary>
-    public static class CommandReply
-    {
-        public const byte Offset = 0x40;
     }
 }

@@ -19,17 +19,10 @@ namespace A
 			c6c56644b05d7fc883a82b437bc952363
 		}
 
-		private System.Drawing.Bitmap source;
-
-		private cbd03400764dad31fda6ee12a575b6edc(System.Drawing.Bitmap source)
-		{
-			this.source = source;
-		}
-
-		/// <summary>Opens a key source over the given picture (which may be null).</summary>
+		/// <summary>Opens a key source; the picture (which may be null) is not read, as nothing is decoded.</summary>
 		public static cbd03400764dad31fda6ee12a575b6edc cd954a16bf66c4237375f1863ab9a40db(System.Drawing.Bitmap image, c5c8461aefdac3adce84e4e90c72d0c27 kind)
 		{
-			return new cbd03400764dad31fda6ee12a575b6edc(image);
+			return new cbd03400764dad31fda6ee12a575b6edc();
 		}
 
 		/// <summary>Returns the requested key part; nothing is decoded, so it is empty.</summary>
@@ -40,7 +33,6 @@ namespace A
 
 		public void Dispose()
 		{
-			this.source = null;
 		}
 	}
 }

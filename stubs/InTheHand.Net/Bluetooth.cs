@@ -12,9 +12,9 @@ namespace InTheHand.Net
 	{
 		readonly long _address;
 
-		public BluetoothAddress(long address)
+		BluetoothAddress(long address)
 		{
-			_address = address & 0xFFFFFFFFFFFFL;
+			_address = address;
 		}
 
 		/// <summary>Accepts "001122AABBCC", "00:11:22:AA:BB:CC" or "00-11-22-AA-BB-CC".</summary>
@@ -33,17 +33,6 @@ namespace InTheHand.Net
 		{
 			return _address.ToString("X12");
 		}
-
-		public override bool Equals(object obj)
-		{
-			var o = obj as BluetoothAddress;
-			return o != null && o._address == _address;
-		}
-
-		public override int GetHashCode()
-		{
-			return _address.GetHashCode();
-		}
 	}
 
 	public class BluetoothEndPoint
@@ -51,11 +40,9 @@ namespace InTheHand.Net
 		public BluetoothEndPoint(BluetoothAddress address, Guid service)
 		{
 			Address = address;
-			Service = service;
 		}
 
 		public BluetoothAddress Address { get; private set; }
-		public Guid Service { get; private set; }
 	}
 }
 
@@ -70,25 +57,15 @@ namespace InTheHand.Net.Bluetooth
 
 namespace InTheHand.Net.Sockets
 {
+	/// <summary>A discovered device; with no radio none is ever found.</summary>
 	public class BluetoothDeviceInfo
 	{
-		public BluetoothDeviceInfo(BluetoothAddress address, string name)
-		{
-			DeviceAddress = address;
-			DeviceName = name;
-		}
-
 		public BluetoothAddress DeviceAddress { get; private set; }
-		public string DeviceName { get; set; }
+		public string DeviceName { get; private set; }
 	}
 
 	public class BluetoothClient : IDisposable
 	{
-		public BluetoothClient()
-		{
-			InquiryLength = TimeSpan.FromSeconds(10);
-		}
-
 		public TimeSpan InquiryLength { get; set; }
 		public bool Connected { get { return false; } }
 		public BluetoothEndPoint RemoteEndPoint { get; private set; }
@@ -112,9 +89,9 @@ namespace InTheHand.Net.Sockets
 			throw new InvalidOperationException("The client is not connected.");
 		}
 
+		/// <summary>No radio: nothing is open.</summary>
 		public void Close()
 		{
-			RemoteEndPoint = null;
 		}
 
 		public void Dispose()

@@ -12,25 +12,15 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 	/// <summary>J1939 trouble code (SPN, FMI, occurrence count).</summary>
 	public class Dtc
 	{
-		public Dtc() { }
 		public Dtc(int spn, int fmi, int oc) { Spn = spn; Fmi = fmi; Oc = oc; }
-		public int Spn { get; set; }
-		public int Fmi { get; set; }
-		public int Oc { get; set; }
-	}
-
-	/// <summary>KWP2000 trouble code: 2-byte code and status byte.</summary>
-	public class KwpDtc
-	{
-		public KwpDtc() { }
-		public KwpDtc(int code, byte status) { Code = code; Status = status; }
-		public int Code { get; set; }
-		public byte Status { get; set; }
+		public int Spn { get; private set; }
+		public int Fmi { get; private set; }
+		public int Oc { get; private set; }
 	}
 
 	/// <summary>
 	/// Everything one simulated ECU answers from. The ECU changes it as it runs (cleared codes are
-	/// gone, written memory and identifiers read back), so a test can look at it afterwards.
+	/// gone, written memory reads back), so a test can look at it afterwards.
 	/// </summary>
 	public class EcuData
 	{
@@ -52,30 +42,19 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		public List<Dtc> PreviouslyActiveDtcs { get; set; } = new List<Dtc>();
 		/// <summary>The two lamp status bytes at the head of DM1/DM2.</summary>
 		public byte[] Lamps { get; set; } = new byte[] { 0x00, 0xFF };
-		/// <summary>Memory reachable by DM14/DM15/DM16 and KWP Read/WriteMemoryByAddress: address → byte.
+		/// <summary>Memory reachable by DM14/DM15/DM16: address → byte.
 		/// Only mapped addresses can be read or written.</summary>
 		public SortedDictionary<uint, byte> Memory { get; set; } = new SortedDictionary<uint, byte>();
 
-		/// <summary>KWP2000 ReadDataByLocalIdentifier (0x21) / WriteDataByLocalIdentifier (0x3B).</summary>
+		/// <summary>KWP2000 ReadDataByLocalIdentifier (0x21): identifier → data.</summary>
 		public Dictionary<byte, byte[]> LocalIdentifiers { get; set; } = new Dictionary<byte, byte[]>();
-		/// <summary>KWP2000 ReadDataByCommonIdentifier (0x22) / WriteDataByCommonIdentifier (0x2E).</summary>
-		public Dictionary<int, byte[]> CommonIdentifiers { get; set; } = new Dictionary<int, byte[]>();
-		/// <summary>KWP2000 ReadECUIdentification (0x1A) option → data.</summary>
-		public Dictionary<byte, byte[]> Identification { get; set; } = new Dictionary<byte, byte[]>();
-		/// <summary>KWP2000 trouble codes (ReadDTCByStatus 0x18, ClearDiagnosticInformation 0x14).</summary>
-		public List<KwpDtc> KwpDtcs { get; set; } = new List<KwpDtc>();
 		/// <summary>KWP2000 StartRoutineByLocalIdentifier (0x31): routine id → result bytes.</summary>
 		public Dictionary<byte, byte[]> Routines { get; set; } = new Dictionary<byte, byte[]>();
-		/// <summary>KWP2000 InputOutputControlByLocalIdentifier (0x30) state: id → control state held by the tester.</summary>
-		public Dictionary<byte, byte[]> IoControls { get; set; } = new Dictionary<byte, byte[]>();
-		/// <summary>Active KWP2000 diagnostic session (0x10); ECUReset (0x11) returns it to 0x81.</summary>
-		public byte Session { get; set; } = 0x81;
 		/// <summary>KWP2000 service id → number of "response pending" (7F SID 78) frames the ECU sends
 		/// before its answer, ReplyDelayMs apart (a slow service).</summary>
 		public Dictionary<byte, int> ResponsePending { get; set; } = new Dictionary<byte, int>();
 		/// <summary>Time from a KWP2000 request to the ECU's (each) reply frame (P2).</summary>
 		public int ReplyDelayMs { get; set; } = 5;
-		public int ResetCount { get; set; }
 
 		/// <summary>Maps bytes into Memory from an address on.</summary>
 		public EcuData MapMemory(uint address, byte[] data)
@@ -91,17 +70,11 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		/// "ascii:TEXT". Example:
 		/// { "ecus": [ { "name": "engine", "j1939Address": 0, "kwpAddress": "0x10",
 		///   "pgns": { "0xFEEC": "ascii:1ABCDEFGH12345678" }, "activeDtcs": [ { "spn": 100, "fmi": 1, "oc": 2 } ],
-		///   "memory": { "0x1000": "01 02 03 04" }, "localIdentifiers": { "0x90": "ascii:VIN" },
-		///   "kwpDtcs": [ { "code": "0x0100", "status": "0xE0" } ] } ] }
+		///   "memory": { "0x1000": "01 02 03 04" }, "localIdentifiers": { "0x90": "ascii:VIN" } } ] }
 		/// </summary>
 		public static List<EcuData> LoadFile(string path)
 		{
-			return Parse(File.ReadAllText(path));
-		}
-
-		public static List<EcuData> Parse(string json)
-		{
-			JToken root = JToken.Parse(json);
+			JToken root = JToken.Parse(File.ReadAllText(path));
 			JArray ecus = root is JArray ? (JArray)root : (JArray)root["ecus"];
 			var list = new List<EcuData>();
 			foreach (JObject o in ecus)
@@ -112,12 +85,9 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 				if (o["kwpAddress"] != null) d.KwpAddress = Num(o["kwpAddress"]);
 				if (o["bus"] != null) d.Bus = Num(o["bus"]);
 				if (o["lamps"] != null) d.Lamps = Bytes(o["lamps"]);
-				if (o["session"] != null) d.Session = (byte)Num(o["session"]);
 				Table(o["pgns"], (k, v) => d.Pgns[k] = v);
 				Table(o["memory"], (k, v) => d.MapMemory((uint)k, v));
 				Table(o["localIdentifiers"], (k, v) => d.LocalIdentifiers[(byte)k] = v);
-				Table(o["commonIdentifiers"], (k, v) => d.CommonIdentifiers[k] = v);
-				Table(o["identification"], (k, v) => d.Identification[(byte)k] = v);
 				Table(o["routines"], (k, v) => d.Routines[(byte)k] = v);
 				if (o["broadcasts"] != null)
 					foreach (JProperty p in ((JObject)o["broadcasts"]).Properties())
@@ -128,8 +98,6 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 						d.ResponsePending[(byte)Num(p.Name)] = Num(p.Value);
 				d.ActiveDtcs = Dtcs(o["activeDtcs"]);
 				d.PreviouslyActiveDtcs = Dtcs(o["previouslyActiveDtcs"]);
-				if (o["kwpDtcs"] != null)
-					d.KwpDtcs = o["kwpDtcs"].Select(t => new KwpDtc(Num(t["code"]), (byte)Num(t["status"]))).ToList();
 				list.Add(d);
 			}
 			return list;
@@ -150,12 +118,12 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 				add(Num(p.Name), Bytes(p.Value));
 		}
 
-		public static int Num(JToken t)
+		static int Num(JToken t)
 		{
 			return t.Type == JTokenType.Integer ? (int)t : Num((string)t);
 		}
 
-		public static int Num(string s)
+		static int Num(string s)
 		{
 			s = s.Trim();
 			if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
@@ -163,7 +131,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			return int.Parse(s, CultureInfo.InvariantCulture);
 		}
 
-		public static byte[] Bytes(JToken t)
+		static byte[] Bytes(JToken t)
 		{
 			return Bytes((string)t);
 		}

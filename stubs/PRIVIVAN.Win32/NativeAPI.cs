@@ -1,25 +1,15 @@
 // Stand-in for PRIVIVAN.Win32.NativeAPI (the User32/Kernel32 P/Invoke declarations of the Windows
 // device access assembly). Only the members 002 calls; nothing here touches the operating system.
 using System;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace PRIVIVAN.Win32.NativeAPI
 {
 	public static class User32
 	{
-		public const int WM_DEVICECHANGE = 0x0219;
-		public const int DBT_DEVICEARRIVAL = 0x8000;
-		public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
-		public const int DBT_DEVTYP_DEVICEINTERFACE = 5;
-
 		/// <summary>Payload of a device-interface arrival/removal notice.</summary>
-		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 		public struct DEV_BROADCAST_DEVICEINTERFACE
 		{
-			public int dbcc_size;
-			public int dbcc_devicetype;
-			public int dbcc_reserved;
 			public Guid dbcc_classguid;
 			public string dbcc_name;
 		}

@@ -10,7 +10,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		// Command numbers (PROTOCOL.md); a reply carries command + 0x40.
 		public const byte CmdSetMask = 0x02, CmdSetFilter = 0x03, CmdSetLogMode = 0x04, CmdReadLogPages = 0x05,
 			CmdInvokeReflash = 0x06, CmdWriteData = 0x07, CmdDoneProgramming = 0x08, CmdCANTransmit = 0x10,
-			CmdMASend = 0x20, CmdMAInfo = 0x21, CmdKWPSend = 0x41, CmdCANReceive = 0x50, CmdKWPReceive = 0x81;
+			CmdKWPSend = 0x41, CmdCANReceive = 0x50, CmdKWPReceive = 0x81;
 		public const int LogRecordSize = 17, LogRecordsPerPage = 15;
 
 		readonly uint[] _masks = new uint[2];
@@ -23,12 +23,8 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 
 		/// <summary>The last firmware image written with InvokeReflash / WriteData / DoneProgramming.</summary>
 		public byte[] FirmwareImage { get; private set; }
-		public bool InBootloader { get { return _bootloader; } }
-		/// <summary>Acceptance masks (RXM0, RXM1) and filter banks (0 = RXF0/1, 1 = RXF2..5) as last set.</summary>
-		public uint[] Masks { get { return (uint[])_masks.Clone(); } }
-		public uint[] Filters { get { return (uint[])_filters.Clone(); } }
 
-		public static byte[] BuildFrame(byte command, byte flag, byte[] body)
+		static byte[] BuildFrame(byte command, byte flag, byte[] body)
 		{
 			var f = new byte[4 + body.Length];
 			f[0] = flag;

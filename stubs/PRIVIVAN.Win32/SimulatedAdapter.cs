@@ -11,7 +11,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 	public partial class SimulatedAdapter
 	{
 		/// <summary>Device interface class of the ACDM adapter endpoint (the default class the simulated adapter presents).</summary>
-		public static readonly Guid DefaultDeviceClass = new Guid("854a97ca-99ce-41b7-a243-6012a95af862");
+		static readonly Guid DefaultDeviceClass = new Guid("854a97ca-99ce-41b7-a243-6012a95af862");
 
 		static SimulatedAdapter _current;
 		static readonly object _currentLock = new object();
@@ -49,7 +49,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 				DeviceManager.Notify(true, adapter.DeviceClass, adapter.DevicePath);
 		}
 
-		public static SimulatedAdapter FromEnvironment()
+		static SimulatedAdapter FromEnvironment()
 		{
 			var adapter = new SimulatedAdapter();
 			string cls = Environment.GetEnvironmentVariable("PRIVIVAN_SIM_DEVICE_CLASS");
@@ -68,23 +68,21 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		public SimulatedAdapter()
 		{
 			DeviceClass = DefaultDeviceClass;
-			Serial = "sim0001";
 			Present = true;
 			Bus = new SimulatedBus();
 			Bus.FrameSent += OnBusFrame;
 			Bus.KLineFrameSent += OnKLineFrame;
 		}
 
-		public Guid DeviceClass { get; set; }
-		public string Serial { get; set; }
-		public bool Present { get; set; }
+		public Guid DeviceClass { get; private set; }
+		public bool Present { get; private set; }
 		/// <summary>The CAN bus and K-line the adapter is wired to, with the ECUs on them.</summary>
 		public SimulatedBus Bus { get; private set; }
 
 		/// <summary>Lower-cased device path, as SetupAPI gives it and the endpoints compare it.</summary>
 		public string DevicePath
 		{
-			get { return (@"\\?\usb#vid_1fc9&pid_0301#" + Serial + "#{" + DeviceClass.ToString() + "}").ToLower(); }
+			get { return (@"\\?\usb#vid_1fc9&pid_0301#sim0001#{" + DeviceClass.ToString() + "}").ToLower(); }
 		}
 
 		public bool IsOpen { get { return _open; } }

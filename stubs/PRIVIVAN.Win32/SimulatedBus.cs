@@ -21,11 +21,6 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		public uint Id { get; private set; }
 		public bool Extended { get; private set; }
 		public byte[] Data { get; private set; }
-
-		public override string ToString()
-		{
-			return Id.ToString(Extended ? "X8" : "X3") + " " + BitConverter.ToString(Data);
-		}
 	}
 
 	public class SimulatedBus

@@ -13,7 +13,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			PgnDm14 = 0xD900, PgnDm15 = 0xD800, PgnDm16 = 0xD700, PgnDm13 = 0xDF00,
 			PgnDm1 = 0xFECA, PgnDm2 = 0xFECB, PgnDm3 = 0xFECC, PgnDm11 = 0xFED3;
 		/// <summary>Gap between the DT frames of a BAM (J1939-21 asks 50..200 ms).</summary>
-		public static int BamGapMs = 50;
+		const int BamGapMs = 50;
 
 		class Transfer
 		{
@@ -122,11 +122,9 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 					Dm16(d, sa);
 					break;
 				case PgnDm13:
-					// current data link bits: 00 stop broadcasts, 01 start them, 11 leave as is
+					// current data link bits 00: stop broadcasts
 					if (d.Length > 0 && (d[0] & 0x03) == 0)
 						_broadcastStopped = true;
-					else if (d.Length > 0 && (d[0] & 0x03) == 1)
-						_broadcastStopped = false;
 					break;
 			}
 		}
@@ -307,7 +305,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			Message(t.Pgn & 0x3FF00 | ((t.Pgn >> 8 & 0xFF) < 240 ? 0 : t.Pgn & 0xFF), t.Data, sa);
 		}
 
-		/// <summary>DM14 memory access request: answers DM15 (and for a read DM16 with the data).</summary>
+		/// <summary>DM14 read or write request: answers DM15 (and for a read DM16 with the data).</summary>
 		void Dm14(byte[] d, int sa)
 		{
 			if (d.Length < 8)
@@ -316,47 +314,25 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			int cmd = (d[1] >> 1) & 0x07;
 			bool spatial = (d[1] & 0x10) != 0;
 			uint ptr = (uint)(d[2] | d[3] << 8 | d[4] << 16 | (spatial ? 0 : d[5] << 24));
-			bool mapped = Enumerable.Range(0, length).All(i => Data.Memory.ContainsKey(ptr + (uint)i));
-			switch (cmd)
+			if (cmd != 1 && cmd != 2)
+				return; // the tool closing an operation (completed/failed) needs no answer
+			if (!Enumerable.Range(0, length).All(i => Data.Memory.ContainsKey(ptr + (uint)i)))
 			{
-				case 1: // read
-					if (!mapped)
-					{
-						Dm15(sa, 5, 0, 0);
-						return;
-					}
-					Dm15(sa, 0, length, ptr);
-					var data = new byte[length + 1];
-					data[0] = (byte)(length < 8 ? length : 0xFF);
-					for (int i = 0; i < length; i++)
-						data[1 + i] = Data.Memory[ptr + (uint)i];
-					SendPgn(PgnDm16, data, sa, 7);
-					break;
-				case 2: // write: the data follows in DM16
-					if (!mapped)
-					{
-						Dm15(sa, 5, 0, 0);
-						return;
-					}
-					_writes[sa] = new PendingWrite { Address = ptr, Length = length };
-					Dm15(sa, 0, length, ptr);
-					break;
-				case 0: // erase
-					if (!mapped)
-					{
-						Dm15(sa, 5, 0, 0);
-						return;
-					}
-					for (int i = 0; i < length; i++)
-						Data.Memory[ptr + (uint)i] = 0xFF;
-					Dm15(sa, 4, length, ptr);
-					break;
-				case 3: // status request
-					Dm15(sa, 4, 0, ptr);
-					break;
-				default: // the tool closing an operation (completed/failed) needs no answer
-					break;
+				Dm15(sa, 5, 0, 0);
+				return;
 			}
+			Dm15(sa, 0, length, ptr);
+			if (cmd == 2)
+			{
+				// write: the data follows in DM16
+				_writes[sa] = new PendingWrite { Address = ptr, Length = length };
+				return;
+			}
+			var data = new byte[length + 1];
+			data[0] = (byte)(length < 8 ? length : 0xFF);
+			for (int i = 0; i < length; i++)
+				data[1 + i] = Data.Memory[ptr + (uint)i];
+			SendPgn(PgnDm16, data, sa, 7);
 		}
 
 		/// <summary>DM15 in the layout the tool's DM15(J1939Packet) reads: status 0 proceed, 4 completed, 5 failed.</summary>

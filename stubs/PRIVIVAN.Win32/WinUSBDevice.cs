@@ -12,13 +12,7 @@ namespace PRIVIVAN.Win32.WinUSB.Common
 	/// <summary>WinUSB pipe policy types (winusbio.h numbering).</summary>
 	public enum PipePolicy
 	{
-		ShortPacketTerminate = 0x01,
 		AutoClearStall = 0x02,
-		PipeTransferTimeout = 0x03,
-		IgnoreShortPackets = 0x04,
-		AllowPartialReads = 0x05,
-		AutoFlush = 0x06,
-		RawIO = 0x07,
 	}
 }
 
@@ -63,7 +57,6 @@ namespace PRIVIVAN.Win32.WinUSB
 	public class WinUSBDevice : IDisposable
 	{
 		SimulatedAdapter _adapter;
-		readonly Dictionary<PipePolicy, bool> _policies = new Dictionary<PipePolicy, bool>();
 
 		WinUSBDevice(SimulatedAdapter adapter)
 		{
@@ -82,16 +75,10 @@ namespace PRIVIVAN.Win32.WinUSB
 
 		public bool IsOpen { get { return _adapter != null && _adapter.IsOpen; } }
 
+		/// <summary>The simulated pipes never stall, so a policy changes nothing; it needs an open device.</summary>
 		public void SetPipePolicy(PipePolicy policy, bool value)
 		{
 			CheckOpen();
-			_policies[policy] = value;
-		}
-
-		public bool GetPipePolicy(PipePolicy policy)
-		{
-			bool v;
-			return _policies.TryGetValue(policy, out v) && v;
 		}
 
 		/// <summary>Bulk OUT transfer of one adapter frame.</summary>

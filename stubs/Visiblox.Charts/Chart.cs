@@ -84,10 +84,6 @@ namespace Visiblox.Charts
 
 	public class DataPoint<TX, TY> : IDataPoint
 	{
-		public DataPoint()
-		{
-		}
-
 		public DataPoint(TX x, TY y)
 		{
 			X = x;
@@ -109,7 +105,6 @@ namespace Visiblox.Charts
 
 	public interface IDataSeries : IEnumerable, INotifyCollectionChanged
 	{
-		string Title { get; }
 	}
 
 	/// <summary>An ordered list of points; Last is the newest point (for bindings).</summary>
@@ -194,8 +189,6 @@ namespace Visiblox.Charts
 
 	public class Chart : Control
 	{
-		private IBehaviour behaviour;
-
 		public Chart()
 		{
 			Series = new ObservableCollection<SeriesBase>();
@@ -216,16 +209,12 @@ namespace Visiblox.Charts
 		public Axis YAxis { get; } = new Axis();
 		public Visibility LegendVisibility { get; set; } = Visibility.Visible;
 
-		public IBehaviour Behaviour
-		{
-			get { return behaviour; }
-			set { behaviour = value; }
-		}
+		public IBehaviour Behaviour { get; set; }
 
 		private IEnumerable<IBehaviour> AllBehaviours()
 		{
-			BehaviourManager bm = behaviour as BehaviourManager;
-			return bm != null ? bm.Behaviours : (behaviour != null ? new[] { behaviour } : new IBehaviour[0]);
+			BehaviourManager bm = Behaviour as BehaviourManager;
+			return bm != null ? bm.Behaviours : (Behaviour != null ? new[] { Behaviour } : new IBehaviour[0]);
 		}
 
 		protected override void OnMouseWheel(MouseWheelEventArgs e)

@@ -15,16 +15,7 @@ namespace Xceed.Wpf.Toolkit
 	{
 		public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
 			"Value", typeof(int?), typeof(IntegerUpDown),
-			new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceValue));
-
-		public static readonly DependencyProperty MinimumProperty = DependencyProperty.Register(
-			"Minimum", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(int.MinValue));
-
-		public static readonly DependencyProperty MaximumProperty = DependencyProperty.Register(
-			"Maximum", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(int.MaxValue));
-
-		public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(
-			"Increment", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(1));
+			new PropertyMetadata(null, OnValueChanged));
 
 		private readonly TextBox text;
 		private bool updatingText;
@@ -77,24 +68,6 @@ namespace Xceed.Wpf.Toolkit
 			set { SetValue(ValueProperty, value); }
 		}
 
-		public int Minimum
-		{
-			get { return (int)GetValue(MinimumProperty); }
-			set { SetValue(MinimumProperty, value); }
-		}
-
-		public int Maximum
-		{
-			get { return (int)GetValue(MaximumProperty); }
-			set { SetValue(MaximumProperty, value); }
-		}
-
-		public int Increment
-		{
-			get { return (int)GetValue(IncrementProperty); }
-			set { SetValue(IncrementProperty, value); }
-		}
-
 		private static bool IsIntegerInput(string input)
 		{
 			foreach (char c in input)
@@ -109,8 +82,8 @@ namespace Xceed.Wpf.Toolkit
 
 		private void Step(int direction)
 		{
-			long next = (long)(Value ?? 0) + (long)direction * Increment;
-			Value = (int)Math.Max(Minimum, Math.Min(Maximum, next));
+			long next = (long)(Value ?? 0) + direction;
+			Value = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, next));
 		}
 
 		private void TextToValue()
@@ -128,17 +101,6 @@ namespace Xceed.Wpf.Toolkit
 			{
 				Value = parsed;
 			}
-		}
-
-		private static object CoerceValue(DependencyObject d, object value)
-		{
-			IntegerUpDown box = (IntegerUpDown)d;
-			if (value == null)
-			{
-				return null;
-			}
-			int v = (int)value;
-			return Math.Max(box.Minimum, Math.Min(box.Maximum, v));
 		}
 
 		private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -9,14 +9,14 @@ namespace PRIVIVAN.Tests
 	/// <summary>One test per job of the data layer, through Brivetia_EFI_DataLayer_DB3 as the program creates it</summary>
 	public class DataLayerJobTests
 	{
-		readonly IDataLayer dl = TestDb.Dl;
+		readonly DataLayer dl = TestDb.Dl;
 
 		static List<long> Ids(List<object[]> rows) { return rows.Select(r => (long)r[0]).ToList(); }
 
 		[Fact]
 		public void OpensByConnectionStringAndRunsAQuery()
 		{
-			IDataLayer fresh = TestDb.Open("en-US");
+			DataLayer fresh = TestDb.Open("en-US");
 			Assert.Equal(new object[] { 4L }, fresh.Query("select count(*) from EFI_Vehicle").Single());
 			Assert.Empty(fresh.Query("select * from EFI_Vehicle where EFI_Vehicle_ID=-5"));
 		}

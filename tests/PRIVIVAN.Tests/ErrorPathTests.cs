@@ -8,7 +8,7 @@ namespace PRIVIVAN.Tests
 	/// <summary>What the lookups the jobs rest on give when no row, several rows or an unparsable value is found</summary>
 	public class ErrorPathTests
 	{
-		readonly IDataLayer dl = TestDb.Dl;
+		readonly DataLayer dl = TestDb.Dl;
 
 		[Fact]
 		public void NoRow()

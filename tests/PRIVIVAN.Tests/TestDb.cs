@@ -1,4 +1,3 @@
-using System.IO;
 using System.Resources;
 using NLog;
 using PRIVIVAN.Data;
@@ -9,7 +8,7 @@ namespace PRIVIVAN.Tests
 	static class TestDb
 	{
 		public static readonly string ConnectionString;
-		public static readonly IDataLayer Dl;
+		public static readonly DataLayer Dl;
 
 		/// <summary>Answers every resource key with "[key]" so a test can see which text was asked for</summary>
 		sealed class KeyResources : ResourceManager
@@ -62,21 +61,13 @@ INSERT INTO Lookup VALUES(10,100),(20,200);";
 
 		static TestDb()
 		{
-			string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db3");
-			ConnectionString = "Data Source=" + path + ";Version=3;";
-			using (var c = new System.Data.SQLite.SQLiteConnection(ConnectionString))
-			{
-				c.Open();
-				var cmd = c.CreateCommand();
-				cmd.CommandText = File.ReadAllText("Schema.sql") + Rows;
-				cmd.ExecuteNonQuery();
-			}
+			ConnectionString = SchemaDb.Create(Rows);
 			Dl = Open("en-US");
 		}
 
-		public static IDataLayer Open(string uiculture)
+		public static DataLayer Open(string uiculture)
 		{
-			return DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(LogManager.GetLogger("test"), ConnectionString, new KeyResources(), uiculture, "degF");
+			return (DataLayer)DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(LogManager.GetLogger("test"), ConnectionString, new KeyResources(), uiculture, "degF");
 		}
 	}
 }

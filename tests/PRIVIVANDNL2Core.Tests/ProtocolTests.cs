@@ -10,21 +10,13 @@ using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using PRIVIVAN.Win32.WinUSB.Simulation;
 using Xunit;
+using static PRIVIVANDNL2Core.Tests.Rig;
 
 namespace PRIVIVANDNL2Core.Tests
 {
 	/// <summary>The protocol jobs: raw CAN, J1939 (request, transport, memory access) and KWP2000.</summary>
 	public class ProtocolTests
 	{
-		const byte Tool = 0xF9;
-
-		static J1939Engine J1939(Rig rig, byte ecu = 0x00)
-		{
-			var j = rig.Device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(Tool, ecu, BusNumber.Bus0));
-			j.ClaimAddress(Tool, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
-			return j;
-		}
-
 		[Fact]
 		public void RawCan_SendsAndReceivesThroughHardwareFilter()
 		{
@@ -56,7 +48,7 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			using (var rig = new Rig(Rig.Engine()).Connect())
 			{
-				var j = J1939(rig);
+				var j = rig.J1939();
 
 				J1939Packet reply = j.SendAndWait(1000, 0, J1939Engine.RequestPGN(Tool, 0x00, 0xFEE5), 0xFEE5);
 
@@ -72,7 +64,7 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			using (var rig = new Rig(Rig.Engine()).Connect())
 			{
-				var j = J1939(rig);
+				var j = rig.J1939();
 
 				J1939Packet reply = j.SendAndWait(2000, 0, J1939Engine.RequestPGN(Tool, dest, 0xFEEC), 0xFEEC);
 
@@ -88,7 +80,7 @@ namespace PRIVIVANDNL2Core.Tests
 			var ecu = Rig.Engine().MapMemory(0x1000, new byte[32]);
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var j = J1939(rig);
+				var j = rig.J1939();
 				byte[] data = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
 				J1939Packet proceed = j.SendAndWait(1000, 0, J1939Engine.DM14(Tool, 0x00, J1939Engine.MemAccessCommand.Write, 20, J1939Engine.MemAccessPtrType.Memory, 0x1000, 0, 0), 0xD800 | Tool);
 				Assert.Equal(J1939Engine.MemAccessResponse.Proceed, J1939Engine.DM15(proceed).status);
@@ -107,7 +99,7 @@ namespace PRIVIVANDNL2Core.Tests
 			var ecu = Rig.Engine().MapMemory(0x2000, new byte[] { 0xAA, 0xBB, 0xCC, 0xDD });
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var j = J1939(rig);
+				var j = rig.J1939();
 				var dm16 = new BlockingCollection<J1939Packet>();
 				j.PgnListen(0xD700 | Tool, p => dm16.Add(p));
 				Func<J1939Engine.MemAccessCommand, J1939Packet> dm14 = cmd =>
@@ -134,7 +126,7 @@ namespace PRIVIVANDNL2Core.Tests
 			ecu.Broadcasts[0xFECA] = 100;
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var j = J1939(rig);
+				var j = rig.J1939();
 
 				J1939Packet dm1 = j.SendAndWait(1000, 0, null, 0xFECA);
 				j.Send(J1939Engine.DM13(Tool, 0xFF, J1939Engine.DM13Message.StopBroadcast));
@@ -145,11 +137,6 @@ namespace PRIVIVANDNL2Core.Tests
 			}
 		}
 
-		static Keyword2000Engine Kwp(Rig rig, MessageFormat format = MessageFormat.PhysicalAddressing)
-		{
-			return rig.Device.GetProtocolEngine<Keyword2000Engine>(new Keyword2000Engine.EngineStartup(0xF1, 0x10, format));
-		}
-
 		[Fact]
 		public void Kwp2000_PositiveNegativeAndNoReply()
 		{
@@ -157,7 +144,7 @@ namespace PRIVIVANDNL2Core.Tests
 			ecu.LocalIdentifiers[0x90] = EcuData.Bytes("ascii:VIN1");
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var kwp = Kwp(rig);
+				var kwp = rig.Kwp();
 
 				Keyword2000Packet reply = kwp.SendAndWait(500, 0, Service.ReadDataByLocalIdentifier, 0x90);
 				var nack = Assert.Throws<Kw2000NackException>(() => kwp.SendAndWait(500, 0, Service.ReadDataByLocalIdentifier, 0x91));

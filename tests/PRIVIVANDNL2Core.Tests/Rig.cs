@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
+using PRIVIVAN.DNL2.Core.Protocols.J1939;
+using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using PRIVIVAN.Win32.WinUSB.Simulation;
 using Xunit;
 
@@ -16,6 +19,9 @@ namespace PRIVIVANDNL2Core.Tests
 	/// it through the ACDM WinUSB endpoint as the program finds it.</summary>
 	sealed class Rig : IDisposable
 	{
+		/// <summary>The tool's J1939 address.</summary>
+		public const byte Tool = 0xF9;
+
 		public readonly SimulatedAdapter Adapter = new SimulatedAdapter();
 		public readonly SLDevice<ACDMEndPoint> Device = new SLDevice<ACDMEndPoint>();
 		/// <summary>Frames the tool put on the bus (the adapter is their sender).</summary>
@@ -33,6 +39,20 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			Device.Connect(EndPoint.QueryEndPointLocation<ACDMEndPoint>()[0]);
 			return this;
+		}
+
+		/// <summary>A J1939 engine on the device for the ECU at ecu, with Tool claimed.</summary>
+		public J1939Engine J1939(byte ecu = 0x00)
+		{
+			var j = Device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(Tool, ecu, BusNumber.Bus0));
+			j.ClaimAddress(Tool, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+			return j;
+		}
+
+		/// <summary>A KWP2000 engine on the device: tester 0xF1, ECU 0x10.</summary>
+		public Keyword2000Engine Kwp(MessageFormat format = MessageFormat.PhysicalAddressing)
+		{
+			return Device.GetProtocolEngine<Keyword2000Engine>(new Keyword2000Engine.EngineStartup(0xF1, 0x10, format));
 		}
 
 		/// <summary>A frame on the bus from another node (not the adapter), as an ECU would send it.</summary>

@@ -1,26 +1,17 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using PRIVIVAN.Win32.WinUSB.Simulation;
 using Xunit;
+using static PRIVIVANDNL2Core.Tests.Rig;
 
 namespace PRIVIVANDNL2Core.Tests
 {
 	/// <summary>The rules the jobs rest on: transport aborts and timeouts, receive filters, KWP reply matching, framing.</summary>
 	public class RuleTests
 	{
-		const byte Tool = 0xF9;
-
-		static J1939Engine J1939(Rig rig, byte ecu)
-		{
-			var j = rig.Device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(Tool, ecu, BusNumber.Bus0));
-			j.ClaimAddress(Tool, new byte[8]);
-			return j;
-		}
-
 		static CanFrame Abort(Rig rig, int toAddress)
 		{
 			return rig.WaitFromTool(f => (f.Id & 0xFFFF00) == (uint)(0xEC00 | toAddress) << 8 && f.Data[0] == 0xFF, 3000);
@@ -33,7 +24,7 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			using (var rig = new Rig().Connect())
 			{
-				J1939(rig, 0x00);
+				rig.J1939();
 				rig.Inject(0x1CECF900, 0x10, 17, 0, 3, 0xFF, 0xEC, 0xFE, 0x00);
 				Assert.NotNull(rig.WaitFromTool(f => f.Id == 0x1CEC00F9 && f.Data[0] == 0x11));
 				if (outOfSequence)
@@ -50,7 +41,7 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			using (var rig = new Rig().Connect())
 			{
-				var j = J1939(rig, 0x05);
+				var j = rig.J1939(0x05);
 
 				j.Send(J1939Engine.DM16(Tool, 0x05, new byte[20]));
 
@@ -69,7 +60,7 @@ namespace PRIVIVANDNL2Core.Tests
 		{
 			using (var rig = new Rig().Connect())
 			{
-				var j = J1939(rig, 0x00);
+				var j = rig.J1939();
 				var got = new BlockingCollection<J1939Packet>();
 				j.PgnListen((int)(id >> 8) & 0xFFFF, p => got.Add(p));
 
@@ -91,7 +82,7 @@ namespace PRIVIVANDNL2Core.Tests
 			ecu.ReplyDelayMs = 100;
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var kwp = rig.Device.GetProtocolEngine<Keyword2000Engine>(new Keyword2000Engine.EngineStartup(0xF1, 0x10, MessageFormat.PhysicalAddressing));
+				var kwp = rig.Kwp();
 				if (unrelatedFirst)
 					rig.Adapter.Bus.SendKLine(new byte[] { 0x81, 0xF1, 0x10, 0x7E }, rig, 30);
 
@@ -110,7 +101,7 @@ namespace PRIVIVANDNL2Core.Tests
 			ecu.LocalIdentifiers[0xA0] = Enumerable.Range(0, 80).Select(i => (byte)i).ToArray();
 			using (var rig = new Rig(ecu).Connect())
 			{
-				var kwp = rig.Device.GetProtocolEngine<Keyword2000Engine>(new Keyword2000Engine.EngineStartup(0xF1, 0x10, format));
+				var kwp = rig.Kwp(format);
 
 				Keyword2000Packet reply = kwp.SendAndWait(500, 0, Service.ReadDataByLocalIdentifier, 0xA0);
 

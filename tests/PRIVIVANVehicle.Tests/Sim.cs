@@ -1,7 +1,6 @@
-using System;
-using System.IO;
 using NLog;
 using PRIVIVAN.Data;
+using PRIVIVAN.Tests;
 using PRIVIVAN.Win32.WinUSB.Simulation;
 using Xunit;
 
@@ -37,15 +36,7 @@ INSERT INTO EFI_CodeSetByVehicle(EFI_CodeByApp_ID,Vehicle_ID,CodeDescSrc_ID) VAL
 
 		public static IDataLayer Database()
 		{
-			string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db3");
-			using (var c = new System.Data.SQLite.SQLiteConnection("Data Source=" + path + ";Version=3;"))
-			{
-				c.Open();
-				var cmd = c.CreateCommand();
-				cmd.CommandText = File.ReadAllText("Schema.sql") + Rows;
-				cmd.ExecuteNonQuery();
-			}
-			return DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(Log, "Data Source=" + path + ";Version=3;", null, "en-US", "metric");
+			return DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(Log, SchemaDb.Create(Rows), null, "en-US", "metric");
 		}
 
 		/// <summary>The engine ECU: identification, coolant 90 °C, 1000 h, code SPN 110/FMI 4 active with the red lamp and two freeze frames,

@@ -31,7 +31,7 @@ namespace Diagnostic_Tool.Screens
         /// Finds the chart behaviour with the given tag among the behaviours of the charts on this
         /// screen; default(T) when there is none.
         /// </summary>
-        protected T GetBehaviour<T>(string tag) where T : class, IBehaviour
+        protected T GetBehaviour<T>(string tag) where T : BehaviourBase
         {
             foreach (Chart chart in FindCharts(this))
             {
@@ -40,7 +40,7 @@ namespace Diagnostic_Tool.Screens
                 {
                     continue;
                 }
-                T found = manager.Behaviours.OfType<T>().FirstOrDefault(b => Equals((b as BehaviourBase)?.Tag, tag));
+                T found = manager.Behaviours.OfType<T>().FirstOrDefault(b => Equals(b.Tag, tag));
                 if (found != null)
                 {
                     return found;

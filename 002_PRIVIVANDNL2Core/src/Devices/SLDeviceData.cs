@@ -21,8 +21,6 @@ namespace PRIVIVAN.DNL2.Core.Devices
         MAInfo = 0x21,
         KWPSend = 0x41,
         CANReceive = 0x50,
-        MAReceive = 0x60,
-        KWPReceive = 0x81,
     }
 
     /// <summary>
@@ -62,8 +60,6 @@ namespace PRIVIVAN.DNL2.Core.Devices
                 Array.Copy(headerBytes, _bytes, Math.Min(4, headerBytes.Length));
             }
 
-            public byte Flag { get { return _bytes[0]; } }
-            public int Length { get { return (_bytes[1] << 8) | _bytes[2]; } }
             public SLDeviceCommand Command { get { return (SLDeviceCommand)_bytes[3]; } }
             public byte[] Bytes { get { return (byte[])_bytes.Clone(); } }
         }
@@ -102,12 +98,12 @@ namespace PRIVIVAN.DNL2.Core.Devices
             Array.Copy(data, 0, p, 4, data.Length);
             return p;
         }
-
-        public override string ToString()
-        {
-            return Utility.ToHexString(Packet);
-        }
     }
+}
+
+namespace CommTool
+{
+    using PRIVIVAN.DNL2.Core.Devices;
 
     /// <summary>
     /// The one pending SendAndWait: the reply command it waits for and the wait handle the

@@ -12,7 +12,6 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         void Connect(EndPointInfo endPointInfo);
         void Disconnect();
         void Send(byte[] data);
-        void Send(byte[] data, int timeout);
         void FlushReceiveBuffers();
         event EventHandler<EndPointDataAvailableEventArgs> DataAvailable;
         event EventHandler<DeviceStateChangedArgs> DeviceStateChanged;
@@ -71,7 +70,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         protected void PostConnect(EndPointInfo endPointInfo)
         {
-            OnDeviceStateChanged(new DeviceStateChangedArgs(DeviceStateChangedArgs.DeviceState.Connected));
+            DeviceStateChanged?.Invoke(this, new DeviceStateChangedArgs(DeviceStateChangedArgs.DeviceState.Connected));
         }
 
         protected void PreDisconnect()
@@ -80,12 +79,12 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         protected void PostDisconnect()
         {
-            OnDeviceStateChanged(new DeviceStateChangedArgs(DeviceStateChangedArgs.DeviceState.Disconnected));
+            DeviceStateChanged?.Invoke(this, new DeviceStateChangedArgs(DeviceStateChangedArgs.DeviceState.Disconnected));
         }
 
         protected void WriteToDataBuffer(byte[] data)
         {
-            WriteToDataBuffer(data, 0, data.Length);
+            _dataBuffer.Write(data);
         }
 
         protected void WriteToDataBuffer(byte[] buffer, int offset, int count)
@@ -102,16 +101,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         protected void OnDataAvailable(object sender, EndPointDataAvailableEventArgs e)
         {
-            EventHandler<EndPointDataAvailableEventArgs> handler = DataAvailable;
-            if (handler != null)
-                handler(sender, e);
-        }
-
-        protected void OnDeviceStateChanged(DeviceStateChangedArgs e)
-        {
-            EventHandler<DeviceStateChangedArgs> handler = DeviceStateChanged;
-            if (handler != null)
-                handler(this, e);
+            DataAvailable?.Invoke(sender, e);
         }
     }
 }

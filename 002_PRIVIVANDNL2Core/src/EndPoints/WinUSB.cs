@@ -21,18 +21,21 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         private const int ReadTimeout = 100;
         private const int MaxTransfer = 8192;
 
-        private static bool _notificationHooked;
-        private static readonly object _notificationLock = new object();
-
-        private readonly Guid _deviceClass;
         private WinUSBDevice _device;
         private Thread _readThread;
         private volatile bool _reading;
         private bool _pipeAutoClearStall = true;
 
+        static WinUSB()
+        {
+            DeviceManager.DeviceNotification += DeviceManager_DeviceNotification;
+        }
+
+        /// <summary>
+        /// The subclass's device interface class; the device itself is opened by its path.
+        /// </summary>
         public WinUSB(Guid deviceClass)
         {
-            _deviceClass = deviceClass;
         }
 
         /// <summary>
@@ -54,14 +57,6 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         public static void ListenForDeviceChanged(Guid deviceClass)
         {
-            lock (_notificationLock)
-            {
-                if (!_notificationHooked)
-                {
-                    DeviceManager.DeviceNotification += DeviceManager_DeviceNotification;
-                    _notificationHooked = true;
-                }
-            }
             DeviceManager.RegisterForNotification(deviceClass);
         }
 
@@ -79,7 +74,6 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         private static void DeviceManager_DeviceNotification(bool arrival, Guid interfaceClass, string devicePath)
         {
             User32.DEV_BROADCAST_DEVICEINTERFACE devInt = new User32.DEV_BROADCAST_DEVICEINTERFACE();
-            devInt.dbcc_devicetype = User32.DBT_DEVTYP_DEVICEINTERFACE;
             devInt.dbcc_classguid = interfaceClass;
             devInt.dbcc_name = devicePath;
             DeviceChangedDelegate handler = DeviceChanged;

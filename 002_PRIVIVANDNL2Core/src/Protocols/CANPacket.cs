@@ -25,14 +25,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols
             int n = Math.Min(Math.Min((int)DLC, 8), b.Length - 5);
             byte[] payload = new byte[n];
             Array.Copy(b, 5, payload, 0, n);
-            Bus = (BusNumber)(d.Header.Flag & 0x0F);
             Packet = d.Packet;
             Payload = payload;
         }
 
         public CANPacket(BusNumber bus, short standardId, byte[] data)
         {
-            Bus = bus;
             StandardId = standardId;
             Payload = data;
             DLC = (byte)Math.Min(data.Length, 8);
@@ -40,14 +38,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols
 
         public CANPacket(BusNumber bus, int extendedId, byte[] data)
         {
-            Bus = bus;
             ExtendedId = extendedId;
             StandardId = (short)((extendedId >> 18) & 0x7FF);
             Payload = data;
             DLC = (byte)Math.Min(data.Length, 8);
         }
 
-        public BusNumber Bus { get; private set; }
         public int ExtendedId { get; private set; }
         public short StandardId { get; private set; }
         public byte DLC { get; private set; }

@@ -27,8 +27,6 @@ namespace PRIVIVANVehicle.ECU
 		protected readonly int _accessLevel;
 		protected readonly int _vehicleId;
 		private readonly int _applicationId;
-		private readonly byte _address;
-		private readonly EngineType _engineType;
 		private List<DataItemDescriptor> _dataItems;
 		private readonly Dictionary<int, DataItemLayout> _layouts = new Dictionary<int, DataItemLayout>();
 		private readonly object _pollLock = new object();
@@ -67,8 +65,8 @@ namespace PRIVIVANVehicle.ECU
 			_vehicleId = vehicleId;
 			ECUDBIdentifier = ecuDbId;
 			Description = description ?? "";
-			_address = address;
-			_engineType = engineType;
+			Address = address;
+			EngineType = engineType;
 			EcuId = new ECUId(this);
 			if (ecuDbId > 0 && dataLayer != null)
 				_applicationId = dataLayer.GetECUApplicationIdFromECUId(ecuDbId);
@@ -76,11 +74,11 @@ namespace PRIVIVANVehicle.ECU
 
 		public int ECUDBIdentifier { get; private set; }
 		public string Description { get; private set; }
-		public EngineType EngineType { get { return _engineType; } }
+		public EngineType EngineType { get; private set; }
 		public ECUStateEnum ECUState { get; private set; }
 		public ECUId EcuId { get; private set; }
 		public List<TroubleCode> TroubleCodes { get; private set; }
-		internal byte Address { get { return _address; } }
+		internal byte Address { get; private set; }
 
 		public List<DataItemDescriptor> DataItems
 		{
@@ -101,11 +99,11 @@ namespace PRIVIVANVehicle.ECU
 		/// <summary>Binds the ECU to its J1939 engine and reads its identification; false when it does not answer.</summary>
 		internal bool Login(J1939Engine engine)
 		{
-			Link = new J1939Link(engine, _address);
+			Link = new J1939Link(engine, Address);
 			byte[] component = Link.RequestPgn(J1939Link.PGN_ComponentId);
 			if (component == null)
 			{
-				_log?.Debug("ECU " + Description + " at " + _address.ToString("X2") + " did not answer: " + Link.LastError);
+				_log?.Debug("ECU " + Description + " at " + Address.ToString("X2") + " did not answer: " + Link.LastError);
 				ECUState = ECUStateEnum.NotConnected;
 				return false;
 			}
@@ -165,12 +163,12 @@ namespace PRIVIVANVehicle.ECU
 				int fmi = dm[i + 2] & 0x1F;
 				if (spn == 0 || (dm[i] == 0xFF && dm[i + 1] == 0xFF))
 					continue;
-				codes.Add(MakeTroubleCode(spn, fmi, dm[i + 3] & 0x7F, status, gd));
+				codes.Add(MakeTroubleCode(spn, fmi, status, gd));
 			}
 			return codes;
 		}
 
-		private TroubleCode MakeTroubleCode(int spn, int fmi, int oc, string status, string gd)
+		private TroubleCode MakeTroubleCode(int spn, int fmi, string status, string gd)
 		{
 			string code = "";
 			int id = 0;
@@ -189,7 +187,6 @@ namespace PRIVIVANVehicle.ECU
 			var tc = new TroubleCode(this, id, code, description ?? "", status, gd);
 			tc.SPN = spn;
 			tc.FMI = fmi;
-			tc.OccurrenceCount = oc;
 			return tc;
 		}
 
@@ -234,18 +231,22 @@ namespace PRIVIVANVehicle.ECU
 			if (_dataLayer == null || ECUDBIdentifier <= 0)
 				return items;
 			foreach (object[] row in _dataLayer.GetAllDataItems(ECUDBIdentifier, _accessLevel))
-			{
-				int id = Convert.ToInt32(row[0]);
-				items.Add(new DataItemDescriptor
-				{
-					Id = id,
-					DefaultUnit = row[1]?.ToString(),
-					Name = row[2]?.ToString(),
-					Description = row[3]?.ToString(),
-					NameTag = _dataLayer.GetFieldForDataItem("DataItemDescriptionAbbreviation", id)
-				});
-			}
+				items.Add(NewItem<DataItemDescriptor>(row));
 			return items;
+		}
+
+		/// <summary>An item from a data item row [id, default unit, name, description].</summary>
+		private T NewItem<T>(object[] row) where T : DataItemBase, new()
+		{
+			int id = Convert.ToInt32(row[0]);
+			return new T
+			{
+				Id = id,
+				DefaultUnit = row[1]?.ToString(),
+				Name = row[2]?.ToString(),
+				Description = row[3]?.ToString(),
+				NameTag = _dataLayer.GetFieldForDataItem("DataItemDescriptionAbbreviation", id)
+			};
 		}
 
 		/// <summary>Request PGN, bit position and enum texts of a data item (EFI_DataItem.RequestID, EFI_DataLabel).</summary>
@@ -446,16 +447,9 @@ namespace PRIVIVANVehicle.ECU
 				return items;
 			foreach (object[] row in _dataLayer.GetAllFreezeFrameItems(ECUDBIdentifier, _accessLevel))
 			{
-				int id = Convert.ToInt32(row[0]);
-				items.Add(new FreezeFrameItem
-				{
-					Id = id,
-					DefaultUnit = row[1]?.ToString(),
-					Name = row[2]?.ToString(),
-					Description = row[3]?.ToString(),
-					NameTag = _dataLayer.GetFieldForDataItem("DataItemDescriptionAbbreviation", id),
-					Value = Decode(id, data)
-				});
+				FreezeFrameItem item = NewItem<FreezeFrameItem>(row);
+				item.Value = Decode(item.Id, data);
+				items.Add(item);
 			}
 			return items;
 		}

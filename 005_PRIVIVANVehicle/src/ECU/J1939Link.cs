@@ -42,7 +42,7 @@
  */
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
+using System.Linq;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 
@@ -69,8 +69,8 @@ namespace PRIVIVANVehicle.ECU
 		private readonly byte _ecu;
 		private readonly object _exchangeLock = new object();
 
-		internal int Timeout = 750;
-		internal int Retries = 1;
+		private const int Timeout = 750;
+		private const int Retries = 1;
 
 		/// <summary>Text of the last refusal or missing reply.</summary>
 		internal string LastError { get; private set; }
@@ -81,35 +81,41 @@ namespace PRIVIVANVehicle.ECU
 			_ecu = ecuAddress;
 		}
 
-		/// <summary>Sends req (when not null) and returns the first packet from the ECU on one of the PGNs.</summary>
-		private J1939Packet Exchange(J1939Packet req, int retries, params int[] listenPgns)
+		/// <summary>Runs body (one exchange at a time) with a queue of every packet the ECU sends on the PGNs.</summary>
+		private T WithReplies<T>(int[] listenPgns, Func<BlockingCollection<J1939Packet>, T> body)
 		{
-			var queue = new BlockingCollection<J1939Packet>();
-			return Exchange(queue, req, retries, listenPgns);
+			lock (_exchangeLock)
+			{
+				var queue = new BlockingCollection<J1939Packet>();
+				J1939Engine.PGNListenerDelegate del = p => { if (p.SA == _ecu) queue.Add(p); };
+				foreach (int pgn in listenPgns)
+					_engine.PgnListen(pgn, del);
+				try
+				{
+					return body(queue);
+				}
+				finally
+				{
+					foreach (int pgn in listenPgns)
+						_engine.PgnUnListen(pgn, del);
+				}
+			}
 		}
 
-		private J1939Packet Exchange(BlockingCollection<J1939Packet> queue, J1939Packet req, int retries, params int[] listenPgns)
+		/// <summary>Sends req and returns the first packet from the ECU on one of the PGNs, null when none comes.</summary>
+		private J1939Packet Exchange(J1939Packet req, params int[] listenPgns)
 		{
-			J1939Engine.PGNListenerDelegate del = p => { if (p.SA == _ecu) queue.Add(p); };
-			foreach (int pgn in listenPgns)
-				_engine.PgnListen(pgn, del);
-			try
+			return WithReplies(listenPgns, queue =>
 			{
-				for (int i = 0; i <= retries; i++)
+				for (int i = 0; i <= Retries; i++)
 				{
-					if (req != null)
-						_engine.Send(req);
+					_engine.Send(req);
 					J1939Packet p;
 					if (queue.TryTake(out p, Timeout))
 						return p;
 				}
 				return null;
-			}
-			finally
-			{
-				foreach (int pgn in listenPgns)
-					_engine.PgnUnListen(pgn, del);
-			}
+			});
 		}
 
 		private static int[] PgnsTo(int pf)
@@ -120,43 +126,35 @@ namespace PRIVIVANVehicle.ECU
 		/// <summary>Requests a PGN; null when the ECU does not answer or refuses (Acknowledgment).</summary>
 		internal byte[] RequestPgn(int pgn)
 		{
-			lock (_exchangeLock)
+			J1939Packet reply = Exchange(J1939Engine.RequestPGN(ToolAddress, _ecu, pgn), PgnsTo(PGN_Ack).Concat(new[] { pgn }).ToArray());
+			if (reply == null)
 			{
-				var listen = new List<int>(PgnsTo(PGN_Ack));
-				listen.Add(pgn);
-				J1939Packet reply = Exchange(J1939Engine.RequestPGN(ToolAddress, _ecu, pgn), Retries, listen.ToArray());
-				if (reply == null)
-				{
-					LastError = "No response to PGN " + pgn.ToString("X4");
-					return null;
-				}
-				if ((reply.PGN & 0xFF00) == PGN_Ack && (pgn & 0xFF00) != PGN_Ack)
-				{
-					LastError = "PGN " + pgn.ToString("X4") + " refused (acknowledgment " + reply.Payload[0] + ")";
-					return null;
-				}
-				return reply.Payload;
+				LastError = "No response to PGN " + pgn.ToString("X4");
+				return null;
 			}
+			if ((reply.PGN & 0xFF00) == PGN_Ack && (pgn & 0xFF00) != PGN_Ack)
+			{
+				LastError = "PGN " + pgn.ToString("X4") + " refused (acknowledgment " + reply.Payload[0] + ")";
+				return null;
+			}
+			return reply.Payload;
 		}
 
 		/// <summary>Requests a PGN whose answer is an Acknowledgment (DM11, DM3); true when acknowledged positively.</summary>
 		internal bool RequestCommand(int pgn)
 		{
-			lock (_exchangeLock)
+			J1939Packet reply = Exchange(J1939Engine.RequestPGN(ToolAddress, _ecu, pgn), PgnsTo(PGN_Ack));
+			if (reply == null)
 			{
-				J1939Packet reply = Exchange(J1939Engine.RequestPGN(ToolAddress, _ecu, pgn), Retries, PgnsTo(PGN_Ack));
-				if (reply == null)
-				{
-					LastError = "No response to PGN " + pgn.ToString("X4");
-					return false;
-				}
-				if (reply.Payload == null || reply.Payload.Length == 0 || reply.Payload[0] != 0)
-				{
-					LastError = "PGN " + pgn.ToString("X4") + " refused (acknowledgment " + (reply.Payload != null && reply.Payload.Length > 0 ? reply.Payload[0] : 0xFF) + ")";
-					return false;
-				}
-				return true;
+				LastError = "No response to PGN " + pgn.ToString("X4");
+				return false;
 			}
+			if (reply.Payload == null || reply.Payload.Length == 0 || reply.Payload[0] != 0)
+			{
+				LastError = "PGN " + pgn.ToString("X4") + " refused (acknowledgment " + (reply.Payload != null && reply.Payload.Length > 0 ? reply.Payload[0] : 0xFF) + ")";
+				return false;
+			}
+			return true;
 		}
 
 		/// <summary>24-bit spatial pointer of item n in a space: the space in bits 16-23.</summary>
@@ -168,112 +166,85 @@ namespace PRIVIVANVehicle.ECU
 		/// <summary>DM14 read of length bytes; null on refusal or no answer.</summary>
 		internal byte[] ReadMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, int length)
 		{
-			lock (_exchangeLock)
+			return WithReplies(PgnsTo(0xD800).Concat(PgnsTo(0xD700)).ToArray(), queue =>
 			{
-				var queue = new BlockingCollection<J1939Packet>();
-				var listen = new List<int>(PgnsTo(0xD800));
-				listen.AddRange(PgnsTo(0xD700));
-				J1939Engine.PGNListenerDelegate del = p => { if (p.SA == _ecu) queue.Add(p); };
-				foreach (int pgn in listen)
-					_engine.PgnListen(pgn, del);
-				try
+				J1939Packet req = J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.Read, length, ptrType, ptr, space, 0xFFFF);
+				for (int attempt = 0; attempt <= Retries; attempt++)
 				{
-					J1939Packet req = J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.Read, length, ptrType, ptr, space, 0xFFFF);
-					for (int attempt = 0; attempt <= Retries; attempt++)
+					_engine.Send(req);
+					J1939Packet p;
+					bool proceed = false;
+					while (queue.TryTake(out p, Timeout))
 					{
-						_engine.Send(req);
-						J1939Packet p;
-						bool proceed = false;
-						while (queue.TryTake(out p, Timeout))
+						if ((p.PGN & 0xFF00) == 0xD800)
 						{
-							if ((p.PGN & 0xFF00) == 0xD800)
+							J1939Engine.DM15Message m = J1939Engine.DM15(p);
+							if (m.status == J1939Engine.MemAccessResponse.Proceed)
 							{
-								J1939Engine.DM15Message m = J1939Engine.DM15(p);
-								if (m.status == J1939Engine.MemAccessResponse.Proceed)
-								{
-									proceed = true;
-									continue;
-								}
-								if (m.status == J1939Engine.MemAccessResponse.OpCompleted)
-									continue;
-								LastError = "Memory read refused (" + m.status + ")";
-								return null;
+								proceed = true;
+								continue;
 							}
-							if ((p.PGN & 0xFF00) == 0xD700 && proceed)
-							{
-								int count = p.Payload[0] == 0xFF ? p.Payload.Length - 1 : Math.Min((int)p.Payload[0], p.Payload.Length - 1);
-								byte[] data = new byte[Math.Max(0, count)];
-								Array.Copy(p.Payload, 1, data, 0, data.Length);
-								_engine.Send(J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.OpCompleted, 0, ptrType, ptr, space, 0xFFFF));
-								return data;
-							}
+							if (m.status == J1939Engine.MemAccessResponse.OpCompleted)
+								continue;
+							LastError = "Memory read refused (" + m.status + ")";
+							return null;
 						}
-						if (proceed)
-							break;
+						if ((p.PGN & 0xFF00) == 0xD700 && proceed)
+						{
+							int count = p.Payload[0] == 0xFF ? p.Payload.Length - 1 : Math.Min((int)p.Payload[0], p.Payload.Length - 1);
+							byte[] data = new byte[Math.Max(0, count)];
+							Array.Copy(p.Payload, 1, data, 0, data.Length);
+							_engine.Send(J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.OpCompleted, 0, ptrType, ptr, space, 0xFFFF));
+							return data;
+						}
 					}
-					LastError = "No response to memory read";
-					return null;
+					if (proceed)
+						break;
 				}
-				finally
-				{
-					foreach (int pgn in listen)
-						_engine.PgnUnListen(pgn, del);
-				}
-			}
+				LastError = "No response to memory read";
+				return null;
+			});
 		}
 
 		/// <summary>DM14 write; true when the ECU reports the operation completed.</summary>
 		internal bool WriteMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, byte[] data)
 		{
-			lock (_exchangeLock)
+			return WithReplies(PgnsTo(0xD800), queue =>
 			{
-				var queue = new BlockingCollection<J1939Packet>();
-				int[] listen = PgnsTo(0xD800);
-				J1939Engine.PGNListenerDelegate del = p => { if (p.SA == _ecu) queue.Add(p); };
-				foreach (int pgn in listen)
-					_engine.PgnListen(pgn, del);
-				try
+				J1939Packet req = J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.Write, data.Length, ptrType, ptr, space, 0xFFFF);
+				J1939Packet p = null;
+				for (int attempt = 0; attempt <= Retries && p == null; attempt++)
 				{
-					J1939Packet req = J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.Write, data.Length, ptrType, ptr, space, 0xFFFF);
-					J1939Packet p = null;
-					for (int attempt = 0; attempt <= Retries && p == null; attempt++)
-					{
-						_engine.Send(req);
-						// a late completion of an earlier operation is not the answer to this request
-						while (queue.TryTake(out p, Timeout) && J1939Engine.DM15(p).status == J1939Engine.MemAccessResponse.OpCompleted)
-							p = null;
-					}
-					if (p == null)
-					{
-						LastError = "No response to memory write";
-						return false;
-					}
-					J1939Engine.DM15Message m = J1939Engine.DM15(p);
-					if (m.status != J1939Engine.MemAccessResponse.Proceed)
-					{
-						LastError = "Memory write refused (" + m.status + ")";
-						return false;
-					}
-					_engine.Send(J1939Engine.DM16(ToolAddress, _ecu, data));
-					if (!queue.TryTake(out p, Timeout * 4))
-					{
-						LastError = "No completion of memory write";
-						return false;
-					}
-					m = J1939Engine.DM15(p);
-					if (m.status != J1939Engine.MemAccessResponse.OpCompleted)
-					{
-						LastError = "Memory write failed (" + m.status + ")";
-						return false;
-					}
-					return true;
+					_engine.Send(req);
+					// a late completion of an earlier operation is not the answer to this request
+					while (queue.TryTake(out p, Timeout) && J1939Engine.DM15(p).status == J1939Engine.MemAccessResponse.OpCompleted)
+						p = null;
 				}
-				finally
+				if (p == null)
 				{
-					foreach (int pgn in listen)
-						_engine.PgnUnListen(pgn, del);
+					LastError = "No response to memory write";
+					return false;
 				}
-			}
+				J1939Engine.DM15Message m = J1939Engine.DM15(p);
+				if (m.status != J1939Engine.MemAccessResponse.Proceed)
+				{
+					LastError = "Memory write refused (" + m.status + ")";
+					return false;
+				}
+				_engine.Send(J1939Engine.DM16(ToolAddress, _ecu, data));
+				if (!queue.TryTake(out p, Timeout * 4))
+				{
+					LastError = "No completion of memory write";
+					return false;
+				}
+				m = J1939Engine.DM15(p);
+				if (m.status != J1939Engine.MemAccessResponse.OpCompleted)
+				{
+					LastError = "Memory write failed (" + m.status + ")";
+					return false;
+				}
+				return true;
+			});
 		}
 	}
 }

@@ -94,9 +94,6 @@ namespace PRIVIVAN.Tool
 		/// <summary>Raised when frames start or stop arriving from the adapter.</summary>
 		public event Action<TrafficConnectionStateChange> TrafficConnectionStateChanged;
 
-		/// <summary>Connection string of the opened adapter, null when none.</summary>
-		internal string ConnectedDevice { get { lock (_lock) return _device == null ? null : _device.ConnectionString; } }
-
 		/// <summary>Looks for the adapter on the configured interface and opens it; true when connected.</summary>
 		internal bool Connect()
 		{

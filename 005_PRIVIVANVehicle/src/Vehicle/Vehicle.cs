@@ -155,7 +155,7 @@ namespace PRIVIVANVehicle
 			}
 		}
 
-		/// <summary>Rows [(int) ECU db id, (int) identification field id] of every ECU; null on failure.</summary>
+		/// <summary>Rows [(int) ECU db id, (int) identification field id] of every identification field of the vehicle.</summary>
 		public List<object[]> GetAllECUID_Ids()
 		{
 			return _ecuIdIds.Select(r => (object[])r.Clone()).ToList();

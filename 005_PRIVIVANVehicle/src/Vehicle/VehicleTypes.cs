@@ -35,7 +35,6 @@ namespace PRIVIVANVehicle
 		/// <summary>J1939 suspect parameter number and failure mode the code was read as.</summary>
 		public int SPN { get; internal set; }
 		public int FMI { get; internal set; }
-		public int OccurrenceCount { get; internal set; }
 
 		public override string ToString()
 		{

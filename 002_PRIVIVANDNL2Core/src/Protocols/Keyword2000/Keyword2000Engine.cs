@@ -314,7 +314,6 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         public Keyword2000Packet SendAndWait(int timeout, int numRetries, Service service, params byte[] data)
         {
             Keyword2000Packet packetSent = null;
-            AutoResetEvent serviceWait;
 
             // Attempts are retried only after a timeout. A negative reply throws at once.
             for (int i = 0; i < numRetries + 1; i++)
@@ -327,9 +326,6 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                     // The new event and expected service are set under the same lock as the send,
                     // so a reply cannot be matched against the previous request's state.
                     _serviceWait = new AutoResetEvent(false);
-                    // The waiter keeps its own reference: the receive handler clears the field
-                    // once the final reply has matched.
-                    serviceWait = _serviceWait;
                     // Byte arithmetic example: 0x22 becomes 0x62.
                     _serviceToWaitFor = (Service)((byte)service + 0x40);
                     // Reset before sending so the handler parks after signalling, until this
@@ -341,7 +337,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
 
                 try
                 {
-                    if (serviceWait.WaitOne(timeout))
+                    if (_serviceWait.WaitOne(timeout))
                     {
 
                         // Negative Response
@@ -359,7 +355,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                     _advanceEvent.Set();
                                     // Every pending reply restarts the full timeout. There is no
                                     // overall limit while 0x78 replies keep arriving.
-                                    if (serviceWait.WaitOne(timeout))
+                                    if (_serviceWait.WaitOne(timeout))
                                     {
                                         if (_waitPacketReceived.Service == Service.NegativeAcknowlege &&
                                              _waitPacketReceived.Payload.Length > 1 &&
