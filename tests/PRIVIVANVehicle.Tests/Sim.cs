@@ -34,9 +34,10 @@ INSERT INTO EFI_CodeByEcuApplication(EFI_CodeByApp_ID,ID,Application_ID,Code,Con
 INSERT INTO DescriptionSource(DescriptionSourceID,SourceTag) VALUES(1,'TC_P0117');
 INSERT INTO EFI_CodeSetByVehicle(EFI_CodeByApp_ID,Vehicle_ID,CodeDescSrc_ID) VALUES(500,100,1);";
 
-		public static IDataLayer Database()
+		/// <summary>The database, with moreSql run after its rows.</summary>
+		public static IDataLayer Database(string moreSql = "")
 		{
-			return DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(Log, SchemaDb.Create(Rows), null, "en-US", "metric");
+			return DataLayer.Create<Brivetia_EFI_DataLayer_DB3>(Log, SchemaDb.Create(Rows + moreSql), null, "en-US", "metric");
 		}
 
 		/// <summary>The engine ECU: identification, coolant 90 °C, 1000 h, code SPN 110/FMI 4 active with the red lamp and two freeze frames,

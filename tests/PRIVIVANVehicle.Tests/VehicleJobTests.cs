@@ -14,7 +14,7 @@ namespace PRIVIVANVehicle.Tests
 	using PRIVIVAN.Tool;
 
 	/// <summary>One test per job of the vehicle library, through PRIVIVANTool and Vehicle over the simulated adapter.</summary>
-	public class VehicleJobTests : IDisposable
+	public partial class VehicleJobTests : IDisposable
 	{
 		readonly IDataLayer db = Sim.Database();
 		readonly EcuData engine = Sim.Engine();

@@ -39,6 +39,8 @@ namespace PRIVIVANVehicle.ECU
 			internal HashSet<int> Ids;
 			internal DataItemChangedHandler Handler;
 			internal bool Stable;
+			/// <summary>Until the first pass is through, every reading is reported, changed or not.</summary>
+			internal bool First = true;
 		}
 
 		internal J1939Link Link { get; private set; }
@@ -343,7 +345,7 @@ namespace PRIVIVANVehicle.ECU
 			StopPolling();
 		}
 
-		/// <summary>Polls the items (ids, or the Active ones when null) and calls handler for each changed value.</summary>
+		/// <summary>Polls the items (ids, or the Active ones when null) and calls handler for each first reading and each changed value.</summary>
 		internal void StartPolling(HashSet<int> ids, DataItemChangedHandler handler, bool stable)
 		{
 			lock (_pollLock)
@@ -380,13 +382,14 @@ namespace PRIVIVANVehicle.ECU
 					foreach (DataItemDescriptor d in items)
 					{
 						string v = values[d.Id];
-						if (v != d.Value)
+						if (v != d.Value || run.First)
 						{
 							d.Value = v;
 							if (!run.Stopped && run.Handler != null)
 								run.Handler(this, d);
 						}
 					}
+					run.First = false;
 					if (run.Stable && !run.Stopped && Link != null)
 						ECUState = ECUStateEnum.Stable;
 				}

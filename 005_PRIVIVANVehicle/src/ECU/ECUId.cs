@@ -23,6 +23,8 @@ namespace PRIVIVANVehicle.ECU
 			internal int Length;
 			internal string Display;
 			internal string Value;
+			/// <summary>Access level that may see the field (EFI_DataItem.IsNotAccessible): 0 = every level.</summary>
+			internal int Access;
 		}
 
 		private readonly ECUBase _ecu;
@@ -38,26 +40,32 @@ namespace PRIVIVANVehicle.ECU
 			return Fields.FirstOrDefault(f => string.Equals(f.Tag, tag, StringComparison.OrdinalIgnoreCase));
 		}
 
-		/// <summary>All identification fields, tag -> value; reads them from the ECU first when readFromEcu.</summary>
+		/// <summary>The identification fields the access level may see (as the data layer filters data items), tag -> value
+		/// ("" when the ECU does not answer); reads them from the ECU first when readFromEcu.</summary>
 		public Dictionary<string, string> GetECUIDList(int accessLevel, bool readFromEcu)
 		{
 			var list = new Dictionary<string, string>();
 			foreach (Field f in Fields)
 			{
+				if (f.Access != 0 && f.Access != accessLevel)
+					continue;
 				if (readFromEcu || f.Value == null)
 					Read(f);
-				list[f.Tag] = f.Value;
+				list[f.Tag] = f.Value ?? "";
 			}
 			return list;
 		}
 
-		/// <summary>[display name, value (null when never read), tag] of the field, or null when unknown.</summary>
+		/// <summary>[display name, value, tag] of the field, or null when unknown. A value not read yet is read from the ECU;
+		/// it is "" when the ECU does not answer.</summary>
 		public object[] GetECUIDNameAndValueById(int ecuIdId)
 		{
 			Field f = Fields.FirstOrDefault(x => x.Id == ecuIdId);
 			if (f == null)
 				return null;
-			return new object[] { f.Name, f.Value, f.Tag };
+			if (f.Value == null)
+				Read(f);
+			return new object[] { f.Name, f.Value ?? "", f.Tag };
 		}
 
 		internal string Read(Field f)

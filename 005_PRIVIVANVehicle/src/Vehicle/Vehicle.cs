@@ -116,7 +116,7 @@ namespace PRIVIVANVehicle
 			return new ECU_Engine_Brivetia_J1939(_dataLayer, _log, _accessLevel, VehicleId, id, description, address, engineType);
 		}
 
-		/// <summary>Identification fields: rows [field id (EFI_ECU), owning ECU id, tag] of the vehicle, described by GetEcuIdRow.</summary>
+		/// <summary>Identification fields: rows [field id (EFI_ECU), owning ECU id, tag, access level] of the vehicle, described by GetEcuIdRow.</summary>
 		private void LoadIdentificationFields(int vehicleId)
 		{
 			if (_dataLayer == null)
@@ -143,7 +143,8 @@ namespace PRIVIVANVehicle
 						Name = def[3]?.ToString(),
 						Address = (int)uint.Parse(start, NumberStyles.HexNumber, CultureInfo.InvariantCulture),
 						Length = Convert.ToInt32(def[6]),
-						Display = def[7]?.ToString()
+						Display = def[7]?.ToString(),
+						Access = row.Length > 3 && !(row[3] is DBNull) ? Convert.ToInt32(row[3]) : 0
 					};
 					ecu.EcuId.Fields.Add(f);
 					_ecuIdIds.Add(new object[] { owner, fieldId });
@@ -250,7 +251,7 @@ namespace PRIVIVANVehicle
 			}
 		}
 
-		/// <summary>Reads the given data items of every ECU that has them and calls handler when a value changes.</summary>
+		/// <summary>Reads the given data items of every ECU that has them and calls handler with each first reading of this start and each changed value.</summary>
 		public void startGettingDataItems(List<int> dataItemIds, DataItemChangedHandler handler)
 		{
 			var wanted = new HashSet<int>(dataItemIds ?? new List<int>());

@@ -1382,7 +1382,7 @@ namespace PRIVIVAN.Data
 			// The return value is discarded. The call is kept for its effect on the thread UI
 			// culture.
 			GetLanguageTableName();
-			string sql = "select distinct ECU_ID,EFI_ECU_ID,DataItemDescriptionAbbreviation FROM EFI_DataItem where EFI_Vehicle_ID=" + ecuid.ToString() + " ORDER BY ECUAddress DESC";
+			string sql = "select distinct ECU_ID,EFI_ECU_ID,DataItemDescriptionAbbreviation,IsNotAccessible FROM EFI_DataItem where EFI_Vehicle_ID=" + ecuid.ToString() + " ORDER BY ECUAddress DESC";
 
 			return Query(sql);
 		}
