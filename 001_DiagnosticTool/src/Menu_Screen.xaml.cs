@@ -28,6 +28,10 @@ namespace Diagnostic_Tool
             AddMenuButton(Properties.Resources.Manual, Properties.Resources.ManualToolTip, () => App.Instance.ScreenManager.Manual_Screen);
             AddMenuButton(Properties.Resources.ResetECU, Properties.Resources.ResetECUToolTip, () => App.Instance.ScreenManager.Reset_ECU_Screen);
             AddMenuButton(Properties.Resources.Settings, Properties.Resources.SettingsToolTip, () => App.Instance.ScreenManager.Settings_Screen);
+            AddMenuButton(Properties.Resources.Tests, Properties.Resources.TestsToolTip, () => App.Instance.ScreenManager.Test_Selection_Screen);
+            AddMenuButton(Properties.Resources.WriteData, Properties.Resources.WriteDataToolTip, () => App.Instance.ScreenManager.Write_Data_Screen);
+            // Engine selection disposes the vehicle when it starts, which gives the adapter back.
+            AddMenuButton(Properties.Resources.SelectDifferentEngine, null, () => App.Instance.ScreenManager.Engine_Selection_Screen);
         }
 
         /// <summary>

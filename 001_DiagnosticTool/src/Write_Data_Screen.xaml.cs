@@ -2,7 +2,11 @@
 // Screen which lets the user write values into the ECU.
 //
 
+using System;
+using System.Collections.Generic;
+using System.Threading;
 using Diagnostic_Tool.Screens;
+using PRIVIVANVehicle.ECU;
 
 namespace Diagnostic_Tool
 {
@@ -17,7 +21,8 @@ namespace Diagnostic_Tool
         }
 
         /// <summary>
-        /// Runs again after a value was written.
+        /// Lists the ECM's identification values that the access level may see, each with its
+        /// current value, as rows that write it back. Runs again after a value was written.
         /// </summary>
         public override void StartScreen()
         {
@@ -25,6 +30,44 @@ namespace Diagnostic_Tool
 
             // Set the return screen
             App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Menu_Screen;
+
+            title.Description = Properties.Resources.WriteData;
+            lvWriteData.Items.Clear();
+            IECU ecm = App.Instance.Vehicle.ECM;
+            List<object[]> ids = App.Instance.Vehicle.GetAllECUID_Ids();
+            int accessLevel = App.Instance.AccessLevel;
+            // The values are read from the ECU off the UI thread; the rows are added on it.
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    Dictionary<string, string> values = ecm.EcuId.GetECUIDList(accessLevel, true);
+                    var rows = new List<object[]>();
+                    foreach (object[] id in ids)
+                    {
+                        // [name, value, tag] of the field; the ECM writes only its own fields
+                        object[] field = (int)id[0] == ecm.ECUDBIdentifier ? ecm.EcuId.GetECUIDNameAndValueById((int)id[1]) : null;
+                        if (field != null && values.ContainsKey((string)field[2]))
+                        {
+                            // EFI_ECU row of the field: [6] its data length
+                            int length = Convert.ToInt32(App.Instance.DataLayerObj.GetEcuIdRow((int)id[1])[6]);
+                            rows.Add(new object[] { id[1], field[2], length, values[(string)field[2]] });
+                        }
+                    }
+                    Dispatcher.BeginInvoke(new Action(delegate
+                    {
+                        lvWriteData.Items.Clear();
+                        foreach (object[] row in rows)
+                        {
+                            lvWriteData.Items.Add(new WriteDataListViewItem((int)row[0], (string)row[1], (int)row[2], (string)row[3]));
+                        }
+                    }));
+                }
+                catch (Exception ex)
+                {
+                    App.Log.ErrorException("Write_Data_Screen: unable to read the identification values", ex);
+                }
+            });
         }
     }
 }

@@ -21,6 +21,7 @@ namespace PRIVIVAN.Data
 		List<int> GetAllDataItemsForECUs(ArrayList ecus, int accesslevel);
 		object[] GetDataItem(int id);
 		string GetFieldForDataItem(string field, int id);
+		List<object[]> GetTests(int vehicleid, int accesslevel);
 		List<object[]> GetAllTestCommands(int outputstatetestid);
 		string GetURLFromVehicleId(int vehicleid, int vehiclereleaselevel);
 		string GetModelFromVehicleId(int vehicleid, int vehiclereleaselevel);
