@@ -51,22 +51,22 @@ namespace Diagnostic_Tool
                 }
 
                 string path = Path.Combine(parent_path, "Local Saves");
-                if (!Directory.Exists(Path.GetDirectoryName(path)))
+                if (!Directory.Exists(path))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    DirectoryInfo d1 = Directory.CreateDirectory(path);
                 }
 
                 string ss = Path.Combine(parent_path, "Saved For This StackStrip");
-                if (!Directory.Exists(Path.GetDirectoryName(ss)))
+                if (!Directory.Exists(ss))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(Path.GetDirectoryName(ss));
+                    DirectoryInfo d1 = Directory.CreateDirectory(ss);
                 }
 
                 string path_to_dist_cars = Path.Combine(parent_path, "DistributionCars");
 
-                if (!Directory.Exists(Path.GetDirectoryName(path_to_dist_cars)))
+                if (!Directory.Exists(path_to_dist_cars))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path_to_dist_cars));
+                    Directory.CreateDirectory(path_to_dist_cars);
                 }
 
                 // Clearing first keeps repeated StartScreen calls from duplicating entries.
@@ -173,11 +173,15 @@ namespace Diagnostic_Tool
             ReportsListViewItem item;
             try
             {
-                 // MouseUp on the list can come from an element that is not a report item. The
-                 // failed cast then just ignores the event.
-                 item = (ReportsListViewItem)e.Source;
+                 // MouseUp comes from an element inside the row, not the row itself: the row
+                 // pressed is the list's selected item. A click beside the rows selects none.
+                 item = (ReportsListViewItem)lvReports.SelectedItem;
             }
             catch
+            {
+                return;
+            }
+            if (item == null)
             {
                 return;
             }
@@ -212,10 +216,10 @@ namespace Diagnostic_Tool
                     Directory.CreateDirectory(Path.GetDirectoryName(parent_path));
                 }
 
-                // The vehicle id is appended directly to the path string and a trailing '/' added.
-                // GetDirectoryName on a path ending in '/' returns the path itself, so that folder
-                // is the one created.
-                vehicle_directory = parent_path + App.Instance.Vehicle.VehicleId + "/";
+                // The vehicle's folder under Local Saves, which updateReports lists, with a trailing
+                // '/'. GetDirectoryName on a path ending in '/' returns the path itself, so that
+                // folder is the one created.
+                vehicle_directory = Path.Combine(parent_path, "Local Saves", App.Instance.Vehicle.VehicleId.ToString()) + "/";
 
                 if (!Directory.Exists(Path.GetDirectoryName(vehicle_directory)))
                 {
@@ -232,11 +236,16 @@ namespace Diagnostic_Tool
             }
         }
         /// <summary>
-        /// Each UserSessionFilePath call may create folders, and it is called twice here. The
-        /// result is the folder path, then the filename, then ".pdf".
+        /// A full path (a listed report) is that report itself. For a name, each
+        /// UserSessionFilePath call may create folders, and it is called twice here; the result is
+        /// the folder path, then the filename, then ".pdf".
         /// </summary>
         public string FullPathToReportNamed(string filename)
         {
+            if (Path.IsPathRooted(filename))
+            {
+                return filename;
+            }
             string path = "";
             if (!UserSessionFilePath().Equals(""))
             {
