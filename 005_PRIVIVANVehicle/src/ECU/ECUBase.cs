@@ -78,7 +78,8 @@ namespace PRIVIVANVehicle.ECU
 		public ECUStateEnum ECUState { get; private set; }
 		public ECUId EcuId { get; private set; }
 		public List<TroubleCode> TroubleCodes { get; private set; }
-		internal byte Address { get; private set; }
+		/// <summary>J1939 address of the ECU.</summary>
+		public byte Address { get; private set; }
 
 		public List<DataItemDescriptor> DataItems
 		{
@@ -501,10 +502,16 @@ namespace PRIVIVANVehicle.ECU
 
 		public bool RunOutputStateTest(int p1, int p2, int p3, int p4)
 		{
+			return RunOutputStateTest(p1, p2, p3, p4, J1939Link.CompletionTimeout);
+		}
+
+		/// <summary>The output state test, waiting timeoutMs for the ECU to complete it.</summary>
+		public bool RunOutputStateTest(int p1, int p2, int p3, int p4, int timeoutMs)
+		{
 			if (Link == null)
 				return false;
 			byte[] data = new byte[] { (byte)p2, (byte)(p2 >> 8), (byte)p3, (byte)(p3 >> 8), (byte)p4, (byte)(p4 >> 8) };
-			bool ok = Link.WriteMemory(J1939Engine.MemAccessPtrType.Spatial, J1939Link.SpaceOutputTest, J1939Link.SpatialPointer(J1939Link.SpaceOutputTest, p1), data);
+			bool ok = Link.WriteMemory(J1939Engine.MemAccessPtrType.Spatial, J1939Link.SpaceOutputTest, J1939Link.SpatialPointer(J1939Link.SpaceOutputTest, p1), data, timeoutMs);
 			if (!ok)
 				LastError = new ECUError(Link.LastError);
 			return ok;
@@ -518,6 +525,45 @@ namespace PRIVIVANVehicle.ECU
 			if (!ok)
 				LastError = new ECUError(Link.LastError);
 			return ok;
+		}
+
+		/// <summary>Memory read for a plug-in module: space 0 = a direct address, any other space = that spatial space
+		/// (wire mapping); noTransferData asks without taking the data. Null on refusal or no answer.</summary>
+		public byte[] ReadMemory(uint space, uint offset, uint size, bool noTransferData)
+		{
+			if (Link == null)
+				return null;
+			int ptr;
+			byte[] data = Link.ReadMemory(PointerType(space, offset, out ptr), (byte)space, ptr, (int)size, noTransferData);
+			if (data == null)
+				LastError = new ECUError(Link.LastError);
+			return data;
+		}
+
+		/// <summary>Memory write for a plug-in module, addressed as ReadMemory.</summary>
+		public bool WriteMemory(uint space, uint offset, byte[] value)
+		{
+			if (Link == null || value == null)
+				return false;
+			int ptr;
+			bool ok = Link.WriteMemory(PointerType(space, offset, out ptr), (byte)space, ptr, value);
+			if (!ok)
+				LastError = new ECUError(Link.LastError);
+			return ok;
+		}
+
+		private static J1939Engine.MemAccessPtrType PointerType(uint space, uint offset, out int ptr)
+		{
+			ptr = space == 0 ? (int)offset : J1939Link.SpatialPointer((byte)space, (int)offset);
+			return space == 0 ? J1939Engine.MemAccessPtrType.Memory : J1939Engine.MemAccessPtrType.Spatial;
+		}
+
+		/// <summary>Reads one data item of this ECU (within the access level) now; null when it is not one or no answer came.</summary>
+		public string ReadDataItem(int dataItemId)
+		{
+			if (Link == null || !DataItems.Any(d => d.Id == dataItemId))
+				return null;
+			return ReadDataItems(new[] { dataItemId })[dataItemId];
 		}
 
 		public string GetEngineHours()

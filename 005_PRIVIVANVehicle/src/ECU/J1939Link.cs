@@ -35,6 +35,13 @@
  * |                                   |   0x02nnnn (p1), data p2,p3,p4 as 3 x uint16 LE |                                                     |
  * | ECU reset (group, mask)           | DM14 Write, Spatial, space 0x03, pointer      | as identification write                                |
  * |                                   |   0x03nnnn (group), data [mask]               |                                                       |
+ * | module memory read (space,       | DM14 Read; space 0: pointer type Memory,      | as identification read; with noTransferData the       |
+ * |   offset, size, noTransferData)   |   address = offset; other spaces: Spatial,    |   Proceed is the answer: the tool sends DM14          |
+ * |                                   |   that space, pointer space<<16 | offset      |   OpCompleted and takes no data (empty result)        |
+ * | module memory write               | DM14 Write (same pointer), then DM16 data      | as identification write                               |
+ * | module output test with timeout   | as output state test                          | the completion DM15 is awaited timeout ms (else 3 s)  |
+ * | module raw CAN frames (bus)       | 002 CANEngine on the tool's device: CANTransmit on that bus; every CANReceive whose  |
+ * |                                   |   adapter flag names the bus goes to the module                                       |
  * A spatial pointer carries its space in bits 16-23 as well as in the space byte, so an ECU that
  * addresses spatial memory by the 24-bit pointer alone keeps the spaces apart.
  * A DM15 with status OpFailed/Busy, an Acknowledgment with byte0 != 0, or no reply before the timeout
@@ -71,6 +78,8 @@ namespace PRIVIVANVehicle.ECU
 
 		private const int Timeout = 750;
 		private const int Retries = 1;
+		/// <summary>Wait for the completion of a memory write unless the caller gives its own.</summary>
+		internal const int CompletionTimeout = Timeout * 4;
 
 		/// <summary>Text of the last refusal or missing reply.</summary>
 		internal string LastError { get; private set; }
@@ -163,8 +172,8 @@ namespace PRIVIVANVehicle.ECU
 			return (space << 16) | (n & 0xFFFF);
 		}
 
-		/// <summary>DM14 read of length bytes; null on refusal or no answer.</summary>
-		internal byte[] ReadMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, int length)
+		/// <summary>DM14 read of length bytes; null on refusal or no answer. noTransfer: the Proceed is the answer (no data).</summary>
+		internal byte[] ReadMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, int length, bool noTransfer = false)
 		{
 			return WithReplies(PgnsTo(0xD800).Concat(PgnsTo(0xD700)).ToArray(), queue =>
 			{
@@ -182,7 +191,10 @@ namespace PRIVIVANVehicle.ECU
 							if (m.status == J1939Engine.MemAccessResponse.Proceed)
 							{
 								proceed = true;
-								continue;
+								if (!noTransfer)
+									continue;
+								_engine.Send(J1939Engine.DM14(ToolAddress, _ecu, J1939Engine.MemAccessCommand.OpCompleted, 0, ptrType, ptr, space, 0xFFFF));
+								return new byte[0];
 							}
 							if (m.status == J1939Engine.MemAccessResponse.OpCompleted)
 								continue;
@@ -206,8 +218,8 @@ namespace PRIVIVANVehicle.ECU
 			});
 		}
 
-		/// <summary>DM14 write; true when the ECU reports the operation completed.</summary>
-		internal bool WriteMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, byte[] data)
+		/// <summary>DM14 write; true when the ECU reports the operation completed within completionTimeout ms.</summary>
+		internal bool WriteMemory(J1939Engine.MemAccessPtrType ptrType, byte space, int ptr, byte[] data, int completionTimeout = CompletionTimeout)
 		{
 			return WithReplies(PgnsTo(0xD800), queue =>
 			{
@@ -232,7 +244,7 @@ namespace PRIVIVANVehicle.ECU
 					return false;
 				}
 				_engine.Send(J1939Engine.DM16(ToolAddress, _ecu, data));
-				if (!queue.TryTake(out p, Timeout * 4))
+				if (!queue.TryTake(out p, completionTimeout))
 				{
 					LastError = "No completion of memory write";
 					return false;

@@ -6,6 +6,7 @@ using NLog;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
+using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 
 namespace PRIVIVAN.Tool
@@ -228,6 +229,19 @@ namespace PRIVIVAN.Tool
 				return engine;
 			}
 		}
+
+		/// <summary>A raw CAN engine on the adapter, sending on bus.</summary>
+		internal CANEngine OpenCAN(object owner, int bus)
+		{
+			lock (_lock)
+			{
+				if (_device == null || _owner != owner)
+					return null;
+				CANEngine engine = _device.OpenCAN();
+				engine.bus = (BusNumber)bus;
+				return engine;
+			}
+		}
 		#endregion
 
 		#region state
@@ -355,6 +369,7 @@ namespace PRIVIVAN.Tool
 			internal abstract bool Connected { get; }
 			internal abstract string ConnectionString { get; }
 			internal abstract J1939Engine OpenJ1939(byte toolAddress, byte ecuAddress, int bus);
+			internal abstract CANEngine OpenCAN();
 
 			protected void RaiseReceived(byte[] f) { FrameReceived?.Invoke(f); }
 			protected void RaiseSent(byte[] f) { FrameSent?.Invoke(f); }
@@ -385,6 +400,11 @@ namespace PRIVIVAN.Tool
 			internal override J1939Engine OpenJ1939(byte toolAddress, byte ecuAddress, int bus)
 			{
 				return _dev.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(toolAddress, ecuAddress, (BusNumber)bus));
+			}
+
+			internal override CANEngine OpenCAN()
+			{
+				return _dev.GetProtocolEngine<CANEngine>(null);
 			}
 		}
 	}

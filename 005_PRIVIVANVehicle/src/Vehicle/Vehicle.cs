@@ -199,6 +199,13 @@ namespace PRIVIVANVehicle
 		}
 		#endregion
 
+		/// <summary>A raw CAN engine on the adapter this vehicle holds, sending on bus (for plug-in modules);
+		/// null when the vehicle holds no adapter. The caller disposes it.</summary>
+		public PRIVIVAN.DNL2.Core.Protocols.CANEngine OpenCANEngine(int bus)
+		{
+			return _tool == null ? null : _tool.OpenCAN(this, bus);
+		}
+
 		#region polling
 		/// <summary>Reads the trouble codes of every ECU each intervalSeconds and calls handler per ECU (worker thread).</summary>
 		public void startGettingTroubleCodes(TroubleCodesUpdateHandler handler, int intervalSeconds)

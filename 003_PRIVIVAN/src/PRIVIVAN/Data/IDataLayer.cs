@@ -38,5 +38,7 @@ namespace PRIVIVAN.Data
 		int GetPrimaryEcuId(int vehicleId);
 		object[] GetEcuIdRow(int id);
 		int DataItemsIdForRequestID(int from);
+		/// <summary>Rows of any query (plug-in modules' database query)</summary>
+		List<object[]> Query(string query);
 	}
 }
