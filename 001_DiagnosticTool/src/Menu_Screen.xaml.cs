@@ -28,6 +28,7 @@ namespace Diagnostic_Tool
             AddMenuButton(Properties.Resources.Manual, Properties.Resources.ManualToolTip, () => App.Instance.ScreenManager.Manual_Screen);
             AddMenuButton(Properties.Resources.ResetECU, Properties.Resources.ResetECUToolTip, () => App.Instance.ScreenManager.Reset_ECU_Screen);
             AddMenuButton(Properties.Resources.Settings, Properties.Resources.SettingsToolTip, () => App.Instance.ScreenManager.Settings_Screen);
+            AddMenuButton(Properties.Resources.Modules, Properties.Resources.Modules, () => App.Instance.ScreenManager.Module_Selection_Screen);
         }
 
         /// <summary>
@@ -36,6 +37,12 @@ namespace Diagnostic_Tool
         public override void StartScreen()
         {
             App.Log.Debug("Menu_Screen.StartScreen");
+            // In MODULE run mode the module selection takes the menu's place.
+            if (App.Instance.AppRunMode.Equals("MODULE"))
+            {
+                OpenScreen(App.Instance.ScreenManager.Module_Selection_Screen);
+                return;
+            }
             vehicleSelected.Description = App.Instance.Vehicle == null ? "" : App.Instance.Vehicle.Description;
         }
 

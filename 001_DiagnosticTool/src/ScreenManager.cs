@@ -534,6 +534,11 @@ namespace Diagnostic_Tool
             {
                 m_GD_Charts_List_Screen.StopScreen();
             }
+            // A running plug-in module is stopped on every change of screen.
+            if (m_Module_Screen != null)
+            {
+                m_Module_Screen.StopScreen();
+            }
         }
     }
 }

@@ -121,5 +121,14 @@ namespace Diagnostic_Tool.Properties
             get { return (string)this["GDWebServerPrefix"]; }
             set { this["GDWebServerPrefix"] = value; }
         }
+
+        /// <summary>Folder the plug-in modules are loaded from (MEF catalog); a relative path is taken beside the program</summary>
+        [UserScopedSetting]
+        [DefaultSettingValue("Modules")]
+        public string ModulesFolder
+        {
+            get { return (string)this["ModulesFolder"]; }
+            set { this["ModulesFolder"] = value; }
+        }
     }
 }
