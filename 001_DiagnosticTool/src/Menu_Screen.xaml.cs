@@ -32,6 +32,7 @@ namespace Diagnostic_Tool
             AddMenuButton(Properties.Resources.WriteData, Properties.Resources.WriteDataToolTip, () => App.Instance.ScreenManager.Write_Data_Screen);
             // Engine selection disposes the vehicle when it starts, which gives the adapter back.
             AddMenuButton(Properties.Resources.SelectDifferentEngine, null, () => App.Instance.ScreenManager.Engine_Selection_Screen);
+            AddMenuButton(Properties.Resources.Modules, Properties.Resources.Modules, () => App.Instance.ScreenManager.Module_Selection_Screen);
         }
 
         /// <summary>
@@ -40,6 +41,12 @@ namespace Diagnostic_Tool
         public override void StartScreen()
         {
             App.Log.Debug("Menu_Screen.StartScreen");
+            // In MODULE run mode the module selection takes the menu's place.
+            if (App.Instance.AppRunMode.Equals("MODULE"))
+            {
+                OpenScreen(App.Instance.ScreenManager.Module_Selection_Screen);
+                return;
+            }
             vehicleSelected.Description = App.Instance.Vehicle == null ? "" : App.Instance.Vehicle.Description;
         }
 
