@@ -24,6 +24,14 @@ namespace Diagnostic_Tool
         }
 
         /// <summary>
+        /// The pop-out windows of this screen's rows that are open; a window leaves it when it closes.
+        /// </summary>
+        public List<SingleDataItemWindow> OpenSingleDataItemWindows
+        {
+            get { return openSingleDataItemWindows; }
+        }
+
+        /// <summary>
         /// Starts reading the given data items from the vehicle. A row is added for each item
         /// when its first value arrives.
         /// </summary>
@@ -55,7 +63,10 @@ namespace Diagnostic_Tool
             row.SetDataItemText(did.UnitsConvertedValueString(App.Instance.DataLayerObj));
             foreach (SingleDataItemWindow w in openSingleDataItemWindows.ToArray())
             {
-                w.UpdateDataItemValue(did);
+                if (w.SingleDataItemDescriptor.Id == did.Id)
+                {
+                    w.UpdateDataItemValue(did);
+                }
             }
         }
     }

@@ -43,6 +43,7 @@ namespace Diagnostic_Tool
             singleDataItem = new SingleDataItem(did.Id, did.Name, did.DefaultUnit);
             singleDataItem.txtName.Text = did.Name;
             singleDataItem.txtUnit.Text = did.ConvertedUnitString(App.Instance.DataLayerObj);
+            UpdateDataItemValue(did);
             _ = gridMain.Children.Add(singleDataItem);
         }
 
@@ -58,7 +59,7 @@ namespace Diagnostic_Tool
                 singleChartScreen.DataItemsChanged(null, did);
                 return;
             }
-            singleDataItem.txtValue.Text = did.Value;
+            singleDataItem.txtValue.Text = did.UnitsConvertedValueString(App.Instance.DataLayerObj);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -72,7 +73,7 @@ namespace Diagnostic_Tool
             {
                 foreach (SingleDataItemWindow sw in this.openSingleDataItemWindows)
                 {
-                    if (this.did.Id == sw.SingleDataItemDescriptor.Id)
+                    if (sw == this)
                     {
                         _ = this.openSingleDataItemWindows.Remove(sw);
                         break;

@@ -46,14 +46,15 @@ namespace Diagnostic_Tool
                 Dispatcher.BeginInvoke(new Action(() => DataItemsChanged(sender, did)));
                 return;
             }
-            txtValue.Text = did.Value;
+            string shown = did.UnitsConvertedValueString(App.Instance.DataLayerObj);
+            txtValue.Text = shown;
             if (paused || series == null)
             {
                 return;
             }
             double value;
-            if (double.TryParse(did.Value, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
-                || double.TryParse(did.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            if (double.TryParse(shown, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
+                || double.TryParse(shown, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 series.Add(new DataPoint<DateTime, double>(DateTime.Now, value));
                 if (series.Count > MaxPoints)

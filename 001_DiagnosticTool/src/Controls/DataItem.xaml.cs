@@ -67,7 +67,7 @@ namespace Diagnostic_Tool.Controls
 		private void fullscreenImage_PreviewMouseLeftButtonDown(object sender, RoutedEventArgs e)
 		{
 			//Create a single data item window
-		    var singleDataItemWindow = new SingleDataItemWindow((PRIVIVANVehicle.DataItemDescriptor)this.currentDataItem, false, null);
+		    var singleDataItemWindow = new SingleDataItemWindow((PRIVIVANVehicle.DataItemDescriptor)this.currentDataItem, false, App.Instance.ScreenManager.Data_Item_Display_Screen.OpenSingleDataItemWindows);
 		    singleDataItemWindow.Topmost = true;
 		    // Register before Show so the new window is tracked from the moment it appears; throws
 		    // if no handler was given or all were removed.
@@ -83,7 +83,7 @@ namespace Diagnostic_Tool.Controls
 		private void chartImage_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)				
 		{				
 		    // True opens the window as a chart; the full-screen handler passes false.
-		    var singleDataItemWindow = new SingleDataItemWindow((PRIVIVANVehicle.DataItemDescriptor)this.currentDataItem, true, null);
+		    var singleDataItemWindow = new SingleDataItemWindow((PRIVIVANVehicle.DataItemDescriptor)this.currentDataItem, true, App.Instance.ScreenManager.Data_Item_Display_Screen.OpenSingleDataItemWindows);
 		    singleDataItemWindow.Topmost = true;
 		    this.addToListOfOpenSingleDataItemWindows(singleDataItemWindow);
 		    singleDataItemWindow.Show();
