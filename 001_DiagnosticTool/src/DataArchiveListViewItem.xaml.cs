@@ -124,23 +124,23 @@ namespace Diagnostic_Tool
 
 
 	    /// <summary>
-	    /// Excel limits worksheet names to 31 characters, so longer names are cut. A missing "IDs"
-	    /// or "Unit" key leaves whatever was built so far. For example, IDs "RPM" with Unit "rpm"
-	    /// gives "RPM [rpm]".
+	    /// Excel limits worksheet names to 31 characters, so longer names are cut, and refuses
+	    /// [ ] : \ / ? * in them. A missing "Description" or "Units" key leaves whatever was built
+	    /// so far. For example, Description "Vehicle Speed" with Units "km/h" gives
+	    /// "VehicleSpeed(km-h)".
 	    /// </summary>
 	    string MakeSheetName( Dictionary<string, string> rec )
 	    {
 	        string Name = "";
 	        try
 	        {
-	            Name = rec["IDs"];
-	            if (rec["Unit"].ToString().Length > 0)
+	            Name = rec["Description"];
+	            if (rec["Units"].ToString().Length > 0)
 	            {
-	                Name += " [" + rec["Unit"] + "]";
+	                Name += " [" + rec["Units"] + "]";
 	            }
-	            // The result of Replace is discarded, so spaces stay in the name. Tables are
-	            // matched by this exact string at both build and lookup.
-	            Name.Replace(" ", "");
+	            // Tables are matched by this exact string at both build and lookup.
+	            Name = Name.Replace(" ", "").Replace('[', '(').Replace(']', ')').Replace(':', '-').Replace('\\', '-').Replace('/', '-').Replace('?', '-').Replace('*', '-');
 	        }
 	        catch
 	        {
@@ -196,7 +196,7 @@ namespace Diagnostic_Tool
 		        bool shouldInclude = true;
 		        try
 		        {
-		            newRecordDate = Convert.ToDateTime(rec[Properties.Resources.DateHeaderLabel]);
+		            newRecordDate = Convert.ToDateTime(rec["Date"]);
 		        }
 		        catch {shouldInclude = false;}
 		        if (shouldInclude)
@@ -204,17 +204,17 @@ namespace Diagnostic_Tool
 		            // This could be a boolean or string or number
 		            try
 		            {
-		                Convert.ToDouble(rec[Properties.Resources.DataHeaderLabel]);
+		                Convert.ToDouble(rec["ValueSI"]);
 		            }
 		            catch
 		            {
 		                try
 		                {
-		                    if (!rec[Properties.Resources.DataHeaderLabel].Equals("true"))
+		                    if (!rec["ValueSI"].Equals("true"))
 		                    {
 		                        try
 		                        {
-		                            Convert.ToDouble(rec[Properties.Resources.ErrorHeaderLabel]);
+		                            Convert.ToDouble(rec["CurrentValue"]);
 		                        }
 		                        catch
 		                        {
@@ -243,7 +243,7 @@ namespace Diagnostic_Tool
 		                    newRecordDate.Minute.ToString("00") + ":" +
 		                    newRecordDate.Second.ToString("00") + "." +
 		                    newRecordDate.Millisecond.ToString("000");
-		            var valueString = rec[Properties.Resources.DataHeaderLabel];
+		            var valueString = rec["ValueSI"];
 		            foreach (var dataTable in arrDataTables)
 		            {
 		                // The name is rebuilt from the reading and compared exactly. Readings

@@ -6,8 +6,26 @@ using System.IO;
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// A recorded data archive (JSON): set 0 is the header with one row per recorded parameter,
-    /// each later set is one reading; vehicleInfo holds groups of vehicle/ECU facts.
+    /// A recorded data archive: one JSON file, &lt;user data&gt;\DiagnosticData\DataArchives\&lt;name&gt;.json,
+    /// the name being the recording's start time (DataArchiveScreenManager.ArchiveFileNameFormat).
+    /// The one layout that both readers (Data_Chart_Display_Screen.StartScreen and
+    /// DataArchiveListViewItem.CreateDataSetForExcel) read; every value is a string:
+    /// <code>
+    /// { "dataArchiveSets": [
+    ///     [ { "Description": "EngineSpeed", "Units": "rpm" }, ... ],        set 0: one row per recorded parameter
+    ///     [ { "Description": "EngineSpeed", "Units": "rpm", "Date": "2024-05-01T10:30:00.250",
+    ///         "ValueSI": "812.5", "CurrentValue": "812.5" } ],                each later set: one reading (row 0)
+    ///     ... ],
+    ///   "vehicleInfo": { "ECU": { "Serial": "123456ABCD", ... }, ... } }
+    /// </code>
+    /// Description is the parameter's tag name (the chart shows its text from the database, the
+    /// Excel sheet is named "Description(Units)"); a reading belongs to the header row with the
+    /// same Description and Units. Date and the numbers are read by Convert.ToDateTime and
+    /// Convert.ToDouble. ValueSI is the value as a number; when it is not one, the chart plots
+    /// CurrentValue instead (unless ValueSI is "null") and the export keeps the reading when
+    /// CurrentValue is a number (unless ValueSI is "true"). Header rows named "Time" or "Limits"
+    /// are not charted. Each vehicleInfo group becomes an Excel sheet of that name (a valid sheet
+    /// name), except "Signal_Codes".
     /// </summary>
     public class DataStoredArchive
     {

@@ -85,7 +85,7 @@ namespace Diagnostic_Tool
             // off until the chart is built or loading fails.
             App.Instance.ScreenManager.BackAllowed = false;
 
-            stTitle.Description = Properties.Resources.ResourceManager.GetString(name);
+            stTitle.Description = DataArchiveScreenManager.ConvertDatasetFilenameToReadable(name);
 
             // Clearing the old lines here keeps the Series indexes used by the label bindings
             // starting from zero.
