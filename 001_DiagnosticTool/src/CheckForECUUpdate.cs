@@ -184,7 +184,9 @@ namespace Diagnostic_Tool
                         // error report.
                         App.Log.DebugException("Exception Caught ", e);
 
-                        errorhandler.Invoke(null, "Error: " + e.Message);
+                        // A server that gives no answer at all (refused, unreachable, timed out)
+                        // is reported as NO_INTERNET; an HTTP error answer keeps its message.
+                        errorhandler.Invoke(null, e is WebException && ((WebException)e).Response == null ? ResponseCodes.NO_INTERNET : "Error: " + e.Message);
                         try
                         {
                             string fn = WriteErrorData(postData);
@@ -383,9 +385,13 @@ namespace Diagnostic_Tool
                 CheckForECUUpdateResponseType r = null;
                 try
                 {
-                    // A successful parse of the text "null" gives a null r, which is still passed
-                    // to the result handler.
+                    // A reply that is null or lacks a field the result handler compares goes to
+                    // the error handler like any other unusable reply.
                     r = JsonConvert.DeserializeObject<CheckForECUUpdateResponseType>(response);
+                    if (r == null || r.result == null || r.has_history == null || r.recommendation == null)
+                    {
+                        throw new JsonException("result, has_history or recommendation missing");
+                    }
 
                     // An exception thrown by the result handler is caught below and reported as a
                     // parse error.

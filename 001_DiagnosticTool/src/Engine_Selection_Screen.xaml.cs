@@ -33,6 +33,8 @@ namespace Diagnostic_Tool {
         /// </summary>
         List<object[]> modelList;
         bool gotArduinoResponse;
+        // The serial number the first detection phase read; online identification sends it.
+        string serialNumberRead;
 
         CheckForECUUpdate checkForECUUpdate;
 
@@ -286,7 +288,7 @@ namespace Diagnostic_Tool {
                     if (currentSearch == -4) {
                         err = Properties.Resources.CannotDetermineEngineModelNoIdle;
                     }
-                    this.IdentifyEngineScreen(err);
+                    this.IdentifyEngineScreen(this.serialNumberRead);
                     return;
                 }
 
@@ -335,6 +337,7 @@ namespace Diagnostic_Tool {
             App.Log.Debug("Entering Engine_Selection_Screen determineSearchPriority()");
             int selected = -1;
             this.userCancelled = false;
+            this.serialNumberRead = "";
 
             // First check ECU serial number
             for (int i = 0; i < 3; i++) {
@@ -346,6 +349,7 @@ namespace Diagnostic_Tool {
                             // when no model matches. That is what later turns the result into -4
                             // and skips the phases below.
                             this.gotArduinoResponse = true;
+                            this.serialNumberRead = serialNumber;
                             selected = getMatchingModel(serialNumber);
 
                             if (selected != -1) {

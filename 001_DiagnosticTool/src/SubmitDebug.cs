@@ -62,7 +62,7 @@ namespace Diagnostic_Tool
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.FileName = "robocopy";
-                startInfo.Arguments = String.Format(@"""{0}"" ""{1}"" ", Assembly.GetExecutingAssembly().Location, LogDirectory);
+                startInfo.Arguments = String.Format(@"""{0}"" ""{1}"" ", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LogDirectory);
                 process.StartInfo = startInfo;
                 bool started = process.Start();
                 // Blocks until the copy process ends, so the folder is complete before it is

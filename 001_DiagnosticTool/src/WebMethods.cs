@@ -109,10 +109,10 @@ namespace Diagnostic_Tool
     public static class ResponseCodes
     {
         /// <summary>
-        /// The message CheckForECUUpdate hands its error handler without a server answer (no usable
-        /// ECU id to send); the engine selection screen then opens the serial-number screen, which
-        /// itself goes on to the menu when there is no internet.
+        /// The message CheckForECUUpdate hands its error handler when the update server can't be
+        /// reached; the engine selection screen then opens the serial-number screen, which itself
+        /// goes on to the menu when there is no internet.
         /// </summary>
-        public const string NO_INTERNET = "";
+        public const string NO_INTERNET = "NO_INTERNET";
     }
 }
