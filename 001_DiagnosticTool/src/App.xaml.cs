@@ -122,7 +122,7 @@ namespace Diagnostic_Tool
 
             AppRunMode = Array.Exists(e.Args, a => a.Equals("MODULE", StringComparison.OrdinalIgnoreCase)) ? "MODULE" : "NORMAL";
 
-            // licence: the access level is what the licence grants
+            // licence: no licence can be had, so the access level is the unlicensed level 1
             LicenseSettings = LicenseSettings.Load();
             AccessLevel = LicenseSettings.AccessLevel;
             server = new ServerInfo(LicenseSettings);
@@ -225,24 +225,13 @@ namespace Diagnostic_Tool
         }
 
         /// <summary>
-        /// Works out the internet state (off the UI thread). When the proxy wants credentials the
-        /// user is asked for them and the check runs again; once connected, queued data archives
+        /// Works out the internet state (off the UI thread); once connected, queued data archives
         /// are uploaded and the update server is asked for a newer release.
         /// </summary>
         private void CheckInternet()
         {
             ConnectedToInternet = InternetState.CheckInternetState();
             Log.Debug("Internet state: " + ConnectedToInternet);
-            if (ConnectedToInternet == InternetCheckerState.NeedCredentials)
-            {
-                bool entered = false;
-                Dispatcher.Invoke(new Action(() => entered = new ProxyCredentialsWindow().ShowDialog() == true));
-                if (entered)
-                {
-                    CheckInternet();
-                }
-                return;
-            }
             if (ConnectedToInternet == InternetCheckerState.Connected || ConnectedToInternet == InternetCheckerState.ProxyCredentialsOk)
             {
                 new UploadArchives(r => Log.Debug("Archives uploaded: " + r.result), (ex, msg) => Log.Debug("Archive upload failed: " + msg)).DoUploadArchives();

@@ -49,8 +49,7 @@ namespace Diagnostic_Tool
     }
 
     /// <summary>
-    /// Licence data. The access level is what the licence server confirms for the stored
-    /// registration; without a confirmed registration it is the unlicensed level 1.
+    /// Licence data. The access level is the unlicensed level 1.
     /// </summary>
     public class LicenseSettings
     {
@@ -72,12 +71,11 @@ namespace Diagnostic_Tool
             public string result { get; set; }
             public string message { get; set; }
             public string registration_id { get; set; }
-            public string token { get; set; }
-            public int accesslevel { get; set; }
         }
 
         /// <summary>
-        /// Reads the licence settings and asks the licence server to confirm the stored registration.
+        /// Reads the licence settings. No licence can be had, so the access level stays the
+        /// unlicensed level 1 whatever is stored or configured.
         /// </summary>
         public static LicenseSettings Load()
         {
@@ -86,35 +84,12 @@ namespace Diagnostic_Tool
             ls.RegistrationId = Diagnostic_Tool.Properties.Settings.Default.RegistrationId;
             ls.AccessLevel = UnlicensedAccessLevel;
             ls.AuthToken = "";
-
-            if (!string.IsNullOrEmpty(ls.RegistrationId))
-            {
-                try
-                {
-                    RegistrationResponseType r = Post("/checkregistration",
-                        "registration_id=" + HttpUtility.UrlEncode(ls.RegistrationId) + "&OEM=" + HttpUtility.UrlEncode(ls.OEM) +
-                        "&mobo=" + HttpUtility.UrlEncode(App.GetMotherboardID()));
-                    if (r != null && "OK".Equals(r.result) && r.accesslevel > 0)
-                    {
-                        ls.AccessLevel = r.accesslevel;
-                        ls.AuthToken = r.token ?? "";
-                    }
-                    else
-                    {
-                        App.Log.Debug("Registration not confirmed: " + (r != null ? r.message : ""));
-                    }
-                }
-                catch (Exception ex)
-                {
-                    App.Log.DebugException("Cannot check the registration", ex);
-                }
-            }
             return ls;
         }
 
         /// <summary>
-        /// Registers the product; on success the registration id is stored (its access level is
-        /// confirmed by the licence server on the next start).
+        /// Registers the product; on success the registration id is stored (it raises no access
+        /// level).
         /// </summary>
         public RegistrationResponseType Register(string productKey, string warrantyId, string dealer, string email)
         {

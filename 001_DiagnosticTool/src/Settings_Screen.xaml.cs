@@ -140,6 +140,7 @@ namespace Diagnostic_Tool {
         {
             ListBoxItem li = (ListBoxItem)cmbLanguage.SelectedItem;
             Properties.Settings.Default["Language"] = li.Tag;
+            Properties.Settings.Default.Save();
             e.Handled = true;
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -31,31 +30,10 @@ namespace Diagnostic_Tool
             }
         }
 
-        /// <summary>Writes the program's configuration, with the user's current settings, to <paramref name="path"/>.</summary>
+        /// <summary>Copies the program's own configuration file to <paramref name="path"/>.</summary>
         public static void SaveConfiguration(string path)
         {
-            Diagnostic_Tool.Properties.Settings.Default.Save();
-            string appConfig = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            using (StreamWriter w = new StreamWriter(path))
-            {
-                if (File.Exists(appConfig))
-                {
-                    w.WriteLine(File.ReadAllText(appConfig));
-                }
-                try
-                {
-                    string userConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath;
-                    if (File.Exists(userConfig))
-                    {
-                        w.WriteLine("<!-- " + userConfig + " -->");
-                        w.WriteLine(File.ReadAllText(userConfig));
-                    }
-                }
-                catch (ConfigurationErrorsException ex)
-                {
-                    App.Log.DebugException("SaveConfiguration: no user configuration", ex);
-                }
-            }
+            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, path, true);
         }
     }
 }
