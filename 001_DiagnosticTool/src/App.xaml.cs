@@ -328,7 +328,10 @@ namespace Diagnostic_Tool
             try
             {
                 gdWebInterop = new HtmlInteropClass(null, Diagnostic_Tool.Properties.Settings.Default.GDWebServerPrefix);
-                gdWebServer = new WebServer(GDWebServerResponse, Diagnostic_Tool.Properties.Settings.Default.GDWebServerPrefix);
+                gdWebServer = new WebServer(GDWebServerResponse, Diagnostic_Tool.Properties.Settings.Default.GDWebServerPrefix)
+                {
+                    ContentFolder = HARNESS_LOCATION_NDS
+                };
                 gdWebServer.Run();
                 Log.Debug("GD web server started");
             }
@@ -349,9 +352,17 @@ namespace Diagnostic_Tool
             }
         }
 
+        /// <summary>
+        /// Answers a ?cmd=… request of the local GD web server (on a listener thread); a request without cmd
+        /// is not a command: null leaves it to the server, which answers with the file from the GD content.
+        /// </summary>
         private string GDWebServerResponse(HttpListenerRequest request)
         {
-            string cmd = request.QueryString["cmd"] ?? "";
+            string cmd = request.QueryString["cmd"];
+            if (cmd == null)
+            {
+                return null;
+            }
             int.TryParse(request.QueryString["requestid"], out int requestId);
             string tag = request.QueryString["tag"] ?? "";
             if (Vehicle == null && cmd != "getDeviceCommStatus" && cmd != "log")
@@ -375,7 +386,8 @@ namespace Diagnostic_Tool
                 case "stopGetDataItem":
                     return gdWebInterop.stopGetDataItem(requestId, tag);
                 case "getDataItemValue":
-                    return gdWebInterop.getDataItemValue(requestId, tag);
+                    // it reads the main window, which only the UI thread may touch
+                    return Dispatcher.Invoke(() => gdWebInterop.getDataItemValue(requestId, tag));
                 case "log":
                     gdWebInterop.log(request.QueryString["msg"] ?? "");
                     return ErrorCodes.SUCCESS;

@@ -82,12 +82,13 @@ namespace Diagnostic_Tool
 namespace Diagnostic_Tool.res
 {
     /// <summary>
-    /// Addresses of the guided-diagnostics chart-type service.
+    /// Addresses of the guided-diagnostics chart-type service and of the chart definitions (GDChartUrl + chart id).
     /// </summary>
     public static class URL
     {
         public const string GDChartTypes = "GDChartTypes";
         public const string GDChartTypesLevel1 = "GDChartTypesLevel1";
+        public const string GDChartUrl = "GDChartUrl";
 
         public static Dictionary<string, string> GetURLs()
         {

@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Threading;
 using System.Net;
 using System.Text;
+using System.Web;
 
 namespace Diagnostic_Tool
 {
@@ -59,7 +61,7 @@ namespace Diagnostic_Tool
                                 // The responder runs on a pool thread per request, so it must be
                                 // safe to call concurrently.
                                 string rstr = _responderMethod(cx.Request);
-                                byte[] buf = Encoding.UTF8.GetBytes(rstr);
+                                byte[] buf = rstr != null ? Encoding.UTF8.GetBytes(rstr) : ContentFile(cx);
                                 cx.Response.ContentLength64 = buf.Length;
                                 cx.Response.OutputStream.Write(buf, 0, buf.Length);
                             }
@@ -77,6 +79,36 @@ namespace Diagnostic_Tool
                 }
                 catch { } // suppress any exceptions
             });
+        }
+
+        /// <summary>
+        /// Folder whose files answer the requests the responder leaves to it (a null answer).
+        /// </summary>
+        public string ContentFolder { get; set; }
+
+        /// <summary>
+        /// The file of ContentFolder that the request's path below its prefix names; 404 when there is none.
+        /// </summary>
+        private byte[] ContentFile(HttpListenerContext cx)
+        {
+            string path = cx.Request.Url.AbsolutePath;
+            foreach (string prefix in _listener.Prefixes)
+            {
+                string prefixPath = new Uri(prefix).AbsolutePath;
+                if (path.StartsWith(prefixPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    path = path.Substring(prefixPath.Length);
+                    break;
+                }
+            }
+            string file = Path.Combine(ContentFolder, Uri.UnescapeDataString(path).TrimStart('/'));
+            if (!File.Exists(file))
+            {
+                cx.Response.StatusCode = 404;
+                return new byte[0];
+            }
+            cx.Response.ContentType = MimeMapping.GetMimeMapping(file);
+            return File.ReadAllBytes(file);
         }
 
         public void Stop()

@@ -53,8 +53,14 @@ namespace Diagnostic_Tool.Procedures
             Screens.Base_Screen next;
             switch (getQuestionRecordForNodeID(node).Type.ToUpperInvariant())
             {
-                case "INSTRUCTION": next = sm.Instruction_Node_Screen; break;
-                case "CONCLUSION": next = sm.Conclusion_Node_Screen; break;
+                case "INSTRUCTION":
+                    mw.MainContentPresenter.Content = sm.Instruction_Node_Screen;
+                    sm.Instruction_Node_Screen.StartScreen(this, node);
+                    return;
+                case "CONCLUSION":
+                    mw.MainContentPresenter.Content = sm.Conclusion_Node_Screen;
+                    sm.Conclusion_Node_Screen.StartScreen(this, node);
+                    return;
                 case "TROUBLECODE": next = sm.TroubleCode_Node_Screen; break;
                 case "WARMUP": next = sm.WarmUp_Node_Screen; break;
                 case "IDLESPEED": next = sm.IdleSpeed_Node_Screen; break;
