@@ -46,6 +46,13 @@ namespace Diagnostic_Tool
             return System.Text.Encoding.ASCII.GetBytes(text);
         }
 
+        /// <summary>Lets the user pick a file to open; null when none is picked.</summary>
+        public static string SelectFile(string title)
+        {
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog { Title = title };
+            return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
         /// <summary>Reads an object of type T from its XML text.</summary>
         public static T Deserialize<T>(this string xml)
         {

@@ -516,6 +516,8 @@ namespace Diagnostic_Tool
 					}
 					retryCount++;
 				}
+				// The fix writes the spec number back after the serial number: it is the one read here (null when unreadable, which stops the fix before that write).
+				_cEngineSpecNumber = App.Instance.Vehicle.ECM.ReadIDValue("EngineSpecNumberTagName");
 			}
 			catch (Exception ex)
 			{

@@ -27,6 +27,10 @@ namespace Diagnostic_Tool
             AddMenuButton(Properties.Resources.Reports, Properties.Resources.ReportsToolTip, () => App.Instance.ScreenManager.Reports_Screen);
             AddMenuButton(Properties.Resources.Manual, Properties.Resources.ManualToolTip, () => App.Instance.ScreenManager.Manual_Screen);
             AddMenuButton(Properties.Resources.ResetECU, Properties.Resources.ResetECUToolTip, () => App.Instance.ScreenManager.Reset_ECU_Screen);
+            AddMenuButton(Properties.Resources.UpdateECU, Properties.Resources.UpdateECUToolTip, () => App.Instance.ScreenManager.Update_ECU_Screen);
+            AddMenuButton(Properties.Resources.Reflash, Properties.Resources.ReflashToolTip, () => App.Instance.ScreenManager.Reflash_Screen);
+            AddMenuButton(Properties.Resources.ReplaceECU, Properties.Resources.ReplaceECUToolTip, () => App.Instance.ScreenManager.Replace_ECU_Screen);
+            AddMenuButton(Properties.Resources.UpdateDevice, Properties.Resources.UpdateDeviceToolTip, () => App.Instance.ScreenManager.Update_Device_Screen);
             AddMenuButton(Properties.Resources.Settings, Properties.Resources.SettingsToolTip, () => App.Instance.ScreenManager.Settings_Screen);
         }
 

@@ -1,13 +1,22 @@
+using System;
+using System.Windows;
 using Diagnostic_Tool.Screens;
 
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// Interaction logic for Replace_ECU_Screen.xaml. The engine identity typed here is sent by
-    /// CheckForECUUpdate when it runs the "CREATE" procedure.
+    /// Interaction logic for Replace_ECU_Screen.xaml. The engine identity typed here for a
+    /// replacement ECU is sent by CheckForECUUpdate when it runs the "CREATE" procedure; an update
+    /// the answer recommends is flashed on the Update_ECU_Screen.
     /// </summary>
     public partial class Replace_ECU_Screen : Base_Screen
     {
+        // Taken from the text boxes on Continue: CheckForECUUpdate reads them on a pool thread.
+        private string engineModelNumber = "";
+        private string engineSpecNumber = "";
+        private string engineSerialNumber = "";
+        private string vehicleIdentificationNumber = "";
+
         public Replace_ECU_Screen()
         {
             InitializeComponent();
@@ -15,22 +24,97 @@ namespace Diagnostic_Tool
 
         public string EngineModelNumber
         {
-            get { return txtEngineModelNumber.Text.Trim(); }
+            get { return engineModelNumber; }
         }
 
         public string EngineSpecNumber
         {
-            get { return txtEngineSpecNumber.Text.Trim(); }
+            get { return engineSpecNumber; }
         }
 
         public string EngineSerialNumber
         {
-            get { return txtEngineSerialNumber.Text.Trim(); }
+            get { return engineSerialNumber; }
         }
 
         public string VehicleIdentificationNumber
         {
-            get { return txtVehicleIdentificationNumber.Text.Trim(); }
+            get { return vehicleIdentificationNumber; }
+        }
+
+        public override void StartScreen()
+        {
+            App.Log.Debug("Replace_ECU_Screen.StartScreen");
+            App.Instance.ScreenManager.Back_Screen = App.Instance.ScreenManager.Menu_Screen;
+            ctlVehicleSelected.Description = App.Instance.Vehicle.Description;
+            tbMessage.Text = Properties.Resources.ReplaceECUInitialMessage;
+            // The labels are the database's texts for these names, or the names themselves.
+            lblEngineModelNumber.Content = App.Instance.DataLayerObj.GetDescriptionByTagName("EngineModelNumber", "EngineModelNumber");
+            lblEngineSpecNumber.Content = App.Instance.DataLayerObj.GetDescriptionByTagName("EngineSpecNumber", "EngineSpecNumber");
+            lblEngineSerialNumber.Content = App.Instance.DataLayerObj.GetDescriptionByTagName("EngineSerialNumber", "EngineSerialNumber");
+            lblVehicleIdentificationNumber.Content = App.Instance.DataLayerObj.GetDescriptionByTagName("VehicleIdentificationNumber", "VehicleIdentificationNumber");
+            btnContinue.IsEnabled = true;
+        }
+
+        /// <summary>
+        /// Model, spec and serial number must be given (the VIN may be empty); then the
+        /// replacement is sent to the update server.
+        /// </summary>
+        private void btnContinue_Click(object sender, RoutedEventArgs e)
+        {
+            engineModelNumber = txtEngineModelNumber.Text.Trim();
+            engineSpecNumber = txtEngineSpecNumber.Text.Trim();
+            engineSerialNumber = txtEngineSerialNumber.Text.Trim();
+            vehicleIdentificationNumber = txtVehicleIdentificationNumber.Text.Trim();
+            string invalid = engineModelNumber.Length == 0 ? Properties.Resources.InvalidEngineModelNumber
+                : engineSpecNumber.Length == 0 ? Properties.Resources.InvalidEngineSpecNumber
+                : engineSerialNumber.Length == 0 ? Properties.Resources.InvalidEngineSerialNumber : null;
+            if (invalid != null)
+            {
+                new DialogWindow(invalid).ShowDialog();
+                return;
+            }
+            btnContinue.IsEnabled = false;
+            App.Instance.ScreenManager.BackAllowed = false;
+            tbMessage.Text = Properties.Resources.CheckingForECUUpdate;
+            new CheckForECUUpdate(CheckForECUUpdateResult, CheckForECUUpdateError, "CREATE").DoCheckForECUUpdate();
+        }
+
+        /// <summary>
+        /// "FAILED": the identifiers do not match the engine; a recommended update is flashed;
+        /// otherwise the server's message is shown and the menu opens.
+        /// </summary>
+        private void CheckForECUUpdateResult(CheckForECUUpdate.CheckForECUUpdateResponseType response)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                App.Instance.ScreenManager.BackAllowed = true;
+                btnContinue.IsEnabled = true;
+                if (response != null && response.result == "FAILED")
+                {
+                    tbMessage.Text = Properties.Resources.ReplaceECUIncorrectIdentifiers + "\n" + response.message;
+                    return;
+                }
+                if (Update_ECU_Screen.OffersUpdate(response))
+                {
+                    ((MainWindow)Application.Current.MainWindow).MainContent.Content = App.Instance.ScreenManager.Update_ECU_Screen;
+                    App.Instance.ScreenManager.Update_ECU_Screen.StartScreen(response);
+                    return;
+                }
+                new DialogWindow(response == null ? "" : response.message).ShowDialog();
+                ((MainWindow)Application.Current.MainWindow).MainContent.Content = App.Instance.ScreenManager.Menu_Screen;
+                App.Instance.ScreenManager.Menu_Screen.StartScreen();
+            }));
+        }
+
+        private void CheckForECUUpdateError(Exception ex, string message)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                App.Instance.ScreenManager.BackAllowed = true;
+                btnContinue.IsEnabled = true;
+                tbMessage.Text = Properties.Resources.ECUReplacementServiceNotAvailable + "\n" + message;
+            }));
         }
     }
 }

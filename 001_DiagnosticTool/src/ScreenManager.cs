@@ -64,6 +64,7 @@ namespace Diagnostic_Tool
         private Force_Closed_Open_Loop_Test_Screen m_Force_Closed_Open_Loop_Test_Screen;
         private Adjust_Injector_Time_Test_Screen m_Adjust_Injector_Time_Test_Screen;
         private WriteSK_Screen m_WriteSK_Screen; 
+        private Update_Device_Screen m_Update_Device_Screen;
         private Module_Screen m_Module_Screen;
         private Module_Selection_Screen m_Module_Selection_Screen; 
         private Fix_Serial_Screen m_Fix_Serial_Screen;
@@ -392,6 +393,14 @@ namespace Diagnostic_Tool
         public Idle_Node_Screen Idle_Node_Screen
         {
             get { return m_Idle_Node_Screen == null ? m_Idle_Node_Screen = new Idle_Node_Screen() : m_Idle_Node_Screen; }
+        }
+
+        /// <summary>
+        /// Screen for updating the adapter's firmware (menu entry UpdateDevice).
+        /// </summary>
+        public Update_Device_Screen Update_Device_Screen
+        {
+            get { return m_Update_Device_Screen == null ? m_Update_Device_Screen = new Update_Device_Screen() : m_Update_Device_Screen; }
         }
 
 

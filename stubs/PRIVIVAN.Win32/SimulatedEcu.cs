@@ -1,5 +1,5 @@
 // Stand-in for the engine controllers behind the diagnostic adapter: one simulated ECU answering
-// SAE J1939 (request by PGN, DM1/DM2, DM11/DM3, DM14/DM15/DM16, transport RTS/CTS/BAM both ways)
+// SAE J1939 (request by PGN, DM1/DM2, DM11/DM3, DM14/DM15/DM16 incl. erase and boot-load, transport RTS/CTS/BAM both ways)
 // on the simulated CAN bus from its EcuData, keeping the state it changes. KWP2000: SimulatedEcu.Kwp.cs.
 using System;
 using System.Collections.Generic;
@@ -305,7 +305,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			Message(t.Pgn & 0x3FF00 | ((t.Pgn >> 8 & 0xFF) < 240 ? 0 : t.Pgn & 0xFF), t.Data, sa);
 		}
 
-		/// <summary>DM14 read or write request: answers DM15 (and for a read DM16 with the data).</summary>
+		/// <summary>DM14 read, write, erase or boot-load request: answers DM15 (and for a read DM16 with the data).</summary>
 		void Dm14(byte[] d, int sa)
 		{
 			if (d.Length < 8)
@@ -314,14 +314,24 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			int cmd = (d[1] >> 1) & 0x07;
 			bool spatial = (d[1] & 0x10) != 0;
 			uint ptr = (uint)(d[2] | d[3] << 8 | d[4] << 16 | (spatial ? 0 : d[5] << 24));
-			if (cmd != 1 && cmd != 2)
-				return; // the tool closing an operation (completed/failed) needs no answer
-			if (!Enumerable.Range(0, length).All(i => Data.Memory.ContainsKey(ptr + (uint)i)))
+			// erase 0, read 1, write 2, boot-load 6; the tool closing an operation (completed/failed) needs no answer
+			if (cmd > 2 && cmd != 6)
+				return;
+			// a boot-load starts the image at ptr: that address must be in the ECU's memory
+			if (!Enumerable.Range(0, cmd == 6 ? 1 : length).All(i => Data.Memory.ContainsKey(ptr + (uint)i)))
 			{
 				Dm15(sa, 5, 0, 0);
 				return;
 			}
 			Dm15(sa, 0, length, ptr);
+			if (cmd == 0 || cmd == 6)
+			{
+				// erase: the range reads 0xFF; boot-load: the ECU restarts into what its memory now holds
+				for (int i = 0; i < length && cmd == 0; i++)
+					Data.Memory[ptr + (uint)i] = 0xFF;
+				Dm15(sa, 4, length, ptr);
+				return;
+			}
 			if (cmd == 2)
 			{
 				// write: the data follows in DM16

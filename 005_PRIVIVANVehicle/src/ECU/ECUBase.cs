@@ -15,7 +15,7 @@ namespace PRIVIVANVehicle.ECU
 	/// Shared implementation of the ECU operations (wire mapping: J1939Link.cs), with the definitions
 	/// (data items, freeze frame items, trouble codes, identification fields) from the data layer.
 	/// </summary>
-	public abstract class ECUBase : IECU
+	public abstract partial class ECUBase : IECU
 	{
 		internal const string StatusActive = "Active";
 		internal const string StatusPreviouslyActive = "Previously Active";

@@ -40,5 +40,10 @@ namespace PRIVIVANVehicle.ECU
 		bool WriteIDValue(string tagName, byte[] value);
 		string ReadIDValue(string tagName);
 		byte[] ReadHistogramObject(int objectNumber);
+
+		/// <summary>Reads and checks an image file (Intel HEX) for the next Reflash of that flash type (FlashTypes); throws on an unusable file.</summary>
+		void LoadImageFile(int flashType, string fileSpec);
+		/// <summary>Flashes the loaded image: progress(ReflashState, percent of that state); error(exception or null, message) on failure.</summary>
+		bool Reflash(int flashType, System.Action<byte, float> progress, System.Action<System.Exception, string> error);
 	}
 }

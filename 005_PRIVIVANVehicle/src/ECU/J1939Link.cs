@@ -35,6 +35,14 @@
  * |                                   |   0x02nnnn (p1), data p2,p3,p4 as 3 x uint16 LE |                                                     |
  * | ECU reset (group, mask)           | DM14 Write, Spatial, space 0x03, pointer      | as identification write                                |
  * |                                   |   0x03nnnn (group), data [mask]               |                                                       |
+ * | reflash: erase (flash type Full)  | DM14 Erase, pointer type Memory, address and  | DM15 Proceed (or Busy), then DM15 OpCompleted when   |
+ * |   per image block                 |   length of the block                          |   erased (30 s)                                      |
+ * | reflash: write per image block    | as identification field write, blocks of at   | as identification write                               |
+ * |                                   |   most 256 contiguous bytes of the image       |                                                       |
+ * | reflash: boot-load (not for       | DM14 BootLoad, pointer type Memory, address = | DM15 Proceed (or Busy), then DM15 OpCompleted when   |
+ * |   CalibrationOnly)                |   the image's lowest address, length 0         |   the ECU runs the new image (30 s)                  |
+ * The image file is Intel HEX (ECUImage.cs). No engine here uses DM18 security or a DM15 seed: the key
+ * field of every DM14 is 0xFFFF.
  * A spatial pointer carries its space in bits 16-23 as well as in the space byte, so an ECU that
  * addresses spatial memory by the 24-bit pointer alone keeps the spaces apart.
  * A DM15 with status OpFailed/Busy, an Acknowledgment with byte0 != 0, or no reply before the timeout
@@ -71,6 +79,8 @@ namespace PRIVIVANVehicle.ECU
 
 		private const int Timeout = 750;
 		private const int Retries = 1;
+		/// <summary>Longest wait for an erase or boot-load to complete.</summary>
+		private const int CommandTimeout = 30000;
 
 		/// <summary>Text of the last refusal or missing reply.</summary>
 		internal string LastError { get; private set; }
@@ -203,6 +213,37 @@ namespace PRIVIVANVehicle.ECU
 				}
 				LastError = "No response to memory read";
 				return null;
+			});
+		}
+
+		/// <summary>DM14 erase or boot-load (no data); true when the ECU reports the operation completed after its
+		/// Proceed / Busy answers.</summary>
+		internal bool MemoryCommand(J1939Engine.MemAccessCommand cmd, int ptr, int length)
+		{
+			return WithReplies(PgnsTo(0xD800), queue =>
+			{
+				J1939Packet req = J1939Engine.DM14(ToolAddress, _ecu, cmd, length, J1939Engine.MemAccessPtrType.Memory, ptr, 0, 0xFFFF);
+				J1939Packet p = null;
+				for (int attempt = 0; attempt <= Retries && p == null; attempt++)
+				{
+					_engine.Send(req);
+					queue.TryTake(out p, Timeout);
+				}
+				while (p != null)
+				{
+					J1939Engine.DM15Message m = J1939Engine.DM15(p);
+					if (m.status == J1939Engine.MemAccessResponse.OpCompleted)
+						return true;
+					if (m.status != J1939Engine.MemAccessResponse.Proceed && m.status != J1939Engine.MemAccessResponse.Busy)
+					{
+						LastError = "Memory " + cmd + " refused (" + m.status + ")";
+						return false;
+					}
+					if (!queue.TryTake(out p, CommandTimeout))
+						p = null;
+				}
+				LastError = "No completion of memory " + cmd;
+				return false;
 			});
 		}
 

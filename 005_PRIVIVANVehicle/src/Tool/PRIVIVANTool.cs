@@ -228,6 +228,18 @@ namespace PRIVIVAN.Tool
 				return engine;
 			}
 		}
+
+		/// <summary>Writes a firmware image into the adapter (SLDevice.UpdateFirmware): returns at once, progress
+		/// reports every outcome. Throws when no adapter is connected.</summary>
+		public void UpdateFirmware(byte[] image, EventHandler<UpdateFirmwareProgressArgs> progress)
+		{
+			lock (_lock)
+			{
+				if (_device == null)
+					throw new InvalidOperationException("No adapter connected");
+				_device.UpdateFirmware(image, progress);
+			}
+		}
 		#endregion
 
 		#region state
@@ -355,6 +367,7 @@ namespace PRIVIVAN.Tool
 			internal abstract bool Connected { get; }
 			internal abstract string ConnectionString { get; }
 			internal abstract J1939Engine OpenJ1939(byte toolAddress, byte ecuAddress, int bus);
+			internal abstract void UpdateFirmware(byte[] image, EventHandler<UpdateFirmwareProgressArgs> progress);
 
 			protected void RaiseReceived(byte[] f) { FrameReceived?.Invoke(f); }
 			protected void RaiseSent(byte[] f) { FrameSent?.Invoke(f); }
@@ -386,6 +399,8 @@ namespace PRIVIVAN.Tool
 			{
 				return _dev.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(toolAddress, ecuAddress, (BusNumber)bus));
 			}
+
+			internal override void UpdateFirmware(byte[] image, EventHandler<UpdateFirmwareProgressArgs> progress) { _dev.UpdateFirmware(image, progress); }
 		}
 	}
 }
