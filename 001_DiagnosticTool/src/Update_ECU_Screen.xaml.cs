@@ -83,17 +83,30 @@ namespace Diagnostic_Tool
             pbProgress.Value = 0;
 
             IECU ecu = App.Instance.Vehicle.ECUs.FirstOrDefault(e => e.ECUDBIdentifier == response.ecu_id) ?? App.Instance.Vehicle.ECM;
-            string file = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(response.url).LocalPath));
             if (downloader != null)
             {
                 downloader.Dispose();
             }
-            downloader = new FileDownloader(response.url, file,
-                (ev, percent) => Dispatcher.BeginInvoke(new Action(() => pbProgress.Value = percent)),
-                error => Dispatcher.BeginInvoke(new Action(() => Finish(Properties.Resources.ECUUpdateServiceNotAvailable + "\n" + (error == null ? "" : error.Message)))),
-                () => Dispatcher.BeginInvoke(new Action(() => ReflashProgress.Run(() => ecu, FlashTypes.Full, file, tbMessage, pbProgress,
-                    ok => Finish((ok ? Properties.Resources.UpdateComplete : Properties.Resources.UpdateFailed) + "\n" + tbMessage.Text)))));
-            downloader.StartDownload();
+            try
+            {
+                string file = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(response.url).LocalPath));
+                downloader = new FileDownloader(response.url, file,
+                    (ev, percent) => Dispatcher.BeginInvoke(new Action(() => pbProgress.Value = percent)),
+                    error => Dispatcher.BeginInvoke(new Action(() => DownloadFailed(error))),
+                    () => Dispatcher.BeginInvoke(new Action(() => ReflashProgress.Run(() => ecu, FlashTypes.Full, file, tbMessage, pbProgress,
+                        ok => Finish((ok ? Properties.Resources.UpdateComplete : Properties.Resources.UpdateFailed) + "\n" + tbMessage.Text)))));
+                downloader.StartDownload();
+            }
+            catch (Exception ex)
+            {
+                DownloadFailed(ex);
+            }
+        }
+
+        private void DownloadFailed(Exception error)
+        {
+            App.Log.DebugException("ECU update download failed", error);
+            Finish(Properties.Resources.ECUUpdateServiceNotAvailable + "\n" + (error == null ? "" : error.Message));
         }
 
         /// <summary>

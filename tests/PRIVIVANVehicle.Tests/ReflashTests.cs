@@ -18,7 +18,7 @@ namespace PRIVIVANVehicle.Tests
 		readonly PRIVIVANTool tool;
 		readonly Vehicle vehicle;
 		readonly string file = Path.GetTempFileName();
-		/// <summary>DM14 commands the tool sent (J1939-73 command numbers: 0 erase, 2 write, 6 boot-load).</summary>
+		/// <summary>DM14 erase (0), write (2) and boot-load (6) commands the tool sent.</summary>
 		readonly List<int> commands = new List<int>();
 		readonly List<Tuple<byte, float>> progress = new List<Tuple<byte, float>>();
 		readonly List<string> errors = new List<string>();
@@ -28,9 +28,10 @@ namespace PRIVIVANVehicle.Tests
 			tool = Sim.Tool(engine);
 			SimulatedAdapter.Current.Bus.FrameSent += (f, sender) =>
 			{
-				if ((f.Id >> 16 & 0xFF) == 0xD9 && (f.Id & 0xFF) == 0xF9)
+				int command = f.Data.Length > 1 ? f.Data[1] >> 1 & 0x07 : -1;
+				if ((f.Id >> 16 & 0xFF) == 0xD9 && (f.Id & 0xFF) == 0xF9 && (command == 0 || command == 2 || command == 6))
 					lock (commands)
-						commands.Add(f.Data[1] >> 1 & 0x07);
+						commands.Add(command);
 			};
 			vehicle = new Vehicle(Sim.Log, tool, 4, Sim.Database(), VehicleID: 100, CommType: 1, DefaultConfiguration: "");
 		}
