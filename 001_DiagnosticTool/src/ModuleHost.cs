@@ -109,7 +109,8 @@ namespace Diagnostic_Tool
                 module.StartReceivingCANFrames = StartReceivingCANFrames;
                 module.StopReceivingCANFrames = StopReceivingCANFrames;
                 module.SendCANFrame = SendCANFrame;
-                // Reflash and LoadImageFile go to IECU.Reflash / IECU.LoadImageFile of the ECU (ECU update, issue 13).
+                module.LoadImageFile = (ecuid, flashtype, filespec) => OnEcu(ecuid, e => { e.LoadImageFile(flashtype, filespec); return true; }, false);
+                module.Reflash = (ecuid, flashtype, progress, error) => OnEcu(ecuid, e => e.Reflash(flashtype, (state, percent) => progress(state, percent), (ex, message) => error(ex, message)), false);
                 log.Debug("Starting module " + module.ModuleName + " for vehicle " + vehicle.VehicleId);
                 module.StartModule(ModuleVehicle());
             }
