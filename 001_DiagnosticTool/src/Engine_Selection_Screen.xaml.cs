@@ -712,8 +712,8 @@ namespace Diagnostic_Tool {
                 this.Cursor = Cursors.Arrow;
                 this.PreferencesControl.PreferencesButton.IsEnabled = true;
 
-                // has_history and result are compared as strings, so a null value would throw
-                // inside the dispatched action.
+                // A reply without has_history, result or recommendation went to the error
+                // handler, so the comparisons below always have a value.
                 if (response.has_history.Equals("true")) {
                     App.Instance.Vehicle.HasHistory = true;
                     App.Log.Debug("Switching on new Copy Configuration based on ServiceHTTP result");

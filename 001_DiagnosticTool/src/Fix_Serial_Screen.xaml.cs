@@ -495,7 +495,7 @@ namespace Diagnostic_Tool
 							{
 								//Get the ECUID Information
 								Object[] ecuIdInfo = ecu.EcuId.GetECUIDNameAndValueById((int)val[1]);
-								if (ecuIdInfo[1] != null)
+								if (!string.IsNullOrEmpty((string)ecuIdInfo[1]))
 								{
 									//We have the ECUID value so no need to try again.
 									bNeedLogin = false;
