@@ -2893,12 +2893,6 @@ namespace Diagnostic_Tool.Properties {
             }
         }
         
-        public static string ErrorHeaderLabel {
-            get {
-                return ResourceManager.GetString("ErrorHeaderLabel", resourceCulture);
-            }
-        }
-        
         public static string ExcelSpreadsheetFiles {
             get {
                 return ResourceManager.GetString("ExcelSpreadsheetFiles", resourceCulture);
