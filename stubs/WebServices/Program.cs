@@ -88,7 +88,7 @@ namespace WebServices
 					WdApi(c, seg.Length > 2 ? seg[2] : "", Form(text));
 					return;
 				case "uploadarchives":
-					Json(c, new { result = "success", message = "stored " + Store("archive_" + Get(Form(text), "vin"), ".txt", body) });
+					Json(c, new { result = "success", message = "stored " + Store("archive", ".txt", body) });
 					return;
 				case "sendreport":
 				case "senddebug":
