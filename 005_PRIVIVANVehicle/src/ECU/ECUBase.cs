@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using NLog;
 using PRIVIVAN.Data;
@@ -128,8 +127,7 @@ namespace PRIVIVANVehicle.ECU
 
 		private static string[] SplitStar(byte[] data)
 		{
-			string s = Encoding.ASCII.GetString(data.TakeWhile(b => b != 0x00 && b != 0xFF).ToArray());
-			return s.Split('*').Select(x => x.Trim()).ToArray();
+			return ECUId.Format(data, "ascii").Split('*').Select(x => x.Trim()).ToArray();
 		}
 		#endregion
 
@@ -162,13 +160,19 @@ namespace PRIVIVANVehicle.ECU
 				gd = GDAmber;
 			for (int i = 2; i + 3 < dm.Length; i += 4)
 			{
-				int spn = dm[i] | (dm[i + 1] << 8) | ((dm[i + 2] & 0xE0) << 11);
+				int spn = Spn(dm, i);
 				int fmi = dm[i + 2] & 0x1F;
 				if (spn == 0 || (dm[i] == 0xFF && dm[i + 1] == 0xFF))
 					continue;
 				codes.Add(MakeTroubleCode(spn, fmi, status, gd));
 			}
 			return codes;
+		}
+
+		/// <summary>The SPN of the 4-byte J1939 DTC at i (wire mapping: J1939Link.cs).</summary>
+		private static int Spn(byte[] d, int i)
+		{
+			return d[i] | (d[i + 1] << 8) | ((d[i + 2] & 0xE0) << 11);
 		}
 
 		private TroubleCode MakeTroubleCode(int spn, int fmi, string status, string gd)
@@ -427,7 +431,7 @@ namespace PRIVIVANVehicle.ECU
 				int len = dm25[i];
 				if (len < 4 || len == 0xFF || i + 1 + len > dm25.Length)
 					break;
-				int fspn = dm25[i + 1] | (dm25[i + 2] << 8) | ((dm25[i + 3] & 0xE0) << 11);
+				int fspn = Spn(dm25, i + 1);
 				int ffmi = dm25[i + 3] & 0x1F;
 				if (fspn == spn && ffmi == fmi)
 				{
