@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
-using PRIVIVAN.Data;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.Win32.WinUSB.Simulation;
@@ -10,33 +9,18 @@ using Xunit;
 
 namespace PRIVIVANVehicle.Tests
 {
-	using PRIVIVAN.Tool;
-
 	/// <summary>The vehicle API members the plug-in module host's callbacks run through, over the simulated adapter.</summary>
-	public class ModuleHostTests : System.IDisposable
+	public partial class VehicleJobTests
 	{
-		readonly IDataLayer db = Sim.Database();
-		readonly EcuData engine = Sim.Engine();
-		readonly PRIVIVANTool tool;
-		readonly Vehicle vehicle;
-		readonly ECU_Engine_Brivetia_J1939 ecm;
-
-		public ModuleHostTests()
+		ECU_Engine_Brivetia_J1939 OpenEcm()
 		{
-			tool = Sim.Tool(engine);
-			vehicle = new Vehicle(Sim.Log, tool, 4, db, VehicleID: 100, CommType: 1, DefaultConfiguration: "");
-			ecm = (ECU_Engine_Brivetia_J1939)vehicle.ECM;
-		}
-
-		public void Dispose()
-		{
-			vehicle.Dispose();
-			tool.Dispose();
+			return (ECU_Engine_Brivetia_J1939)Open().ECM;
 		}
 
 		[Fact]
 		public void MemoryIsReadAndWrittenBySpaceAndOffset()
 		{
+			var ecm = OpenEcm();
 			Assert.Equal("SN12345", Encoding.ASCII.GetString(ecm.ReadMemory(0, 0x1000, 7, false)));
 			Assert.Equal(Enumerable.Range(0, 28).Select(i => (byte)i), ecm.ReadMemory(1, 1, 28, false));
 			Assert.True(ecm.WriteMemory(0, 0x1010, new byte[] { 9, 8, 7, 6 }));
@@ -51,6 +35,7 @@ namespace PRIVIVANVehicle.Tests
 		[Fact]
 		public void DataItemIsReadByIdOnlyWithinTheAccessLevel()
 		{
+			var ecm = OpenEcm();
 			db.Query("INSERT INTO EFI_DataItem(EFI_DataItem_ID,ECU_ID,EFI_ECU_ID,DataItemDescriptionAbbreviation,IsNotAccessible,ECUAddress,RequestID)"
 				+ " VALUES(686,10,10,'HIDDEN',2,'00',65262)");
 			Assert.Equal("90", ecm.ReadDataItem(685));
@@ -60,6 +45,7 @@ namespace PRIVIVANVehicle.Tests
 		[Fact]
 		public void OutputTestWithTimeoutWritesItsArguments()
 		{
+			var ecm = OpenEcm();
 			Assert.True(ecm.RunOutputStateTest(685, 1, 2, 3, 2000));
 			Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0 }, Enumerable.Range(0, 6).Select(i => engine.Memory[0x0202ADu + (uint)i]));
 		}
@@ -67,6 +53,7 @@ namespace PRIVIVANVehicle.Tests
 		[Fact]
 		public void CanFramesGoOutAndComeInOnTheAdapterTheVehicleHolds()
 		{
+			Open();
 			var sent = new BlockingCollection<CanFrame>();
 			var received = new BlockingCollection<CANPacket>();
 			SimulatedAdapter.Current.Bus.FrameSent += (f, sender) => sent.Add(f);
@@ -74,12 +61,12 @@ namespace PRIVIVANVehicle.Tests
 			{
 				can.PacketReceived += (s, e) => received.Add((CANPacket)e.Data);
 				can.Send((short)0x321, 1, 2, 3);
-				CanFrame f = VehicleJobTests.Within(sent, x => x.Id == 0x321);
+				CanFrame f = Within(sent, x => x.Id == 0x321);
 				Assert.Equal(1, f.Bus);
 				Assert.Equal(new byte[] { 1, 2, 3 }, f.Data);
 
 				SimulatedAdapter.Current.Bus.Transmit(new CanFrame(1, 0x18FEF100, true, new byte[] { 4, 5 }), 0, this);
-				CANPacket p = VehicleJobTests.Within(received, x => x.ExtendedId == 0x18FEF100);
+				CANPacket p = Within(received, x => x.ExtendedId == 0x18FEF100);
 				Assert.Equal(new byte[] { 4, 5 }, p.Payload);
 				Assert.Equal(1, p.Packet[0] & 0x0F);
 			}

@@ -37,7 +37,7 @@ namespace PRIVIVANVehicle.Tests
 			return vehicle = new Vehicle(Sim.Log, tool, 4, db, VehicleID: id, CommType: 1, DefaultConfiguration: "");
 		}
 
-		internal static T Within<T>(BlockingCollection<T> q, Func<T, bool> match)
+		static T Within<T>(BlockingCollection<T> q, Func<T, bool> match)
 		{
 			T item;
 			DateTime end = DateTime.UtcNow.AddSeconds(5);
