@@ -389,6 +389,14 @@ namespace Diagnostic_Tool
         }
 
 
+        /// <summary>
+        /// The behaviour of the chart with the given tag; null when there is none.
+        /// </summary>
+        private T GetBehaviour<T>(string tag) where T : BehaviourBase
+        {
+            return ((BehaviourManager)chMainChart.Behaviour).Behaviours.OfType<T>().FirstOrDefault(b => Equals(b.Tag, tag));
+        }
+
         //
         // Method: ZoomAndTrackBall - Turns zoom and trackball on and off as needed
         //
