@@ -145,7 +145,7 @@ namespace Diagnostic_Tool
 
             hotKeys = new HotKeys();
 
-            if (SystemInfoStore.Read().TryGetValue("ServerMode", out string serverMode) && serverMode.Contains("NET"))
+            if (SystemInfoStore.Read()["ServerMode"].Contains("NET"))
             {
                 StartGDWebServer();
             }
