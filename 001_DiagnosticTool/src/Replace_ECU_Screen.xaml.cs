@@ -11,36 +11,16 @@ namespace Diagnostic_Tool
     /// </summary>
     public partial class Replace_ECU_Screen : Base_Screen
     {
-        // Taken from the text boxes on Continue: CheckForECUUpdate reads them on a pool thread.
-        private string engineModelNumber = "";
-        private string engineSpecNumber = "";
-        private string engineSerialNumber = "";
-        private string vehicleIdentificationNumber = "";
-
         public Replace_ECU_Screen()
         {
             InitializeComponent();
         }
 
-        public string EngineModelNumber
-        {
-            get { return engineModelNumber; }
-        }
-
-        public string EngineSpecNumber
-        {
-            get { return engineSpecNumber; }
-        }
-
-        public string EngineSerialNumber
-        {
-            get { return engineSerialNumber; }
-        }
-
-        public string VehicleIdentificationNumber
-        {
-            get { return vehicleIdentificationNumber; }
-        }
+        // Taken from the text boxes on Continue: CheckForECUUpdate reads them on a pool thread.
+        public string EngineModelNumber { get; private set; } = "";
+        public string EngineSpecNumber { get; private set; } = "";
+        public string EngineSerialNumber { get; private set; } = "";
+        public string VehicleIdentificationNumber { get; private set; } = "";
 
         public override void StartScreen()
         {
@@ -62,13 +42,13 @@ namespace Diagnostic_Tool
         /// </summary>
         private void btnContinue_Click(object sender, RoutedEventArgs e)
         {
-            engineModelNumber = txtEngineModelNumber.Text.Trim();
-            engineSpecNumber = txtEngineSpecNumber.Text.Trim();
-            engineSerialNumber = txtEngineSerialNumber.Text.Trim();
-            vehicleIdentificationNumber = txtVehicleIdentificationNumber.Text.Trim();
-            string invalid = engineModelNumber.Length == 0 ? Properties.Resources.InvalidEngineModelNumber
-                : engineSpecNumber.Length == 0 ? Properties.Resources.InvalidEngineSpecNumber
-                : engineSerialNumber.Length == 0 ? Properties.Resources.InvalidEngineSerialNumber : null;
+            EngineModelNumber = txtEngineModelNumber.Text.Trim();
+            EngineSpecNumber = txtEngineSpecNumber.Text.Trim();
+            EngineSerialNumber = txtEngineSerialNumber.Text.Trim();
+            VehicleIdentificationNumber = txtVehicleIdentificationNumber.Text.Trim();
+            string invalid = EngineModelNumber.Length == 0 ? Properties.Resources.InvalidEngineModelNumber
+                : EngineSpecNumber.Length == 0 ? Properties.Resources.InvalidEngineSpecNumber
+                : EngineSerialNumber.Length == 0 ? Properties.Resources.InvalidEngineSerialNumber : null;
             if (invalid != null)
             {
                 new DialogWindow(invalid).ShowDialog();
