@@ -53,8 +53,8 @@ namespace Diagnostic_Tool
                 return;
             }
             double value;
-            if (double.TryParse(shown, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
-                || double.TryParse(shown, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
+            // the vehicle writes values, and their unit conversion, in the invariant culture
+            if (double.TryParse(shown, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
             {
                 series.Add(new DataPoint<DateTime, double>(DateTime.Now, value));
                 if (series.Count > MaxPoints)
