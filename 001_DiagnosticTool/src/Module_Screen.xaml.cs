@@ -29,7 +29,8 @@ namespace Diagnostic_Tool
 
         /// <summary>
         /// Starts the module (off the UI thread: it talks to the vehicle at once). Runs again when Settings
-        /// goes back here in MODULE run mode, after ScreenManager.ScreenChanged stopped the module.
+        /// goes back here in MODULE run mode; each way here runs ScreenManager.ScreenChanged first, which
+        /// stops the module started before.
         /// </summary>
         public override void StartScreen()
         {
@@ -41,7 +42,6 @@ namespace Diagnostic_Tool
             Vehicle vehicle = App.Instance.Vehicle;
             vehicleSelected.Description = vehicle == null ? "" : vehicle.Description;
             lbMessages.Items.Clear();
-            StopScreen();
             if (Module == null || vehicle == null)
             {
                 title.Description = Properties.Resources.ModuleNotFound;
