@@ -281,13 +281,6 @@ namespace Diagnostic_Tool {
                 // close the wait window and restore the controls, so this path returns without
                 // dispatching anything itself.
                 if (currentSearch == -3 || currentSearch == -4) {
-                    String err = Properties.Resources.CannotDetermineEngineModel;
-                    if (currentSearch == -3) {
-                        err = Properties.Resources.CannotDetermineEngineModel;
-                    }
-                    if (currentSearch == -4) {
-                        err = Properties.Resources.CannotDetermineEngineModelNoIdle;
-                    }
                     this.IdentifyEngineScreen(this.serialNumberRead);
                     return;
                 }

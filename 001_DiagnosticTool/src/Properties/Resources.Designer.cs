@@ -2875,12 +2875,6 @@ namespace Diagnostic_Tool.Properties {
             }
         }
         
-        public static string CannotDetermineEngineModelNoIdle {
-            get {
-                return ResourceManager.GetString("CannotDetermineEngineModelNoIdle", resourceCulture);
-            }
-        }
-        
         public static string DataHeaderLabel {
             get {
                 return ResourceManager.GetString("DataHeaderLabel", resourceCulture);
