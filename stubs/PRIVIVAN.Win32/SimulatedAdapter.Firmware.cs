@@ -135,16 +135,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			{
 				int n = (data.Length + 6) / 7;
 				for (int seq = 1; seq <= n; seq++)
-				{
-					var dt = new byte[8];
-					for (int i = 0; i < 7; i++)
-					{
-						int k = (seq - 1) * 7 + i;
-						dt[1 + i] = k < data.Length ? data[k] : (byte)0xFF;
-					}
-					dt[0] = (byte)seq;
-					Bus.Transmit(new CanFrame(bus, id, true, dt), gap * (seq - 1), this);
-				}
+					Bus.Transmit(new CanFrame(bus, id, true, SimulatedEcu.Dt(data, seq)), gap * (seq - 1), this);
 			}
 			else
 			{

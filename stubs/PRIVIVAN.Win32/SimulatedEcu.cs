@@ -144,20 +144,21 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			if (t.Broadcast)
 			{
 				for (int seq = 1; seq <= t.Packets; seq++)
-					SendFrame(PgnTpDt, Dt(t, seq), 0xFF, 7, BamGapMs * seq);
+					SendFrame(PgnTpDt, Dt(t.Data, seq), 0xFF, 7, BamGapMs * seq);
 			}
 			else
 				_tx[dest] = t;
 		}
 
-		static byte[] Dt(Transfer t, int seq)
+		/// <summary>TP.DT frame seq (1..n) of a message: [seq][its 7 bytes, padded with 0xFF].</summary>
+		internal static byte[] Dt(byte[] data, int seq)
 		{
 			var dt = new byte[8];
 			dt[0] = (byte)seq;
 			for (int i = 0; i < 7; i++)
 			{
 				int k = (seq - 1) * 7 + i;
-				dt[1 + i] = k < t.Data.Length ? t.Data[k] : (byte)0xFF;
+				dt[1 + i] = k < data.Length ? data[k] : (byte)0xFF;
 			}
 			return dt;
 		}
@@ -254,7 +255,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 					{
 						int start = d[2] == 0 ? 1 : d[2];
 						for (int seq = start; seq < start + d[1] && seq <= t.Packets; seq++)
-							SendFrame(PgnTpDt, Dt(t, seq), sa, 7, 0);
+							SendFrame(PgnTpDt, Dt(t.Data, seq), sa, 7, 0);
 					}
 					break;
 				case 0x13:
