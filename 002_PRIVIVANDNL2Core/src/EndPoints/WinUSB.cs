@@ -160,13 +160,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 catch (IOException)
                 {
                     // The device went away while open: report it as disconnected.
-                    if (_reading && _device == device)
-                    {
-                        _device = null;
-                        _reading = false;
-                        device.Dispose();
+                    if (_reading && _device == device && Close())
                         PostDisconnect();
-                    }
                     return;
                 }
                 if (n <= 0)
