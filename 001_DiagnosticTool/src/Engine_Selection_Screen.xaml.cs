@@ -103,7 +103,11 @@ namespace Diagnostic_Tool {
                 PreferencesManager.ManagerObj.PreferencesDict = d;
             }
 
-            List<object[]> list = App.Instance.DataLayerObj.GetAllVehiclesSorted(accessLevel, currentDate);
+            // The rows come as ProductLine, vehicle id, ModelYear, Model, BrandTag; they are put in the
+            // order this screen reads, with comm type 1 (as the probes use) and the vehicle's picture.
+            List<object[]> list = App.Instance.DataLayerObj.GetAllVehiclesSorted(accessLevel, currentDate)
+                .Select(r => new object[] { r[1], r[0], r[2], r[4], r[3], 1,
+                    App.Instance.DataLayerObj.GetImagePathFromVehicleId(Convert.ToInt32(r[1]), accessLevel) ?? "" }).ToList();
             modelList = new List<object[]>();
 
             foreach (object[] o in list) {

@@ -104,8 +104,8 @@ namespace PRIVIVAN.Tests
 		public void VehicleCatalogue()
 		{
 			// release level 4 and calibration expiring before the date
-			Assert.Equal(new object[] { 100L, "PL1", "2016", "BR", "V158157", 1L, "e100.png" }, dl.GetAllVehiclesSorted(4, "2025-01-01").Single());
-			Assert.Equal(new object[] { 100L, 101L }, dl.GetAllVehiclesSorted(4, "2031-01-01").Select(r => r[0]));
+			Assert.Equal(new object[] { "PL1", 100L, "2016", "V158157", "BR" }, dl.GetAllVehiclesSorted(4, "2025-01-01").Single());
+			Assert.Equal(new object[] { 100L, 101L }, dl.GetAllVehiclesSorted(4, "2031-01-01").Select(r => r[1]));
 			Assert.Equal("100", dl.GetVehicleIdFromModelNumberAndSpec("V158157", "S100"));
 			Assert.Equal(new long[] { 100, 101, 104 }, Ids(dl.GetVehicleIdsFromModelNumberStartsWith("V158")).OrderBy(i => i));
 			Assert.Equal("V158157", dl.GetModelNumberFromMfgNum("S100"));
@@ -143,7 +143,7 @@ namespace PRIVIVAN.Tests
 			Assert.Equal("0x20", dl.GetEcuIdFieldIndex(0, "EFI_ECU_ID=1"));
 			Assert.Equal(4, dl.GetEcuIdDataLength(0, "EFI_ECU_ID=1"));
 			Assert.Equal("hex|decimal", dl.GetEcuIdDisplayAsFunction(0, "EFI_ECU_ID=1"));
-			Assert.Equal(new[] { 1L }, dl.GetAllECUID_Ids(100).Select(r => (long)r[0]).Distinct());
+			Assert.Equal(new object[] { 1L }, dl.GetAllECUID_Ids(100).Single());
 			Assert.Equal(new List<long> { 1001, 1000, 1002 }, Ids(dl.GetAllECUIDItems(1, 0)));
 			Assert.Equal(new List<long> { 1002 }, Ids(dl.GetAllECUIDItems(1, 3))); // a level > 0 matches exactly
 			Assert.Equal(new List<long> { 1001 }, Ids(dl.GetVINAndModelNumberECUIDItems(1, 0)));

@@ -267,11 +267,10 @@ namespace PRIVIVANVehicle.ECU
 			}
 			l = new DataItemLayout();
 			int.TryParse(_dataLayer.GetFieldForDataItem("RequestID", id), out l.RequestId);
-			string bits = _dataLayer.GetFieldForDataItem(
-				"(select L.IoMsgStartOffset||','||L.IoMsgBitLength from EFI_DataItemInputSignal as S join EFI_DataLabel as L on L.EFI_DataLabel_ID=S.EFI_DataLabel_ID"
-				+ " where S.EFI_DataItem_ID=EFI_DataItem.EFI_DataItem_ID or S.DataItem_ID=EFI_DataItem.EFI_DataItem_ID limit 1)", id);
-			string[] parts = (bits ?? "").Split(',');
-			if (parts.Length != 2 || !int.TryParse(parts[0], out l.StartBit) || !int.TryParse(parts[1], out l.BitLength) || l.BitLength <= 0)
+			object[] bits = _dataLayer.Query(
+				"select L.IoMsgStartOffset,L.IoMsgBitLength from EFI_DataItemInputSignal as S join EFI_DataLabel as L on L.EFI_DataLabel_ID=S.EFI_DataLabel_ID"
+				+ " where S.EFI_DataItem_ID=? or S.DataItem_ID=? limit 1", id, id).FirstOrDefault() ?? new object[2];
+			if (!int.TryParse(Convert.ToString(bits[0]), out l.StartBit) || !int.TryParse(Convert.ToString(bits[1]), out l.BitLength) || l.BitLength <= 0)
 			{
 				l.StartBit = 0;
 				l.BitLength = 8;

@@ -116,7 +116,8 @@ namespace PRIVIVANVehicle
 			return new ECU_Engine_Brivetia_J1939(_dataLayer, _log, _accessLevel, VehicleId, id, description, address, engineType);
 		}
 
-		/// <summary>Identification fields: rows [field id (EFI_ECU), owning ECU id, tag, access level] of the vehicle, described by GetEcuIdRow.</summary>
+		/// <summary>Identification fields: the field ids (EFI_ECU, described by GetEcuIdRow) of the vehicle, each with
+		/// the owning ECU, tag and access level of its data item.</summary>
 		private void LoadIdentificationFields(int vehicleId)
 		{
 			if (_dataLayer == null)
@@ -125,29 +126,35 @@ namespace PRIVIVANVehicle
 			{
 				foreach (object[] row in _dataLayer.GetAllECUID_Ids(vehicleId))
 				{
-					if (row.Length < 3 || row[0] is DBNull || row[1] is DBNull)
+					if (row[0] is DBNull)
 						continue;
 					int fieldId = Convert.ToInt32(row[0]);
-					int owner = Convert.ToInt32(row[1]);
-					ECUBase ecu = ECUs.OfType<ECUBase>().FirstOrDefault(e => e.ECUDBIdentifier == owner);
-					if (ecu == null)
-						continue;
-					object[] def = _dataLayer.GetEcuIdRow(fieldId);
-					string start = def[5]?.ToString() ?? "0";
-					if (start.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-						start = start.Substring(2);
-					var f = new ECUId.Field
+					foreach (object[] item in _dataLayer.GetAllECUIDItems(fieldId, 0))
 					{
-						Id = fieldId,
-						Tag = row[2]?.ToString() ?? "",
-						Name = def[3]?.ToString(),
-						Address = (int)uint.Parse(start, NumberStyles.HexNumber, CultureInfo.InvariantCulture),
-						Length = Convert.ToInt32(def[6]),
-						Display = def[7]?.ToString(),
-						Access = row.Length > 3 && !(row[3] is DBNull) ? Convert.ToInt32(row[3]) : 0
-					};
-					ecu.EcuId.Fields.Add(f);
-					_ecuIdIds.Add(new object[] { owner, fieldId });
+						int itemId = Convert.ToInt32(item[0]);
+						int owner, access;
+						if (!int.TryParse(_dataLayer.GetFieldForDataItem("EFI_ECU_ID", itemId), out owner))
+							continue;
+						ECUBase ecu = ECUs.OfType<ECUBase>().FirstOrDefault(e => e.ECUDBIdentifier == owner);
+						if (ecu == null)
+							continue;
+						object[] def = _dataLayer.GetEcuIdRow(fieldId);
+						string start = def[5]?.ToString() ?? "0";
+						if (start.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+							start = start.Substring(2);
+						var f = new ECUId.Field
+						{
+							Id = fieldId,
+							Tag = _dataLayer.GetFieldForDataItem("DataItemDescriptionAbbreviation", itemId),
+							Name = def[3]?.ToString(),
+							Address = (int)uint.Parse(start, NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+							Length = Convert.ToInt32(def[6]),
+							Display = def[7]?.ToString(),
+							Access = int.TryParse(_dataLayer.GetFieldForDataItem("IsNotAccessible", itemId), out access) ? access : 0
+						};
+						ecu.EcuId.Fields.Add(f);
+						_ecuIdIds.Add(new object[] { owner, fieldId });
+					}
 				}
 			}
 			catch (Exception ex)

@@ -1382,7 +1382,7 @@ namespace PRIVIVAN.Data
 			// The return value is discarded. The call is kept for its effect on the thread UI
 			// culture.
 			GetLanguageTableName();
-			string sql = "select distinct ECU_ID,EFI_ECU_ID,DataItemDescriptionAbbreviation,IsNotAccessible FROM EFI_DataItem where EFI_Vehicle_ID=" + ecuid.ToString() + " ORDER BY ECUAddress DESC";
+			string sql = "select distinct ECU_ID FROM EFI_DataItem where EFI_Vehicle_ID=" + ecuid.ToString() + " ORDER BY ECUAddress DESC";
 
 			return Query(sql);
 		}
@@ -1488,7 +1488,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override List<object[]> GetAllVehiclesSorted(int vehiclereleaselevel, string expirationdate)
         {
-            return Query("select EFI_Vehicle.EFI_Vehicle_ID,ProductLine,ModelYear,BrandTag,Model,1 as CommType,EngineImagePath"
+            return Query("select ProductLine,EFI_Vehicle.EFI_Vehicle_ID,ModelYear,Model,BrandTag"
             + " from EFI_Vehicle"
             + " join EFI_VehicleCalibrationExpirationDate on EFI_VehicleCalibrationExpirationDate.EFI_Vehicle_ID=EFI_Vehicle.EFI_Vehicle_ID"
             + " WHERE ReleaseLevel=" + vehiclereleaselevel.ToString() + " AND EFI_Vehicle.IsDefault=1 and ExpirationDate < '" + SqlEscape(expirationdate) + "'"

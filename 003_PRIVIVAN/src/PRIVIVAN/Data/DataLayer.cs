@@ -840,6 +840,14 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public List<object[]> Query(string query)
 		{
+			return Query(query, new object[0]);
+		}
+
+		/// <summary>
+		/// Executes a query whose ? placeholders take the given values, in order, as parameters.
+		/// </summary>
+		public List<object[]> Query(string query, params object[] values)
+		{
 			// Every Query on one instance shares the single _connection field. The lock makes one
 			// call at a time check, reopen and read through it. Two threads can therefore not both
 			// replace the connection at once.
@@ -868,9 +876,14 @@ namespace PRIVIVAN.Data
 					// The command is built from whichever connection survived the two checks
 					// above, so it always targets the current _connection.
 					IDbCommand cmd = _connection.CreateCommand();
-					// The text runs exactly as given. Nothing is parameterised here, so callers
-					// supply the complete statement.
+					// The text runs exactly as given; its values are bound as parameters.
 					cmd.CommandText = query;
+					foreach (object value in values)
+					{
+						IDbDataParameter parameter = cmd.CreateParameter();
+						parameter.Value = value;
+						cmd.Parameters.Add(parameter);
+					}
 					cmd.Connection = _connection;
 
 					// A statement that yields no rows leaves Read false on the first call, and the

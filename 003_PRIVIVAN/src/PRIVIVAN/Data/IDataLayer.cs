@@ -30,7 +30,9 @@ namespace PRIVIVAN.Data
 		List<object[]> GetECUsFromVehicleId(int vehicleid);
 		string GetECUTypeTag(int id);
 		List<object[]> GetAllECUID_Ids(int ecuid);
+		List<object[]> GetAllECUIDItems(int ecuid, int accesslevel);
 		List<object[]> GetAllVehiclesSorted(int vehiclereleaselevel, string expirationdate);
+		string GetImagePathFromVehicleId(int vehicleid, int vehiclereleaselevel);
 		string GetLanguage();
 		List<object[]> DataItemsMapToUnits(int dataitemid);
 		decimal UnitConvert(decimal preconvertvalue, string fromUnits, string toUnits);
@@ -41,5 +43,7 @@ namespace PRIVIVAN.Data
 		int DataItemsIdForRequestID(int from);
 		/// <summary>Rows of any query (plug-in modules' database query)</summary>
 		List<object[]> Query(string query);
+		/// <summary>Rows of a query whose ? placeholders take the values as parameters</summary>
+		List<object[]> Query(string query, params object[] values);
 	}
 }
