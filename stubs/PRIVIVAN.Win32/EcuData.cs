@@ -45,6 +45,8 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		/// <summary>Memory reachable by DM14/DM15/DM16: address → byte.
 		/// Only mapped addresses can be read or written.</summary>
 		public SortedDictionary<uint, byte> Memory { get; set; } = new SortedDictionary<uint, byte>();
+		/// <summary>Objects reachable by DM14/DM15/DM16 with a spatial pointer: space &lt;&lt; 16 | object id → its bytes.</summary>
+		public Dictionary<uint, byte[]> Objects { get; set; } = new Dictionary<uint, byte[]>();
 
 		/// <summary>KWP2000 ReadDataByLocalIdentifier (0x21): identifier → data.</summary>
 		public Dictionary<byte, byte[]> LocalIdentifiers { get; set; } = new Dictionary<byte, byte[]>();
@@ -70,7 +72,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		/// "ascii:TEXT". Example:
 		/// { "ecus": [ { "name": "engine", "j1939Address": 0, "kwpAddress": "0x10",
 		///   "pgns": { "0xFEEC": "ascii:1ABCDEFGH12345678" }, "activeDtcs": [ { "spn": 100, "fmi": 1, "oc": 2 } ],
-		///   "memory": { "0x1000": "01 02 03 04" }, "localIdentifiers": { "0x90": "ascii:VIN" } } ] }
+		///   "memory": { "0x1000": "01 02 03 04" }, "objects": { "0x010001": "00 01" }, "localIdentifiers": { "0x90": "ascii:VIN" } } ] }
 		/// </summary>
 		public static List<EcuData> LoadFile(string path)
 		{
@@ -87,6 +89,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 				if (o["lamps"] != null) d.Lamps = Bytes(o["lamps"]);
 				Table(o["pgns"], (k, v) => d.Pgns[k] = v);
 				Table(o["memory"], (k, v) => d.MapMemory((uint)k, v));
+				Table(o["objects"], (k, v) => d.Objects[(uint)k] = v);
 				Table(o["localIdentifiers"], (k, v) => d.LocalIdentifiers[(byte)k] = v);
 				Table(o["routines"], (k, v) => d.Routines[(byte)k] = v);
 				if (o["broadcasts"] != null)

@@ -29,6 +29,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		{
 			public uint Address;
 			public int Length;
+			public byte[] Object;
 		}
 
 		readonly SimulatedBus _bus;
@@ -318,8 +319,11 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			// erase 0, read 1, write 2, boot-load 6; the tool closing an operation (completed/failed) needs no answer
 			if (cmd > 2 && cmd != 6)
 				return;
-			// a boot-load starts the image at ptr: that address must be in the ECU's memory
-			if (!Enumerable.Range(0, cmd == 6 ? 1 : length).All(i => Data.Memory.ContainsKey(ptr + (uint)i)))
+			// a spatial pointer names one object of its own (read or written from its start); a boot-load starts
+			// the image at ptr: that address must be in the ECU's memory
+			byte[] obj = null;
+			if (spatial ? !Data.Objects.TryGetValue(ptr, out obj) || length > obj.Length || cmd == 0 || cmd == 6
+				: !Enumerable.Range(0, cmd == 6 ? 1 : length).All(i => Data.Memory.ContainsKey(ptr + (uint)i)))
 			{
 				Dm15(sa, 5, 0, 0);
 				return;
@@ -336,13 +340,13 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			if (cmd == 2)
 			{
 				// write: the data follows in DM16
-				_writes[sa] = new PendingWrite { Address = ptr, Length = length };
+				_writes[sa] = new PendingWrite { Address = ptr, Length = length, Object = obj };
 				return;
 			}
 			var data = new byte[length + 1];
 			data[0] = (byte)(length < 8 ? length : 0xFF);
 			for (int i = 0; i < length; i++)
-				data[1 + i] = Data.Memory[ptr + (uint)i];
+				data[1 + i] = obj != null ? obj[i] : Data.Memory[ptr + (uint)i];
 			SendPgn(PgnDm16, data, sa, 7);
 		}
 
@@ -365,7 +369,10 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 				n = d[0];
 			n = Math.Min(n, w.Length);
 			for (int i = 0; i < n; i++)
-				Data.Memory[w.Address + (uint)i] = d[1 + i];
+				if (w.Object != null)
+					w.Object[i] = d[1 + i];
+				else
+					Data.Memory[w.Address + (uint)i] = d[1 + i];
 			Dm15(sa, 4, n, w.Address);
 		}
 	}

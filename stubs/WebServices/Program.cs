@@ -113,6 +113,7 @@ namespace WebServices
 					return;
 				case "gdpictures":
 				case "ecuimages":
+				case "manuals":
 					SendFile(c, seg[1], seg[2]);
 					return;
 			}

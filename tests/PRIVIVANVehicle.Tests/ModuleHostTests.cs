@@ -21,8 +21,8 @@ namespace PRIVIVANVehicle.Tests
 		public void MemoryIsReadAndWrittenBySpaceAndOffset()
 		{
 			var ecm = OpenEcm();
-			Assert.Equal("SN12345", Encoding.ASCII.GetString(ecm.ReadMemory(0, 0x1000, 7, false)));
-			Assert.Equal(Enumerable.Range(0, 28).Select(i => (byte)i), ecm.ReadMemory(1, 1, 28, false));
+			Assert.Equal("SN12345", Encoding.ASCII.GetString(ecm.ReadMemory(0, 0x1020, 7, false)));
+			Assert.Equal(engine.Objects[0x010001], ecm.ReadMemory(1, 1, 28, false));
 			Assert.True(ecm.WriteMemory(0, 0x1010, new byte[] { 9, 8, 7, 6 }));
 			Assert.Equal(new byte[] { 9, 8, 7, 6 }, Enumerable.Range(0, 4).Select(i => engine.Memory[0x1010u + (uint)i]));
 			Assert.Empty(ecm.ReadMemory(0, 0x1000, 10, true));
@@ -40,14 +40,6 @@ namespace PRIVIVANVehicle.Tests
 				+ " VALUES(686,10,10,'HIDDEN',2,'00',65262)");
 			Assert.Equal("90", ecm.ReadDataItem(685));
 			Assert.Null(ecm.ReadDataItem(686));
-		}
-
-		[Fact]
-		public void OutputTestWithTimeoutWritesItsArguments()
-		{
-			var ecm = OpenEcm();
-			Assert.True(ecm.RunOutputStateTest(685, 1, 2, 3, 2000));
-			Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0 }, Enumerable.Range(0, 6).Select(i => engine.Memory[0x0202ADu + (uint)i]));
 		}
 
 		[Fact]

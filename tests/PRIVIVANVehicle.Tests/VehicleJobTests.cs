@@ -74,7 +74,7 @@ namespace PRIVIVANVehicle.Tests
 			Assert.Equal("SN12345", vehicle.UniqueVehicleId);
 			Assert.Equal("M100", vehicle.ModelNumber);
 			Assert.Equal("SPEC-77", vehicle.SpecNumber);
-			Assert.Equal("M100", vehicle.Description);
+			Assert.Equal("Engine Controller", vehicle.Description);
 			Assert.IsType<ECU_Engine_Brivetia_J1939>(vehicle.ECM);
 			Assert.Same(vehicle.ECM, vehicle.PrimaryECU);
 			Assert.Equal(EngineType.Cummins, vehicle.ECM.EngineType);
@@ -98,13 +98,15 @@ namespace PRIVIVANVehicle.Tests
 			Open();
 			var polls = new BlockingCollection<List<TroubleCode>>();
 			vehicle.startGettingTroubleCodes((ecu, codes) => { Assert.Same(vehicle.ECM, ecu); polls.Add(codes); }, 1);
-			TroubleCode tc = Within(polls, c => c != null).Single();
-			Assert.Equal("P0117", tc.CodeNumber);
+			List<TroubleCode> codes = Within(polls, c => c != null);
+			Assert.Equal(new[] { "P0117", "P0217" }, codes.Select(c => c.CodeNumber));
+			TroubleCode tc = codes[0];
 			Assert.Equal(500, tc.Id);
-			Assert.Equal("Coolant sensor low", tc.Description);
+			Assert.Equal("Coolant temperature sensor circuit low", tc.Description);
 			Assert.Equal("Active", tc.StatusString);
-			Assert.Equal("RED PROTECT", tc.GDStatusString);
-			Assert.Same(tc, vehicle.ECM.TroubleCodes.Single());
+			Assert.Equal("AMBER WARNING", tc.GDStatusString);
+			Assert.Equal("Engine coolant over temperature", codes[1].Description);
+			Assert.Same(tc, vehicle.ECM.TroubleCodes[0]);
 
 			Assert.True(vehicle.ECM.ClearTroubleCodes());
 			Within(polls, c => c != null && c.Count == 0);
@@ -115,12 +117,12 @@ namespace PRIVIVANVehicle.Tests
 		public void FreezeFrameRecordOfACode()
 		{
 			Open();
-			TroubleCode tc = vehicle.ECM.GetTroubleCodes().Single();
-			FreezeFrameItem first = vehicle.ECM.GetDTCSnapshotRecord(0, tc).Single();
-			Assert.Equal(685, first.Id);
-			Assert.Equal("80", first.Value);
-			Assert.Equal("degc", first.DefaultUnit);
-			Assert.Equal("100", vehicle.ECM.GetDTCSnapshotRecord(1, tc).Single().Value);
+			TroubleCode tc = vehicle.ECM.GetTroubleCodes()[0];
+			List<FreezeFrameItem> first = vehicle.ECM.GetDTCSnapshotRecord(0, tc);
+			Assert.Equal(new[] { 685, 190 }, first.Select(i => i.Id));
+			Assert.Equal(new[] { "80", "800" }, first.Select(i => i.Value));
+			Assert.Equal("degc", first[0].DefaultUnit);
+			Assert.Equal(new[] { "100", "1200" }, vehicle.ECM.GetDTCSnapshotRecord(1, tc).Select(i => i.Value));
 			Assert.Empty(vehicle.ECM.GetDTCSnapshotRecord(2, tc));
 		}
 
@@ -149,7 +151,7 @@ namespace PRIVIVANVehicle.Tests
 		{
 			Open();
 			List<object[]> ids = vehicle.GetAllECUID_Ids();
-			Assert.Equal(new[] { 10, 10 }, ids.Select(r => (int)r[0]));
+			Assert.Equal(new[] { 10, 10, 10, 10 }, ids.Select(r => (int)r[0]));
 			Dictionary<string, string> list = vehicle.ECM.EcuId.GetECUIDList(4, true);
 			Assert.Equal("SN12345", list["PublicSerialNumberIDTagName"]);
 			Assert.Equal("01020304", list["CAL_ID"]);
@@ -167,11 +169,11 @@ namespace PRIVIVANVehicle.Tests
 		{
 			Open();
 			Assert.True(vehicle.ECM.RunOutputStateTest(685, 10, 20, 30));
-			Assert.Equal(new byte[] { 10, 0, 20, 0, 30, 0 }, Enumerable.Range(0, 6).Select(i => engine.Memory[0x0202ADu + (uint)i]));
+			Assert.Equal(new byte[] { 10, 0, 20, 0, 30, 0 }, engine.Objects[0x0202AD]);
 			Assert.True(vehicle.ECM.ECUReset(1, 4));
-			Assert.Equal(4, engine.Memory[0x030001u]);
-			Assert.Equal(Enumerable.Range(0, 28).Select(i => (byte)i), vehicle.ECM.ReadHistogramObject(1));
-			Assert.Equal("1000", vehicle.ECM.GetEngineHours());
+			Assert.Equal(new byte[] { 4 }, engine.Objects[0x030001]);
+			Assert.Equal(engine.Objects[0x010004], vehicle.ECM.ReadHistogramObject(4));
+			Assert.Equal("500", vehicle.ECM.GetEngineHours());
 		}
 
 		[Fact]
@@ -192,7 +194,7 @@ namespace PRIVIVANVehicle.Tests
 			Assert.Equal("SN12345", mse.ECUIDs["serial"]);
 			Assert.Equal("SN12345", vehicle.UniqueVehicleId);
 			Assert.Empty(vehicle.ECM.DataItems);
-			Assert.Equal("SPN 110 FMI 4", vehicle.ECM.GetTroubleCodes().Single().CodeNumber);
+			Assert.Equal(new[] { "SPN 110 FMI 4", "SPN 110 FMI 0" }, vehicle.ECM.GetTroubleCodes().Select(c => c.CodeNumber));
 		}
 
 		[Fact]
