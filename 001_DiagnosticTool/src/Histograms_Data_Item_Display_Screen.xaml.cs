@@ -251,11 +251,11 @@ namespace Diagnostic_Tool
                         // Math.Round rounds halves to even, so a value of 2.5 gives 2.
                         int end = (int)Math.Round((earlyData[1] * 256 + earlyData[0]) / 128.0);
                         double percentage = ((earlyData[3] * 256 + earlyData[2]) * 0.0625);
-                        // A label built here is replaced by the converted one when the flag is
-                        // false.
+                        // A label built here is replaced by the converted one when the setting is
+                        // Fahrenheit.
                         String label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             // Only the first bucket converts its start. Later buckets take their
                             // start from the previous end, which is already in the converted
@@ -272,7 +272,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[7] * 256 + earlyData[6]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -283,7 +283,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[11] * 256 + earlyData[10]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -294,7 +294,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[15] * 256 + earlyData[14]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -305,7 +305,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[19] * 256 + earlyData[18]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -316,7 +316,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[23] * 256 + earlyData[22]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -327,7 +327,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[27] * 256 + earlyData[26]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -351,7 +351,7 @@ namespace Diagnostic_Tool
                         double percentage = ((earlyData[3] * 256 + earlyData[2]) * 0.0625);
                         String label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             start = (int)((start * 1.8) + 32);
                             end = (int)((end * 1.8) + 32);
@@ -363,7 +363,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[7] * 256 + earlyData[6]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -374,7 +374,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[11] * 256 + earlyData[10]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -385,7 +385,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[15] * 256 + earlyData[14]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -396,7 +396,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[19] * 256 + earlyData[18]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -407,7 +407,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[23] * 256 + earlyData[22]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
@@ -418,7 +418,7 @@ namespace Diagnostic_Tool
                         percentage = ((earlyData[27] * 256 + earlyData[26]) * 0.0625);
                         label = start.ToString() + " - " + end.ToString() + "C";
                         // Do we need to convert?
-                        if (!fahrenheit)
+                        if (fahrenheit)
                         {
                             end = (int)((end * 1.8) + 32);
                             label = start.ToString() + " - " + end.ToString() + "F";
