@@ -3,7 +3,7 @@ using Diagnostic_Tool.Screens;
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// Interaction logic for Base_Timing_Mode_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// Interaction logic for Base_Timing_Mode_Screen.xaml. Only the ScreenManager names this screen; nothing opens it.
     /// </summary>
     public partial class Base_Timing_Mode_Screen : Base_Screen
     {

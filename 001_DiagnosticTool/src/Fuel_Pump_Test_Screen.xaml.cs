@@ -3,7 +3,7 @@ using Diagnostic_Tool.Screens;
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// Interaction logic for Fuel_Pump_Test_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// Interaction logic for Fuel_Pump_Test_Screen.xaml. Only the ScreenManager names this screen; nothing opens it.
     /// </summary>
     public partial class Fuel_Pump_Test_Screen : Base_Screen
     {

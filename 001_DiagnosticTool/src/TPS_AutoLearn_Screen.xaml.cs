@@ -3,7 +3,7 @@ using Diagnostic_Tool.Screens;
 namespace Diagnostic_Tool
 {
     /// <summary>
-    /// Interaction logic for TPS_AutoLearn_Screen.xaml. Only the ScreenManager names this screen; nothing opens it yet.
+    /// Interaction logic for TPS_AutoLearn_Screen.xaml. Only the ScreenManager names this screen; nothing opens it.
     /// </summary>
     public partial class TPS_AutoLearn_Screen : Base_Screen
     {

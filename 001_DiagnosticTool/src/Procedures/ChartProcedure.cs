@@ -70,6 +70,8 @@ namespace Diagnostic_Tool.Procedures
                     sm.Question_Node_Screen.StartScreen(this, node, lastNodeType, lastNodeId);
                     return;
             }
+            // Back from these steps goes to the menu, as from a question or instruction step.
+            sm.Back_Screen = sm.Menu_Screen;
             mw.MainContentPresenter.Content = next;
             next.StartScreen();
         }
