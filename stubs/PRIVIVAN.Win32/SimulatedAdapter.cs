@@ -10,14 +10,14 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 {
 	public partial class SimulatedAdapter
 	{
-		/// <summary>Device interface class of the ACDM adapter endpoint (the default class the simulated adapter presents).</summary>
+		/// <summary>Device interface class of the ACDM adapter endpoint (the class the simulated adapter presents).</summary>
 		static readonly Guid DefaultDeviceClass = new Guid("854a97ca-99ce-41b7-a243-6012a95af862");
 
 		static SimulatedAdapter _current;
 		static readonly object _currentLock = new object();
 
 		/// <summary>The adapter plugged in now. On first use it is built from the file named by
-		/// PRIVIVAN_SIM_DATA (ECU data) and PRIVIVAN_SIM_DEVICE_CLASS (interface class GUID), if set.</summary>
+		/// PRIVIVAN_SIM_DATA (ECU data), if set.</summary>
 		public static SimulatedAdapter Current
 		{
 			get
@@ -52,9 +52,6 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		static SimulatedAdapter FromEnvironment()
 		{
 			var adapter = new SimulatedAdapter();
-			string cls = Environment.GetEnvironmentVariable("PRIVIVAN_SIM_DEVICE_CLASS");
-			if (!string.IsNullOrEmpty(cls))
-				adapter.DeviceClass = new Guid(cls);
 			string file = Environment.GetEnvironmentVariable("PRIVIVAN_SIM_DATA");
 			if (!string.IsNullOrEmpty(file) && File.Exists(file))
 				adapter.Bus.LoadFile(file);
