@@ -59,13 +59,6 @@ namespace WebServices
 			NameValueCollection q = rq.QueryString;
 			string[] seg = rq.Url.AbsolutePath.TrimEnd('/').Split('/');
 			Console.WriteLine(rq.HttpMethod + " " + rq.Url.PathAndQuery);
-			string[] login = Table("proxy").FirstOrDefault();
-			if (login != null && rq.Headers["Proxy-Authorization"] != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(login[0] + ":" + login[1])))
-			{
-				c.Response.AddHeader("Proxy-Authenticate", "Basic realm=\"proxy\"");
-				Text(c, 407, "proxy login required");
-				return;
-			}
 			byte[] body;
 			using (MemoryStream ms = new MemoryStream())
 			{
