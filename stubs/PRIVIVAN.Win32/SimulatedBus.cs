@@ -28,13 +28,11 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		class Job
 		{
 			public int Due;
-			public long Seq;
 			public Action Run;
 		}
 
 		readonly List<Job> _jobs = new List<Job>();
 		readonly List<SimulatedEcu> _ecus = new List<SimulatedEcu>();
-		long _seq;
 		Thread _worker;
 
 		/// <summary>Every CAN frame on the bus, with its sender (the adapter or an ECU).</summary>
@@ -101,7 +99,7 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 		{
 			lock (_jobs)
 			{
-				var job = new Job { Due = Environment.TickCount + delayMs, Seq = _seq++, Run = action };
+				var job = new Job { Due = Environment.TickCount + delayMs, Run = action };
 				int i = _jobs.Count;
 				while (i > 0 && (_jobs[i - 1].Due - job.Due) > 0)
 					i--;
