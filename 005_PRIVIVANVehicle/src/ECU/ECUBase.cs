@@ -504,7 +504,7 @@ namespace PRIVIVANVehicle.ECU
 
 		public byte[] ReadHistogramObject(int objectNumber)
 		{
-			return Link == null ? null : Link.ReadMemory(J1939Engine.MemAccessPtrType.Spatial, J1939Link.SpaceHistogram, J1939Link.SpatialPointer(J1939Link.SpaceHistogram, objectNumber), 28);
+			return ReadMemory(J1939Link.SpaceHistogram, (uint)objectNumber, 28, false);
 		}
 
 		public bool RunOutputStateTest(int p1, int p2, int p3, int p4)
@@ -526,12 +526,7 @@ namespace PRIVIVANVehicle.ECU
 
 		public bool ECUReset(byte group, byte mask)
 		{
-			if (Link == null)
-				return false;
-			bool ok = Link.WriteMemory(J1939Engine.MemAccessPtrType.Spatial, J1939Link.SpaceReset, J1939Link.SpatialPointer(J1939Link.SpaceReset, group), new byte[] { mask });
-			if (!ok)
-				LastError = new ECUError(Link.LastError);
-			return ok;
+			return WriteMemory(J1939Link.SpaceReset, group, new byte[] { mask });
 		}
 
 		/// <summary>Memory read for a plug-in module: space 0 = a direct address, any other space = that spatial space
