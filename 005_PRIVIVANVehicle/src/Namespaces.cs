@@ -1,5 +1,3 @@
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PRIVIVANVehicle.Tests")]
-
 // Namespaces the program only names in a `using`: one placeholder type each so the imports resolve.
 namespace PRIVIVANVehicle.Data { internal static class NamespacePlaceholder { } }
 namespace PRIVIVANTool { internal static class NamespacePlaceholder { } }

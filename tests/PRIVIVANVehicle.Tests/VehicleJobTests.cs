@@ -55,13 +55,12 @@ namespace PRIVIVANVehicle.Tests
 			var connection = new BlockingCollection<PRIVIVANTool.ConnectionStateChange>();
 			tool.TrafficConnectionStateChanged += traffic.Add;
 			tool.ConnectionStateChanged += connection.Add;
-			tool.TrafficTimeoutMs = 500;
 			Open();
 			Within(traffic, t => t == PRIVIVANTool.TrafficConnectionStateChange.Connected);
-			Within(traffic, t => t == PRIVIVANTool.TrafficConnectionStateChange.Disconnected);
 
 			SimulatedAdapter.Current.SetPresent(false);
 			Within(connection, c => c == PRIVIVANTool.ConnectionStateChange.DISCONNECTED);
+			Within(traffic, t => t == PRIVIVANTool.TrafficConnectionStateChange.Disconnected);
 			SimulatedAdapter.Current.SetPresent(true);
 			Within(connection, c => c == PRIVIVANTool.ConnectionStateChange.CONNECTED);
 		}

@@ -47,7 +47,7 @@ namespace PRIVIVAN.Tool
 		};
 
 		/// <summary>No frame from the adapter for this long means the bus traffic is gone.</summary>
-		internal int TrafficTimeoutMs = 3000;
+		private const int TrafficTimeoutMs = 3000;
 
 		private readonly Logger _log;
 		private readonly Logger _commLog = LogManager.GetLogger("CommLog");
