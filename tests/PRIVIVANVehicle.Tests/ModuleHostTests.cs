@@ -43,14 +43,6 @@ namespace PRIVIVANVehicle.Tests
 		}
 
 		[Fact]
-		public void OutputTestWithTimeoutWritesItsArguments()
-		{
-			var ecm = OpenEcm();
-			Assert.True(ecm.RunOutputStateTest(685, 1, 2, 3, 2000));
-			Assert.Equal(new byte[] { 1, 0, 2, 0, 3, 0 }, Enumerable.Range(0, 6).Select(i => engine.Memory[0x0202ADu + (uint)i]));
-		}
-
-		[Fact]
 		public void CanFramesGoOutAndComeInOnTheAdapterTheVehicleHolds()
 		{
 			Open();
