@@ -1,4 +1,4 @@
-// Stand-in for the 32feet.NET Bluetooth library (InTheHand.Net.*): this machine has no Bluetooth
+// Stand-in for the 32feet.NET Bluetooth library (InTheHand.Net.*): it talks to no Bluetooth
 // radio, so discovery finds no device and connecting fails as with a device out of range.
 // Addresses parse and print as the library does (12 hex digits).
 using System;
