@@ -55,9 +55,10 @@ namespace PRIVIVANVehicle.Tests
 			var connection = new BlockingCollection<PRIVIVANTool.ConnectionStateChange>();
 			tool.TrafficConnectionStateChanged += traffic.Add;
 			tool.ConnectionStateChanged += connection.Add;
-			tool.TrafficTimeoutMs = 500;
 			Open();
 			Within(traffic, t => t == PRIVIVANTool.TrafficConnectionStateChange.Connected);
+			// the bus goes quiet (no ECU, no broadcast): the traffic is lost once the timeout has passed
+			SimulatedAdapter.Current.Bus.RemoveEcus();
 			Within(traffic, t => t == PRIVIVANTool.TrafficConnectionStateChange.Disconnected);
 
 			SimulatedAdapter.Current.SetPresent(false);
