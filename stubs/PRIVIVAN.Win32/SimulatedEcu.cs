@@ -368,10 +368,10 @@ namespace PRIVIVAN.Win32.WinUSB.Simulation
 			if (d[0] != 0xFF && d[0] != 0 && d[0] < n)
 				n = d[0];
 			n = Math.Min(n, w.Length);
-			for (int i = 0; i < n; i++)
-				if (w.Object != null)
-					w.Object[i] = d[1 + i];
-				else
+			if (w.Object != null)
+				Array.Copy(d, 1, w.Object, 0, n);
+			else
+				for (int i = 0; i < n; i++)
 					Data.Memory[w.Address + (uint)i] = d[1 + i];
 			Dm15(sa, 4, n, w.Address);
 		}
