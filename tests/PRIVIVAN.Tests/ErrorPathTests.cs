@@ -18,6 +18,7 @@ namespace PRIVIVAN.Tests
 			Assert.Null(dl.GetECUsFromVehicleId(999));
 			Assert.Null(dl.GetECUFromId(999));
 			Assert.Null(dl.GetECUApplicationDescription(3));
+			Assert.Null(dl.GetECUIconFromDataItemId(1004)); // application without a resource row
 			Assert.Null(dl.GetTroubleCodeFromCodeNumber("none"));
 			Assert.Equal(0, dl.GetPrimaryEcuId(999));
 			Assert.Equal(0, dl.GetCanId(999));
@@ -44,6 +45,7 @@ namespace PRIVIVAN.Tests
 			Assert.Null(dl.GetECUTypeTag(2)); // two vehicles share ECU 2
 			Assert.Equal(0, dl.GetVehicleId("PL1", "2016", "V158%", 4, "BR"));
 			Assert.Equal(1001, dl.DataItemsIdForRequestID(65262)); // first row
+			Assert.Equal(new[] { 0 }, dl.GetAllEnums(1000).Keys); // two enum rows with one raw value
 		}
 
 		[Fact]

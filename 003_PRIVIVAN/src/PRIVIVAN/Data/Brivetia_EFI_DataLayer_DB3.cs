@@ -613,7 +613,9 @@ namespace PRIVIVAN.Data
                 "select EFI_Resources.IconBlob from EFI_Application" +
                 " join EFI_Resources on EFI_Resources.ResourceTag=EFI_Application.ApplicationImageTag" +
                 " where EFI_Application_ID=" + ecuapplicationid.ToString() + "";
-                return Query(sql)[0][0].ToString();
+                List<object[]> icon = Query(sql);
+                // An application with no matching resource row returns null.
+                return icon.Count > 0 ? icon[0][0].ToString() : ret;
             }
 
             return ret;
@@ -1434,7 +1436,7 @@ namespace PRIVIVAN.Data
             + " from EFI_DetailedDataEnum,Language as Lang"
             + " where EFI_DetailedDataEnum.Description=Lang.TagName and EFI_DetailedDataEnum.EFI_DataItem_ID=" + dataitemid.ToString() + "";
             // Only enum values with a matching Language row are returned. An unparsable RawValue
-            // becomes key 0.
+            // becomes key 0; of rows with the same key the last one wins.
             foreach (object[] o in Query(sql))
 			{
 				object[] m = new object[2];
@@ -1451,7 +1453,7 @@ namespace PRIVIVAN.Data
 					v = "";
 				}
 
-				ret.Add(k, v);
+				ret[k] = v;
 			}
 			return ret;
 		}

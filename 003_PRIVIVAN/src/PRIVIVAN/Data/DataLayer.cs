@@ -875,7 +875,7 @@ namespace PRIVIVAN.Data
 
 					// The command is built from whichever connection survived the two checks
 					// above, so it always targets the current _connection.
-					IDbCommand cmd = _connection.CreateCommand();
+					using IDbCommand cmd = _connection.CreateCommand();
 					// The text runs exactly as given; its values are bound as parameters.
 					cmd.CommandText = query;
 					foreach (object value in values)
@@ -888,7 +888,7 @@ namespace PRIVIVAN.Data
 
 					// A statement that yields no rows leaves Read false on the first call, and the
 					// method then returns an empty list, never null.
-					IDataReader rd = cmd.ExecuteReader();
+					using IDataReader rd = cmd.ExecuteReader();
 					while (rd.Read())
 					{
 						// Each row gets its own array sized to the column count. A three-column
