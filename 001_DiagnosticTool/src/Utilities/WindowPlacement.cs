@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using System;
-using System.Windows;
 
 namespace Diagnostic_Tool.Utilities
 {
@@ -18,8 +17,32 @@ namespace Diagnostic_Tool.Utilities
         public int length;
         public int flags;
         public int showCmd;
-        public Point minPosition;
-        public Point maxPosition;
-        public Rect normalPosition;
+        public POINT minPosition;
+        public POINT maxPosition;
+        public RECT normalPosition;
+
+        /// <summary>
+        /// Native POINT: two 32-bit integers.
+        /// </summary>
+        [Serializable]
+        [StructLayout(LayoutKind.Sequential)]
+        public struct POINT
+        {
+            public int X;
+            public int Y;
+        }
+
+        /// <summary>
+        /// Native RECT: four 32-bit integers, edges rather than a size.
+        /// </summary>
+        [Serializable]
+        [StructLayout(LayoutKind.Sequential)]
+        public struct RECT
+        {
+            public int Left;
+            public int Top;
+            public int Right;
+            public int Bottom;
+        }
     }
 }
