@@ -136,9 +136,8 @@ namespace Diagnostic_Tool
 			//We are connected to the internet so lets try to fix the serial number
 			_bSerialNumberFixed = false;
 
-			// These resets happen only on a fresh start. DoWriteSerial never clears
-			// _bSerialNumberFixed, so a true value from an earlier pass would last until this
-			// point.
+			// These resets happen only on a fresh start. DoWriteSerial clears _bSerialNumberFixed
+			// itself before each read-back.
 			_cEngineSerialNumber = "";
 			_cWarningMessage = "";
 			_h1899ecuIds = null;
@@ -305,7 +304,8 @@ namespace Diagnostic_Tool
         /// <summary>
         /// Runs on the UI thread, from the dispatcher delegate in CheckForBadSerialResult. The spec
         /// number is written only after the serial number write returns true. Any failure shows a
-        /// message and stops before the read-back, so no write is reported as confirmed without it.
+        /// message, closes the progress window and stops before the read-back, so no write is
+        /// reported as confirmed without it.
         /// </summary>
         private void UpdateEngineSerialNumber()
         {
@@ -328,7 +328,11 @@ namespace Diagnostic_Tool
             }
             catch (Exception ex)
 			{
+				formProgress.Close();
 				MessageBoxResult result = MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
+				btnBack.IsEnabled = true;
+				App.Instance.ScreenManager.BackAllowed = true;
+				_bTaskRunning = false;
 				return;
 			}
 			// Reached only when both writes returned true. OnMovingNext queues DoWriteSerial,
@@ -574,6 +578,7 @@ namespace Diagnostic_Tool
         private void DoWriteSerial(Object State)
         {
 			_bTaskRunning = true;
+			_bSerialNumberFixed = false;
 
 			try
             {
@@ -620,9 +625,9 @@ namespace Diagnostic_Tool
 								{
 									if (_cEngineSerialNumber.Trim().Equals(((string)ecuIdInfo[1]).Trim()))
 									{
-										// The flag is only ever set here, never cleared within
-										// this method. One matching ECU is enough for the write to
-										// count as confirmed.
+										// The flag was cleared when this read-back began. One
+										// matching ECU is enough for the write to count as
+										// confirmed.
 										_bSerialNumberFixed = true;
 									}
 								}
