@@ -49,7 +49,8 @@ namespace Diagnostic_Tool {
             base.UserCancelled();
             this.Model.IsEnabled = true;
             this.Continue.IsEnabled = true;
-            this.AutoDetect.IsEnabled = this.allowAutoDetect;
+            // AutoDetect is enabled again by the detection worker once it has seen the cancel, so
+            // a second detection cannot start beside it.
         }
 
         public override void StartScreen() {
@@ -263,8 +264,7 @@ namespace Diagnostic_Tool {
                     // quietly: controls are re-enabled with no message and no navigation. So -3
                     // and -6 never reach the online lookup or the service ECU message below while
                     // the preference is off.
-                    if (currentSearch == -3 || currentSearch == -6 || currentSearch == 0x28 || currentSearch == 0x2f || currentSearch == 0x30 ||
-                                                currentSearch == 0x31) {
+                    if (currentSearch == -3 || currentSearch == -6) {
                         Dispatcher.BeginInvoke(new Action(() => {
                             App.Log.Debug("Updating Engine_Selection_Screen with selected=" + currentSearch);
                             this.AutoDetect.IsEnabled = this.allowAutoDetect;
@@ -877,13 +877,10 @@ namespace Diagnostic_Tool {
                             App.Log.Debug("ManualSelect Found:" + selected.ToString());
                             App.Log.Debug("Updating Engine_Selection_Screen with selected=" + selected);
                             Model.SelectedIndex = i + 1;
-                            // GotoMenuScreen may already have started the update check, and the
-                            // lines below then switch to the menu straight away as well.
+                            // GotoMenuScreen opens the menu, or starts the update check whose
+                            // handlers pick the next screen.
                             bool result = GotoMenuScreen(i);
                             App.Log.Debug("Engine_Selection_Screen Selected Index=" + selected);
-                            ((MainWindow)System.Windows.Application.Current.MainWindow).NewVehicleConnected();
-                            ((MainWindow)System.Windows.Application.Current.MainWindow).MainContent.Content = App.Instance.ScreenManager.Menu_Screen;
-                            App.Instance.ScreenManager.Menu_Screen.StartScreen();
                             App.Log.Debug("");
                             noMatch = false;
                             break;
