@@ -17,7 +17,6 @@ namespace Diagnostic_Tool
 	{
 		List<Dictionary<string, string>> arrDataRecorded;
 	    string strFilename;
-		MessageWindow msgWindow;
 		
 		public DataArchiveListViewItem(string name)
 		{
@@ -91,7 +90,8 @@ namespace Diagnostic_Tool
                 return;
 
 		    }
-		    msgWindow = new MessageWindow(Properties.Resources.Exporting, false);
+		    // One window per export, so a second export started meanwhile closes only its own.
+		    MessageWindow msgWindow = new MessageWindow(Properties.Resources.Exporting, false);
 		    msgWindow.Show();
 		    // Export runs on a pool thread so the UI stays responsive. msgWindow may only be
 		    // touched on the UI thread, hence both paths close it through Dispatcher.BeginInvoke.
@@ -99,13 +99,16 @@ namespace Diagnostic_Tool
 		    {
 		        try
 		        {
-		            // The return value is not checked. Only an exception reaches the error message
-		            // box; a false result closes the progress window silently.
+		            // A false result is reported like an exception.
 		            bool rslt = CreateExcelFile.CreateExcelDocument(CreateDataSetForExcel(), sfname);
 		            Dispatcher.BeginInvoke(new Action(delegate
 		        	{
 		        		msgWindow.Close();
 		        		msgWindow = null;
+		        		if (!rslt)
+		        		{
+		        			MessageBox.Show(Properties.Resources.CouldNotCreateExcelFile, Properties.Resources.AppTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+		        		}
 		        	}));
 		        }
 		        catch (Exception ex)
