@@ -37,8 +37,9 @@ namespace Diagnostic_Tool
 
             // Get the Trouble Code description details.  Used mostly to determine possible causes for the TC
             string result = App.Instance.DataLayerObj.GetTroubleCodeDetailDescription(tcid, App.Instance.Vehicle.VehicleId);
-            // When there is no detail text, TC_DetailID is left unchanged, so it can still show
-            // the text from a previous trouble code.
+            // When there is no detail text, TC_DetailID is left empty rather than showing the text
+            // from a previous trouble code.
+            TC_DetailID.Text = "";
             if (result != null)
             {
                 // Replace any xml code with ' to allow to show
@@ -63,8 +64,8 @@ namespace Diagnostic_Tool
                 url = App.Instance.DataLayerObj.GetURLDTC(pcode, App.Instance.Vehicle.VehicleId);
             }
             
-            // A null, relative or malformed URL throws inside this try and is only logged.
-            // DecisionTree then keeps the image from the previous trouble code.
+            // A null, relative or malformed URL throws inside this try and is logged. DecisionTree
+            // is then cleared so the image from the previous trouble code is not kept.
             try
             {
                 BitmapImage bmimage = new BitmapImage();
@@ -76,6 +77,7 @@ namespace Diagnostic_Tool
             catch (Exception e)
             {
                 App.Log.DebugException("Error opening bmp file: " + url, e);
+                DecisionTree.Source = null;
             }
             
         }

@@ -285,9 +285,9 @@ namespace Diagnostic_Tool
                             }
                             else
                             {
-                                // Shown when the ECU gave no code collection, replacing anything
-                                // in the list, including other ECUs' codes.
-                                if (!codesDetectedInScreen)
+                                // Shown when the ECU gave no code collection and no other ECU's
+                                // codes were kept, replacing this ECU's old rows.
+                                if (!codesDetectedInScreen && cleanCollection.Count == 0)
                                 {
                                     TroubleCodeItem newTCI = new TroubleCodeItem(0, "", Diagnostic_Tool.Properties.Resources.ECMNotDetected, "", null);
                                     newTCI.bdECUTypeIdentifier.Visibility = Visibility.Collapsed;
