@@ -41,9 +41,8 @@ namespace Diagnostic_Tool
         private HttpWebRequest WebRequest = null;
 
         /// <summary>
-        /// Static, so every instance of this screen shares one event. It starts unset, and
-        /// GetResponse sets it without ever resetting it, so after the first load the wait in
-        /// LoadCharts returns at once.
+        /// Static, so every instance of this screen shares one event. LoadCharts resets it before
+        /// each request and GetResponse sets it, so every load waits for its own response.
         /// </summary>
         private static readonly ManualResetEvent AllDone = new ManualResetEvent(false);
 
@@ -86,6 +85,7 @@ namespace Diagnostic_Tool
                 // This is an asynchronous call, kick off the request
                 WebRequest = (HttpWebRequest)System.Net.WebRequest.Create(strURL);
                 WebRequest.ContentType = "application/json";
+                AllDone.Reset();
                 // GetResponse runs on a thread-pool thread, so it must reach the list only through
                 // the Dispatcher.
                 WebRequest.BeginGetResponse(new AsyncCallback(GetResponse), WebRequest);
@@ -153,12 +153,10 @@ namespace Diagnostic_Tool
                 // Fill in the chart data
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    // A null stream or a JSON literal null leaves the existing list untouched
-                    // instead of clearing it.
-                    if (charttypeslist != null)
+                    // A null stream, a JSON literal null or a reply without charttypes leaves the
+                    // existing list untouched instead of clearing it.
+                    if (charttypeslist != null && charttypeslist.charttypes != null)
                     {
-                        // If charttypes is absent from the JSON, this throws inside the dispatcher
-                        // callback, outside the try block in GetResponse.
                         ObservableCollection<Charttype> oc = new ObservableCollection<Charttype>(charttypeslist.charttypes);
                         // Cleared only after a successful parse, so a reload replaces the items
                         // rather than appending to them.
