@@ -10,9 +10,9 @@ namespace Diagnostic_Tool
     public partial class Read_Data_Screen : Screens.Base_Screen
     {
         /// <summary>
-        /// Set on the worker thread and read on the UI thread by StartScreen, so a second
-        /// StartScreen while a build is running returns without clearing the list or opening
-        /// another cancel window.
+        /// Set by StartScreen before the build is queued and cleared by the worker when it ends,
+        /// so a second StartScreen while a build is running returns without clearing the list or
+        /// opening another cancel window.
         /// </summary>
         private bool busyBuildingList;
         /// <summary>
@@ -26,12 +26,12 @@ namespace Diagnostic_Tool
             this.InitializeComponent();
         }
         /// <summary>
-        /// Clears the busy flag first so the next StartScreen can rebuild the list, then re-enables
-        /// Back and navigates back as if the user had pressed it.
+        /// Asks the worker to stop, which clears the busy flag as it ends, so the next StartScreen
+        /// cannot start a build beside it; then re-enables Back and navigates back as if the user
+        /// had pressed it.
         /// </summary>
         public override void UserCancelled()
         {
-            this.busyBuildingList = false;
             this.userCancelled = true;
             base.UserCancelled();
             this.Back.IsEnabled = true;
@@ -58,12 +58,11 @@ namespace Diagnostic_Tool
             this.userCancelled = false;
             this.cw = new CancelMessageWindow(Diagnostic_Tool.Properties.Resources.GettingECUIDInfo, this);
             this.cw.Show();
+            // Set before queuing, so a repeated StartScreen returns above until this build ends.
+            this.busyBuildingList = true;
             // Build ECUID List
             bool queued = ThreadPool.QueueUserWorkItem(delegate (object param0)
             {
-                // Set inside the work item, so there is a short gap after queuing where a repeated
-                // StartScreen would still start a second build.
-                this.busyBuildingList = true;
                 List<object[]> list = null;
                 try
                 {
@@ -101,7 +100,7 @@ namespace Diagnostic_Tool
                                     App.Log.Debug("Got Id:" + ((iDNameAndValueById[0] == null) ? "" : iDNameAndValueById[0].ToString()) + " VerHex:" + ((iDNameAndValueById[2] == null) ? "" : iDNameAndValueById[2].ToString()) + " ver:" + ((iDNameAndValueById[1] == null) ? "" : iDNameAndValueById[1].ToString()));
                                     // Dots are stripped before the length test, so a value of only
                                     // dots, such as "...", counts as empty and the retry goes on.
-                                    if (iDNameAndValueById[1].ToString().Replace(".", string.Empty).Length > 0)
+                                    if (iDNameAndValueById[1] != null && iDNameAndValueById[1].ToString().Replace(".", string.Empty).Length > 0)
                                     {
                                         flag = false;
                                         break;
@@ -148,6 +147,11 @@ namespace Diagnostic_Tool
                 // the UI thread because ListView items belong to the dispatcher.
                 foreach (object[] array in list)
                 {
+                    if (this.userCancelled)
+                    {
+                        this.busyBuildingList = false;
+                        return;
+                    }
                     // A failure on one ID is logged and the loop moves on to the next, so one bad
                     // entry does not drop the rest of the list.
                     try
@@ -180,15 +184,11 @@ namespace Diagnostic_Tool
                                         {
                                             // Dots are removed from the shown value here just as
                                             // in the retry check.
-                                            this.listData.Items.Add(new ECUIDWritableItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1]).Replace(".", ""), TagName = (string)IDInfo[2] });
+                                            this.listData.Items.Add(new ECUIDWritableItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1] ?? "").Replace(".", ""), TagName = (string)IDInfo[2] });
                                         }
                                         else
                                         {
-                                            this.listData.Items.Add(new ECUIDItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1]).Replace(".", ""), TagName = (string)IDInfo[2] });
-                                        }
-                                        if (this.userCancelled)
-                                        {
-                                            this.busyBuildingList = false;
+                                            this.listData.Items.Add(new ECUIDItem { ItemName = (string)IDInfo[0], ItemValue = ((string)IDInfo[1] ?? "").Replace(".", ""), TagName = (string)IDInfo[2] });
                                         }
                                     }
                                     catch (Exception exItem)
