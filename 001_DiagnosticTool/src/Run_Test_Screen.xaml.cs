@@ -140,6 +140,9 @@ namespace Diagnostic_Tool
             btnDisp.IsEnabled = false;
             App.Instance.ScreenManager.BackAllowed = false;
 
+            // Signalled by the error path below, so this test's ten second timer ends at once
+            // and cannot reset the state of a test started after it.
+            AutoResetEvent autoEvent = new AutoResetEvent(false);
             bool worker_inst = ThreadPool.QueueUserWorkItem(queueWork =>
             {
                 try
@@ -219,9 +222,9 @@ namespace Diagnostic_Tool
                 catch (Exception ex)
                 {
                     App.Log.ErrorException("AkitaTestHandler.RunTest href=\"", ex);
-                    // This only resets the screen early. The ten second worker queued below still
-                    // runs and resets the same state again, and it calls stopGettingDataItems a
-                    // second time.
+                    // The ten second worker queued below is released at once and resets the same
+                    // state again, calling stopGettingDataItems a second time.
+                    autoEvent.Set();
                     Dispatcher.Invoke(() =>
                     {
                         DirQtrSpinner.IsIndeterminate = false;
@@ -244,7 +247,7 @@ namespace Diagnostic_Tool
             if (mSelectedTestID == 1)
             {
                 // Subscribe to notifications of new readings of Temperature
-                lblTemprtr.Content = "F0";
+                lblTemprtr.Content = "";
                 TestTWS.Visibility = Visibility.Visible;
                     App.Instance.Vehicle.startGettingDataItems(tws_IDs, TestTWS_OnDataItemChanged);
             }
@@ -253,11 +256,10 @@ namespace Diagnostic_Tool
                 TestTWS.Visibility = Visibility.Hidden;
             }
 
-            // A fixed ten second timer that always ends the busy state. The event is never
-            // signalled, so WaitOne always waits the full 10000 ms, whatever the test's result.
+            // A ten second timer that always ends the busy state. Only the error path signals the
+            // event; otherwise WaitOne waits the full 10000 ms, whatever the test's result.
             bool worker_kill = ThreadPool.QueueUserWorkItem(queueWork =>
             {
-                AutoResetEvent autoEvent = new AutoResetEvent(false);
                 int dwait = 10000;    // 10 Sec max. run time
                 bool waiting = autoEvent.WaitOne(dwait);
 
