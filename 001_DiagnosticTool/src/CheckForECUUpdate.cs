@@ -164,7 +164,7 @@ namespace Diagnostic_Tool
 
                         // Non-success HTTP statuses and timeouts throw here and go to the catch
                         // below, rather than returning null.
-                        WebResponse response = request.GetResponse();
+                        using WebResponse response = request.GetResponse();
                         if (response == null)
                         {
                             App.Log.Debug("Timed Out Waiting For Response");
@@ -172,8 +172,8 @@ namespace Diagnostic_Tool
                             return;
                         }
 
-                        // The reader and response are not disposed, so the connection stays open
-                        // until they are collected.
+                        // Disposing the response at the end of this block closes its stream, which
+                        // the reader reads, and frees the connection.
                         StreamReader streamReader = new StreamReader(response.GetResponseStream());
                         ParseResponse(streamReader.ReadToEnd().Trim());
                     }

@@ -144,6 +144,8 @@ namespace Diagnostic_Tool
             catch (Exception e)
             {
                 App.Log.DebugException("Process", e);
+                tbMessage.Text = Properties.Resources.UpdateFailed + Environment.NewLine + e.Message;
+                return;
             }
 
             Environment.Exit(0);

@@ -122,10 +122,8 @@ namespace Diagnostic_Tool
                     {
                         StreamReader tr = new StreamReader(path);
                         String xml = tr.ReadToEnd();
-                        DataItemsStoredSet dataitemset = xml.Deserialize<DataItemsStoredSet>();
-                        // The reader is closed only after a successful read and deserialize; if
-                        // either throws, it stays open until collected.
                         tr.Close();
+                        DataItemsStoredSet dataitemset = xml.Deserialize<DataItemsStoredSet>();
 
                         foreach (DataItemStoreRecord item in dataitemset)
                         {
@@ -186,8 +184,6 @@ namespace Diagnostic_Tool
         /// <param name="e">arguments</param>
         private void btnEdit_Click(object sender, RoutedEventArgs e)
         {
-            ((MainWindow)Application.Current.MainWindow).MainScreen.Content = App.Instance.ScreenManager.Data_Item_Selection_Screen;
-
             List<int> list = new List<int>();
             try
             {

@@ -235,7 +235,7 @@ namespace Diagnostic_Tool
 						Stream requestStream = webRequest.GetRequestStream();
 						requestStream.Write(bytes, 0, bytes.Length);
 						requestStream.Close();
-						WebResponse webResponse = webRequest.GetResponse();
+						using WebResponse webResponse = webRequest.GetResponse();
 						if (webResponse == null)
 						{
 							App.Log.Debug("No response from WD API called. Aborting!");

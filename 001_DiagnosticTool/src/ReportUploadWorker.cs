@@ -69,7 +69,7 @@ namespace Diagnostic_Tool {
 
             try {
 
-                WebClient wc = new WebClient { Encoding = Encoding.UTF8 };
+                using WebClient wc = new WebClient { Encoding = Encoding.UTF8 };
                 NameValueCollection nvc = new NameValueCollection();
                 //Add the parameters
                 nvc.Add("vin", _vin);
@@ -88,9 +88,8 @@ namespace Diagnostic_Tool {
                 byte[] result = wc.UploadFile(url, _filespec);
 
                 if (_onResult != null) {
-                    // The reply is decoded as ASCII even though the client encoding is UTF-8, so
-                    // non-ASCII characters in the reply come out as '?'.
-                    string result_string = Encoding.ASCII.GetString(result, 0, result.Length);
+                    // The reply is decoded as UTF-8, the client encoding.
+                    string result_string = Encoding.UTF8.GetString(result, 0, result.Length);
 
                     Dictionary<string, string> s = null;
 

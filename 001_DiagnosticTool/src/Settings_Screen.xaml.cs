@@ -196,13 +196,16 @@ namespace Diagnostic_Tool {
             try
             {
                 curType = Properties.Settings.Default["Request_Interface"].ToString().ToLower();
+                // A Bluetooth item's tag is its device address, so the configured address is matched.
+                if (curType.Equals("bluetooth"))
+                    curType = Properties.Settings.Default["Bluetooth_Device_Address"].ToString().ToLower();
                 ListBoxItem li = new ListBoxItem();
                 li.Content = "Net";
                 li.Tag = "NET";
                 int j = cmbDeviceType.Items.Add(li);
 
                 // Get bluetooth options.
-                BluetoothClient bc = new BluetoothClient();
+                using BluetoothClient bc = new BluetoothClient();
                 bc.InquiryLength = new TimeSpan(0, 0, 5);
 
                 this.Cursor = System.Windows.Input.Cursors.Wait;

@@ -154,7 +154,7 @@ namespace Diagnostic_Tool
                     }
                     catch (Exception ex1)
                     {
-                        App.Log.DebugException("AddToContentType: Copy and Read", ex);
+                        App.Log.DebugException("AddToContentType: Copy and Read", ex1);
                         // The part was already created above, so a file that cannot be read or
                         // copied stays in the package as an empty entry.
                         return;

@@ -146,12 +146,13 @@ namespace Diagnostic_Tool.Utilities
 
             // The status goes to the page through tcResponse on the UI thread; the method itself
             // only reports that the request was accepted.
+            string tcResponse = m_tcResponseValue;
             App.Instance.Dispatcher.BeginInvoke(new Action(() =>
             {
                 //Invoking the Javascript to call the Trouble Code Status response method.
                 try
                 {
-                    var result = m_webBrowser.InvokeScript("tcResponse", m_tcResponseValue);
+                    var result = m_webBrowser.InvokeScript("tcResponse", tcResponse);
                 }
                 catch (Exception)
                 {
@@ -215,12 +216,13 @@ namespace Diagnostic_Tool.Utilities
                 m_tcResponseValue = error;
             else
                 m_tcResponseValue = ErrorCodes.SUCCESS;
+            string clearResponse = m_tcResponseValue;
             App.Instance.Dispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
                     //Invoking the Javascript to call the Clear Trouble Code response method.
-                    var result = m_webBrowser.InvokeScript("clearTCResponse", m_tcResponseValue);
+                    var result = m_webBrowser.InvokeScript("clearTCResponse", clearResponse);
                 }
                 catch (Exception)
                 {

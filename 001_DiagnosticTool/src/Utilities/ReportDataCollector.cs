@@ -160,7 +160,7 @@ namespace Diagnostic_Tool.Utilities
             catch (System.Exception ex) {
                 Diagnostic_Tool.App.Log.DebugException(A.cf7c89e5dc828fb76f2241f1aeb07cf3a.c996aec85b59dc9f69ea7e0598f8e9cab(24559), ex);
             }
-            return result;
+            return null;
         }
     }
 }
