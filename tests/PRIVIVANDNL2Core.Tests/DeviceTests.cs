@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using PRIVIVAN.DNL2.Core;
+using PRIVIVAN.DNL2.Core.Data;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
 using PRIVIVAN.Win32.WinUSB.Simulation;
@@ -56,6 +58,59 @@ namespace PRIVIVANDNL2Core.Tests
 
 				Assert.Equal(new byte[] { 0, 0, 1, 0x42, 1, 0, 0, 1, 0x43, 1 }, rig.Device._endPoint.Read(10));
 			}
+		}
+
+		static byte[] Bytes(int count, int first)
+		{
+			return Enumerable.Range(first, count).Select(i => (byte)i).ToArray();
+		}
+
+		static async Task<bool> Finishes(Task task, int timeout)
+		{
+			return await Task.WhenAny(task, Task.Delay(timeout)) == task;
+		}
+
+		[Fact]
+		public async Task BufferedData_ReadWaitsForBytesNotYetWritten()
+		{
+			var buffer = new BufferedData();
+			buffer.Write(Bytes(1000, 0));
+			buffer.Read(1000);
+			buffer.Write(Bytes(10, 1));
+
+			Task<byte[]> read = Task.Run(() => buffer.Read(30));
+
+			Assert.False(await Finishes(read, 300));
+			buffer.Write(Bytes(20, 11));
+			Assert.True(await Finishes(read, 2000));
+			Assert.Equal(Bytes(30, 1), await read);
+		}
+
+		[Fact]
+		public async Task BufferedData_ReadSpanningThreeBuffers()
+		{
+			var buffer = new BufferedData();
+			for (int i = 0; i < 3; i++)
+				buffer.Write(Bytes(1000, i * 1000));
+
+			Task<byte[]> read = Task.Run(() => buffer.Read(2500));
+
+			Assert.True(await Finishes(read, 2000));
+			Assert.Equal(Bytes(2500, 0), await read);
+		}
+
+		[Fact]
+		public async Task BufferedData_FullRingKeepsUnreadBytesAndIsRead()
+		{
+			var buffer = new BufferedData();
+			for (int i = 0; i < 3; i++)
+				buffer.Write(Bytes(1024, i + 1));
+			buffer.Write(new byte[] { 0xEE });
+
+			Task<byte[]> read = Task.Run(() => buffer.Read(3072));
+
+			Assert.True(await Finishes(read, 2000));
+			Assert.Equal(Bytes(1024, 1).Concat(Bytes(1024, 2)).Concat(Bytes(1024, 3)).ToArray(), await read);
 		}
 
 		[Fact]

@@ -4,7 +4,7 @@ namespace PRIVIVAN.DNL2.Core.Data
 {
     /// <summary>
     /// Ring of three 1024-byte buffers; Write fills at the write index/offset, Read drains from the
-    /// read index/offset.
+    /// read index/offset. A Write that does not fit in the space left by unread bytes is dropped.
     /// </summary>
     public class BufferedData
     {
@@ -74,12 +74,12 @@ namespace PRIVIVAN.DNL2.Core.Data
             do
             {
                 // if there's data available 
-                if (!(((_inBuffersIndex == _inBuffersIndexR) && (_inBufferOffset == _inBuffersOffsetR))))
+                if (!(((_inBuffersIndex == _inBuffersIndexR) && (_inBufferOffset == _inBuffersOffsetR) && _bufferWrap == 0)))
                 {
                     lock (_lock)
                     {
                         location = numBytes - needBytes;
-                        if (_inBuffers[_inBuffersIndexR].Length - _inBuffersOffsetR >= needBytes)
+                        if (_inBuffers[_inBuffersIndexR].Length - _inBuffersOffsetR >= Math.Min(needBytes, GetNumBytesAvailable()))
                         {
                             int amount = GetNumBytesAvailable() > needBytes ? needBytes : GetNumBytesAvailable();
                             Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, amount);
@@ -106,7 +106,7 @@ namespace PRIVIVAN.DNL2.Core.Data
                                 _bufferWrap--;
                             needBytes -= currentIndex;
                             location += currentIndex;
-                            currentIndex = GetNumBytesAvailable() > needBytes ? needBytes : GetNumBytesAvailable();
+                            currentIndex = Math.Min(_inBufferSize, GetNumBytesAvailable() > needBytes ? needBytes : GetNumBytesAvailable());
                             Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, currentIndex);
                             _inBuffersOffsetR += currentIndex;
                             needBytes -= currentIndex; // whatever was left over...
@@ -143,6 +143,8 @@ namespace PRIVIVAN.DNL2.Core.Data
             int maxBytes = (_inBufferOffset + data.Length) < _inBufferSize ? data.Length : (_inBufferSize - _inBufferOffset);
             lock (_lock)
             {
+                if (GetNumBytesAvailable() + data.Length > INBUFFER_COUNT * INBUFFER_SIZE)
+                    return;
                 if (maxBytes == data.Length)
                 {
                     Array.Copy(data, 0, _inBuffers[_inBuffersIndex], _inBufferOffset, data.Length);
