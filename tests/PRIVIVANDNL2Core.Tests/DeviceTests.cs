@@ -113,6 +113,34 @@ namespace PRIVIVANDNL2Core.Tests
 			Assert.Equal(Bytes(1024, 1).Concat(Bytes(1024, 2)).Concat(Bytes(1024, 3)).ToArray(), await read);
 		}
 
+		[Theory]
+		[InlineData(typeof(BrivetiaBluetoothEndPoint))]
+		[InlineData(typeof(SolneraBluetoothEndPoint))]
+		[InlineData(typeof(RensarenBluetoothEndPoint))]
+		public void BluetoothSendFailure_IsThrownAndReportedAsRemoval(Type type)
+		{
+			var endPoint = (BaseEndPoint)Activator.CreateInstance(type);
+			var changes = new List<EndPoint.EndPointStateChangeArg>();
+			EndPoint.EndPointStateChangeDelegate onChange = (s, e) => changes.Add(e);
+			EndPoint.ListenForStateChanges(type);
+			EndPoint.EndPointStateChanged += onChange;
+			try
+			{
+				// no radio here: the adapter is out of range, so the write has no link
+				Assert.ThrowsAny<Exception>(() => endPoint.Connect(new EndPointInfo("001122AABBCC", null)));
+
+				Assert.ThrowsAny<Exception>(() => endPoint.Send(new byte[] { 1 }));
+
+				var removal = Assert.Single(changes);
+				Assert.Equal(EndPoint.EndPointStateChangeReason.DeviceRemoval, removal.Reason);
+				Assert.Equal("001122AABBCC", removal.EndPointInformation.ConnectionString);
+			}
+			finally
+			{
+				EndPoint.EndPointStateChanged -= onChange;
+			}
+		}
+
 		[Fact]
 		public void UpdateFirmware_WritesImageAndReportsProgress()
 		{

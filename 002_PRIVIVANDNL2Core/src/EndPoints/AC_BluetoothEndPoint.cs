@@ -22,8 +22,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
     {
         private static event EndPoint.EndPointStateChangeDelegate StateChanged;
         /// <summary>
-        /// One client per instance. Once closed it is not recreated, so Connect cannot be repeated
-        /// on the same instance.
+        /// One client per connection. Connect replaces a client that is not connected, so Connect
+        /// can be repeated on the same instance after Disconnect.
         /// </summary>
         private BluetoothClient client = new BluetoothClient();
         private BluetoothEndPoint ep;
@@ -47,6 +47,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // The connection string must be a Bluetooth address that BluetoothAddress.Parse
             // accepts, or Parse throws before any connect.
             this.ep = new BluetoothEndPoint(BluetoothAddress.Parse(endPointInfo.ConnectionString), this.serviceClass);
+            if (!this.client.Connected)
+                this.client = new BluetoothClient();
             this.client.Connect(this.ep);
             this.ioStream = this.client.GetStream();
 
@@ -78,8 +80,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         }
 
         /// <summary>
-        /// A write failure is swallowed and the client closed, so callers get no exception. Only
-        /// Connected shows the loss.
+        /// A write failure closes the client and is then rethrown to the caller.
         /// </summary>
         public override void Send(byte[] data)
         {
@@ -90,6 +91,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             catch
             {
                 this.client.Close();
+                throw;
             }
         }
 
@@ -142,6 +144,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 while(!(Thread.CurrentThread.ThreadState == ThreadState.WaitSleepJoin))
                 {
                     int bytesRead = this.ioStream.Read(buffer, 0, 512);
+                    // Zero bytes means the remote device closed the link: end as on a read failure.
+                    if (bytesRead == 0)
+                        throw new EndOfStreamException();
                     this.WriteToDataBuffer(buffer, 0, bytesRead);
                     // The copy is needed because buffer is reused by the next Read while queued
                     // handlers may still hold the data.

@@ -50,10 +50,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             if (client == null)
                 client = new BluetoothClient();
 
-            // The endpoint is built once, so a later Connect with a different address still goes
-            // to the first address.
-            if (ep == null)
-                ep = new BluetoothEndPoint(BluetoothAddress.Parse(endPointInfo.ConnectionString), serviceClass);
+            // The endpoint is built on each Connect, so a later Connect goes to the address it is given.
+            ep = new BluetoothEndPoint(BluetoothAddress.Parse(endPointInfo.ConnectionString), serviceClass);
 
             client.Connect(ep);
             ioStream = client.GetStream();
@@ -64,7 +62,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         public override void Disconnect()
         {
-            client.Close();
+            // client is already null when the receive loop disconnected on its own.
+            client?.Close();
             client = null;
             ioStream = null;
 
@@ -101,14 +100,14 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 try
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => "BrivetiaBluetoothEndPoint send failed, disconnecting.");
-                    // When the socket is already gone, this throws and the inner catch only logs,
-                    // so no removal event is sent.
-                    string _location = client.RemoteEndPoint.Address.ToString();
+                    // The address connected to is used, as the socket may already be gone.
+                    string _location = ep.Address.ToString();
                     OnStateChanged(typeof(BrivetiaBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval,
                         GetEndPointInfo(_location, new Dictionary<string, string>()), this));
                     Disconnect();
                 }
                 catch (Exception e) { Log.GetComLog().Log(LogLevel.Debug, () => e.Message); }
+                throw;
             }
         }
 
@@ -178,9 +177,11 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             {
                 while (Thread.CurrentThread.ThreadState != ThreadState.WaitSleepJoin)
                 {
-                    // Read blocks until data arrives. A return of 0 (stream closed) is not treated
-                    // as an end, so the loop raises an empty event and reads again.
+                    // Read blocks until data arrives. A return of 0 (stream closed) ends the loop as
+                    // a read failure does.
                     int num = ioStream.Read(buffer, 0, 512);
+                    if (num == 0)
+                        throw new EndOfStreamException();
 
                     WriteToDataBuffer(buffer, 0, num);
 

@@ -61,13 +61,12 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         {
             PreConnect(endPointInfo);
 
-            if (client == null)
+            // A client closed by Disconnect cannot connect again, so it is replaced.
+            if (client == null || !client.Connected)
                 client = new InTheHand.Net.Sockets.BluetoothClient();
 
-            // ep is built only on the first Connect, so later calls reuse the first address even
-            // if a different endPointInfo is passed.
-            if (ep == null)
-                ep = new InTheHand.Net.BluetoothEndPoint(InTheHand.Net.BluetoothAddress.Parse(endPointInfo.ConnectionString), serviceClass);
+            // ep is built on each Connect, from the endPointInfo passed.
+            ep = new InTheHand.Net.BluetoothEndPoint(InTheHand.Net.BluetoothAddress.Parse(endPointInfo.ConnectionString), serviceClass);
 
             client.Connect(ep);
             // The stream must exist before the receive thread starts, because receive uses it at
@@ -105,7 +104,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         /// <summary>
         /// A write failure is taken to mean the adapter is gone: a DeviceRemoval state change is
-        /// raised, then the link is torn down. Nothing is thrown to the caller.
+        /// raised, then the link is torn down, and the failure is rethrown to the caller.
         /// </summary>
         override public void Send(byte[] data)
         {
@@ -118,9 +117,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 try
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => { return "RensarenBluetoothEndPoint send failed, disconnecting."; });
-                    // If RemoteEndPoint can no longer be read, the inner catch only logs, and
-                    // neither the event nor Disconnect happens.
-                    string location = client.RemoteEndPoint.Address.ToString();
+                    // The address connected to is used, as the socket may already be gone.
+                    string location = ep.Address.ToString();
 
                     // the endpoint sensed a write error. Assume the end point is gone and disconnect
                     OnStateChanged(typeof(RensarenBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval, GetEndPointInfo(location, new Dictionary<string, string>()), this));
@@ -130,6 +128,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => { return e.Message; });
                 }
+                throw;
             }
         }
 
@@ -210,6 +209,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
                     // Read blocks until data arrives. nBytes is at most 512.
                     int nBytes = ioStream.Read(buffer, 0, 512);
+                    // 0 means the remote device closed the stream: end as on a read failure.
+                    if (nBytes == 0)
+                        throw new System.IO.EndOfStreamException();
 
                     // Add the data to the internal buffer that waiting threads will try to read
                     WriteToDataBuffer(buffer, 0, nBytes);

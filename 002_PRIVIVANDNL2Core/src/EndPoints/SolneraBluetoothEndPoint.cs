@@ -22,8 +22,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
     {
         private static event EndPoint.EndPointStateChangeDelegate StateChanged;
         /// <summary>
-        /// Closed by Disconnect but never set to null, so the null check in Connect does not
-        /// recreate it.
+        /// Closed by Disconnect; Connect replaces a client that is not connected.
         /// </summary>
         private BluetoothClient client = new BluetoothClient();
         private BluetoothEndPoint ep;
@@ -45,13 +44,11 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         public override void Connect(EndPointInfo endPointInfo)
         {
             this.PreConnect(endPointInfo);
-            // ep is built only on the first Connect. Later calls reuse it, whatever connection
-            // string they pass.
-            if (client == null)
+            if (client == null || !client.Connected)
                 client = new BluetoothClient();
 
-            if(ep == null)
-                ep = new BluetoothEndPoint(BluetoothAddress.Parse(endPointInfo.ConnectionString), this.serviceClass);
+            // ep is built on each Connect, from the connection string passed.
+            ep = new BluetoothEndPoint(BluetoothAddress.Parse(endPointInfo.ConnectionString), this.serviceClass);
             
             client.Connect(ep);
             ioStream = client.GetStream();
@@ -82,7 +79,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         }
 
         /// <summary>
-        /// A failed write is not thrown to the caller. It raises DeviceRemoval and disconnects.
+        /// A failed write raises DeviceRemoval, disconnects and is rethrown to the caller.
         /// </summary>
         public override void Send(byte[] data)
         {
@@ -96,9 +93,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     Log.GetComLog().Log(NLog.LogLevel.Debug, () => "SolneraBluetoothEndPoint send failed, disconnecting.");
 
-                    // Needs the remote endpoint, which can fail once the link is gone. Such errors
-                    // are only logged, and Disconnect is then skipped.
-                    var deviceLocation = client.RemoteEndPoint.Address.ToString();
+                    // The address connected to is used, as the remote endpoint can fail once the
+                    // link is gone.
+                    var deviceLocation = ep.Address.ToString();
                     OnStateChanged(typeof(SolneraBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval, SolneraBluetoothEndPoint.GetEndPointInfo(deviceLocation, new Dictionary<string, string>()), this));
                     Disconnect();
                 }
@@ -106,6 +103,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     Log.GetComLog().Log(NLog.LogLevel.Debug, () => e.Message);
                 }
+                throw;
             }
         }
 
@@ -167,6 +165,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 while (!(Thread.CurrentThread.ThreadState == ThreadState.WaitSleepJoin))
                 {
                     int bytesRead = ioStream.Read(buffer, 0, 512);
+                    // Zero bytes means the remote device closed the link: end as on a read failure.
+                    if (bytesRead == 0)
+                        throw new EndOfStreamException();
                     WriteToDataBuffer(buffer, 0, bytesRead);
                     // A fresh copy per chunk, because buffer is overwritten by the next Read while
                     // queued handlers may still be running.
