@@ -189,10 +189,19 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 						_readThreadAvailable.WaitOne();
 					}
 					else
+					{
+						// A device that cannot be configured is closed again, so Connected stays false.
+						_api.SI_Close(_devHandle);
+						_devHandle = IntPtr.Zero;
 						throw new IOException("SI_SetLineControl failed with status: " + result.ToString() + ", LineControl: " + ep.LineControl.ToString());
+					}
 				}
 				else
+				{
+					_api.SI_Close(_devHandle);
+					_devHandle = IntPtr.Zero;
 					throw new IOException("SI_SetBaudRate failed with status: " + result.ToString() + ", BaudRate: " + ep.BaudRate.ToString());
+				}
 			}
 			else
 				throw new IOException("SI_Open failed with status: " + result.ToString() + ", DeviceHandle: " + _devHandle.ToString());
@@ -445,57 +454,64 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 			Int32 totalRead = 0;
 			Int32 startTime = System.Environment.TickCount;
 
-			while (totalRead != numberOfBytes)
+			try
 			{
-				// Each pass reads into the pinned buffer at offset totalRead, asking only for the
-				// bytes still missing, so partial reads build up in order until numberOfBytes have
-				// arrived.
-				USBExpressAPI.SI_Result result = _api.SI_Read(_devHandle, new IntPtr(outBuffer.ToInt32() + totalRead), retval.Length - totalRead, out bytesRead, ref overlapped);
-				if (result != USBExpressAPI.SI_Result.SI_SUCCESS)
+				while (totalRead != numberOfBytes)
 				{
-					if (result == USBExpressAPI.SI_Result.SI_IO_PENDING)
+					// Each pass reads into the pinned buffer at offset totalRead, asking only for the
+					// bytes still missing, so partial reads build up in order until numberOfBytes have
+					// arrived.
+					USBExpressAPI.SI_Result result = _api.SI_Read(_devHandle, new IntPtr(outBuffer.ToInt32() + totalRead), retval.Length - totalRead, out bytesRead, ref overlapped);
+					if (result != USBExpressAPI.SI_Result.SI_SUCCESS)
 					{
-						//Wait for data for timeout ms
-						if (resetEvent.WaitOne(timeout))
+						if (result == USBExpressAPI.SI_Result.SI_IO_PENDING)
 						{
-							UInt32 numberOfBytesTransferred;
-							// Passing true waits for the transfer to finish, so
-							// numberOfBytesTransferred is final before it is added to totalRead.
-							Boolean success = Kernel32.GetOverlappedResult(_devHandle, ref overlapped, out numberOfBytesTransferred, true);
+							//Wait for data for timeout ms
+							if (resetEvent.WaitOne(timeout))
+							{
+								UInt32 numberOfBytesTransferred;
+								// Passing true waits for the transfer to finish, so
+								// numberOfBytesTransferred is final before it is added to totalRead.
+								Boolean success = Kernel32.GetOverlappedResult(_devHandle, ref overlapped, out numberOfBytesTransferred, true);
 
-							if (!success)
-								throw new Win32Exception(Marshal.GetLastWin32Error().ToString());
+								if (!success)
+									throw new Win32Exception(Marshal.GetLastWin32Error().ToString());
 
-							totalRead += (Int32)numberOfBytesTransferred;
+								totalRead += (Int32)numberOfBytesTransferred;
+							}
+							else
+							{
+								// The pending read is cancelled before throwing so the driver no
+								// longer writes into retval and no longer signals the event.
+								Boolean success = Kernel32.CancelIo(_devHandle);
+								if (!success)
+									throw new Win32Exception(Marshal.GetLastWin32Error().ToString());
+								throw new TimeoutException("Timeout waiting for asynchronous IO using SI_Read (timeout: " + timeout + ", Bytes Read: " + totalRead + ")");
+							}
 						}
-						else
-						{
-							// The pending read is cancelled before throwing so the driver no
-							// longer writes into retval and no longer signals the event.
-							Boolean success = Kernel32.CancelIo(_devHandle);
-							if (!success)
-								throw new Win32Exception(Marshal.GetLastWin32Error().ToString());
-							throw new TimeoutException("Timeout waiting for asynchronous IO using SI_Read (timeout: " + timeout + ", Bytes Read: " + totalRead + ")");
-						}
+						else if (result == USBExpressAPI.SI_Result.SI_SYSTEM_ERROR_CODE)
+							throw new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
 					}
-					else if (result == USBExpressAPI.SI_Result.SI_SYSTEM_ERROR_CODE)
-						throw new Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
-				}
-				else
-					totalRead += bytesRead;
+					else
+						totalRead += bytesRead;
 
-				//A timeout of -1 waits indefinitely
-				if (timeout != -1)
-				{
-					//Check if we've timed out or exceeded our read count
-					if (System.Environment.TickCount - startTime > timeout)
-						throw new TimeoutException("Timeout waiting for data (Bytes To Read: " + numberOfBytes + ", Bytes Read: " + totalRead + ")");
+					//A timeout of -1 waits indefinitely
+					if (timeout != -1)
+					{
+						//Check if we've timed out or exceeded our read count
+						if (System.Environment.TickCount - startTime > timeout)
+							throw new TimeoutException("Timeout waiting for data (Bytes To Read: " + numberOfBytes + ", Bytes Read: " + totalRead + ")");
+					}
 				}
 			}
-			// Reached only when every byte has been read; an exception above skips this release
-			// and the unpinning of retval.
-			resetEvent.SafeWaitHandle.DangerousRelease();
-			handle.Free();
+			finally
+			{
+				// Also on a timeout or error: the handle reference and the pinned buffer are
+				// released and the event closed.
+				resetEvent.SafeWaitHandle.DangerousRelease();
+				handle.Free();
+				resetEvent.Dispose();
+			}
 
 			return retval;
 		}
