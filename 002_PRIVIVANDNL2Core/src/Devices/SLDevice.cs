@@ -51,7 +51,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
         /// </summary>
         public void Connect(EndPointInfo endPointInfo)
         {
-            if (Connected)
+            if (_endPoint != null)
                 Disconnect();
 
             _endPoint = new EndPoint();
@@ -126,8 +126,8 @@ namespace PRIVIVAN.DNL2.Core.Devices
                     // so only failed attempts wait 150 ms before the next try.
                     if (!succeed && numRetries > 0)
                     {
-                        AutoResetEvent evt = new AutoResetEvent(false);
-                        evt.WaitOne(150); // add some delay between retries, ulgy yes but it works...
+                        using (AutoResetEvent evt = new AutoResetEvent(false))
+                            evt.WaitOne(150); // add some delay between retries, ulgy yes but it works...
                     }
                 }
 

@@ -41,11 +41,12 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         #region IEndPoint Members
 
         /// <summary>
-        /// Dictionary.Add throws on a duplicate connection string after the device is already
-        /// opened.
+        /// A connection string that is already open throws before the device is opened again.
         /// </summary>
         public override void Connect(EndPointInfo devInfo)
         {
+            if (_connectedDevices.ContainsKey(devInfo.ConnectionString))
+                throw new InvalidOperationException("Already connected: " + devInfo.ConnectionString);
             this.PreConnect(devInfo);
             base.Connect(devInfo);
 
@@ -131,7 +132,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         private static void SolneraMultiLinkEndPoint_DeviceChanged(EndPoint.EndPointStateChangeReason reason, DEV_BROADCAST_DEVICEINTERFACE devInt)
         {
             if (DeviceMatch(devInt, out var endPoint))
-                OnStateChanged(typeof(SolneraMultiLinkEndPoint), new EndPoint.EndPointStateChangeArg(reason, GetEndPointInfo(devInt.dbcc_name.ToString().ToLower(), new Dictionary<string, string>()), endPoint));
+                OnStateChanged(typeof(SolneraBTMultiLinkEndPoint), new EndPoint.EndPointStateChangeArg(reason, GetEndPointInfo(devInt.dbcc_name.ToString().ToLower(), new Dictionary<string, string>()), endPoint));
         }
 
         private static void OnStateChanged(object sender, EndPoint.EndPointStateChangeArg e)

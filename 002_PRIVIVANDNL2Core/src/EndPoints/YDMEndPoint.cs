@@ -52,13 +52,15 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         public override void Connect(EndPointInfo devInfo)
         {
+            // A connection string that is already registered throws before the device is opened,
+            // so the same device cannot be opened twice.
+            if (_connectedDevices.ContainsKey(devInfo.ConnectionString))
+                throw new InvalidOperationException("Already connected: " + devInfo.ConnectionString);
             PreConnect(devInfo);
             base.Connect(devInfo);
             _endPointInfo = devInfo;
             PostConnect(devInfo);
             
-            // Throws if the connection string is already registered, so the same device cannot be
-            // opened twice.
             _connectedDevices.Add(devInfo.ConnectionString, this);
             Log.GetLibLog().Debug("Connecting to endpoint [" + typeof(YDMEndPoint).ToString() + "]. EndPointInfo: " + devInfo.ToString());
         }
