@@ -54,6 +54,8 @@ namespace PRIVIVANDNL2Core.Tests
 
 				Assert.Equal(Tool, j.ClaimedAddress);
 				Assert.Equal(Rig.Engine().Pgns[0xFEE5], reply.Payload);
+				// the claim goes out as Address Claimed (PGN 0xEE00) to the global address
+				Assert.Single(rig.Sent(f => f.Id == 0x18EEFFF9 && f.Data.SequenceEqual(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 })));
 			}
 		}
 
@@ -135,6 +137,14 @@ namespace PRIVIVANDNL2Core.Tests
 				Assert.Equal(new byte[] { 0x00, 0xFF, 100, 0, 1, 2, 0xFF, 0xFF }, dm1.Payload);
 				Assert.Null(j.SendAndWait(300, 0, null, 0xFECA));
 			}
+		}
+
+		[Fact]
+		public void J1939_DM18_WritesEveryParameterByte()
+		{
+			J1939Packet p = new J1939Engine.DM18(Tool, 0x00, J1939Engine.SecurityEntityType.LongKey, 6, 0x665544332211).ToPacket();
+
+			Assert.Equal(new byte[] { 6, 1, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }, p.Payload);
 		}
 
 		[Fact]

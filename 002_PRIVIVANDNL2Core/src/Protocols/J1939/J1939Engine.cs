@@ -86,7 +86,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 			_j1939logger = Log.GetJ1939Log();
 			claimedAddress = 0xff;
 			transportMgr = new J1939TransportMgr(this);
-			PgnListen(0xEFFF, addressClaimReceived);
+			PgnListen(0xEEFF, addressClaimReceived);
 		}
 		#endregion
 
@@ -132,7 +132,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		public byte ClaimAddress(byte address, byte[] name)
 		{
 			J1939Packet addressClaim = new J1939Packet();
-			addressClaim.PGN = 0xEFFF;
+			addressClaim.PGN = 0xEEFF;
 			addressClaim.SA = address;
 			addressClaim.Payload = new byte[8];
 			name.CopyTo(addressClaim.Payload, 0);
@@ -304,7 +304,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 					pkt.Payload[i] = 0xFF;
 				pkt.Payload[0] = (byte)(length & 0xFF);
 				pkt.Payload[1] = (byte)(((length & 0xF00) >> 4) | (byte)entityType);
-				uint mask = 0xFF;
+				UInt64 mask = 0xFF;
 				for (int i = 0; i < length; i++, mask <<= 8)
 				{
 					pkt.Payload[i + 2] = (byte)((parameter & mask) >> (i * 8));
@@ -480,17 +480,19 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		{
 			if (pkt.SA == claimedAddress)
 			{
-				for (int i = 0; i < pkt.Payload.Length; i++)
+				for (int i = pkt.Payload.Length - 1; i >= 0; i--)
 				{
 					if (pkt.Payload[i] < savedName[i])
 					{
 						claimedAddress = 255;
 						return;
 					}
+					if (pkt.Payload[i] > savedName[i])
+						break;
 				}
 				J1939Packet ac = new J1939Packet();
 				ac.SA = claimedAddress;
-				ac.PGN = 0xEFFF;
+				ac.PGN = 0xEEFF;
 				ac.Payload = new byte[8];
 				savedName.CopyTo(ac.Payload, 0);
 				Send(ac);

@@ -33,6 +33,9 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 
 		internal void RTS_Received(J1939Packet pkt)
 		{
+			// Only a request to send (16) or a broadcast announce (32) opens a session
+			if ((pkt.Payload == null) || (pkt.Payload.Length == 0) || ((pkt.Payload[0] != 16) && (pkt.Payload[0] != 32)))
+				return;
 			int key = ((pkt.SA) << 8) | pkt.PS;
 			if (sessions.ContainsKey(key))
 			{
@@ -53,9 +56,9 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		}
 		internal void Packet_Received(J1939TransportReceive sender, J1939Packet pkt)
 		{
+			sessions.Remove(sender.Address);
 			if (pkt.SA == prot.DestinationAddress)
 			{
-				sessions.Remove(sender.Address);
 				prot.J1939_PacketReceived(pkt);
 			}
 		}

@@ -70,7 +70,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 			if (ctrlPkt.Payload[0] == 0x10)
 				sendAbort(0x03);
 			else
-			{ /* Don't do anything if Broadcast. */  }
+				release();
 		}
 
 		private void transportCM_received(J1939Packet pkt)
@@ -162,6 +162,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		{
 			J1939TransportAbortPacket absPkt = new J1939TransportAbortPacket(protObj.ClaimedAddress, ctrlPkt.SA,
 				ctrlPkt.Payload[5] | (ctrlPkt.Payload[6] << 8) | (ctrlPkt.Payload[7] << 16), abortReason);
+			timer.Enabled = false;
 			protObj.PgnUnListen(0xEB00 | ctrlPkt.PS, delDT);
 			protObj.PgnUnListen(0xEC00 | ctrlPkt.PS, delCM);
 			protObj.send(absPkt);

@@ -7,6 +7,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 	{
 		J1939Packet outPkt;
 		bool outPktSent;
+		int msgPgn;
 
 		J1939Engine.PGNListenerDelegate delCM;
 
@@ -15,7 +16,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 			this.protObj = protocol;
 			outPkt = sendPkt;
 			Source = sendPkt.SA;
-			Destination = sendPkt.PS;
+			Destination = (sendPkt.PF < 240) ? sendPkt.PS : (byte)0xFF;
 			outPktSent = false;
 			timer = new System.Timers.Timer();
 			timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
@@ -33,10 +34,11 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 			ctrlPkt.Payload[2] = (byte)((size & 0xFF00) >> 8);
 			ctrlPkt.Payload[3] = (byte)Math.Ceiling((double)size / 7);
 			ctrlPkt.Payload[4] = ctrlPkt.Payload[3];
-			ctrlPkt.Payload[5] = 0x00;
+			ctrlPkt.Payload[5] = (byte)((outPkt.PF < 240) ? 0x00 : outPkt.PS);
 			ctrlPkt.Payload[6] = (byte)((outPkt.PGN & 0x00FF00) >> 8);
 			ctrlPkt.Payload[7] = (byte)((outPkt.PGN & 0xFF0000) >> 16);
-			outPkt.PGN = 0xEB00 | outPkt.PS;
+			msgPgn = ctrlPkt.Payload[5] | (ctrlPkt.Payload[6] << 8) | (ctrlPkt.Payload[7] << 16);
+			outPkt.PGN = 0xEB00 | this.Destination;
 			if (Destination == 0xFF)
 			{
 				ctrlPkt.Payload[0] = 0x20;
@@ -100,7 +102,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		private void sendAbort(byte abortReason)
 		{
 			J1939TransportAbortPacket absPkt = new J1939TransportAbortPacket(this.protObj.ClaimedAddress, this.outPkt.PS,
-				this.outPkt.PGN, abortReason);
+				msgPgn, abortReason);
 			this.protObj.PgnUnListen(0xEC00 | this.outPkt.SA, delCM);
 			this.protObj.send(absPkt);
 
