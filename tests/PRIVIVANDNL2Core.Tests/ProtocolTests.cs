@@ -44,6 +44,21 @@ namespace PRIVIVANDNL2Core.Tests
 		}
 
 		[Fact]
+		public void RawCan_SendAndWaitWithoutPacketReceivedHandler()
+		{
+			using (var rig = new Rig(Rig.Engine()).Connect())
+			{
+				var can = rig.Device.GetProtocolEngine<CANEngine>(null);
+
+				CANPacket reply = can.SendAndWait(1000, 0, new CANPacket(BusNumber.Bus0, 0x18EAFFF9, new byte[] { 0xE5, 0xFE, 0x00 }), 0x18FEE500 >> 18);
+
+				Assert.NotNull(reply);
+				Assert.Equal(0x18FEE500, reply.ExtendedId);
+				Assert.Equal(Rig.Engine().Pgns[0xFEE5], reply.Payload);
+			}
+		}
+
+		[Fact]
 		public void J1939_ClaimAddressAndRequestPgn()
 		{
 			using (var rig = new Rig(Rig.Engine()).Connect())
@@ -165,6 +180,28 @@ namespace PRIVIVANDNL2Core.Tests
 				Assert.Equal(new byte[] { 0x90, (byte)'V', (byte)'I', (byte)'N', (byte)'1' }, reply.Payload);
 				Assert.Equal(new byte[] { 0x21, 0x31 }, nack.Response.Payload);
 			}
+		}
+
+		[Theory]
+		[InlineData(MessageFormat.NoAddressInformation)]
+		[InlineData(MessageFormat.PhysicalAddressing)]
+		public void Kwp2000Packet_63DataBytesTakeTheLengthByte(MessageFormat format)
+		{
+			byte[] data = Enumerable.Range(0, 63).Select(i => (byte)i).ToArray();
+			var sent = new Keyword2000Packet(format, 0x10, 0xF1, Service.ReadDataByLocalIdentifier, data);
+
+			var back = new Keyword2000Packet(sent.Packet);
+
+			Assert.Equal(format, back.Format);
+			Assert.Equal(Service.ReadDataByLocalIdentifier, back.Service);
+			Assert.Equal(data, back.Payload);
+		}
+
+		[Fact]
+		public void Kwp2000Packet_AddressedFrameShorterThanItsAddressesIsRejected()
+		{
+			Assert.Throws<ArgumentException>(() => new Keyword2000Packet(new byte[] { 0x81 }));
+			Assert.Throws<ArgumentException>(() => new Keyword2000Packet(new byte[] { 0xC1, 0x10 }));
 		}
 	}
 }

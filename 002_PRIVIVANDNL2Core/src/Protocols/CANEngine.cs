@@ -58,37 +58,35 @@ namespace PRIVIVAN.DNL2.Core.Protocols
         }
 
         /// <summary>
-        /// Address listeners are reached only when at least one PacketReceived handler is attached,
-        /// and only for frames that parse to a non-null Payload.
+        /// Address listeners are reached, whether or not a PacketReceived handler is attached, only
+        /// for frames that parse to a non-null Payload.
         /// </summary>
         void _link_DataReceived(object sender, PacketReceivedEventArgs e)
         {
-            if (PacketReceived != null)
+            CANPacket p = new CANPacket(e.Data);
+            if (p.Payload != null)
             {
-                CANPacket p = new CANPacket(e.Data);
-                if (p.Payload != null)
-                {
-                    Log.GetCANLog().Log(LogLevel.Trace, () => "Rx: [ID]" + p.ExtendedId.ToString("X8") + " [dlc]" + p.DLC.ToString("X2") + " [Data]" + Utility.ToHexString(p.Payload));
+                Log.GetCANLog().Log(LogLevel.Trace, () => "Rx: [ID]" + p.ExtendedId.ToString("X8") + " [dlc]" + p.DLC.ToString("X2") + " [Data]" + Utility.ToHexString(p.Payload));
+                if (PacketReceived != null)
                     PacketReceived(this, new CANPackeReceivedEventArgs(p));
 
-                    List<CANAddressListenerDelegate> listeners;
+                List<CANAddressListenerDelegate> listeners;
 
-                    lock(this)
-                    {
-                        // Lookup uses StandardId even for extended frames, so extended traffic is
-                        // matched on whatever StandardId yields for it.
-                        if (CANAddressListeners.TryGetValue((int)p.StandardId, out listeners) == false)
-                            /* No listeners at this address */
-                            return;
-                        // Listeners run on a copy made under the lock, outside the lock, so a
-                        // callback may call Listen or UnListen without deadlocking or changing the
-                        // list mid-enumeration.
-                        listeners = new List<CANAddressListenerDelegate>( listeners );
-                    }
-                    foreach (var del in listeners)
-                    {
-                        del(p);
-                    }
+                lock(this)
+                {
+                    // Lookup uses StandardId even for extended frames, so extended traffic is
+                    // matched on whatever StandardId yields for it.
+                    if (CANAddressListeners.TryGetValue((int)p.StandardId, out listeners) == false)
+                        /* No listeners at this address */
+                        return;
+                    // Listeners run on a copy made under the lock, outside the lock, so a
+                    // callback may call Listen or UnListen without deadlocking or changing the
+                    // list mid-enumeration.
+                    listeners = new List<CANAddressListenerDelegate>( listeners );
+                }
+                foreach (var del in listeners)
+                {
+                    del(p);
                 }
             }
         }

@@ -224,6 +224,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                     break;
                 case MessageFormat.PhysicalAddressing:
                 case MessageFormat.FunctionalAddressing:
+                    CheckLength(data, 3);
                     _targetAddress = data[1];
                     _sourceAddress = data[2];
 
@@ -311,7 +312,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
             {
                 case MessageFormat.NoAddressInformation:
                     if (this.LengthByteMode != LengthByteMode.AlwaysSend &&
-                        Payload.Length <= 0x3F)
+                        Payload.Length < 0x3F)
                     {
                         packet = new byte[Payload.Length + 2];
                         packet[0] = (byte)((byte)this.Format << 6);
@@ -333,7 +334,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                 case MessageFormat.FunctionalAddressing:
                 case MessageFormat.PhysicalAddressing:
                     if (this.LengthByteMode != LengthByteMode.AlwaysSend &&
-                        Payload.Length <= 0x3F)
+                        Payload.Length < 0x3F)
                     {
                         packet = new byte[Payload.Length + 4];
                         packet[0] = (byte)((byte)this.Format << 6);
