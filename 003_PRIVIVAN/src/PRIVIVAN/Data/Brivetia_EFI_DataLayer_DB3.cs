@@ -38,7 +38,7 @@ namespace PRIVIVAN.Data
         public override string GetDescriptionByTagName(string descriptiontag, string nametag)
         {
             string result = null;
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql = $"select TagString,'' from Language where TagName='{SqlEscape(descriptiontag)}'";
 
             foreach (object[] row in Query(sql))
@@ -69,7 +69,7 @@ namespace PRIVIVAN.Data
 			// Zero or several rows, or an unparsable value, all return 0.
 			if (r.Count == 1)
 			{
-				bool b = int.TryParse(r[0][0].ToString(), out ecuapplicationid);
+				int.TryParse(r[0][0].ToString(), out ecuapplicationid);
 			}
 			return ecuapplicationid;
 		}
@@ -82,7 +82,7 @@ namespace PRIVIVAN.Data
         public override string GetECUApplicationDescription(int ecuid)
         {
             string ecutypetag = null;
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
            "select Language.Description, EFI_Application.ECUDescriptionAbbreviation, AppIconResource.ResourceValue" +
            " from Language join EFI_Application on Language.TagName=EFI_Application.ECUDescriptionAbbreviation" +
@@ -133,7 +133,7 @@ namespace PRIVIVAN.Data
 		{
 			string iconfilename = null;
 
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
            "select Language.Description, EFI_Application.ECUDescriptionAbbreviation, AppIconResource.ResourceValue" +
            " from Language join EFI_Application on Language.TagName=EFI_Application.ECUDescriptionAbbreviation" +
@@ -207,7 +207,7 @@ namespace PRIVIVAN.Data
 		{
 			string url = "";
 
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select sethoverride.URL, Language.Description" +
             " from CodeSetLocationOverride as sethoverride" +
@@ -237,7 +237,7 @@ namespace PRIVIVAN.Data
         public override string GetURLBDTC(string code, int vehicleid)
 		{
 			string url = "";
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select sethoverride.URL, Language.Description" +
             " from CodeSetLocationOverride as sethoverride" +
@@ -318,7 +318,7 @@ namespace PRIVIVAN.Data
 			// Zero or several matches return 0.
 			if (r.Count == 1)
 			{
-				bool b = int.TryParse(r[0][0].ToString(), out ret);
+				int.TryParse(r[0][0].ToString(), out ret);
 			}
 
 			return ret;
@@ -335,7 +335,7 @@ namespace PRIVIVAN.Data
 		{
 			string d = null;
 
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
                 "select FailSource.SourceTag,EFI_CodeByEcuApplication.EFI_CodeByApp_ID"
                + " from EFI_CodeByEcuApplication"
@@ -365,7 +365,7 @@ namespace PRIVIVAN.Data
 		{
 			string d = null;
 
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select FailSource.SourceTag" +
             " from EFI_CodeByEcuApplication join EFI_CodeSetByVehicle on EFI_CodeByEcuApplication.EFI_CodeByApp_ID = EFI_CodeSetByVehicle.EFI_CodeByApp_ID" +
@@ -395,7 +395,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override List<object[]> GetAllDataItems(int ecuid, int accesslevel)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select D.EFI_DataItem_ID as ID"
             + ", IFNULL(Lang.Description,IFNULL(D.DataItemUnits,'-')) as UnitTag"
@@ -497,7 +497,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override object[] GetDataItem(int id)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select D.EFI_DataItem_ID as ID"
             + ", IFNULL(Lang.Description,IFNULL(D.DataItemUnits,'-')) as UnitTag"
@@ -526,7 +526,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override List<object[]> GetAllFreezeFrameItems(int ecuid, int accesslevel)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select D.EFI_DataItem_ID"
             + ", IFNULL(Lang.Description,IFNULL(D.DataItemUnits,'-')) as UnitTag"
@@ -550,7 +550,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override List<object[]> GetAllHistoricalDataItems(int ecuid, int accesslevel)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select D.EFI_DataItem_ID,"
             + " IFNULL(Lang.Description,IFNULL(Units.UnitsTagString,'-')) as UnitTag,"
@@ -575,7 +575,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override string GetFieldForDataItem(string field, int id)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             // The field argument is placed into the SQL as a column expression.
             string sql = "select " + field + " from EFI_DataItem where EFI_DataItem_ID=" + id.ToString() + "";
 
@@ -603,7 +603,7 @@ namespace PRIVIVAN.Data
             if (result.Count > 0)
             {
                 int ecuapplicationid = 0;
-                bool x = int.TryParse(result[0][0].ToString(), out ecuapplicationid);
+                int.TryParse(result[0][0].ToString(), out ecuapplicationid);
                 // A zero, negative or unparsable Application_ID returns null without querying
                 // resources.
                 if (ecuapplicationid <= 0)
@@ -635,7 +635,7 @@ namespace PRIVIVAN.Data
 			foreach (object[] i in Query(sql))
 			{
 				int j = 0;
-				bool x = int.TryParse(i[0].ToString(), out j);
+				int.TryParse(i[0].ToString(), out j);
 				items.Add(j);
 			}
 
@@ -656,7 +656,7 @@ namespace PRIVIVAN.Data
             foreach (object[] i in Query(sql))
             {
                 int j = 0;
-                bool x = int.TryParse(i[0].ToString(), out j);
+                int.TryParse(i[0].ToString(), out j);
                 items.Add(j);
             }
 
@@ -712,7 +712,7 @@ namespace PRIVIVAN.Data
                 // Linear interpolation between the nearest table row at or above the raw value and
                 // the nearest row below it. For example, rows (10,100) and (20,200) with raw 15
                 // give ratio 0.5 and a result of 150.
-                double ratio = ((double)rawdata - LowRawData) / (HighRawData - LowRawData);
+                double ratio = (rawdata - LowRawData) / (HighRawData - LowRawData);
                 scaled_result = LowPhysicalData + (HighPhysicalData - LowPhysicalData) * ratio;
             }
 
@@ -726,7 +726,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<string> GetAllModelYears(int vehiclereleaselevel, string brand)
 		{
-            List<string> models = new List<string>();
+            List<string> years = new List<string>();
 
             // Empty model years are filtered in SQL and again here, because NULL years pass the
             // SQL check and become "" through ToString.
@@ -734,10 +734,10 @@ namespace PRIVIVAN.Data
             {
                 string modelYearStr = i[0].ToString();
 				if(!modelYearStr.Equals(""))
-                    models.Add(modelYearStr);
+                    years.Add(modelYearStr);
             }
 			
-			return models;
+			return years;
 		}
 
         /// <summary>
@@ -747,7 +747,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<string> GetModelYears(string productline, int vehiclereleaselevel, string brand)
         {
-            List<string> models = new List<string>();
+            List<string> years = new List<string>();
 
             //sort years in descending order with most recent year on the top
             string sql = "SELECT DISTINCT(ModelYear) FROM EFI_Vehicle WHERE ProductLine='" + SqlEscape(productline) + "' AND ReleaseLevel=" + vehiclereleaselevel.ToString() + " AND BrandTag='" + SqlEscape(brand) + "' ORDER BY ModelYear DESC";
@@ -755,10 +755,10 @@ namespace PRIVIVAN.Data
             {
                 string modelYearStr = i[0].ToString();
                 if (!modelYearStr.Equals(""))
-                    models.Add(modelYearStr);
+                    years.Add(modelYearStr);
             }
 
-            return models;
+            return years;
         }
 
         /// <summary>
@@ -778,7 +778,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<string> GetAllProductLines(int vehiclereleaselevel, string brand)
         {
-            List<string> models = new List<string>();
+            List<string> productLines = new List<string>();
             List<object[]> result;
             try
             {
@@ -790,12 +790,12 @@ namespace PRIVIVAN.Data
             }
             foreach (object[] i in result)
             {
-                string modelYearStr = i[0].ToString();
-                if (!modelYearStr.Equals(""))
-                    models.Add(modelYearStr);
+                string productLine = i[0].ToString();
+                if (!productLine.Equals(""))
+                    productLines.Add(productLine);
             }
 
-            return models;
+            return productLines;
 
         }
 
@@ -825,7 +825,7 @@ namespace PRIVIVAN.Data
                 string modelStr = i[0].ToString();
                 m[0] = modelStr;
 				int id=0;
-                bool x = int.TryParse(i[1].ToString(), out id);
+                int.TryParse(i[1].ToString(), out id);
                 m[1] = id;
 
 				// Models with an empty name are skipped. An unparsable id is stored as 0.
@@ -848,7 +848,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<object[]> GetTests(int vehicleid, int accesslevel)
 		{
-			string lang = GetLanguageTableName();
+			GetLanguageTableName();
 			List<object[]> tests = new List<object[]>();
 			string sql =
             "select OutputStateTest.FailDescriptionTag,OutputStateTest.TestDescriptionTag,OutputStateTest.OutputStateTest_ID,OutputStateTest.IsNotAccessible,OutputStateTest.ModeEnabledList" +
@@ -875,9 +875,9 @@ namespace PRIVIVAN.Data
 
                 t[0] = fail;
 				t[1] = desc;
-				int tgt;//being absolutely sure we send the right type.
-                bool x = int.TryParse(i[2].ToString(), out tgt);
-                t[2] = tgt;
+				int testId;//being absolutely sure we send the right type.
+                int.TryParse(i[2].ToString(), out testId);
+                t[2] = testId;
 
 				t[3] = name;
 				t[4] = i[0].ToString();
@@ -897,7 +897,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<object[]> GetAllTestCommands(int outputstatetestid)
 		{
-			string lang = GetLanguageTableName();
+			GetLanguageTableName();
 			List<object[]> outputstatetests = new List<object[]>();
 			string sql = "select test.OutputStateTestCmd_ID,IFNULL(Lang.Description,SourceTag),test.EFI_DataItem_ID,test.StepPassConditionMinimum,test.StepPassConditionMaximum,test.StepDelaysTimeMS,test.StepNumber"
             + " from (OutputStateTestCmd as test LEFT JOIN DescriptionSource ON test.Output_ID=DescriptionSource.SourceValue)"
@@ -1037,8 +1037,6 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override List<object[]> GetECUsFromVehicleId(int vehicleid)
         {
-            new List<object[]>();
-
             string sql = null;
             // A vehicleid of -1 lists every ECU that has a translated application description.
             if (vehicleid == -1)
@@ -1073,8 +1071,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override object[] GetECUFromId(int id)
         {
-            string sql = null;
-            sql = "select EFI_ECU.EFI_ECU_ID,Language.Description,EFI_ECU.EFI_ECU_ID" +
+            string sql = "select EFI_ECU.EFI_ECU_ID,Language.Description,EFI_ECU.EFI_ECU_ID" +
                 " from Language" +
                 " join EFI_Application on Language.TagName=EFI_Application.ECUDescriptionAbbreviation" +
                 " join EFI_ECU on EFI_ECU.Application_ID = EFI_Application.EFI_Application_ID where EFI_ECU.EFI_ECU_ID=" + id.ToString() + "";
@@ -1250,7 +1247,7 @@ namespace PRIVIVAN.Data
 			}
 
 			// When no row matches, ret stays null, TryParse fails and the method returns 0.
-			bool b = int.TryParse(ret, out vid);
+			int.TryParse(ret, out vid);
 
 			return vid;
 		}
@@ -1329,7 +1326,7 @@ namespace PRIVIVAN.Data
 			if (r.Count > 0)
 			{
 				decimal scale;
-				bool x = decimal.TryParse(r[0][0].ToString(), out scale);
+				decimal.TryParse(r[0][0].ToString(), out scale);
 				decimal offset;
 				// An unparsable or empty offset leaves offset at 0, so only the scale is applied.
 				decimal.TryParse(r[0][1].ToString(), out offset);
@@ -1349,8 +1346,6 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<object[]> GetVINAndModelNumberECUIDItems(int ecuid, int accesslevel)
 		{
-			string lang = "Language";
-
 			// MIN collapses all matching items into one aggregate row. The other columns come from
 			// whichever row SQLite picks for the group.
 			string sql =
@@ -1397,7 +1392,7 @@ namespace PRIVIVAN.Data
 		/// <returns></returns>
 		public override List<object[]> GetAllECUIDItems(int ecuid, int accesslevel)
 		{
-			string lang = GetLanguageTableName();
+			GetLanguageTableName();
 			string sql =
            "select D.EFI_DataItem_ID as ID"
            + ",IFNULL(Lang.Description,IFNULL(D.DataItemUnits,'-')) as UnitTag"
@@ -1430,7 +1425,7 @@ namespace PRIVIVAN.Data
         public override Dictionary<int, string> GetAllEnums(int dataitemid)
 		{
 			Dictionary<int, string> ret = new Dictionary<int, string>();
-			string lang = GetLanguageTableName();
+			GetLanguageTableName();
 			string sql =
             "select EFI_DetailedDataEnum.RawValue,Lang.Description"
             + " from EFI_DetailedDataEnum,Language as Lang"
@@ -1439,12 +1434,11 @@ namespace PRIVIVAN.Data
             // becomes key 0; of rows with the same key the last one wins.
             foreach (object[] o in Query(sql))
 			{
-				object[] m = new object[2];
 				int k;
 				string v;
 				try
 				{
-                    bool x = int.TryParse(o[0].ToString(), out k);
+                    int.TryParse(o[0].ToString(), out k);
                     v = o[1].ToString();
 				}
 				catch
@@ -1504,7 +1498,7 @@ namespace PRIVIVAN.Data
         public override string GetLanguageTableName()
         {
             string table = "Language";
-            string ticult = CultureInfo.CurrentUICulture.IetfLanguageTag.ToString();
+            string ticult = CultureInfo.CurrentUICulture.IetfLanguageTag;
 
             //check if uiculture is specified
             if (!string.IsNullOrEmpty(UICulture))
@@ -1513,7 +1507,7 @@ namespace PRIVIVAN.Data
                 // with UICulture, so every later culture lookup on this thread, including resource
                 // strings, sees the new value.
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(UICulture);
-                ticult = CultureInfo.CurrentUICulture.IetfLanguageTag.ToString();
+                ticult = CultureInfo.CurrentUICulture.IetfLanguageTag;
             }
 
             // Every branch yields "Language", so all cultures read the same table. Callers still
@@ -1538,14 +1532,14 @@ namespace PRIVIVAN.Data
 
         public override string GetLanguage()
         {
-            string result = CultureInfo.CurrentUICulture.IetfLanguageTag.ToString();
+            string result = CultureInfo.CurrentUICulture.IetfLanguageTag;
 
             //check if uiculture is specified
             if (!string.IsNullOrEmpty(UICulture))
             {
                 // This sets the thread UI culture, the same as in GetLanguageTableName.
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo(UICulture);
-                result = CultureInfo.CurrentUICulture.IetfLanguageTag.ToString();
+                result = CultureInfo.CurrentUICulture.IetfLanguageTag;
             }
 
             // Only de, de-de, fr, fr-fr, es and es-es pass through, compared case-insensitively.
@@ -1591,20 +1585,20 @@ namespace PRIVIVAN.Data
         public override int GetPrimaryEcuId(int vehicleId)
         {
             List<object[]> data = Query("SELECT EFI_Vehicle.EFI_ECU_ID FROM EFI_Vehicle WHERE EFI_Vehicle.EFI_Vehicle_ID=" + vehicleId.ToString());
-            int ad = 0;
+            int ecuId = 0;
 
             if (data.Count > 0)
             {
                 // The column value is converted directly rather than through a string. Failure is
                 // logged and the method returns 0.
-                try { ad = System.Convert.ToInt32(data[0][0]); }
+                try { ecuId = System.Convert.ToInt32(data[0][0]); }
                 catch (Exception ex) { Logger.ErrorException("Error converting ECUId of Vehicle: " + vehicleId.ToString() + " to integer", ex); }
             }
             else
             {
                 Logger.Warn("No corresponding CANID for Vehicle id: " + vehicleId.ToString());
             }
-            return ad;
+            return ecuId;
         }
 
         /// <summary>
@@ -1707,7 +1701,7 @@ namespace PRIVIVAN.Data
         /// <returns></returns>
         public override object[] GetEcuIdRow(int id)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select EFI_ECU_ID as ID,EFI_Vehicle_ID,Application_ID" +
             ",IFNULL(Lang.Description,'Invalid Tag Applied') as ECUInstanceDescription" +
@@ -1789,7 +1783,7 @@ namespace PRIVIVAN.Data
 
         public override List<object[]> GetDataItems(int address)
         {
-            string lang = GetLanguageTableName();
+            GetLanguageTableName();
             string sql =
             "select DataItem_ID as ID"
             + " ,IFNULL(Lang.Description,IFNULL(DataItemUnits,'-')) as UnitTag"
@@ -1821,7 +1815,7 @@ namespace PRIVIVAN.Data
             if (r.Count > 0)
             {
                 int i = 0;
-                bool x = int.TryParse(r[0][0].ToString(), out i);
+                int.TryParse(r[0][0].ToString(), out i);
                 return i;
             }
             return 0;
@@ -1841,7 +1835,7 @@ namespace PRIVIVAN.Data
             if (r.Count > 0)
             {
                 int i = 0;
-                bool x = int.TryParse(r[0][0].ToString(), out i);
+                int.TryParse(r[0][0].ToString(), out i);
                 return i;
             }
             return 0;
