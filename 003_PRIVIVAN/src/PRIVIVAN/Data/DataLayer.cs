@@ -819,18 +819,18 @@ namespace PRIVIVAN.Data
 		{
 			// The new() constraint lets any derived layer with a public parameterless constructor
 			// be built here, even though the base constructor is protected.
-			DataLayer D = new T();
-			D.Logger = logger;
-			D.ResourceManager = rm;
-			D.UICulture = uiculture;
+			DataLayer layer = new T();
+			layer.Logger = logger;
+			layer.ResourceManager = rm;
+			layer.UICulture = uiculture;
 			// Only the string is stored at this point. No connection is opened until Query first
 			// needs one.
-			D.ConnectionString = connectionString;
-			D.Units = units;
+			layer.ConnectionString = connectionString;
+			layer.Units = units;
 
 			// Callers receive only the IDataLayer view. The protected members set above stay
 			// reachable only from inside the hierarchy.
-			return D;
+			return layer;
 		}
 
 		/// <summary>
@@ -897,7 +897,7 @@ namespace PRIVIVAN.Data
 						object[] record = new object[rd.FieldCount];
 						// GetValues copies every column of the current row into the array.
 						// Database nulls arrive as DBNull.Value, not as null.
-						int ret = rd.GetValues(record);
+						rd.GetValues(record);
 						results.Add(record);
 					}
 
