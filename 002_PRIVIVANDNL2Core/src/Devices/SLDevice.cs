@@ -12,9 +12,9 @@ namespace PRIVIVAN.DNL2.Core.Devices
     /// Generic over the endpoint type so Connect can build a fresh transport with new(); one
     /// instance owns at most one endpoint at a time.
     /// </summary>
-    public class SLDevice<EndPoint> : ISLDevice, IComLink where EndPoint : IComEndPoint, new()
+    public class SLDevice<TEndPoint> : ISLDevice, IComLink where TEndPoint : IComEndPoint, new()
     {
-        public EndPoint _endPoint;
+        public TEndPoint _endPoint;
 
         bool _connected;
         public bool Connected { get { return _connected; } }
@@ -54,7 +54,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
             if (_endPoint != null)
                 Disconnect();
 
-            _endPoint = new EndPoint();
+            _endPoint = new TEndPoint();
             _endPoint.DataAvailable += _endPoint_DataReceived;
             _endPoint.DeviceStateChanged += _endPoint_DeviceStateChanged;
             _endPoint.Connect(endPointInfo);
@@ -77,7 +77,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
                 _endPoint.DeviceStateChanged -= _endPoint_DeviceStateChanged;
                 _endPoint.Dispose();
                 this._connectedEndPointInfo = null;
-                _endPoint = default(EndPoint);
+                _endPoint = default(TEndPoint);
             }
             _connected = false;
         }
@@ -86,9 +86,9 @@ namespace PRIVIVAN.DNL2.Core.Devices
         /// The new engine replaces any earlier one as the active engine, which decides how
         /// Send(flag, data) frames its payload.
         /// </summary>
-        public EngineType GetProtocolEngine<EngineType>(IEngineStartup startup) where EngineType : class, IProtocolEngine, new()
+        public TEngine GetProtocolEngine<TEngine>(IEngineStartup startup) where TEngine : class, IProtocolEngine, new()
         {
-            EngineType engine = new EngineType();
+            TEngine engine = new TEngine();
             engine.Initialize(this, startup);
 
             _activeEngine = engine;
@@ -325,7 +325,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
 
         public Type EndPointType
         {
-            get { return typeof(EndPoint); }
+            get { return typeof(TEndPoint); }
         }
 
         // Sends complete packet
