@@ -337,16 +337,8 @@ namespace PRIVIVAN.DNL2.Core.Devices
                 DataSent(this, new PacketSentEventArgs(data));
         }
 
-        /// <summary>
-        /// packetPayload is built but not used; the packet actually sent comes from
-        /// SLDeviceData.ToPacket.
-        /// </summary>
         public void Send(SLDeviceCommand command, byte flag, byte[] data)
         {
-            byte[] packetPayload = new byte[1 + data.Length];
-            packetPayload[0] = (byte)command;
-            Array.Copy(data, 0, packetPayload, 1, data.Length);
-
             // convert to packet before send to avoid encapsulationg engine  & defeat normal retries
             byte[] packet = SLDeviceData.ToPacket(command, flag, data);
             _endPoint.Send(packet);
@@ -358,9 +350,9 @@ namespace PRIVIVAN.DNL2.Core.Devices
             byte[] body = new byte[packet.Length - 4];
             Array.Copy(packet, headerBytes, 4);
             Array.Copy(packet, 4, body, 0, packet.Length - 4);
-            IPacket data2 = new SLDeviceData(new SLDeviceData.SLDeviceDataHeader(headerBytes), body);
+            IPacket sentPacket = new SLDeviceData(new SLDeviceData.SLDeviceDataHeader(headerBytes), body);
             if (DataSent != null)
-                DataSent(this, new PacketSentEventArgs(data2));
+                DataSent(this, new PacketSentEventArgs(sentPacket));
         }
 
         /// <summary>
@@ -373,28 +365,23 @@ namespace PRIVIVAN.DNL2.Core.Devices
             // and the first caller then times out.
             _syncBlock = new SyncronousSendBlock(timeout, (SLDeviceCommand)((byte)command + 64));
 
-            int startTime = 0;
-            Exception exception = null;
             try
             {
                 Send(command, (byte)0, data);
-                startTime = Environment.TickCount;
 
                 if (_syncBlock.Signal.WaitOne(timeout, false))
                 {
                     if (_syncBlock.TimeoutException != null)
                         throw _syncBlock.TimeoutException;
-                    SLDeviceData data2 = _syncBlock.Response;
+                    SLDeviceData response = _syncBlock.Response;
                     _syncBlock = null;
 
-                    return data2;
+                    return response;
                 }
                 throw new Exception("No response to packet: " + command.ToString() + " after " + timeout.ToString() + "ms");
             }
             catch (Exception ex)
             {
-
-                int elapsedTime = Environment.TickCount - startTime;
                 // Every failure, including a plain timeout, is rethrown wrapped with the command
                 // name, the cause kept as the inner exception.
                 throw new Exception("Error sending packet: " + command.ToString(), ex);
@@ -425,9 +412,9 @@ namespace PRIVIVAN.DNL2.Core.Devices
             byte[] body = new byte[packet.Length - 4];
             Array.Copy(packet, headerBytes, 4);
             Array.Copy(packet, 4, body, 0, packet.Length - 4);
-            IPacket data2 = new SLDeviceData(new SLDeviceData.SLDeviceDataHeader(headerBytes), body);
+            IPacket sentPacket = new SLDeviceData(new SLDeviceData.SLDeviceDataHeader(headerBytes), body);
             if (DataSent != null)
-                DataSent(this, new PacketSentEventArgs(data2));
+                DataSent(this, new PacketSentEventArgs(sentPacket));
         }
 
         /// <summary>
@@ -617,9 +604,9 @@ namespace PRIVIVAN.DNL2.Core.Devices
             // and two zero bytes.
             double timeStamp = (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             timeStamp *= 1000;
-            UInt64 unixTimeStemp = Convert.ToUInt64(timeStamp);
+            UInt64 unixTimeStamp = Convert.ToUInt64(timeStamp);
 
-            byte[] loggingMode = new byte[] { flag, 0, 0, (byte)((unixTimeStemp >> 56) & 0xFF), (byte)((unixTimeStemp >> 48) & 0xFF), (byte)((unixTimeStemp >> 40) & 0xFF), (byte)((unixTimeStemp >> 32) & 0xFF), (byte)((unixTimeStemp >> 24) & 0xFF), (byte)((unixTimeStemp >> 16) & 0xFF), (byte)((unixTimeStemp >> 8) & 0xFF), (byte)(unixTimeStemp & 0xFF & 0xFF) };
+            byte[] loggingMode = new byte[] { flag, 0, 0, (byte)((unixTimeStamp >> 56) & 0xFF), (byte)((unixTimeStamp >> 48) & 0xFF), (byte)((unixTimeStamp >> 40) & 0xFF), (byte)((unixTimeStamp >> 32) & 0xFF), (byte)((unixTimeStamp >> 24) & 0xFF), (byte)((unixTimeStamp >> 16) & 0xFF), (byte)((unixTimeStamp >> 8) & 0xFF), (byte)(unixTimeStamp & 0xFF) };
 
             return SendAndWait(SLDeviceCommand.SetLogMode, loggingMode, 500);
         }
@@ -627,7 +614,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
         public SLDeviceData ReadLoggedDataPage(int page)
         {
             // Page number is sent as 2 big-endian bytes, so only its low 16 bits reach the device.
-            byte[] pageToRead = new byte[] { (byte)((page >> 8) & 0xFF), (byte)(page & 0xFF & 0xFF) };
+            byte[] pageToRead = new byte[] { (byte)((page >> 8) & 0xFF), (byte)(page & 0xFF) };
             return SendAndWait(SLDeviceCommand.ReadLogPages, pageToRead, 1000);
         }
     }
