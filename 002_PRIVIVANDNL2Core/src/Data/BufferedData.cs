@@ -96,20 +96,19 @@ namespace PRIVIVAN.DNL2.Core.Data
                         }
                         else
                         {
-                            int currentIndex = _inBufferSize - _inBuffersOffsetR;
-                            int oldNeed = _inBufferSize - _inBuffersOffsetR;
-                            Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, currentIndex);
+                            int amount = _inBufferSize - _inBuffersOffsetR;
+                            Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, amount);
                             _inBuffersOffsetR = 0;
                             _inBuffersIndexR = ((_inBuffersIndexR + 1) < _inBuffers.Length) ? _inBuffersIndexR + 1 : 0;
 
                             if (_inBuffersIndexR == 0)
                                 _bufferWrap--;
-                            needBytes -= currentIndex;
-                            location += currentIndex;
-                            currentIndex = Math.Min(_inBufferSize, GetNumBytesAvailable() > needBytes ? needBytes : GetNumBytesAvailable());
-                            Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, currentIndex);
-                            _inBuffersOffsetR += currentIndex;
-                            needBytes -= currentIndex; // whatever was left over...
+                            needBytes -= amount;
+                            location += amount;
+                            amount = Math.Min(_inBufferSize, GetNumBytesAvailable() > needBytes ? needBytes : GetNumBytesAvailable());
+                            Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, dataRequest, location, amount);
+                            _inBuffersOffsetR += amount;
+                            needBytes -= amount; // whatever was left over...
                             if (_inBuffersOffsetR >= _inBuffers[_inBuffersIndexR].Length)
                             {
                                 _inBuffersOffsetR = 0;
@@ -138,8 +137,6 @@ namespace PRIVIVAN.DNL2.Core.Data
         /// </summary>
         public void Write(byte[] data)
         {
-            int potentialLength = _inBufferOffset + data.Length;
-            bool potentialFailure = potentialLength < _inBufferSize;
             int maxBytes = (_inBufferOffset + data.Length) < _inBufferSize ? data.Length : (_inBufferSize - _inBufferOffset);
             lock (_lock)
             {
@@ -160,16 +157,16 @@ namespace PRIVIVAN.DNL2.Core.Data
                 }
                 else
                 {
-                    int oldMaxBytes = _inBufferSize - _inBufferOffset;
-                    Array.Copy(data, 0, _inBuffers[_inBuffersIndex], _inBufferOffset, oldMaxBytes);
+                    int spaceLeft = _inBufferSize - _inBufferOffset;
+                    Array.Copy(data, 0, _inBuffers[_inBuffersIndex], _inBufferOffset, spaceLeft);
                     _inBufferOffset = 0;
                     _inBuffersIndex = ((_inBuffersIndex + 1) < _inBuffers.Length) ? _inBuffersIndex + 1 : 0;
 
                     if (_inBuffersIndex == 0)
                         _bufferWrap++;
 
-                    Array.Copy(data, oldMaxBytes, _inBuffers[_inBuffersIndex], _inBufferOffset, data.Length - oldMaxBytes);
-                    _inBufferOffset += data.Length - oldMaxBytes;
+                    Array.Copy(data, spaceLeft, _inBuffers[_inBuffersIndex], _inBufferOffset, data.Length - spaceLeft);
+                    _inBufferOffset += data.Length - spaceLeft;
                 }
                 // kind of backwards, everytime we write something, all waiting reads should be allowed to continue...
                 _readEvent.Set();
