@@ -127,9 +127,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             if (devInt.dbcc_classguid == _deviceClassGuid)
             {
                 matched = true;
-                var match = devInt.dbcc_name.ToLower();
-                if (_connectedDevices.ContainsKey(match))
-                    endPoint = _connectedDevices[match];
+                var devicePath = devInt.dbcc_name.ToLower();
+                if (_connectedDevices.ContainsKey(devicePath))
+                    endPoint = _connectedDevices[devicePath];
             }
 
             return matched;

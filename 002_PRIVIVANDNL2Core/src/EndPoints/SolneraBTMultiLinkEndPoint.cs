@@ -34,7 +34,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         /// </summary>
         static SolneraBTMultiLinkEndPoint()
         {
-            WinUSB.DeviceChanged += SolneraMultiLinkEndPoint_DeviceChanged;
+            WinUSB.DeviceChanged += SolneraBTMultiLinkEndPoint_DeviceChanged;
             ListenForDeviceChanged(_deviceClassGuid);
         }
 
@@ -121,15 +121,15 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             if (devInt.dbcc_classguid == _deviceClassGuid)
             {
                 matched = true;
-                var match = devInt.dbcc_name.ToLower();
-                if (_connectedDevices.ContainsKey(match))
-                    endPoint = _connectedDevices[match];
+                var devicePath = devInt.dbcc_name.ToLower();
+                if (_connectedDevices.ContainsKey(devicePath))
+                    endPoint = _connectedDevices[devicePath];
             }
 
             return matched;
         }
 
-        private static void SolneraMultiLinkEndPoint_DeviceChanged(EndPoint.EndPointStateChangeReason reason, DEV_BROADCAST_DEVICEINTERFACE devInt)
+        private static void SolneraBTMultiLinkEndPoint_DeviceChanged(EndPoint.EndPointStateChangeReason reason, DEV_BROADCAST_DEVICEINTERFACE devInt)
         {
             if (DeviceMatch(devInt, out var endPoint))
                 OnStateChanged(typeof(SolneraBTMultiLinkEndPoint), new EndPoint.EndPointStateChangeArg(reason, GetEndPointInfo(devInt.dbcc_name.ToString().ToLower(), new Dictionary<string, string>()), endPoint));
