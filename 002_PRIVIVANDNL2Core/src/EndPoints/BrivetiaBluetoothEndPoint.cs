@@ -101,9 +101,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => "BrivetiaBluetoothEndPoint send failed, disconnecting.");
                     // The address connected to is used, as the socket may already be gone.
-                    string _location = ep.Address.ToString();
+                    string location = ep.Address.ToString();
                     OnStateChanged(typeof(BrivetiaBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval,
-                        GetEndPointInfo(_location, new Dictionary<string, string>()), this));
+                        GetEndPointInfo(location, new Dictionary<string, string>()), this));
                     Disconnect();
                 }
                 catch (Exception e) { Log.GetComLog().Log(LogLevel.Debug, () => e.Message); }
@@ -142,10 +142,10 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 //Discover Bluetooth devices in range.
                 var peers = bluetoothClient.DiscoverDevices();
 
-                foreach (var itm in peers)
+                foreach (var peer in peers)
                 {
                     //Add the address and name of the Bluetooth device.
-                    endPoints.Add(new EndPointInfo(itm.DeviceAddress.ToString(), itm.DeviceName));
+                    endPoints.Add(new EndPointInfo(peer.DeviceAddress.ToString(), peer.DeviceName));
                 }
             }
             catch (Exception e)
@@ -179,16 +179,16 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     // Read blocks until data arrives. A return of 0 (stream closed) ends the loop as
                     // a read failure does.
-                    int num = ioStream.Read(buffer, 0, 512);
-                    if (num == 0)
+                    int bytesRead = ioStream.Read(buffer, 0, 512);
+                    if (bytesRead == 0)
                         throw new EndOfStreamException();
 
-                    WriteToDataBuffer(buffer, 0, num);
+                    WriteToDataBuffer(buffer, 0, bytesRead);
 
                     //Make a copy of the data so that the thread doesn't have access to the original buffer
                     //as this would cause issues with threading.
-                    byte[] bufferCopy = new byte[num];
-                    Array.Copy(buffer, bufferCopy, num);
+                    byte[] bufferCopy = new byte[bytesRead];
+                    Array.Copy(buffer, bufferCopy, bytesRead);
 
                     // Each chunk is raised on the thread pool, so listeners may receive chunks out
                     // of order and at the same time.
@@ -200,9 +200,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 try
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => "BrivetiaBluetoothEndPoint receive failed, disconnecting.");
-                    string _location = client.RemoteEndPoint.Address.ToString();
+                    string location = client.RemoteEndPoint.Address.ToString();
                     OnStateChanged(typeof(BrivetiaBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval,
-                        GetEndPointInfo(_location, new Dictionary<string, string>()), this));
+                        GetEndPointInfo(location, new Dictionary<string, string>()), this));
                     Disconnect();
                 }
                 catch (Exception e) { Log.GetComLog().Log(LogLevel.Debug, () => e.Message); }

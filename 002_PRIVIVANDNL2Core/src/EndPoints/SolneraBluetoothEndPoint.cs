@@ -128,8 +128,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
             try
             {
-                var tmp = new BluetoothClient();
-                BluetoothDeviceInfo[] devices = tmp.DiscoverDevices();
+                var bluetoothClient = new BluetoothClient();
+                BluetoothDeviceInfo[] devices = bluetoothClient.DiscoverDevices();
 
                 foreach (BluetoothDeviceInfo info in devices)
                 {
