@@ -352,7 +352,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 			int baudRate = 0;
 			// Starts at zero (1 stop bit, no parity) and each setting is OR-ed in. Example:
 			// Parity=Even, DataBits=8, StopBits=1 gives 0x0020 | 0x0800 | 0x0000 = 0x0820.
-			USBExpressEndPoint.LineControl LC = USBExpressEndPoint.LineControl.StopBits_1; ;
+			USBExpressEndPoint.LineControl lineControl = USBExpressEndPoint.LineControl.StopBits_1;
 
 			foreach (string arg in args.Keys)
 			{
@@ -361,13 +361,13 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 					case "Parity":
 						// An unknown value throws ArgumentException from the converter, so the
 						// whole call fails instead of skipping that setting.
-						LC |= EndPointSpecificInfo.ParityStringToLineControl(args[arg]);
+						lineControl |= EndPointSpecificInfo.ParityStringToLineControl(args[arg]);
 						break;
 					case "DataBits":
-						LC |= EndPointSpecificInfo.DataBitsStringToLineControl(args[arg]);
+						lineControl |= EndPointSpecificInfo.DataBitsStringToLineControl(args[arg]);
 						break;
 					case "StopBits":
-						LC |= EndPointSpecificInfo.StopBitsStringToLineControl(args[arg]);
+						lineControl |= EndPointSpecificInfo.StopBitsStringToLineControl(args[arg]);
 						break;
 					case "BaudRate":
 						baudRate = EndPointSpecificInfo.BaudRateFromString(args[arg]);
@@ -378,7 +378,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 				}
 			}
 
-			return new EndPointInfo(location, new EndPointSpecificInfo(baudRate, LC));
+			return new EndPointInfo(location, new EndPointSpecificInfo(baudRate, lineControl));
 		}
 
 		/// <summary>
@@ -409,11 +409,11 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
 					// With a count of 0 the read loop never runs and an empty array comes back, so
 					// data then holds just the first byte.
-					byte[] tempData = ReadFromDevice(bytesToRead, 1500);
+					byte[] remainingData = ReadFromDevice(bytesToRead, 1500);
 
-					byte[] data = new byte[readByte.Length + tempData.Length];
+					byte[] data = new byte[readByte.Length + remainingData.Length];
 					Array.Copy(readByte, data, readByte.Length);
-					Array.Copy(tempData, 0, data, readByte.Length, tempData.Length);
+					Array.Copy(remainingData, 0, data, readByte.Length, remainingData.Length);
 
 					WriteToDataBuffer(data);
 					// Listeners are called on the thread pool so a slow handler cannot hold up the
@@ -439,7 +439,6 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 		{
 			ValidateAPI();
 
-			Int32 bytesToRead = numberOfBytes;
 			Int32 bytesRead = 0;
 			ManualResetEvent resetEvent = new ManualResetEvent(false);
 			NativeOverlapped overlapped = new NativeOverlapped();
