@@ -104,14 +104,14 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         /// Exactly one QueryLocation attribute is required. With zero or several, this throws, or
         /// returns null when supressNotFoundException is set.
         /// </summary>
-        public static List<EndPointInfo> QueryEndPointLocation(Type T, bool supressNotFoundException, params object[] args)
+        public static List<EndPointInfo> QueryEndPointLocation(Type endPointType, bool supressNotFoundException, params object[] args)
         {
-            List<EndPoint.QueryLocationAttribute> attr = DNLReflection.FindAttribute<EndPoint.QueryLocationAttribute>(T);
+            List<EndPoint.QueryLocationAttribute> attr = DNLReflection.FindAttribute<EndPoint.QueryLocationAttribute>(endPointType);
 
             if (attr.Count == 0 || attr.Count > 1)
             {
                 if (!supressNotFoundException)
-                    throw new InvalidOperationException("QueryDeviceLocation not supported by class " + T.ToString() + "." + Environment.NewLine +
+                    throw new InvalidOperationException("QueryDeviceLocation not supported by class " + endPointType.ToString() + "." + Environment.NewLine +
                         "A query method has not been defined with QueryLocationAttribute.");
                 else
                     return null;
@@ -121,7 +121,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             {
                 // The result must be a List<EndPointInfo>. Any other type gives null here and a
                 // NullReferenceException on Sort, which the catch rewraps.
-                var list = T.InvokeMember(attr[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, args) as List<EndPointInfo>;
+                var list = endPointType.InvokeMember(attr[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, args) as List<EndPointInfo>;
                 // Sorted by connection string with the current culture, so callers get a stable
                 // order across scans.
                 list.Sort((x, y) => String.Compare(x.ConnectionString, y.ConnectionString));
@@ -129,14 +129,14 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             }
             catch (Exception e)
             {
-                throw new InvalidOperationException("Unable to execute location query method on " + T.ToString() + Environment.NewLine +
+                throw new InvalidOperationException("Unable to execute location query method on " + endPointType.ToString() + Environment.NewLine +
                     "Additional Details: " + e.Message, e);
             }
         }
 
-        public static List<EndPointInfo> QueryEndPointLocation(Type T, params object[] args)
+        public static List<EndPointInfo> QueryEndPointLocation(Type endPointType, params object[] args)
         {
-            return QueryEndPointLocation(T, false, args);
+            return QueryEndPointLocation(endPointType, false, args);
         }
 
         public static List<EndPointInfo> QueryEndPointLocation<T>(params object[] args) where T : class, IComEndPoint
@@ -152,24 +152,24 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
         #region QueryDeviceInfo static method accessor
 
-        public static EndPointInfo QueryEndPointInfo(Type T, string connectString, IDictionary<string, string> args)
+        public static EndPointInfo QueryEndPointInfo(Type endPointType, string connectString, IDictionary<string, string> args)
         {
-            List<EndPoint.QueryEndPointInfoAttribute> attr = DNLReflection.FindAttribute<EndPoint.QueryEndPointInfoAttribute>(T);
+            List<EndPoint.QueryEndPointInfoAttribute> attr = DNLReflection.FindAttribute<EndPoint.QueryEndPointInfoAttribute>(endPointType);
 
             if (attr.Count == 0 || attr.Count > 1)
-                throw new InvalidOperationException("QueryDeviceLocation not supported by class " + T.ToString() + "." + Environment.NewLine +
+                throw new InvalidOperationException("QueryDeviceLocation not supported by class " + endPointType.ToString() + "." + Environment.NewLine +
                     "A query method has not been defined with QueryLocationAttribute.");
 
             try
             {
                 // Invoked with exactly two arguments (connection string, args). A mismatched
                 // signature surfaces as InvalidOperationException.
-                var devInfo = T.InvokeMember(attr[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { connectString, args }) as EndPointInfo;
+                var devInfo = endPointType.InvokeMember(attr[0].MethodName, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod, null, null, new object[] { connectString, args }) as EndPointInfo;
                 return devInfo;
             }
             catch (Exception e)
             {
-                throw new InvalidOperationException("Unable to execute location query method on " + T.ToString() + Environment.NewLine +
+                throw new InvalidOperationException("Unable to execute location query method on " + endPointType.ToString() + Environment.NewLine +
                     "Additional Details: " + e.Message, e);
             }
         }
