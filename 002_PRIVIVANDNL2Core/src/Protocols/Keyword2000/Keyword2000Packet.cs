@@ -99,16 +99,16 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         /// <summary>
         /// Initializes a new instance of the Keyword2000Packet class with every parameter
         /// </summary>
-        /// <param name="header">The address mode of the packet</param>
+        /// <param name="format">The address mode of the packet</param>
         /// <param name="target">The target address of the packet</param>
         /// <param name="source">The source/sender address of the packet</param>
         /// <param name="length">The length of the packet</param>
         /// <param name="service">The service within the packet</param>
         /// <param name="data">The data within the packet</param>
-        public Keyword2000Packet(MessageFormat header, byte target, byte source, byte length, Service service, byte[] data)
+        public Keyword2000Packet(MessageFormat format, byte target, byte source, byte length, Service service, byte[] data)
         {
             this.LengthByteMode = LengthByteMode.AlwaysSend;
-            _format = header;
+            _format = format;
             _targetAddress = target;
             _sourceAddress = source;
             _service = (byte)service;
@@ -121,15 +121,15 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         /// <summary>
         /// Initializes a new instance of the Keyword2000Packet class with every parameter and omits length byte
         /// </summary>
-        /// <param name="header">The address mode of the packet</param>
+        /// <param name="format">The address mode of the packet</param>
         /// <param name="target">The target address of the packet</param>
         /// <param name="source">The source/sender address of the packet</param>
         /// <param name="service">The service within the packet</param>
         /// <param name="data">The data within the packet</param>
-        public Keyword2000Packet(MessageFormat header, byte target, byte source, Service service, byte[] data)
+        public Keyword2000Packet(MessageFormat format, byte target, byte source, Service service, byte[] data)
         {
             this.LengthByteMode = LengthByteMode.OnlySendIfNeeded;
-            _format = header;
+            _format = format;
             _targetAddress = target;
             _sourceAddress = source;
 
@@ -339,8 +339,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                         packet = new byte[Payload.Length + 4];
                         packet[0] = (byte)((byte)this.Format << 6);
                         packet[0] |= (byte)(Payload.Length + 1);        //Don't forget the service
-                        packet[1] = (byte)this.TargetAddress;
-                        packet[2] = (byte)this.SourceAddress;
+                        packet[1] = this.TargetAddress;
+                        packet[2] = this.SourceAddress;
                         packet[3] = (byte)this.Service;
                         Payload.CopyTo(packet, 4);
                     }
@@ -350,8 +350,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                         // and source.
                         packet = new byte[Payload.Length + 5];
                         packet[0] = (byte)((byte)this.Format << 6);
-                        packet[1] = (byte)this.TargetAddress;
-                        packet[2] = (byte)this.SourceAddress;
+                        packet[1] = this.TargetAddress;
+                        packet[2] = this.SourceAddress;
                         packet[3] = (byte)(Payload.Length + 1);
                         packet[4] = (byte)this.Service;
                         Payload.CopyTo(packet, 5);
