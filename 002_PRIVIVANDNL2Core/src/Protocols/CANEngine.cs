@@ -76,7 +76,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols
                 {
                     // Lookup uses StandardId even for extended frames, so extended traffic is
                     // matched on whatever StandardId yields for it.
-                    if (CANAddressListeners.TryGetValue((int)p.StandardId, out listeners) == false)
+                    if (CANAddressListeners.TryGetValue(p.StandardId, out listeners) == false)
                         /* No listeners at this address */
                         return;
                     // Listeners run on a copy made under the lock, outside the lock, so a

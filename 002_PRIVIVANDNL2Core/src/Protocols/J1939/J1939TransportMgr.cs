@@ -42,7 +42,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 				if (pkt.PS == prot.ClaimedAddress)
 				{
 					// Send a BUSY abort
-					J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(prot.ClaimedAddress, (byte)pkt.SA, 0, 0x01);
+					J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(prot.ClaimedAddress, pkt.SA, 0, 0x01);
 					prot.Send(abortPkt);
 				}
 			}
