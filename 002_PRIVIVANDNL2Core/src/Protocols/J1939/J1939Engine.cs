@@ -352,28 +352,28 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 
 		public static J1939Packet DM16(byte src, byte dst, byte[] data)
 		{
-			byte[] tmp = new byte[data.Length + 1];
-			tmp[0] = (byte)((data.Length < 8) ? data.Length : 0xFF);
-			Array.Copy(data, 0, tmp, 1, data.Length);
-			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, tmp);
+			byte[] payload = new byte[data.Length + 1];
+			payload[0] = (byte)((data.Length < 8) ? data.Length : 0xFF);
+			Array.Copy(data, 0, payload, 1, data.Length);
+			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, payload);
 			pkt.Priority = 7;
 			return (pkt);
 		}
 		public static J1939Packet DM16BrivetiaDelphi(byte src, byte dst, byte[] data)
 		{
-			byte[] tmp = new byte[data.Length + 1];
-			tmp[0] = (byte)((data.Length < 8) ? data.Length : 0);
-			Array.Copy(data, 0, tmp, 1, data.Length);
-			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, tmp);
+			byte[] payload = new byte[data.Length + 1];
+			payload[0] = (byte)((data.Length < 8) ? data.Length : 0);
+			Array.Copy(data, 0, payload, 1, data.Length);
+			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, payload);
 			pkt.Priority = 7;
 			return (pkt);
 		}
 		public static J1939Packet DM16SolneraSynerjectReflashWrite(byte src, byte dst, byte[] data)
 		{
-			byte[] tmp = new byte[data.Length + 1];
-			tmp[0] = (byte)((data.Length < 8) ? data.Length : 0xFF);
-			Array.Copy(data, 0, tmp, 1, data.Length);
-			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, tmp);
+			byte[] payload = new byte[data.Length + 1];
+			payload[0] = (byte)((data.Length < 8) ? data.Length : 0xFF);
+			Array.Copy(data, 0, payload, 1, data.Length);
+			J1939Packet pkt = new J1939Packet(src, 0xD700 | dst, payload);
 			pkt.Priority = 6;
 			return (pkt);
 		}

@@ -160,12 +160,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 
 		private void sendAbort(byte abortReason)
 		{
-			J1939TransportAbortPacket absPkt = new J1939TransportAbortPacket(protObj.ClaimedAddress, ctrlPkt.SA,
+			J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(protObj.ClaimedAddress, ctrlPkt.SA,
 				ctrlPkt.Payload[5] | (ctrlPkt.Payload[6] << 8) | (ctrlPkt.Payload[7] << 16), abortReason);
 			timer.Enabled = false;
 			protObj.PgnUnListen(0xEB00 | ctrlPkt.PS, delDT);
 			protObj.PgnUnListen(0xEC00 | ctrlPkt.PS, delCM);
-			protObj.send(absPkt);
+			protObj.send(abortPkt);
 
 			protObj.transportMgr.Transport_Completed(this);
 		}

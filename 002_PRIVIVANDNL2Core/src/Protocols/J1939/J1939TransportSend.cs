@@ -101,10 +101,10 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
 		}
 		private void sendAbort(byte abortReason)
 		{
-			J1939TransportAbortPacket absPkt = new J1939TransportAbortPacket(this.protObj.ClaimedAddress, this.outPkt.PS,
+			J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(this.protObj.ClaimedAddress, this.outPkt.PS,
 				msgPgn, abortReason);
 			this.protObj.PgnUnListen(0xEC00 | this.outPkt.SA, delCM);
-			this.protObj.send(absPkt);
+			this.protObj.send(abortPkt);
 
 			this.protObj.transportMgr.Transport_Completed(this);
 		}
