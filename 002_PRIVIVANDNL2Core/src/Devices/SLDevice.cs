@@ -147,7 +147,7 @@ namespace PRIVIVAN.DNL2.Core.Devices
             UpdateFirmwareProgress += firmwareUpdateProgress;
 
             //Start the async method
-            ThreadPool.QueueUserWorkItem((object callBack) =>
+            ThreadPool.QueueUserWorkItem((object state) =>
             {
                 int packetSize;
 
