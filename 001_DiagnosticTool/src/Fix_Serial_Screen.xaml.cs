@@ -23,7 +23,7 @@ namespace Diagnostic_Tool
         private CancelMessageWindow formProgress;
         private DialogWindow messageWindow;
         private CheckForBadSerialNumber _cheeckForBadSerialNumber;
-        private List<object[]> _h1899ecuIds;
+        private List<object[]> _ecuIds;
         private string _cEngineSpecNumber = "";
         private string _cEngineSerialNumber = "";
         private string _cWarningMessage = "";
@@ -140,7 +140,7 @@ namespace Diagnostic_Tool
 			// itself before each read-back.
 			_cEngineSerialNumber = "";
 			_cWarningMessage = "";
-			_h1899ecuIds = null;
+			_ecuIds = null;
 
 			listSerialNumber.ItemsSource = null;
 			listSerialNumber.Items.Clear();
@@ -467,9 +467,9 @@ namespace Diagnostic_Tool
 				while (bNeedLogin && retryCount < 3)
 				{
 					App.Log.Debug("Loop try.");
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
 
-					if (_h1899ecuIds == null)
+					if (_ecuIds == null)
 					{
 						_bTaskRunning = false;
 						throw new Exception(Properties.Resources.FixSerialNumberError);
@@ -487,8 +487,8 @@ namespace Diagnostic_Tool
 						}
 					}
 
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
-					foreach (object[] val in _h1899ecuIds)
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					foreach (object[] val in _ecuIds)
 					{
 						//Find the ECU
 						foreach (PRIVIVANVehicle.ECU.IECU ecu in App.Instance.Vehicle.ECUs)
@@ -588,9 +588,9 @@ namespace Diagnostic_Tool
 	            while (bNeedLogin && retryCount < 3)
 	            {
 					App.Log.Debug("Loop try.");
-	                _h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+	                _ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
 
-					if (_h1899ecuIds == null)
+					if (_ecuIds == null)
 					{
 						_bTaskRunning = false;
 						throw new Exception(Properties.Resources.FixSerialNumberError);
@@ -605,8 +605,8 @@ namespace Diagnostic_Tool
 						}
 					}
 
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
-					foreach (object[] val in _h1899ecuIds)
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					foreach (object[] val in _ecuIds)
 					{
 						//Find the ECU
 						foreach (PRIVIVANVehicle.ECU.IECU ecu in App.Instance.Vehicle.ECUs)
