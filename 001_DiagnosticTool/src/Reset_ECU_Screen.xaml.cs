@@ -56,96 +56,96 @@ namespace Diagnostic_Tool
 
         private void btnCANSecurity_Click(object sender, RoutedEventArgs e)
 		{
-			byte b = 1;
-			byte b2 = 1;
+			byte group = 1;
+			byte mask = 1;
 			try
 			{
-				if (!App.Instance.Vehicle.ECM.ECUReset(b, b2))
+				if (!App.Instance.Vehicle.ECM.ECUReset(group, mask))
 				{
-					MessageBoxResult messageBoxResult = MessageBox.Show(Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04";
-				App.Log.DebugException("ECURESET-OPTION:" + b.ToString() + " " + b2.ToString(), ex);
-				MessageBoxResult messageBoxResult2 = MessageBox.Show(text, Properties.Resources.Error);
+				string message = Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04";
+				App.Log.DebugException("ECURESET-OPTION:" + group.ToString() + " " + mask.ToString(), ex);
+				MessageBox.Show(message, Properties.Resources.Error);
 			}
 		}
 
 		private void btnOilLife_Click(object sender, RoutedEventArgs e)
 		{
-			byte b = 1;
-			byte b2 = 4;
+			byte group = 1;
+			byte mask = 4;
 			try
 			{
-				if (!App.Instance.Vehicle.ECM.ECUReset(b, b2))
+				if (!App.Instance.Vehicle.ECM.ECUReset(group, mask))
 				{
-					MessageBoxResult messageBoxResult = MessageBox.Show(Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04";
-				App.Log.DebugException("ECURESET-OPTION:" + b.ToString() + " " + b2.ToString(), ex);
-				MessageBoxResult messageBoxResult2 = MessageBox.Show(text, Properties.Resources.Error);
+				string message = Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04";
+				App.Log.DebugException("ECURESET-OPTION:" + group.ToString() + " " + mask.ToString(), ex);
+				MessageBox.Show(message, Properties.Resources.Error);
 			}
 		}
 
 		private void btnFuelUse_Click(object sender, RoutedEventArgs e)
 		{
-			byte b = 1;
-			byte b2 = 16;
+			byte group = 1;
+			byte mask = 16;
 			try
 			{
-				if (!App.Instance.Vehicle.ECM.ECUReset(b, b2))
+				if (!App.Instance.Vehicle.ECM.ECUReset(group, mask))
 				{
-					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04";
-				App.Log.DebugException("ECURESET-OPTION:" + b.ToString() + " " + b2.ToString(), ex);
-				MessageBoxResult messageBoxResult = MessageBox.Show(text, Properties.Resources.Error);
+				string message = Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04";
+				App.Log.DebugException("ECURESET-OPTION:" + group.ToString() + " " + mask.ToString(), ex);
+				MessageBox.Show(message, Properties.Resources.Error);
 			}
 		}
 
 		private void btnEngineHours_Click(object sender, RoutedEventArgs e)
 		{
-			byte b = 1;
-			byte b2 = 64;
+			byte group = 1;
+			byte mask = 64;
 			try
 			{
-				if (!App.Instance.Vehicle.ECM.ECUReset(b, b2))
+				if (!App.Instance.Vehicle.ECM.ECUReset(group, mask))
 				{
-					MessageBoxResult messageBoxResult = MessageBox.Show(Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04";
-				App.Log.DebugException("ECURESET-OPTION:" + b.ToString() + " " + b2.ToString(), ex);
-				MessageBox.Show(text, Properties.Resources.Error);
+				string message = Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04";
+				App.Log.DebugException("ECURESET-OPTION:" + group.ToString() + " " + mask.ToString(), ex);
+				MessageBox.Show(message, Properties.Resources.Error);
 			}
 		}
 
 		private void btnMemoryLearn_Click(object sender, RoutedEventArgs e)
 		{
-			byte b = 2;
-			byte b2 = 1;
+			byte group = 2;
+			byte mask = 1;
 			try
 			{
-				if (!App.Instance.Vehicle.ECM.ECUReset(b, b2))
+				if (!App.Instance.Vehicle.ECM.ECUReset(group, mask))
 				{
-					MessageBoxResult messageBoxResult = MessageBox.Show(Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show(Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04", Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
 				}
 			}
 			catch (Exception ex)
 			{
-				string text = Properties.Resources.CouldNotWrite + " " + b.ToString() + " " + b2.ToString() + " $09 $04";
-				App.Log.DebugException("ECURESET-OPTION:" + b.ToString() + " " + b2.ToString(), ex);
-				MessageBoxResult messageBoxResult2 = MessageBox.Show(text, Properties.Resources.Error);
+				string message = Properties.Resources.CouldNotWrite + " " + group.ToString() + " " + mask.ToString() + " $09 $04";
+				App.Log.DebugException("ECURESET-OPTION:" + group.ToString() + " " + mask.ToString(), ex);
+				MessageBox.Show(message, Properties.Resources.Error);
 			}
 		}
 	}
