@@ -34,7 +34,7 @@ namespace Diagnostic_Tool
 				try
 				{
 					App.Log.Debug("+");
-					string str = string.Concat(new string[]
+					string postData = string.Concat(new string[]
 					{
 						"q=",
 						HttpUtility.UrlEncode(App.Instance.server.WDWebApiAuthToken),
@@ -47,24 +47,24 @@ namespace Diagnostic_Tool
 					});
 					if (sProcedure.Equals("CHECKSERIAL"))
 					{
-						str += "&Channel=1";
+						postData += "&Channel=1";
 					}
 					if (sProcedure.Equals("CHECKSERIALBETA"))
 					{
-						str += "&Channel=2";
+						postData += "&Channel=2";
 					}
-					string text = LicenseSettings.dSettings["WDApiBase"] + "/checkserialnumber";
+					string url = LicenseSettings.dSettings["WDApiBase"] + "/checkserialnumber";
 					try
 					{
-						WebRequest webRequest = WebRequest.Create(text);
+						WebRequest webRequest = WebRequest.Create(url);
 						if (App.Instance.ConnectedToInternet == App.InternetCheckerState.ProxyCredentialsOk)
 						{
 							webRequest.Proxy = WebRequest.DefaultWebProxy;
 						}
 						webRequest.ContentType = "application/x-www-form-urlencoded";
 						webRequest.Method = "POST";
-						byte[] bytes = System.Text.Encoding.ASCII.GetBytes(str);
-						webRequest.ContentLength = (long)bytes.Length;
+						byte[] bytes = System.Text.Encoding.ASCII.GetBytes(postData);
+						webRequest.ContentLength = bytes.Length;
 						Stream requestStream = webRequest.GetRequestStream();
 						requestStream.Write(bytes, 0, bytes.Length);
 						requestStream.Close();
@@ -77,8 +77,8 @@ namespace Diagnostic_Tool
 						else
 						{
 							StreamReader streamReader = new StreamReader(webResponse.GetResponseStream());
-							string s = streamReader.ReadToEnd();
-							this.CheckForBadSerialNumberPartTwo(s.Trim());
+							string reply = streamReader.ReadToEnd();
+							this.CheckForBadSerialNumberPartTwo(reply.Trim());
 						}
 					}
 					catch (Exception ex)
