@@ -61,16 +61,16 @@ namespace Diagnostic_Tool
             // Set before queuing, so a repeated StartScreen returns above until this build ends.
             this.busyBuildingList = true;
             // Build ECUID List
-            bool queued = ThreadPool.QueueUserWorkItem(delegate (object param0)
+            ThreadPool.QueueUserWorkItem(delegate (object state)
             {
                 List<object[]> list = null;
                 try
                 {
-                    int num = 0;
-                    bool flag = true;
+                    int attempt = 0;
+                    bool keepTrying = true;
                     // Up to three attempts; a pass ends early as soon as any matched ID has a
                     // value that is not empty once dots are removed.
-                    while (flag && num < 3)
+                    while (keepTrying && attempt < 3)
                     {
                         App.Log.Debug("Try to get Ids ");
                         list = App.Instance.Vehicle.GetAllECUID_Ids();
@@ -83,26 +83,26 @@ namespace Diagnostic_Tool
                         }
                         // Thor_3014 ECUs get their ID list refreshed at the current access level
                         // on every attempt before values are read.
-                        foreach (IECU current in App.Instance.Vehicle.ECUs)
+                        foreach (IECU vehicleEcu in App.Instance.Vehicle.ECUs)
                         {
-                            if (current.EngineType == EngineType.Thor_3014)
+                            if (vehicleEcu.EngineType == EngineType.Thor_3014)
                             {
-                                current.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+                                vehicleEcu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
                             }
                         }
-                        foreach (object[] array in list)
+                        foreach (object[] idEntry in list)
                         {
-                            foreach (IECU current2 in App.Instance.Vehicle.ECUs)
+                            foreach (IECU vehicleEcu in App.Instance.Vehicle.ECUs)
                             {
-                                if ((int)array[0] == current2.ECUDBIdentifier)
+                                if ((int)idEntry[0] == vehicleEcu.ECUDBIdentifier)
                                 {
-                                    object[] iDNameAndValueById = current2.EcuId.GetECUIDNameAndValueById((int)array[1]);
-                                    App.Log.Debug("Got Id:" + ((iDNameAndValueById[0] == null) ? "" : iDNameAndValueById[0].ToString()) + " VerHex:" + ((iDNameAndValueById[2] == null) ? "" : iDNameAndValueById[2].ToString()) + " ver:" + ((iDNameAndValueById[1] == null) ? "" : iDNameAndValueById[1].ToString()));
+                                    object[] nameAndValue = vehicleEcu.EcuId.GetECUIDNameAndValueById((int)idEntry[1]);
+                                    App.Log.Debug("Got Id:" + ((nameAndValue[0] == null) ? "" : nameAndValue[0].ToString()) + " VerHex:" + ((nameAndValue[2] == null) ? "" : nameAndValue[2].ToString()) + " ver:" + ((nameAndValue[1] == null) ? "" : nameAndValue[1].ToString()));
                                     // Dots are stripped before the length test, so a value of only
                                     // dots, such as "...", counts as empty and the retry goes on.
-                                    if (iDNameAndValueById[1] != null && iDNameAndValueById[1].ToString().Replace(".", string.Empty).Length > 0)
+                                    if (nameAndValue[1] != null && nameAndValue[1].ToString().Replace(".", string.Empty).Length > 0)
                                     {
-                                        flag = false;
+                                        keepTrying = false;
                                         break;
                                     }
                                 }
@@ -112,21 +112,21 @@ namespace Diagnostic_Tool
                                     return;
                                 }
                             }
-                            if (!flag)
+                            if (!keepTrying)
                             {
                                 break;
                             }
                         }
                         // After the third attempt the list is used even if every value was still
                         // empty.
-                        num++;
+                        attempt++;
                     }
                 }
                 catch (Exception ex)
                 {
                     string errs = "Unable to build ECUID list \n" + ex.Message;
                     App.Log.ErrorException("Unable to build ECUID list", ex);
-                    var dispatcherOperation = base.Dispatcher.BeginInvoke(new Action(delegate
+                    base.Dispatcher.BeginInvoke(new Action(delegate
                     {
                         this.cw.Close();
                         MessageBox.Show(errs, Diagnostic_Tool.Properties.Resources.AppTitle);
@@ -145,7 +145,7 @@ namespace Diagnostic_Tool
                 }
                 // Each matched ID is fetched on the worker thread, but its list item is added on
                 // the UI thread because ListView items belong to the dispatcher.
-                foreach (object[] array in list)
+                foreach (object[] idEntry in list)
                 {
                     if (this.userCancelled)
                     {
@@ -156,12 +156,12 @@ namespace Diagnostic_Tool
                     // entry does not drop the rest of the list.
                     try
                     {
-                        foreach (IECU current3 in App.Instance.Vehicle.ECUs)
+                        foreach (IECU vehicleEcu in App.Instance.Vehicle.ECUs)
                         {
-                            if ((int)array[0] == current3.ECUDBIdentifier)
+                            if ((int)idEntry[0] == vehicleEcu.ECUDBIdentifier)
                             {
-                                object[] IDInfo = current3.EcuId.GetECUIDNameAndValueById((int)array[1]);
-                                var dispatcherOperation2 = base.Dispatcher.BeginInvoke(new Action(delegate
+                                object[] IDInfo = vehicleEcu.EcuId.GetECUIDNameAndValueById((int)idEntry[1]);
+                                base.Dispatcher.BeginInvoke(new Action(delegate
                                 {
                                     try
                                     {
@@ -174,7 +174,7 @@ namespace Diagnostic_Tool
                                         {
                                             if (App.Instance.AccessLevel > 1)
                                             {
-                                                if (current3.EngineType == EngineType.Thor_3014)
+                                                if (vehicleEcu.EngineType == EngineType.Thor_3014)
                                                 {
                                                     writable = true;
                                                 }
@@ -201,28 +201,28 @@ namespace Diagnostic_Tool
                     }
                     catch (Exception ex2)
                     {
-                        App.Log.ErrorException("Unable to build ECUID list from " + array[1].ToString(), ex2);
+                        App.Log.ErrorException("Unable to build ECUID list from " + idEntry[1].ToString(), ex2);
                     }
                 }
                 // Second pass over the same list to find the first ECU whose ID with this tag has
                 // a value containing "6172"; only that ECU's extra data is added.
                 IECU ecu = null;
-                foreach (object[] array in list)
+                foreach (object[] idEntry in list)
                 {
                     try
                     {
-                        foreach (IECU current4 in App.Instance.Vehicle.ECUs)
+                        foreach (IECU vehicleEcu in App.Instance.Vehicle.ECUs)
                         {
-                            if ((int)array[0] == current4.ECUDBIdentifier)
+                            if ((int)idEntry[0] == vehicleEcu.ECUDBIdentifier)
                             {
-                                object[] iDNameAndValueById = current4.EcuId.GetECUIDNameAndValueById((int)array[1]);
+                                object[] nameAndValue = vehicleEcu.EcuId.GetECUIDNameAndValueById((int)idEntry[1]);
                                 // Guarded for null and short arrays here, unlike the earlier
                                 // passes, because the tag at index 2 is compared directly.
-                                if (iDNameAndValueById != null && iDNameAndValueById.Length > 2 && iDNameAndValueById[2].Equals("00B00000000000000001"))
+                                if (nameAndValue != null && nameAndValue.Length > 2 && nameAndValue[2].Equals("00B00000000000000001"))
                                 {
-                                    if (iDNameAndValueById[1].ToString().Contains("6172"))
+                                    if (nameAndValue[1].ToString().Contains("6172"))
                                     {
-                                        ecu = current4;
+                                        ecu = vehicleEcu;
                                         break;
                                     }
                                 }
@@ -242,7 +242,7 @@ namespace Diagnostic_Tool
                     }
                     catch (Exception ex3)
                     {
-                        App.Log.ErrorException("Unable to build ECUID list from " + array[1].ToString(), ex3);
+                        App.Log.ErrorException("Unable to build ECUID list from " + idEntry[1].ToString(), ex3);
                     }
                 }
                 try
@@ -259,7 +259,7 @@ namespace Diagnostic_Tool
                         App.Log.Debug("Got harware " + hardware);
                         App.Log.Debug("Got serial " + serial);
                         App.Log.Debug("Got fingerprint " + fingerprint);
-                        var dispatcherOperation3 = base.Dispatcher.BeginInvoke(new Action(delegate
+                        base.Dispatcher.BeginInvoke(new Action(delegate
                         {
                             try
                             {
@@ -286,7 +286,7 @@ namespace Diagnostic_Tool
                 this.busyBuildingList = false;
                 // Queued after every item delegate, and the dispatcher runs same-priority work in
                 // order, so the cancel window closes only after the list is filled.
-                var dispatcherOperation4 = base.Dispatcher.BeginInvoke(new Action(this.Start_the_screen), new object[0]);
+                base.Dispatcher.BeginInvoke(new Action(this.Start_the_screen), new object[0]);
             });
         }
         private void Start_the_screen()
