@@ -253,7 +253,7 @@ namespace Diagnostic_Tool {
             this.Model.IsEnabled = false;
             this.Continue.IsEnabled = false;
 
-            if (ThreadPool.QueueUserWorkItem(delegate {
+            ThreadPool.QueueUserWorkItem(delegate {
 
                 // Phase 0 - checks for USB 2 CAN and gets the arduino serial number
                 currentSearch = this.determineSearchPriority();
@@ -319,7 +319,7 @@ namespace Diagnostic_Tool {
                     }
                     App.Log.Debug("");
                 }));
-            })) ;
+            });
         }
 
         /// <summary>
@@ -682,11 +682,11 @@ namespace Diagnostic_Tool {
 
             // The check runs on a pool thread; both handlers are called from that thread and post
             // their UI work through the Dispatcher.
-            if (ThreadPool.QueueUserWorkItem(delegate {
+            ThreadPool.QueueUserWorkItem(delegate {
                 checkForECUUpdate = new CheckForECUUpdate(this.CheckForECUUpdateResult, this.CheckForECUUpdateError, "");
 
                 this.checkForECUUpdate.DoCheckForECUUpdate();
-            })) ;
+            });
         }
 
         /// <summary>
@@ -819,11 +819,11 @@ namespace Diagnostic_Tool {
 
             // The identify service is called on a pool thread; its handlers switch back to the UI
             // thread themselves.
-            if (ThreadPool.QueueUserWorkItem(delegate {
+            ThreadPool.QueueUserWorkItem(delegate {
                 this.identifyEngine = new IdentifyEngine(this.IdentifyEngineResult, this.IdentifyEngineError);
 
                 this.identifyEngine.DoIdentifyEngine(serialNumber);
-            })) ;
+            });
         }
 
         /// <summary>
