@@ -44,7 +44,7 @@ namespace Diagnostic_Tool
             if (availableForPurchase)
             {
                 // Open Browser with Purchase URL
-                Process p = Process.Start(newurl);
+                Process.Start(newurl);
                 this.Close();
                 return;
             }
@@ -139,7 +139,7 @@ namespace Diagnostic_Tool
 
             try
             {
-                Process p = Process.Start(localFilePath);
+                Process.Start(localFilePath);
             }
             catch (Exception e)
             {

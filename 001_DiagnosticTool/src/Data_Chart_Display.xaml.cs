@@ -100,7 +100,7 @@ namespace Diagnostic_Tool
             List<DataSeries<System.DateTime, double>> listDataSeries = new List<DataSeries<System.DateTime, double>>();
                
             // The archive is read on a pool thread so the loading window stays responsive.
-            bool worked = ThreadPool.QueueUserWorkItem(backgroundProcess);           
+            ThreadPool.QueueUserWorkItem(backgroundProcess);           
 
             void backgroundProcess(object notused)
             {
@@ -411,11 +411,11 @@ namespace Diagnostic_Tool
                     // Remove the zoom and trackball behaviours
                     ZoomBehaviour zb = GetBehaviour<ZoomBehaviour>("ZoomLabel");
 
-                    bool res = (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(zb);
+                    (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(zb);
 
                     TrackballBehaviour tze = GetBehaviour<TrackballBehaviour>("TrackLabel");
 
-                    bool res2 = (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(tze);
+                    (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(tze);
 
                 }
                 catch

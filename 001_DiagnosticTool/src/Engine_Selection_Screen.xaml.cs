@@ -134,7 +134,7 @@ namespace Diagnostic_Tool {
             /* start last selected code */
 
             try {
-                bool res = int.TryParse(Settings.Default.LastVehicleId, out int lastSelectedVehicleId);
+                int.TryParse(Settings.Default.LastVehicleId, out int lastSelectedVehicleId);
                 App.Log.Trace("Last Vehicle Id from Settings " + lastSelectedVehicleId);
                 // A stored id of 50 is restored as 29, the same remapping getMatchingModel
                 // applies, so both paths select the same list entry.
@@ -207,7 +207,7 @@ namespace Diagnostic_Tool {
             if (item > 0) {
                 int model = item - 1;
                 try {
-                    bool success = GotoMenuScreen(model);
+                    GotoMenuScreen(model);
                 } catch (Exception ex) {
                     App.Log.DebugException("Entering Engine_Selection_Screen.Continue_Click()", ex);
                     MessageBox.Show("Error: in GotoMenuScreen\n" + ex.Message, Properties.Resources.AppTitle);
@@ -303,7 +303,7 @@ namespace Diagnostic_Tool {
                     // no message.
                     if (currentSearch >= 0) {
                         Model.SelectedIndex = currentSearch + 1;
-                        bool result = GotoMenuScreen(currentSearch);
+                        GotoMenuScreen(currentSearch);
                         App.Log.Debug("Engine_Selection_Screen Selected Index=" + currentSearch);
                     } else {
                         App.Log.Debug("Engine_Selection_Screen Selected Index Not Determined");
@@ -418,7 +418,7 @@ namespace Diagnostic_Tool {
                                 if (vehicleId != null) {
                                     // If the id from the database does not parse, id stays 0 and
                                     // only matches a list row whose id is 0.
-                                    bool res = int.TryParse(vehicleId, out int id);
+                                    int.TryParse(vehicleId, out int id);
 
                                     for (int j = 0; j < modelList.Count; j++) {
                                         if (id == int.Parse(modelList[j][0].ToString())) {
@@ -569,7 +569,7 @@ namespace Diagnostic_Tool {
                 // layer decides between several candidates.
                 List<object[]> results = App.Instance.DataLayerObj.GetVehicleIdsFromModelNumberStartsWith(number);
                 if (results.Count > 0) {
-                    bool ret = int.TryParse(results[0][0].ToString(), out id);
+                    int.TryParse(results[0][0].ToString(), out id);
                 }
             } catch (Exception e) {
                 App.Log.DebugException("Trying with full number and got back exception", e);
@@ -585,7 +585,7 @@ namespace Diagnostic_Tool {
                     App.Log.Debug("Query for partial id:" + number);
                     List<object[]> results = App.Instance.DataLayerObj.GetVehicleIdsFromModelNumberStartsWith(number);
                     if (results.Count > 0) {
-                        bool ret = int.TryParse(results[0][0].ToString(), out id);
+                        int.TryParse(results[0][0].ToString(), out id);
                     }
                 } catch (Exception e) {
                     App.Log.DebugException("Trying with full number and got back exception", e);
@@ -879,7 +879,7 @@ namespace Diagnostic_Tool {
                             Model.SelectedIndex = i + 1;
                             // GotoMenuScreen opens the menu, or starts the update check whose
                             // handlers pick the next screen.
-                            bool result = GotoMenuScreen(i);
+                            GotoMenuScreen(i);
                             App.Log.Debug("Engine_Selection_Screen Selected Index=" + selected);
                             App.Log.Debug("");
                             noMatch = false;

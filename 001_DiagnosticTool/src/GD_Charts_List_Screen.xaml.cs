@@ -91,7 +91,7 @@ namespace Diagnostic_Tool
                 WebRequest.BeginGetResponse(new AsyncCallback(GetResponse), WebRequest);
 
                 // Wait for this call to complete
-                bool success = AllDone.WaitOne(30000);
+                AllDone.WaitOne(30000);
 
             }
             catch (Exception ex)

@@ -143,7 +143,7 @@ namespace Diagnostic_Tool
             // Signalled by the error path below, so this test's ten second timer ends at once
             // and cannot reset the state of a test started after it.
             AutoResetEvent autoEvent = new AutoResetEvent(false);
-            bool worker_inst = ThreadPool.QueueUserWorkItem(queueWork =>
+            ThreadPool.QueueUserWorkItem(queueWork =>
             {
                 try
                 {
@@ -258,10 +258,10 @@ namespace Diagnostic_Tool
 
             // A ten second timer that always ends the busy state. Only the error path signals the
             // event; otherwise WaitOne waits the full 10000 ms, whatever the test's result.
-            bool worker_kill = ThreadPool.QueueUserWorkItem(queueWork =>
+            ThreadPool.QueueUserWorkItem(queueWork =>
             {
                 int dwait = 10000;    // 10 Sec max. run time
-                bool waiting = autoEvent.WaitOne(dwait);
+                autoEvent.WaitOne(dwait);
 
                 Dispatcher.Invoke(() =>
                 {

@@ -183,7 +183,7 @@ namespace Diagnostic_Tool {
                 info["ServerMode"] = "LEGACY";
                 info["_serverModeOptions"] = "LEGACY|NET";
             }
-            bool j = SystemInfoStore.Write(info);
+            SystemInfoStore.Write(info);
             e.Handled = true;
         }
 

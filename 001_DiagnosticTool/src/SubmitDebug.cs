@@ -64,7 +64,7 @@ namespace Diagnostic_Tool
                 startInfo.FileName = "robocopy";
                 startInfo.Arguments = String.Format(@"""{0}"" ""{1}"" ", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LogDirectory);
                 process.StartInfo = startInfo;
-                bool started = process.Start();
+                process.Start();
                 // Blocks until the copy process ends, so the folder is complete before it is
                 // zipped; any failure in this block is swallowed and packaging goes ahead.
                 process.WaitForExit();
