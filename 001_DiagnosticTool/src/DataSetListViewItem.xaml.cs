@@ -132,7 +132,7 @@ namespace Diagnostic_Tool
                     }
                     else
                     {
-                        MessageBoxResult box = MessageBox.Show(Properties.Resources.ErrorFileNotFound,
+                        MessageBox.Show(Properties.Resources.ErrorFileNotFound,
                             Properties.Resources.AppTitle);
                         return;
                     }
@@ -141,7 +141,7 @@ namespace Diagnostic_Tool
                 catch (Exception e)
                 {
                     App.Log.Debug("Error reading " + name + " : " + e.Message);
-                    MessageBoxResult box = MessageBox.Show(Properties.Resources.ErrorLoadingDataSet,
+                    MessageBox.Show(Properties.Resources.ErrorLoadingDataSet,
                         Properties.Resources.AppTitle);
                     return;
                 }
@@ -205,7 +205,7 @@ namespace Diagnostic_Tool
                 }
                 else
                 {
-                    MessageBoxResult box = MessageBox.Show(Properties.Resources.ErrorFileNotFound,
+                    MessageBox.Show(Properties.Resources.ErrorFileNotFound,
                         Properties.Resources.AppTitle);
                     return;
                 }
@@ -214,7 +214,7 @@ namespace Diagnostic_Tool
             {
                 App.Log.Debug("Error reading " + Filename + " : "
                     + exp.Message);
-                MessageBoxResult box = MessageBox.Show(Properties.Resources.ErrorLoadingDataSet,
+                MessageBox.Show(Properties.Resources.ErrorLoadingDataSet,
                     Properties.Resources.AppTitle);
                 return;
             }
@@ -249,7 +249,7 @@ namespace Diagnostic_Tool
             catch (Exception exp)
             {
                 App.Log.DebugException("Error deleting data set '" + Filename, exp);
-                MessageBoxResult box = MessageBox.Show(Properties.Resources.ErrorDeletingDataSet,
+                MessageBox.Show(Properties.Resources.ErrorDeletingDataSet,
                     Properties.Resources.AppTitle);
             }
 

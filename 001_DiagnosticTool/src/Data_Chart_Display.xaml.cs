@@ -374,7 +374,7 @@ namespace Diagnostic_Tool
                         App.Instance.ScreenManager.BackAllowed = true;
 
                         // The error is shown after the loading window has closed.
-                        MessageBoxResult passResult = MessageBox.Show(Properties.Resources.ErrorLoadingDataArchive, Properties.Resources.AppTitle);
+                        MessageBox.Show(Properties.Resources.ErrorLoadingDataArchive, Properties.Resources.AppTitle);
                     }));
                 }
             }

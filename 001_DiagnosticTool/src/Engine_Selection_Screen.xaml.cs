@@ -233,7 +233,7 @@ namespace Diagnostic_Tool {
 
             if (App.Instance.Tool.DeviceConnectionState != PRIVIVANTool.ConnectionStateChange.CONNECTED) {
 
-                MessageBoxResult result = MessageBox.Show(
+                MessageBox.Show(
                         Properties.Resources.CannotAutoDetectDeviceDisconnected,
                         Properties.Resources.DeviceDisconnected);
                 return;
@@ -308,11 +308,11 @@ namespace Diagnostic_Tool {
                     } else {
                         App.Log.Debug("Engine_Selection_Screen Selected Index Not Determined");
                         if (currentSearch == (-1)) {
-                            MessageBoxResult result = MessageBox.Show(
+                            MessageBox.Show(
                                   Properties.Resources.CannotDetermineEngineModel,
                                   Properties.Resources.EngineUnknown);
                         } else if (currentSearch == (-6)) {
-                            MessageBoxResult result = MessageBox.Show(
+                            MessageBox.Show(
                                   Properties.Resources.ServiceECUIdentifiedMsg,
                                   Properties.Resources.ServiceECUIdentified);
                         }

@@ -286,7 +286,7 @@ namespace Diagnostic_Tool
 			}
 			catch (Exception ex)
 			{
-				MessageBoxResult result = MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
+				MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
 			}
         }
 		#endregion
@@ -329,7 +329,7 @@ namespace Diagnostic_Tool
             catch (Exception ex)
 			{
 				formProgress.Close();
-				MessageBoxResult result = MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
+				MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
 				btnBack.IsEnabled = true;
 				App.Instance.ScreenManager.BackAllowed = true;
 				_bTaskRunning = false;
@@ -483,7 +483,7 @@ namespace Diagnostic_Tool
 							// The ECUID list of each display engine ECU is read between the two
 							// GetAllECUID_Ids calls. The IDs are then iterated from the second
 							// call, which comes after that read.
-							Dictionary<String, String> infoECUId = ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+							ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
 						}
 					}
 
@@ -532,7 +532,7 @@ namespace Diagnostic_Tool
 				{
 					//close the message so the grid is read only again
 					formProgress.Close();
-					MessageBoxResult result = MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
+					MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
 					btnBack.IsEnabled = true;
 					btnContinue.IsEnabled = true;
 					App.Instance.ScreenManager.BackAllowed = true;
@@ -601,7 +601,7 @@ namespace Diagnostic_Tool
 					{
 						if (ecu.EngineType == PRIVIVAN.DNL2.Core.EngineType.Display_Engine)
 						{
-							Dictionary<String, String> infoECUId = ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+							ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
 						}
 					}
 
@@ -661,7 +661,7 @@ namespace Diagnostic_Tool
 				{
 						//close the message so the grid is read only again
 						formProgress.Close();
-						MessageBoxResult result = MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
+						MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
 						btnBack.IsEnabled = true;
 						btnContinue.IsEnabled = true;
 						App.Instance.ScreenManager.BackAllowed = true;

@@ -132,7 +132,7 @@ namespace Diagnostic_Tool
         {
             SubmitDebug.DoSubmitLogDir("Diagnostic_Tool", Properties.Resources.AppTitle + " Test Entry");
 
-            MessageBoxResult rs = MessageBox.Show("NOTE: Log Submitted ", Properties.Resources.AppTitle);
+            MessageBox.Show("NOTE: Log Submitted ", Properties.Resources.AppTitle);
 
         }
 

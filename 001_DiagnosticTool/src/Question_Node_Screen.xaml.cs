@@ -64,7 +64,7 @@ namespace Diagnostic_Tool
                     return;
                 }
             }
-            MessageBoxResult result = MessageBox.Show("Unable to find YES result for this Question");
+            MessageBox.Show("Unable to find YES result for this Question");
         }
 
         private void btnNo_Click(object sender, RoutedEventArgs e)

@@ -164,7 +164,7 @@ namespace Diagnostic_Tool
             }
             catch (Exception ex)
             {
-                MessageBoxResult result = MessageBox.Show(ex.Message, Diagnostic_Tool.Properties.Resources.AppTitle);
+                MessageBox.Show(ex.Message, Diagnostic_Tool.Properties.Resources.AppTitle);
             }
         }
 

@@ -113,7 +113,7 @@ namespace Diagnostic_Tool
             catch (Exception e)
             {
                 App.Log.DebugException("Run_Test_Screen.LoadTest: ", e);
-                MessageBoxResult result = MessageBox.Show(Properties.Resources.ErrorInLoadTest + Environment.NewLine + e.Message, Properties.Resources.AppTitle);
+                MessageBox.Show(Properties.Resources.ErrorInLoadTest + Environment.NewLine + e.Message, Properties.Resources.AppTitle);
             }
         }
 
@@ -238,7 +238,7 @@ namespace Diagnostic_Tool
                         App.Instance.Vehicle.stopGettingDataItems();
 
                         // Notify the user that there was a problem with the test
-                        MessageBoxResult result = MessageBox.Show(Properties.Resources.ErrorInStartTest + Environment.NewLine + ex.Message, Properties.Resources.AppTitle);
+                        MessageBox.Show(Properties.Resources.ErrorInStartTest + Environment.NewLine + ex.Message, Properties.Resources.AppTitle);
                     });
                 }
             }

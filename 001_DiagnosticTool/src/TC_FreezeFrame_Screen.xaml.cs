@@ -77,7 +77,7 @@ namespace Diagnostic_Tool
                     if (recordNumber == 0)
                     {
                         // no record 0 - exit - shouldn't happen
-                        MessageBoxResult res = MessageBox.Show(Diagnostic_Tool.Properties.Resources.CouldNotRetrieveFreezeFrame,
+                        MessageBox.Show(Diagnostic_Tool.Properties.Resources.CouldNotRetrieveFreezeFrame,
                             Diagnostic_Tool.Properties.Resources.AppTitle, MessageBoxButton.OK, MessageBoxImage.Error);
 
                         // Record 0 is the first occurrence, so if it is missing there is nothing
@@ -87,7 +87,7 @@ namespace Diagnostic_Tool
                     }
 
                     // Show message
-                    MessageBoxResult resMore = MessageBox.Show(Diagnostic_Tool.Properties.Resources.CouldNotRetrieveFreezeFrameRecordNumber + " " + (recordNumber + 1).ToString(),
+                    MessageBox.Show(Diagnostic_Tool.Properties.Resources.CouldNotRetrieveFreezeFrameRecordNumber + " " + (recordNumber + 1).ToString(),
                                 Diagnostic_Tool.Properties.Resources.AppTitle, MessageBoxButton.OK, MessageBoxImage.Error);
                     // Resetting to index 0 re-enters cmbRecordNumber_SelectionChanged and reloads
                     // record 0, so the list always returns to a record that exists.

@@ -59,7 +59,7 @@ namespace Diagnostic_Tool
                 {
                     if (App.Instance.Vehicle.ECM.WriteCalibrationId(write_buffer) == false)
                     {
-                        MessageBoxResult box = MessageBox.Show(
+                        MessageBox.Show(
                             Properties.Resources.CouldNotWrite + " '" + _nametag + "'", Properties.Resources.Error,
                             MessageBoxButton.OK, MessageBoxImage.Error);
                     }
@@ -73,7 +73,7 @@ namespace Diagnostic_Tool
                 else if (App.Instance.Vehicle.ECM.WriteIDValue(_nametag, write_buffer) == false)
                 {
 
-                    MessageBoxResult box = MessageBox.Show(
+                    MessageBox.Show(
                         Properties.Resources.CouldNotWrite + " '" + _nametag + "'", Properties.Resources.Error,
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -89,7 +89,7 @@ namespace Diagnostic_Tool
                 String msg = Properties.Resources.CouldNotWrite +
                       " '" + _nametag + " '" + exp.Message;
                 App.Log.DebugException("Error writing " + _nametag, exp);
-                MessageBoxResult box = MessageBox.Show(msg, Properties.Resources.Error);
+                MessageBox.Show(msg, Properties.Resources.Error);
             }
         }
 
