@@ -330,21 +330,21 @@ namespace Diagnostic_Tool
             /* Create the folder if it's not present */
             if (!Directory.Exists(Path.GetDirectoryName(folderPath)))
             {
-                DirectoryInfo di = Directory.CreateDirectory(Path.GetDirectoryName(folderPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(folderPath));
             }
 
             string folderPathDiag = Path.Combine(folderPath, "UpdateData");
             /* Create the folder if it's not present */
             if (!Directory.Exists(folderPathDiag))
             {
-                DirectoryInfo di = Directory.CreateDirectory(folderPathDiag);
+                Directory.CreateDirectory(folderPathDiag);
             }
 
             string folderPathDiagError = Path.Combine(folderPath, "ServerErrorData");
             /* Create the folder if it's not present */
             if (!Directory.Exists(folderPathDiagError))
             {
-                DirectoryInfo di = Directory.CreateDirectory(folderPathDiagError);
+                Directory.CreateDirectory(folderPathDiagError);
             }
 
             // The stamp has one-second resolution, so two failures within the same second share a

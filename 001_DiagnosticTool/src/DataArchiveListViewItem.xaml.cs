@@ -254,7 +254,7 @@ namespace Diagnostic_Tool
 		                // names would each receive the row.
 		                if (dataTable.TableName.Equals(MakeSheetName(rec)))
 		                {
-		                    var dataRow = dataTable.Rows.Add(dateString, valueString);
+		                    dataTable.Rows.Add(dateString, valueString);
 		                }
 		            }
 		        }
@@ -267,11 +267,11 @@ namespace Diagnostic_Tool
 		    foreach (var pair in defs.vehicleInfo)
 		    {
 		        var table = new DataTable(pair.Key);
-		        var column = table.Columns.Add("Key", Type.GetType("System.String"));
+		        table.Columns.Add("Key", Type.GetType("System.String"));
 		        table.Columns.Add(Properties.Resources.DataHeaderLabel, Type.GetType("System.String"));
                 foreach (var KV in pair.Value)
                 {
-                    DataRow tableRow = table.Rows.Add(KV.Key, KV.Value);
+                    table.Rows.Add(KV.Key, KV.Value);
                 }
                 // The "Signal_Codes" group is built but never added to the workbook.
                 if (!table.TableName.Equals("Signal_Codes"))

@@ -288,7 +288,7 @@ namespace Diagnostic_Tool
                                     // colours match.
                                     rectangle.Fill = LineSeries.LineStroke;
                                     rectangle.VerticalAlignment = VerticalAlignment.Center;
-                                    int i = sp1.Children.Add(rectangle);
+                                    sp1.Children.Add(rectangle);
 
                                     // Create a new line in that Stack Panel
                                     TextBlock tb1 = new TextBlock();
@@ -305,7 +305,7 @@ namespace Diagnostic_Tool
                                     }
 
                                     tb1.Text = pidDesc + " = ";
-                                    int j = sp1.Children.Add(tb1);
+                                    sp1.Children.Add(tb1);
 
                                     // Create a new data line showing latest value                              
                                     TextBlock tbd = new TextBlock();
@@ -323,13 +323,13 @@ namespace Diagnostic_Tool
                                     bind.Path = new PropertyPath(bindPath);
                                     bind.Source = chMainChart;
 
-                                    BindingExpressionBase s1 = tbd.SetBinding(TextBlock.TextProperty, bind);                                                                       
+                                    tbd.SetBinding(TextBlock.TextProperty, bind);                                                                       
 
-                                    int k = sp1.Children.Add(tbd);
+                                    sp1.Children.Add(tbd);
 
 
                                     // add the stack panel to the parent stack panel
-                                    int l = stPanel.Children.Add(sp1);
+                                    stPanel.Children.Add(sp1);
 
                                     lineCount++;
 

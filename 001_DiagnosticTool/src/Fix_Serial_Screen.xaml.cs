@@ -151,7 +151,7 @@ namespace Diagnostic_Tool
             serialItem.TagName = "PublicSerialNumberIDTagName";
             // Entry order matters. btnContinue_Click reads Items[0] as the typed number and
             // Items[1] as the confirmation, by position.
-            int iIndex = listSerialNumber.Items.Add(serialItem);
+            listSerialNumber.Items.Add(serialItem);
 
             //Add the second serial number so that the user can enter it mulitple times.
             serialItem = new SerialEntryHiddenItem();

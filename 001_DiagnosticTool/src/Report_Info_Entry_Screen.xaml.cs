@@ -43,7 +43,7 @@ namespace Diagnostic_Tool
         {
             ReportInfoListViewItem rrclvItem = new ReportInfoListViewItem(id, flags);
 
-            int lvItem = lvEntry.Items.Add(rrclvItem);
+            lvEntry.Items.Add(rrclvItem);
         }
 
         #endregion Private Methods

@@ -47,19 +47,19 @@ namespace Diagnostic_Tool
                 string parent_path = Path.Combine(App.Instance.UserDataPath, "Saved Reports");
                 if (!Directory.Exists(Path.GetDirectoryName(parent_path)))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(Path.GetDirectoryName(parent_path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(parent_path));
                 }
 
                 string path = Path.Combine(parent_path, "Local Saves");
                 if (!Directory.Exists(path))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(path);
+                    Directory.CreateDirectory(path);
                 }
 
                 string ss = Path.Combine(parent_path, "Saved For This StackStrip");
                 if (!Directory.Exists(ss))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(ss);
+                    Directory.CreateDirectory(ss);
                 }
 
                 string path_to_dist_cars = Path.Combine(parent_path, "DistributionCars");
@@ -90,7 +90,7 @@ namespace Diagnostic_Tool
                     string model = App.Instance.DataLayerObj.GetModelFromVehicleId(Convert.ToInt32(vehicle_id), App.Instance.AccessLevel);
                     string content = name + "\n" + d.ToShortDateString() + " " + d.ToShortTimeString() + "\n" + model;
                     item.lblReport.Content = content;
-                    int id = lvReports.Items.Add(item);
+                    lvReports.Items.Add(item);
                     }
                     else
                     {
@@ -119,7 +119,7 @@ namespace Diagnostic_Tool
                     string model = App.Instance.DataLayerObj.GetModelFromVehicleId(Convert.ToInt32(vehicle_id), App.Instance.AccessLevel);
                     string content = name + "\n" + d.ToShortDateString() + " " + d.ToShortTimeString() + "\n" + model;
                     item.lblReport.Content = content;
-                    int id = lvReports.Items.Add(item);
+                    lvReports.Items.Add(item);
                     }
                     else
                     {
@@ -147,7 +147,7 @@ namespace Diagnostic_Tool
                         string model = App.Instance.DataLayerObj.GetModelFromVehicleId(Convert.ToInt32(vehicle_id), App.Instance.AccessLevel);
                         string content = name + "\n" + d.ToShortDateString() + " " + d.ToShortTimeString() + "\n" + model;
                         item.lblReport.Content = content;
-                        int id = lvReports.Items.Add(item);
+                        lvReports.Items.Add(item);
                     }
                     else
                     {
@@ -223,7 +223,7 @@ namespace Diagnostic_Tool
 
                 if (!Directory.Exists(Path.GetDirectoryName(vehicle_directory)))
                 {
-                    DirectoryInfo d1 = Directory.CreateDirectory(Path.GetDirectoryName(vehicle_directory));
+                    Directory.CreateDirectory(Path.GetDirectoryName(vehicle_directory));
                 }
 
                 return vehicle_directory;

@@ -107,7 +107,7 @@ namespace Diagnostic_Tool
                     button_tmp.Button_1.Content = tstC[1].ToString();
                     button_tmp.Button_1.Click += btnActivate_Click;
                     TestCommands.Add(tcmd);
-                    int tmp_id = ButtonPanel.Children.Add(button_tmp);
+                    ButtonPanel.Children.Add(button_tmp);
                 }
             }
             catch (Exception e)

@@ -96,7 +96,7 @@ namespace Diagnostic_Tool {
                         ListBoxItem li3 = new ListBoxItem();
                         li3.Content = "Bluetooth (" + curAddr + ")";
                         li3.Tag = curAddr;
-                        int j = cmbDeviceType.Items.Add(li3);
+                        cmbDeviceType.Items.Add(li3);
                         cmbDeviceType.SelectedItem = li3;
                     }
                     else
@@ -202,7 +202,7 @@ namespace Diagnostic_Tool {
                 ListBoxItem li = new ListBoxItem();
                 li.Content = "Net";
                 li.Tag = "NET";
-                int j = cmbDeviceType.Items.Add(li);
+                cmbDeviceType.Items.Add(li);
 
                 // Get bluetooth options.
                 using BluetoothClient bc = new BluetoothClient();

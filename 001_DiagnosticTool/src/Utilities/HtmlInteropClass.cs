@@ -152,7 +152,7 @@ namespace Diagnostic_Tool.Utilities
                 //Invoking the Javascript to call the Trouble Code Status response method.
                 try
                 {
-                    var result = m_webBrowser.InvokeScript("tcResponse", tcResponse);
+                    m_webBrowser.InvokeScript("tcResponse", tcResponse);
                 }
                 catch (Exception)
                 {
@@ -222,7 +222,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the Clear Trouble Code response method.
-                    var result = m_webBrowser.InvokeScript("clearTCResponse", clearResponse);
+                    m_webBrowser.InvokeScript("clearTCResponse", clearResponse);
                 }
                 catch (Exception)
                 {
@@ -324,7 +324,7 @@ namespace Diagnostic_Tool.Utilities
                 //Invoking the Javascript to call the Data Item response method.
                 try
                 {
-                    var result = m_webBrowser.InvokeScript("getDataItemResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("getDataItemResponse", ErrorCodes.SUCCESS);
                 }
                 catch (Exception)
                 {
@@ -349,7 +349,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the stop data retrieval response method.
-                    var result = m_webBrowser.InvokeScript("stopDataItemResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("stopDataItemResponse", ErrorCodes.SUCCESS);
 
                 }
                 catch (Exception)
@@ -374,7 +374,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the stop Trouble Code response method.
-                    var result = m_webBrowser.InvokeScript("stopTCResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("stopTCResponse", ErrorCodes.SUCCESS);
                 }
                 catch (Exception)
                 {
@@ -395,7 +395,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the data retrival response method.
-                    var result = m_webBrowser.InvokeScript("dataResponse", DataItemValue1);
+                    m_webBrowser.InvokeScript("dataResponse", DataItemValue1);
                 }
                 catch (Exception)
                 {
