@@ -127,7 +127,7 @@ namespace Diagnostic_Tool
 
                         foreach (DataItemStoreRecord item in dataitemset)
                         {
-                            list.Add((int)item.Id);
+                            list.Add(item.Id);
                         }
                     }
                     else
@@ -200,7 +200,7 @@ namespace Diagnostic_Tool
 
                     foreach (var item in dataitemset)
                     {
-                        list.Add((int)item.Id);
+                        list.Add(item.Id);
                     }
                 }
                 else

@@ -91,7 +91,7 @@ namespace Diagnostic_Tool
                 // Each row is cast by position. A null or non-int cell throws
                 // InvalidCastException, and the catch below stops the loop, leaving only the
                 // buttons added before the bad row.
-                List<object[]> testCommands = (List<object[]>)App.Instance.DataLayerObj.GetAllTestCommands (mSelectedTestID);
+                List<object[]> testCommands = App.Instance.DataLayerObj.GetAllTestCommands (mSelectedTestID);
                 foreach (object[] tstC in testCommands)
                 {
                     var button_tmp = new TestButton();

@@ -441,14 +441,14 @@ namespace Diagnostic_Tool.Utilities
                                 // id; any other tag matches on NameTag alone and ignores the
                                 // request id.
                                 if (tagParam.Equals(""))
-                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => ((DataItemBase)d).Id == id);
+                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => d.Id == id);
                                 else
-                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => ((DataItemBase)d).NameTag == tagParam);
+                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => d.NameTag == tagParam);
 
                                 if (diDescriptor != null)
                                 {
-                                    name = UnitsConversion.ConvertedUnitString(((DataItemBase)diDescriptor).Id, ((DataItemBase)diDescriptor).DefaultUnit);
-                                    description = ((DataItemBase)diDescriptor).Description;
+                                    name = UnitsConversion.ConvertedUnitString(diDescriptor.Id, diDescriptor.DefaultUnit);
+                                    description = diDescriptor.Description;
 
                                     // Setting Active to true means the following check always
                                     // passes; the item is marked active as a side effect of
@@ -460,7 +460,7 @@ namespace Diagnostic_Tool.Utilities
                                         // reports NOT_AVAILABLE even if a cached value exists.
                                         if (ecu.ECUState == ECUStateEnum.Stable)
                                         {
-                                            string itemValue = ((DataItemBase)diDescriptor).Value;
+                                            string itemValue = diDescriptor.Value;
                                             if (itemValue != null)
                                             {
                                                 if (itemValue.Equals(ErrorCodes.NOT_AVAILABLE))
@@ -475,7 +475,7 @@ namespace Diagnostic_Tool.Utilities
                                                         // The integer form is taken from the raw Value, not
                                                         // the converted string; a non-numeric or
                                                         // out-of-range raw value gives 0.
-                                                        intValue = Convert.ToInt32(((DataItemBase)diDescriptor).Value);
+                                                        intValue = Convert.ToInt32(diDescriptor.Value);
                                                     }
                                                     catch (Exception)
                                                     {
