@@ -44,7 +44,7 @@ namespace Diagnostic_Tool
             if (availableForPurchase)
             {
                 // Open Browser with Purchase URL
-                Process.Start(newurl);
+                Process p = Process.Start(newurl);
                 this.Close();
                 return;
             }
