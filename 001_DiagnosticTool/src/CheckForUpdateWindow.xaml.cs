@@ -20,13 +20,13 @@ namespace Diagnostic_Tool
         string newurl;
         bool cancelled;
         bool availableForPurchase;
-        bool al;
+        bool alreadyDownloaded;
 
         public CheckForUpdateWindow(string newversion, string newurl, string message, bool availableforpurchase = false, bool alreadydownloaded = false)
         {
             InitializeComponent();
             availableForPurchase = availableforpurchase;
-            al = alreadydownloaded;
+            alreadyDownloaded = alreadydownloaded;
             this.newversion = newversion;
             this.newurl = newurl;
             progressBar.Visibility = Visibility.Hidden;
@@ -54,7 +54,7 @@ namespace Diagnostic_Tool
             btnUpdate.IsEnabled = false;
             App.Log.Debug("Update required");
 
-            if (al)
+            if (alreadyDownloaded)
             {
                 // Newer version already downloaded
                 DownloadCompleted();
