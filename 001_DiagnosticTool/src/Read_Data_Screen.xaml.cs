@@ -132,7 +132,7 @@ namespace Diagnostic_Tool
                         MessageBox.Show(errs, Diagnostic_Tool.Properties.Resources.AppTitle);
                         this.Back.IsEnabled = true;
                         App.Instance.ScreenManager.BackAllowed = true;
-                    }), new object[0]);
+                    }));
                     this.busyBuildingList = false;
                     return;
                 }
@@ -195,7 +195,7 @@ namespace Diagnostic_Tool
                                     {
                                         App.Log.DebugException("Unable to add ECUID item", exItem);
                                     }
-                                }), new object[0]);
+                                }));
                             }
                         }
                     }
@@ -274,7 +274,7 @@ namespace Diagnostic_Tool
                             {
                                 App.Log.DebugException("Unable to add fingerprint items", exFingerprint);
                             }
-                        }), new object[0]);
+                        }));
                     }
                 }
                 catch (Exception ex5)
@@ -286,7 +286,7 @@ namespace Diagnostic_Tool
                 this.busyBuildingList = false;
                 // Queued after every item delegate, and the dispatcher runs same-priority work in
                 // order, so the cancel window closes only after the list is filled.
-                base.Dispatcher.BeginInvoke(new Action(this.Start_the_screen), new object[0]);
+                base.Dispatcher.BeginInvoke(new Action(this.Start_the_screen));
             });
         }
         private void Start_the_screen()

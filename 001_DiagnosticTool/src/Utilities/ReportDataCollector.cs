@@ -44,7 +44,7 @@ namespace Diagnostic_Tool.Utilities
                                 catch (System.Exception addException) {
                                     Diagnostic_Tool.App.Log.DebugException(A.cf7c89e5dc828fb76f2241f1aeb07cf3a.c996aec85b59dc9f69ea7e0598f8e9cab(73144), addException);
                                 }
-                            }), new object[0]).Wait();
+                            })).Wait();
                         }
                     }
                 }
@@ -104,7 +104,7 @@ namespace Diagnostic_Tool.Utilities
                         catch (System.Exception addException) {
                             Diagnostic_Tool.App.Log.DebugException(A.cf7c89e5dc828fb76f2241f1aeb07cf3a.c996aec85b59dc9f69ea7e0598f8e9cab(77719), addException);
                         }
-                    }), new object[0]).Wait();
+                    })).Wait();
                 }
             }
             catch (System.Exception ex) {
