@@ -462,9 +462,9 @@ namespace Diagnostic_Tool
 			try
 			{
 				int retryCount = 0;
-				bool bNeedLogin = true;
+				bool bKeepTrying = true;
 				//Dont break immediately - loop only three times - breaks if no ID's and returns
-				while (bNeedLogin && retryCount < 3)
+				while (bKeepTrying && retryCount < 3)
 				{
 					App.Log.Debug("Loop try.");
 					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
@@ -502,7 +502,7 @@ namespace Diagnostic_Tool
 								if (!string.IsNullOrEmpty((string)ecuIdInfo[1]))
 								{
 									//We have the ECUID value so no need to try again.
-									bNeedLogin = false;
+									bKeepTrying = false;
 									// The break leaves only the inner ECU loop. The outer loop
 									// still finishes this pass, and the while condition then
 									// stops.
@@ -583,9 +583,9 @@ namespace Diagnostic_Tool
 			try
             {
 	            int retryCount = 0;
-	            bool bNeedLogin = true;
+	            bool bKeepTrying = true;
 	            //Dont break immediately - loop only three times - breaks if no ID's and returns
-	            while (bNeedLogin && retryCount < 3)
+	            while (bKeepTrying && retryCount < 3)
 	            {
 					App.Log.Debug("Loop try.");
 	                _ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
