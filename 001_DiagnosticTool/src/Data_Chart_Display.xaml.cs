@@ -100,7 +100,7 @@ namespace Diagnostic_Tool
             List<DataSeries<System.DateTime, double>> listDataSeries = new List<DataSeries<System.DateTime, double>>();
                
             // The archive is read on a pool thread so the loading window stays responsive.
-            bool worked = ThreadPool.QueueUserWorkItem(backgroundProcess);           
+            ThreadPool.QueueUserWorkItem(backgroundProcess);           
 
             void backgroundProcess(object notused)
             {
@@ -288,7 +288,7 @@ namespace Diagnostic_Tool
                                     // colours match.
                                     rectangle.Fill = LineSeries.LineStroke;
                                     rectangle.VerticalAlignment = VerticalAlignment.Center;
-                                    int i = sp1.Children.Add(rectangle);
+                                    sp1.Children.Add(rectangle);
 
                                     // Create a new line in that Stack Panel
                                     TextBlock tb1 = new TextBlock();
@@ -305,7 +305,7 @@ namespace Diagnostic_Tool
                                     }
 
                                     tb1.Text = pidDesc + " = ";
-                                    int j = sp1.Children.Add(tb1);
+                                    sp1.Children.Add(tb1);
 
                                     // Create a new data line showing latest value                              
                                     TextBlock tbd = new TextBlock();
@@ -323,13 +323,13 @@ namespace Diagnostic_Tool
                                     bind.Path = new PropertyPath(bindPath);
                                     bind.Source = chMainChart;
 
-                                    BindingExpressionBase s1 = tbd.SetBinding(TextBlock.TextProperty, bind);                                                                       
+                                    tbd.SetBinding(TextBlock.TextProperty, bind);                                                                       
 
-                                    int k = sp1.Children.Add(tbd);
+                                    sp1.Children.Add(tbd);
 
 
                                     // add the stack panel to the parent stack panel
-                                    int l = stPanel.Children.Add(sp1);
+                                    stPanel.Children.Add(sp1);
 
                                     lineCount++;
 
@@ -374,7 +374,7 @@ namespace Diagnostic_Tool
                         App.Instance.ScreenManager.BackAllowed = true;
 
                         // The error is shown after the loading window has closed.
-                        MessageBoxResult passResult = MessageBox.Show(Properties.Resources.ErrorLoadingDataArchive, Properties.Resources.AppTitle);
+                        MessageBox.Show(Properties.Resources.ErrorLoadingDataArchive, Properties.Resources.AppTitle);
                     }));
                 }
             }
@@ -411,11 +411,11 @@ namespace Diagnostic_Tool
                     // Remove the zoom and trackball behaviours
                     ZoomBehaviour zb = GetBehaviour<ZoomBehaviour>("ZoomLabel");
 
-                    bool res = (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(zb);
+                    (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(zb);
 
                     TrackballBehaviour tze = GetBehaviour<TrackballBehaviour>("TrackLabel");
 
-                    bool res2 = (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(tze);
+                    (this.chMainChart.Behaviour as BehaviourManager).Behaviours.Remove(tze);
 
                 }
                 catch

@@ -23,7 +23,7 @@ namespace Diagnostic_Tool
         private CancelMessageWindow formProgress;
         private DialogWindow messageWindow;
         private CheckForBadSerialNumber _cheeckForBadSerialNumber;
-        private List<object[]> _h1899ecuIds;
+        private List<object[]> _ecuIds;
         private string _cEngineSpecNumber = "";
         private string _cEngineSerialNumber = "";
         private string _cWarningMessage = "";
@@ -140,7 +140,7 @@ namespace Diagnostic_Tool
 			// itself before each read-back.
 			_cEngineSerialNumber = "";
 			_cWarningMessage = "";
-			_h1899ecuIds = null;
+			_ecuIds = null;
 
 			listSerialNumber.ItemsSource = null;
 			listSerialNumber.Items.Clear();
@@ -151,7 +151,7 @@ namespace Diagnostic_Tool
             serialItem.TagName = "PublicSerialNumberIDTagName";
             // Entry order matters. btnContinue_Click reads Items[0] as the typed number and
             // Items[1] as the confirmation, by position.
-            int iIndex = listSerialNumber.Items.Add(serialItem);
+            listSerialNumber.Items.Add(serialItem);
 
             //Add the second serial number so that the user can enter it mulitple times.
             serialItem = new SerialEntryHiddenItem();
@@ -286,7 +286,7 @@ namespace Diagnostic_Tool
 			}
 			catch (Exception ex)
 			{
-				MessageBoxResult result = MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
+				MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
 			}
         }
 		#endregion
@@ -329,7 +329,7 @@ namespace Diagnostic_Tool
             catch (Exception ex)
 			{
 				formProgress.Close();
-				MessageBoxResult result = MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
+				MessageBox.Show(ex.Message, Properties.Resources.AppTitle);
 				btnBack.IsEnabled = true;
 				App.Instance.ScreenManager.BackAllowed = true;
 				_bTaskRunning = false;
@@ -462,14 +462,14 @@ namespace Diagnostic_Tool
 			try
 			{
 				int retryCount = 0;
-				bool bNeedLogin = true;
+				bool bKeepTrying = true;
 				//Dont break immediately - loop only three times - breaks if no ID's and returns
-				while (bNeedLogin && retryCount < 3)
+				while (bKeepTrying && retryCount < 3)
 				{
 					App.Log.Debug("Loop try.");
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
 
-					if (_h1899ecuIds == null)
+					if (_ecuIds == null)
 					{
 						_bTaskRunning = false;
 						throw new Exception(Properties.Resources.FixSerialNumberError);
@@ -483,12 +483,12 @@ namespace Diagnostic_Tool
 							// The ECUID list of each display engine ECU is read between the two
 							// GetAllECUID_Ids calls. The IDs are then iterated from the second
 							// call, which comes after that read.
-							Dictionary<String, String> infoECUId = ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+							ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
 						}
 					}
 
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
-					foreach (object[] val in _h1899ecuIds)
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					foreach (object[] val in _ecuIds)
 					{
 						//Find the ECU
 						foreach (PRIVIVANVehicle.ECU.IECU ecu in App.Instance.Vehicle.ECUs)
@@ -502,7 +502,7 @@ namespace Diagnostic_Tool
 								if (!string.IsNullOrEmpty((string)ecuIdInfo[1]))
 								{
 									//We have the ECUID value so no need to try again.
-									bNeedLogin = false;
+									bKeepTrying = false;
 									// The break leaves only the inner ECU loop. The outer loop
 									// still finishes this pass, and the while condition then
 									// stops.
@@ -532,7 +532,7 @@ namespace Diagnostic_Tool
 				{
 					//close the message so the grid is read only again
 					formProgress.Close();
-					MessageBoxResult result = MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
+					MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
 					btnBack.IsEnabled = true;
 					btnContinue.IsEnabled = true;
 					App.Instance.ScreenManager.BackAllowed = true;
@@ -583,14 +583,14 @@ namespace Diagnostic_Tool
 			try
             {
 	            int retryCount = 0;
-	            bool bNeedLogin = true;
+	            bool bKeepTrying = true;
 	            //Dont break immediately - loop only three times - breaks if no ID's and returns
-	            while (bNeedLogin && retryCount < 3)
+	            while (bKeepTrying && retryCount < 3)
 	            {
 					App.Log.Debug("Loop try.");
-	                _h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+	                _ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
 
-					if (_h1899ecuIds == null)
+					if (_ecuIds == null)
 					{
 						_bTaskRunning = false;
 						throw new Exception(Properties.Resources.FixSerialNumberError);
@@ -601,12 +601,12 @@ namespace Diagnostic_Tool
 					{
 						if (ecu.EngineType == PRIVIVAN.DNL2.Core.EngineType.Display_Engine)
 						{
-							Dictionary<String, String> infoECUId = ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
+							ecu.EcuId.GetECUIDList(App.Instance.AccessLevel, true);
 						}
 					}
 
-					_h1899ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
-					foreach (object[] val in _h1899ecuIds)
+					_ecuIds = App.Instance.Vehicle.GetAllECUID_Ids();
+					foreach (object[] val in _ecuIds)
 					{
 						//Find the ECU
 						foreach (PRIVIVANVehicle.ECU.IECU ecu in App.Instance.Vehicle.ECUs)
@@ -661,7 +661,7 @@ namespace Diagnostic_Tool
 				{
 						//close the message so the grid is read only again
 						formProgress.Close();
-						MessageBoxResult result = MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
+						MessageBox.Show(_cWarningMessage, Properties.Resources.AppTitle);
 						btnBack.IsEnabled = true;
 						btnContinue.IsEnabled = true;
 						App.Instance.ScreenManager.BackAllowed = true;

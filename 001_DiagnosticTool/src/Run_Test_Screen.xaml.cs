@@ -91,7 +91,7 @@ namespace Diagnostic_Tool
                 // Each row is cast by position. A null or non-int cell throws
                 // InvalidCastException, and the catch below stops the loop, leaving only the
                 // buttons added before the bad row.
-                List<object[]> testCommands = (List<object[]>)App.Instance.DataLayerObj.GetAllTestCommands (mSelectedTestID);
+                List<object[]> testCommands = App.Instance.DataLayerObj.GetAllTestCommands (mSelectedTestID);
                 foreach (object[] tstC in testCommands)
                 {
                     var button_tmp = new TestButton();
@@ -107,13 +107,13 @@ namespace Diagnostic_Tool
                     button_tmp.Button_1.Content = tstC[1].ToString();
                     button_tmp.Button_1.Click += btnActivate_Click;
                     TestCommands.Add(tcmd);
-                    int tmp_id = ButtonPanel.Children.Add(button_tmp);
+                    ButtonPanel.Children.Add(button_tmp);
                 }
             }
             catch (Exception e)
             {
                 App.Log.DebugException("Run_Test_Screen.LoadTest: ", e);
-                MessageBoxResult result = MessageBox.Show(Properties.Resources.ErrorInLoadTest + Environment.NewLine + e.Message, Properties.Resources.AppTitle);
+                MessageBox.Show(Properties.Resources.ErrorInLoadTest + Environment.NewLine + e.Message, Properties.Resources.AppTitle);
             }
         }
 
@@ -143,7 +143,7 @@ namespace Diagnostic_Tool
             // Signalled by the error path below, so this test's ten second timer ends at once
             // and cannot reset the state of a test started after it.
             AutoResetEvent autoEvent = new AutoResetEvent(false);
-            bool worker_inst = ThreadPool.QueueUserWorkItem(queueWork =>
+            ThreadPool.QueueUserWorkItem(queueWork =>
             {
                 try
                 {
@@ -238,7 +238,7 @@ namespace Diagnostic_Tool
                         App.Instance.Vehicle.stopGettingDataItems();
 
                         // Notify the user that there was a problem with the test
-                        MessageBoxResult result = MessageBox.Show(Properties.Resources.ErrorInStartTest + Environment.NewLine + ex.Message, Properties.Resources.AppTitle);
+                        MessageBox.Show(Properties.Resources.ErrorInStartTest + Environment.NewLine + ex.Message, Properties.Resources.AppTitle);
                     });
                 }
             }
@@ -258,10 +258,10 @@ namespace Diagnostic_Tool
 
             // A ten second timer that always ends the busy state. Only the error path signals the
             // event; otherwise WaitOne waits the full 10000 ms, whatever the test's result.
-            bool worker_kill = ThreadPool.QueueUserWorkItem(queueWork =>
+            ThreadPool.QueueUserWorkItem(queueWork =>
             {
                 int dwait = 10000;    // 10 Sec max. run time
-                bool waiting = autoEvent.WaitOne(dwait);
+                autoEvent.WaitOne(dwait);
 
                 Dispatcher.Invoke(() =>
                 {

@@ -152,7 +152,7 @@ namespace Diagnostic_Tool.Utilities
                 //Invoking the Javascript to call the Trouble Code Status response method.
                 try
                 {
-                    var result = m_webBrowser.InvokeScript("tcResponse", tcResponse);
+                    m_webBrowser.InvokeScript("tcResponse", tcResponse);
                 }
                 catch (Exception)
                 {
@@ -222,7 +222,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the Clear Trouble Code response method.
-                    var result = m_webBrowser.InvokeScript("clearTCResponse", clearResponse);
+                    m_webBrowser.InvokeScript("clearTCResponse", clearResponse);
                 }
                 catch (Exception)
                 {
@@ -324,7 +324,7 @@ namespace Diagnostic_Tool.Utilities
                 //Invoking the Javascript to call the Data Item response method.
                 try
                 {
-                    var result = m_webBrowser.InvokeScript("getDataItemResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("getDataItemResponse", ErrorCodes.SUCCESS);
                 }
                 catch (Exception)
                 {
@@ -349,7 +349,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the stop data retrieval response method.
-                    var result = m_webBrowser.InvokeScript("stopDataItemResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("stopDataItemResponse", ErrorCodes.SUCCESS);
 
                 }
                 catch (Exception)
@@ -374,7 +374,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the stop Trouble Code response method.
-                    var result = m_webBrowser.InvokeScript("stopTCResponse", ErrorCodes.SUCCESS);
+                    m_webBrowser.InvokeScript("stopTCResponse", ErrorCodes.SUCCESS);
                 }
                 catch (Exception)
                 {
@@ -395,7 +395,7 @@ namespace Diagnostic_Tool.Utilities
                 try
                 {
                     //Invoking the Javascript to call the data retrival response method.
-                    var result = m_webBrowser.InvokeScript("dataResponse", DataItemValue1);
+                    m_webBrowser.InvokeScript("dataResponse", DataItemValue1);
                 }
                 catch (Exception)
                 {
@@ -441,14 +441,14 @@ namespace Diagnostic_Tool.Utilities
                                 // id; any other tag matches on NameTag alone and ignores the
                                 // request id.
                                 if (tagParam.Equals(""))
-                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => ((DataItemBase)d).Id == id);
+                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => d.Id == id);
                                 else
-                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => ((DataItemBase)d).NameTag == tagParam);
+                                    diDescriptor = diDescriptors.Find((DataItemDescriptor d) => d.NameTag == tagParam);
 
                                 if (diDescriptor != null)
                                 {
-                                    name = UnitsConversion.ConvertedUnitString(((DataItemBase)diDescriptor).Id, ((DataItemBase)diDescriptor).DefaultUnit);
-                                    description = ((DataItemBase)diDescriptor).Description;
+                                    name = UnitsConversion.ConvertedUnitString(diDescriptor.Id, diDescriptor.DefaultUnit);
+                                    description = diDescriptor.Description;
 
                                     // Setting Active to true means the following check always
                                     // passes; the item is marked active as a side effect of
@@ -460,7 +460,7 @@ namespace Diagnostic_Tool.Utilities
                                         // reports NOT_AVAILABLE even if a cached value exists.
                                         if (ecu.ECUState == ECUStateEnum.Stable)
                                         {
-                                            string itemValue = ((DataItemBase)diDescriptor).Value;
+                                            string itemValue = diDescriptor.Value;
                                             if (itemValue != null)
                                             {
                                                 if (itemValue.Equals(ErrorCodes.NOT_AVAILABLE))
@@ -475,7 +475,7 @@ namespace Diagnostic_Tool.Utilities
                                                         // The integer form is taken from the raw Value, not
                                                         // the converted string; a non-numeric or
                                                         // out-of-range raw value gives 0.
-                                                        intValue = Convert.ToInt32(((DataItemBase)diDescriptor).Value);
+                                                        intValue = Convert.ToInt32(diDescriptor.Value);
                                                     }
                                                     catch (Exception)
                                                     {
